@@ -1,0 +1,117 @@
+namespace TelvoBex.Application.Coupons;
+
+/// <summary>
+/// Resolves optional per-line cashier discount/surcharge and combines it with promo.
+/// </summary>
+public static partial class LineAdjustment
+{
+    /// <summary>
+    /// Scale 1 works in cents throughout.
+    /// </summary>
+    public static (string? Kind, long AmountMinor) Resolve(long listGross, (string Kind, long AmountMinor)? promo, SaleLineRequest line)
+        => Resolve(listGross, promo, line, amountScale: 1);
+
+    /// <summary>Hundredth-of-a-cent (10⁻⁴ EUR) variant — per-line table uses micro amounts.</summary>
+    public static (string? Kind, long AmountMicro) ResolveMicro(long listGrossMicro, (string Kind, long AmountMicro)? promo, SaleLineRequest line)
+        => Resolve(listGrossMicro, promo, line, amountScale: 100);
+
+    /// <summary>
+    /// The sources are checked in order percent, then micro amount, then minor amount. Only the
+    /// first one present is used.
+    /// </summary>
+    private static (string? Kind, long AmountMinor) ResolveCashierDiscount(long actualGross, SaleLineRequest line, long amountScale)
+    {
+        long amountMinor;
+        string kind;
+
+        if (line.DiscountPercent is { } pct)
+        {
+            if (pct == 0m)
+                return (null, 0);
+            // Percent amounts are taken in the caller's scale, micro or minor, because actualGross
+            // is already in that scale.
+            amountMinor = FiscalMoney.DiscountFromPercent(actualGross, pct);
+            kind = $"Ulje {FiscalMoney.FormatPercent(pct)}%";
+        }
+        else if (line.DiscountAmountMicro is { } micro)
+        {
+            if (micro < 0)
+                throw new ArgumentException("DiscountAmountMicro must be >= 0.");
+            if (micro == 0)
+                return (null, 0);
+            amountMinor = FromMicro(micro, amountScale);
+            kind = "Ulje";
+        }
+        else if (line.DiscountAmountMinor is { } costScale)
+        {
+            if (costScale < 0)
+                throw new ArgumentException("DiscountAmountMinor must be >= 0.");
+            if (costScale == 0)
+                return (null, 0);
+            // Whole cents are multiplied by 100 when the scale is micro, and unchanged when it is
+            // minor.
+            amountMinor = costScale * amountScale;
+            kind = "Ulje";
+        }
+        else
+        {
+            return (null, 0);
+        }
+
+        // The discount must leave a positive line. Equal to the gross is rejected too.
+        if (amountMinor >= actualGross)
+            throw new ArgumentException("Line discount must be less than the line total.");
+
+        // Discounts are returned negative, which is the form the ATK totals sum as discounts.
+        return (kind, -amountMinor);
+    }
+
+    /// <summary>
+    /// At scale 100 the micro value passes through. At scale 1 it is rounded once to cents.
+    /// </summary>
+    private static long FromMicro(long micro, long amountScale)
+        => amountScale == 100 ? micro : FiscalMoney.MinorFromMicro(micro);
+
+    private static (string? Kind, long AmountMinor) ResolveCashierSurcharge(long actualGross, SaleLineRequest line, long amountScale)
+    {
+        long amountMinor;
+        string kind;
+
+        if (line.SurchargePercent is { } pct)
+        {
+            if (pct == 0m)
+                return (null, 0);
+            // The percent path reuses the discount math, so a surcharge percent is capped at 100%.
+            amountMinor = FiscalMoney.DiscountFromPercent(actualGross, pct);
+            kind = $"Rritje {FiscalMoney.FormatPercent(pct)}%";
+        }
+        else if (line.SurchargeAmountMicro is { } micro)
+        {
+            if (micro < 0)
+                throw new ArgumentException("SurchargeAmountMicro must be >= 0.");
+            if (micro == 0)
+                return (null, 0);
+            amountMinor = FromMicro(micro, amountScale);
+            kind = "Rritje";
+        }
+        else if (line.SurchargeAmountMinor is { } costScale)
+        {
+            if (costScale < 0)
+                throw new ArgumentException("SurchargeAmountMinor must be >= 0.");
+            if (costScale == 0)
+                return (null, 0);
+            amountMinor = costScale * amountScale;
+            kind = "Rritje";
+        }
+        else
+        {
+            return (null, 0);
+        }
+
+        // Unlike a discount, a surcharge has no upper bound against the line gross.
+        if (amountMinor <= 0)
+            return (null, 0);
+
+        return (kind, amountMinor);
+    }
+}

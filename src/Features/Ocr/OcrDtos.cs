@@ -1,0 +1,66 @@
+namespace TelvoBex.Features.Ocr;
+
+/// <summary>One party (buyer/supplier) on an invoice, as the model read it.</summary>
+public sealed record CloudInvoiceParty(
+    string? Name,
+    string? Address,
+    string? Vkn,
+    string? EAddress,
+    string? Phone,
+    string? Email);
+
+/// <summary>One line item.</summary>
+public sealed record CloudInvoiceLine(
+    string? Description,
+    decimal? Quantity,
+    string? Unit,
+    decimal? UnitPriceExclVat,
+    decimal? VatRatePercent,
+    decimal? LineTotalExclVat);
+
+/// <summary>One row of the VAT breakdown.</summary>
+public sealed record CloudVatRow(decimal? RatePercent, decimal? NetAmount, decimal? VatAmount);
+
+/// <summary>The model's structured read of an invoice image.</summary>
+public sealed record CloudInvoiceReading(
+    bool IsInvoice,
+    string DocumentType,
+    CloudInvoiceParty? Supplier,
+    CloudInvoiceParty? Buyer,
+    string? InvoiceNumber,
+    string? IssueDate,
+    string? DueDate,
+    string? Currency,
+    bool? PricesIncludeVat,
+    IReadOnlyList<CloudInvoiceLine>? Lines,
+    IReadOnlyList<CloudVatRow>? VatBreakdown,
+    decimal? TotalExclVat,
+    decimal? TotalVat,
+    decimal? TotalInclVat,
+    IReadOnlyList<string>? Warnings);
+
+/// <summary>The cost of one OCR call.</summary>
+public sealed record OcrCostDto(long InputTokens, long OutputTokens, decimal CostUsd, string Model);
+
+/// <summary>The full result of one OCR call, with the current usage against the limits.</summary>
+public sealed record CloudOcrResult(
+    CloudInvoiceReading Reading,
+    OcrCostDto Cost,
+    int UsedThisMonth,
+    int MonthlyLimit,
+    int UsedToday = 0,
+    int DailyLimit = 0);
+
+/// <summary>Settings-page readout of the OCR usage.</summary>
+/// <remarks>
+/// "Configured" and "ModuleEnabled" stay separate so the page can tell "no key yet" apart
+/// from "key present but the module is off".
+/// </remarks>
+public sealed record CloudOcrUsage(
+    bool Configured,
+    bool ModuleEnabled,
+    int UsedThisMonth,
+    int MonthlyLimit,
+    decimal CostThisMonthUsd,
+    int UsedToday = 0,
+    int DailyLimit = 0);
