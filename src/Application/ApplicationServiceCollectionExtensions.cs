@@ -150,7 +150,7 @@ public static class ApplicationServiceCollectionExtensions
         services.AddSingleton(sp =>
             new FileLoggerProvider(
                 Path.Combine(sp.GetRequiredService<LocalDataDirectory>().DataDirectory, "logs"),
-                maxFileBytes: 10 * 1024 * 1024));
+                infoCapBytes: 10 * 1024 * 1024));
         // Both the logger registration and the log source registration resolve that single
         // instance, so the log source reads the files this same provider writes.
         services.AddSingleton<ILoggerProvider>(sp => sp.GetRequiredService<FileLoggerProvider>());

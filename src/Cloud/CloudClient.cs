@@ -47,7 +47,7 @@ public sealed class CloudClient : ICloudClient
 
     // ---- Device lifecycle ------------------------------------------------
 
-    public Task<CloudDeviceLink> RedeemAsync(string token, string label, CancellationToken ct = default)
+    public Task<CloudDeviceLink> RedeemAsync(string token, string? label, CancellationToken ct = default)
     {
         // Also send Kind="Desktop" plus AtkEnvironment so the cloud records the device's type.
         var body = new CloudRedeemRequest(token, label, "Desktop", atk?.Value.Environment.ToString());

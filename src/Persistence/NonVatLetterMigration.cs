@@ -49,6 +49,7 @@ public static class NonVatLetterMigration
                     "Article.NonVatMigration", article.Id,
                     before,
                     before with { VatLetter = "C" },
+                    operatorId: null,
                     at: now));
             }
 

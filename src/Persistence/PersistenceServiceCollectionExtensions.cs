@@ -82,7 +82,6 @@ public static class PersistenceServiceCollectionExtensions
                 var connectionString = SqliteAtRest.ConnectionString(
                     paths.DatabasePath,
                     useCipher ? key : null,
-                    readOnly: false,
                     mode: mode);
                 options.UseSqlite(connectionString, sqlite => sqlite.UseQuerySplittingBehavior(QuerySplittingBehavior.SplitQuery));
                 options.AddInterceptors(SqliteRuntimePragmaInterceptor.Instance);

@@ -1,9 +1,5 @@
 using System;
-using TelvoBex.Domain.Catalog;
-using TelvoBex.Domain.Common;
 using System.Collections.Generic;
-using TelvoBex.Domain.Financial;
-using TelvoBex.Domain.Tax;
 
 namespace TelvoBex.Application.Catalog;
 

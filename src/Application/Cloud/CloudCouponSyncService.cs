@@ -93,9 +93,9 @@ public sealed class CloudCouponSyncService(
 
     private static CloudCouponIngestItem ToIngest(Coupon x) => new(
         CouponNumber: x.CouponNumber,
-        Guid: x.Nuikf,
+        Nuikf: x.Nuikf,
         Type: x.Type.ToString(),
-        IssuedAtUtc: x.IssuedAt.ToUniversalTime(),
+        IssuedAt: x.IssuedAt.ToUniversalTime(),
         IssuedAtUnix: x.IssuedAtUnix,
         TotalMinor: x.TotalMinor,
         TotalTaxMinor: x.TotalTaxMinor,
@@ -103,7 +103,7 @@ public sealed class CloudCouponSyncService(
         TotalDiscountMinor: x.TotalDiscountMinor,
         TotalDiscountLabel: x.TotalDiscountLabel,
         IsOffline: x.IsOffline,
-        AtkStatus: MapAtkStatus(x.TransmitStatus),
+        AtkSyncStatus: MapAtkStatus(x.TransmitStatus),
         AtkTransactionId: x.AtkTransactionId,
         ReferenceCouponNumber: x.ReferenceCouponNumber,
         CancelReason: x.CancelReason,

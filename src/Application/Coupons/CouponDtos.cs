@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using TelvoBex.Domain.Aggregates;
 using TelvoBex.Domain.Enums;
 
 namespace TelvoBex.Application.Coupons;

@@ -65,7 +65,7 @@ public sealed class EmailService : IEmailService
 
         // The coupon is looked up before taking the lock, so a missing coupon fails at once and is
         // never queued.
-        var probe = await _receipts.GetAsync(couponId, asCopy: false, ct);
+        var probe = await _receipts.GetAsync(couponId, isCopy: false, ct);
         if (probe is null)
         {
             throw new KeyNotFoundException("Coupon not found.");
@@ -554,7 +554,7 @@ public sealed class EmailService : IEmailService
         SmtpPort: 587,
         SmtpUseStartTls: true,
         SmtpUsername: null,
-        HasSmtpPassword: false,
+        HasPassword: false,
         SmtpFromAddress: null,
         SmtpFromName: null,
         CouponFooterText: "JU FALEMINDERIT!");
@@ -565,7 +565,7 @@ public sealed class EmailService : IEmailService
         SmtpPort: row.SmtpPort == 0 ? 587 : row.SmtpPort,
         SmtpUseStartTls: row.SmtpUseStartTls,
         SmtpUsername: row.SmtpUsername,
-        HasSmtpPassword: !string.IsNullOrEmpty(row.SmtpPassword),
+        HasPassword: !string.IsNullOrEmpty(row.SmtpPassword),
         SmtpFromAddress: row.SmtpFromAddress,
         SmtpFromName: row.SmtpFromName,
         CouponFooterText: string.IsNullOrWhiteSpace(row.CouponFooterText)

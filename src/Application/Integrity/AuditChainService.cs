@@ -2,7 +2,7 @@ using System.Security.Cryptography;
 using System.Text;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using TelvoBex.Domain.AuditChain;
+using static TelvoBex.Domain.AuditChain;
 using TelvoBex.Domain.Entities;
 using TelvoBex.Infrastructure.Security;
 using TelvoBex.Infrastructure.Signing;

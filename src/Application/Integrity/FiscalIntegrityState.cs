@@ -1,6 +1,3 @@
-using TelvoBex.Domain.AuditChain;
-using TelvoBex.Domain.CouponIntegrity;
-
 namespace TelvoBex.Application.Integrity;
 
 /// <summary>

@@ -164,7 +164,7 @@ public sealed class LedgerCoupon
             // A row not known to be transmitted stays offline and pending so it gets sent.
             IsOffline = !transmitted,
             TransmitStatus = transmitted
-                ? Domain.Enums.TransmitStatus.Acknowledged
+                ? Domain.Enums.TransmitStatus.Sent
                 : Domain.Enums.TransmitStatus.Pending,
             // Transmission-outcome columns are carried over only for an already-transmitted record.
             TransmittedAt = transmitted ? transmit?.TransmittedAt : null,

@@ -11,5 +11,7 @@ public sealed class LicenseBlockedException : InvalidOperationException
     /// </summary>
     public const string Code = "license_blocked";
 
+    public LicenseBlockedException(LicenseStatus status) : base(status.Message) => Status = status;
+
     public LicenseStatus Status { get; }
 }

@@ -65,7 +65,7 @@ public sealed class OnboardingService : IOnboardingService
     }
 
     /// <summary>
-    /// Reports what is on disk. HasIdentity needs the key, the certificate and metadata together,
+    /// Reports what is on disk. IsOnboarded needs the key, the certificate and metadata together,
     /// so a half-finished setup shows as not onboarded.
     /// </summary>
     public OnboardingStatusDto GetStatus()
@@ -75,7 +75,7 @@ public sealed class OnboardingService : IOnboardingService
         return new OnboardingStatusDto(
             HasPrivateKey: _keys.HasPrivateKey,
             HasCertificate: _keys.HasCertificate,
-            HasIdentity: _keys.HasPrivateKey && _keys.HasCertificate && meta is not null,
+            IsOnboarded: _keys.HasPrivateKey && _keys.HasCertificate && meta is not null,
             PrivateKeyPath: _keys.PrivateKeyPath,
             CertificatePath: _keys.CertificatePath,
             AtkEnvironment: meta?.AtkEnvironment,
@@ -86,13 +86,13 @@ public sealed class OnboardingService : IOnboardingService
             BusinessName: meta?.BusinessName,
             OnboardedAtUtc: meta?.OnboardedAtUtc,
             CloudDeviceId: meta?.CloudDeviceId,
-            CloudConfigured: _cloudOptions.Value.IsConfigured,
+            CloudEnabled: _cloudOptions.Value.IsConfigured,
             ProductKeyRequired: _productKey.Required,
-            ProductKeyStaged: _keys.ReadPendingCloudLink() is not null,
-            CloudRegistered: !string.IsNullOrWhiteSpace(meta?.CloudDeviceApiKey),
-            BackupExists: _recoveryKeys?.InstallBackupExists == true,
-            CertificateExpiresAtUtc: certExpiresAtUtc,
-            DaysUntilCertificateExpiry: certExpiresAtUtc is { } expiry
+            ProductKeyRedeemed: _keys.ReadPendingCloudLink() is not null,
+            CloudLinked: !string.IsNullOrWhiteSpace(meta?.CloudDeviceApiKey),
+            RecoveryKeyPlaintextOnDisk: _recoveryKeys?.InstallBackupExists == true,
+            CertificateNotAfterUtc: certExpiresAtUtc,
+            CertificateDaysLeft: certExpiresAtUtc is { } expiry
                 ? (int)Math.Floor((expiry - _clock.UtcNow).TotalDays)
                 : null);
     }

@@ -1,5 +1,3 @@
-using TelvoBex.Domain.Reports;
-
 namespace TelvoBex.Application.Reports;
 
 /// <summary>

@@ -90,7 +90,7 @@ public sealed class DemoClaimService(
                 OperatorPin: operatorPin,
                 AdminName: "Admin i biznesit",
                 OperatorName: $"Demo {DemoClaimRules.OperatorCode(posId)}",
-                SeedDemoCatalog: true), ct);
+                SeedArticles: true), ct);
 
             return new DemoClaimResponse(
                 res.BusinessName,
@@ -130,8 +130,7 @@ public sealed class DemoClaimService(
                 $"Demo {code}",
                 pin,
                 Role: "Cashier",
-                IsActive: true,
-                IsAdmin: false), null, ct);
+                IsActive: true), null, ct);
         }
         catch (InvalidOperationException ex) when (ex.Message.Contains("ekziston", StringComparison.OrdinalIgnoreCase)
             || ex.Message.Contains("already", StringComparison.OrdinalIgnoreCase))

@@ -169,19 +169,18 @@ public sealed class FirstRunService(
         var supportPin = string.IsNullOrWhiteSpace(request.SupportPin) ? SystemPins.New() : request.SupportPin.Trim();
         await setup.CreateOperatorAsync(
             new UpsertOperatorRequest(business.Id, "00",
-                "DalroNix", supportPin, "Administrator", true, IsDefault: false),
+                "DalroNix", supportPin, "Administrator", true),
             null,
             ct);
 
         var atkPin = string.IsNullOrWhiteSpace(request.AtkPin) ? SystemPins.New() : request.AtkPin.Trim();
         await setup.CreateOperatorAsync(
             new UpsertOperatorRequest(business.Id, "ATK",
-                "ATK", atkPin, "Atk", true, IsDefault: false),
+                "ATK", atkPin, "Atk", true),
             null,
             ct);
 
-        // Admin and cashier both have IsDefault set to true, while the support and ATK users have
-        // it false.
+        // Admin and cashier are the business's default users, besides the support and ATK users.
         await setup.CreateOperatorAsync(
             new UpsertOperatorRequest(
                 business.Id,
@@ -189,8 +188,7 @@ public sealed class FirstRunService(
                 string.IsNullOrWhiteSpace(request.AdminName) ? "Admin i biznesit" : request.AdminName.Trim(),
                 request.AdminPin,
                 "Admin",
-                true,
-                IsDefault: true),
+                true),
             null,
             ct);
 
@@ -201,8 +199,7 @@ public sealed class FirstRunService(
                 string.IsNullOrWhiteSpace(request.OperatorName) ? "Kasier" : request.OperatorName.Trim(),
                 request.OperatorPin,
                 "Cashier",
-                true,
-                IsDefault: true),
+                true),
             null,
             ct);
 

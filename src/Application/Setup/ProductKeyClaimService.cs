@@ -81,7 +81,6 @@ public sealed partial class ProductKeyClaimService : IProductKeyClaimService
                 OperatorPin: operatorPin,
                 AdminName: "Admin i biznesit",
                 OperatorName: "Kasier",
-                UseEns: false,
                 IsVatPayer: identity.IsVatPayer,
                 VatNumber: identity.VatNumber,
                 SupportPin: identity.SupportPin,
@@ -102,7 +101,7 @@ public sealed partial class ProductKeyClaimService : IProductKeyClaimService
             AdminCode: result.AdminCode,
             AdminPin: adminPin,
             RecoveryKey: result.RecoveryKey,
-            RecoveryEmail: recoveryEmailStatus);
+            RecoveryKeyEmail: recoveryEmailStatus);
     }
 
     /// <summary>

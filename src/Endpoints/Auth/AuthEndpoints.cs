@@ -179,7 +179,7 @@ public static class AuthEndpoints
     private static IResult? Blocked(ILicenseService license)
     {
         var status = license.Evaluate();
-        if (status.State is LicenseState.Expired or LicenseState.Blocked)
+        if (!status.Allowed)
         {
             // The state name and message travel with the fixed "license_blocked" code so the
             // client can say whether the licence expired or was blocked.

@@ -39,7 +39,7 @@ public static class CouponEndpoints
             .WithName("CreateSaleCoupon")
             .ForbidAtk()
             .RequireScreen("till")
-            .RequirePermissionFor(RequestPermissions.ForSale,
+            .RequirePermissionFor<SaleRequest>(RequestPermissions.ForSale,
                 new[] { "sale.discount.line", "sale.discount.total", "sale.nostock", "coupon.exchange" });
 
         // A quote shares the sale body and permission checks but returns 200 with no operator
@@ -63,7 +63,7 @@ public static class CouponEndpoints
             .WithName("QuoteSaleCoupon")
             .ForbidAtk()
             .RequireScreen("till")
-            .RequirePermissionFor(RequestPermissions.ForSale,
+            .RequirePermissionFor<SaleRequest>(RequestPermissions.ForSale,
                 new[] { "sale.discount.line", "sale.discount.total", "sale.nostock", "coupon.exchange" });
 
         // Cancel and return are gated on the "kuponet" screen, not "till", so a till-only operator
@@ -86,7 +86,7 @@ public static class CouponEndpoints
             .WithName("CreateReturnCoupon")
             .ForbidAtk()
             .RequireScreen("kuponet")
-            .RequirePermissionFor(RequestPermissions.ForReturn,
+            .RequirePermissionFor<ReturnRequest>(RequestPermissions.ForReturn,
                 new[] { "coupon.return", "coupon.exchange" });
 
         // Unlike sale and return, this route adds no permission check beyond the screen

@@ -1,3 +1,4 @@
+using TelvoBex.Application.Setup;
 using TelvoBex.Application.Receipts;
 using TelvoBex.Infrastructure.Printing;
 

@@ -250,7 +250,7 @@ public static class EndpointAccess
     /// and role, visible so endpoints can do role-aware work without
     /// re-resolving the token.
     /// </summary>
-    public static SessionInfoDto? CurrentSession(HttpContext http) =>
+    public static SessionInfoDto? CurrentSession(this HttpContext http) =>
         http.Items.TryGetValue(SessionItem, out var value) ? value as SessionInfoDto : null;
 
     /// <summary>Role of the current session; null when anonymous.</summary>
@@ -276,7 +276,7 @@ public static class EndpointAccess
     }
 
     /// <summary>Logged-in operator id, for endpoints behind RequireOperator/RequireAdmin.</summary>
-    public static Guid CurrentOperatorId(HttpContext http) =>
+    public static Guid CurrentOperatorId(this HttpContext http) =>
         CurrentSession(http)?.Operator.Id
         ?? throw new InvalidOperationException("Endpoint used without RequireOperator/RequireAdmin.");
 

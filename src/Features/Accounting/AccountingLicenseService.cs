@@ -12,7 +12,7 @@ public sealed class AccountingLicenseService : ILicenseService
     /// Always allowed and never enforced, so nothing that checks the licence is blocked in this
     /// build.
     /// </summary>
-    public LicenseStatus Evaluate() => new(LicenseState.NotEnforced, true, null);
+    public LicenseStatus Evaluate() => new(LicenseState.NotEnforced, true, null, null, null, null);
     /// <summary>
     /// Both arguments are ignored; a refresh returns the same fixed status without any network
     /// call.

@@ -71,7 +71,7 @@ public sealed class NoCloudOcr : ICloudOcrClient
     static OcrUnavailableException Off() => new("Leximi me AI nuk është i disponueshëm në DalroNix Accounting (pa cloud). Faturat lexohen në këtë PC.");
 
     public Task<CloudOcrResult> ReadPurchaseInvoiceAsync(byte[] document, DateTimeOffset consentAt, CancellationToken ct = default) => throw Off();
-    public Task<CloudOcrAny> ReadAsync(string kind, byte[] document, DateTimeOffset consentAt, CancellationToken ct = default) => throw Off();
+    public Task<CloudOcrAny?> ReadAsync(string kind, byte[] document, DateTimeOffset consentAt, CancellationToken ct = default) => throw Off();
     /// <summary>
     /// Null usage means "unknown", not zero; this is the only member that does not throw.
     /// </summary>

@@ -31,3 +31,29 @@ public sealed record DebtPaymentRequest(
 
 /// <summary>A reversal (iptal) of a mistaken customer payment (tahsilat), with its reason.</summary>
 public sealed record DebtReverseRequest(string Reason);
+
+/// <summary>A customer on the debts screen: credit terms, balance, since when it is owed and whether it is late.</summary>
+public sealed record DebtCustomerDto(
+    Guid PartnerId,
+    string Name,
+    string? Phone,
+    bool Allowed,
+    long? LimitMinor,
+    int? DueDays,
+    long BalanceMinor,
+    DateTimeOffset? Since,
+    DateTimeOffset? LastPaymentAt,
+    bool Late);
+
+/// <summary>One ledger row with the running balance after it; Reversed marks a payment a later reversal cancelled.</summary>
+public sealed record DebtEntryDto(
+    Guid Id,
+    string Kind,
+    long AmountMinor,
+    long BalanceMinor,
+    string? CouponNumber,
+    string? Method,
+    string? Note,
+    DateTimeOffset OccurredAt,
+    string? OperatorName,
+    bool Reversed);

@@ -10,12 +10,13 @@ public static class SampleInvoice
 {
     public static SalesInvoiceDto For(Business? business, DateTimeOffset now)
     {
-        SalesInvoicePartyDto seller = new(BusinessName: business?.Name ?? "Biznesi juaj", IdType: "Arbk", NUI: business?.Nui.ToString(),
-            TradeName: null, RegistrationNo: null, VatNumber: null, Email: null, Contact: null, Address: business?.Address, City: business?.City, Phone: business?.Phone);
+        SalesInvoicePartyDto seller = new(Name: business?.Name ?? "Biznesi juaj", Kind: "Arbk", Nui: business?.Nui.ToString() ?? "",
+            FiscalNumber: null, PersonalNumber: null, VatNumber: null, Country: null, ForeignTaxId: null,
+            Address: business?.Address ?? "", City: business?.City ?? "", Phone: business?.Phone ?? "");
         // The buyer is always fictional, while the seller comes from the real business when there
         // is one, with placeholder values when the business is null.
-        SalesInvoicePartyDto buyer = new(BusinessName: "Blerësi Shembull SH.P.K.", IdType: "Arbk", NUI: "811111111",
-            TradeName: null, RegistrationNo: null, VatNumber: "330111222", Email: null, Contact: null,
+        SalesInvoicePartyDto buyer = new(Name: "Blerësi Shembull SH.P.K.", Kind: "Arbk", Nui: "811111111",
+            FiscalNumber: null, PersonalNumber: null, VatNumber: "330111222", Country: null, ForeignTaxId: null,
             Address: "Rr. Shembull 1", City: "Prishtinë", Phone: "038 000 000");
         // Amounts look like minor units, so 250_00 is 250.00. Quantities are decimals, so 1.5m
         // means 1.5 units.

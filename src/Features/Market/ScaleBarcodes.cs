@@ -136,7 +136,7 @@ public static class ScaleBarcodes
         // kind.
         var kind = pattern.Contains('W') ? ScaleValueKind.Weight
             : pattern.Contains('M') ? ScaleValueKind.Price
-            : ScaleValueKind.Quantity;
+            : ScaleValueKind.Count;
         // The value has at most six digits, so it always fits a long; for a "20IIIIIWWWWWC" label
         // it is grams, for example 01250 becomes 1250.
         var value = long.Parse(Digits(code, kind switch

@@ -34,7 +34,7 @@ public static class ModuleFeatures
         // newly fetched grant rather than the cached one.
         app.MapPost("/api/modules/refresh", async (ILicenseService license, ModuleState modules, CancellationToken ct) =>
             {
-                await license.RefreshAsync(ct, force: true);
+                await license.RefreshAsync(ct, now: true);
                 return Results.Ok(await modules.GetAsync(ct));
             })
             .WithTags("Modules")

@@ -296,11 +296,11 @@ public static partial class DocumentTextParsers
             if (nameText.Count(char.IsLetter) >= 3 && !CountHeader().IsMatch(nameText))
                 rows.Add(new CountRowDocReading(rowNr, Clip(nameText, 200), barcode, qty, "low"));
         }
-        int withNumber = rows.Count(r => r.RowNr is not null);
+        int withNumber = rows.Count(r => r.RowNo is not null);
         // Filtering happens only when at least 2 rows carry a number. With one numbered row,
         // unnumbered rows are kept, because a single match may be chance.
         if (withNumber >= 2)     // fleta ka numra rendorë: rreshtat pa numër hidhen si zhurmë
-            rows = [.. rows.Where(r => r.RowNr is not null)];
+            rows = [.. rows.Where(r => r.RowNo is not null)];
         return new(null, rows,
             rows.Count > 0
                 ? [Warning, "Shkrimi me dorë lexohet keq pa AI: kontrolloni çdo sasi."]

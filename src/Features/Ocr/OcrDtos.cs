@@ -1,26 +1,5 @@
 namespace TelvoBex.Features.Ocr;
 
-/// <summary>One party (buyer/supplier) on an invoice, as the model read it.</summary>
-public sealed record CloudInvoiceParty(
-    string? Name,
-    string? Address,
-    string? Vkn,
-    string? EAddress,
-    string? Phone,
-    string? Email);
-
-/// <summary>One line item.</summary>
-public sealed record CloudInvoiceLine(
-    string? Description,
-    decimal? Quantity,
-    string? Unit,
-    decimal? UnitPriceExclVat,
-    decimal? VatRatePercent,
-    decimal? LineTotalExclVat);
-
-/// <summary>One row of the VAT breakdown.</summary>
-public sealed record CloudVatRow(decimal? RatePercent, decimal? NetAmount, decimal? VatAmount);
-
 /// <summary>The model's structured read of an invoice image.</summary>
 public sealed record CloudInvoiceReading(
     bool IsInvoice,

@@ -87,7 +87,7 @@ public static class PurchaseBookEndpoints
             var file = await book.FileAsync(id, ct);
             return file is null
                 ? Results.NotFound()
-                : Results.File(file.Value.Xlsx, "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", file.Value.FileName);
+                : Results.File(file.Value.Bytes, "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", file.Value.FileName);
         })
             .WithName("DownloadPurchaseBook")
             .RequireScreen("books");

@@ -350,7 +350,7 @@ public sealed class PurchaseBookService(TelradorDbContext db, ITelradorClock clo
         }
         // Zero amounts are dropped before validation and saving, so a request that holds only
         // zeros counts as having no amounts.
-        var amounts = (r.Amounts ?? new()).Where(a => a.Value != 0).ToDictionary(a => a.Key, a => a.Value);
+        var amounts = (r.Amounts ?? new Dictionary<string, long>()).Where(a => a.Value != 0).ToDictionary(a => a.Key, a => a.Value);
         if (amounts.Count == 0)
         {
             throw new ArgumentException("Shkruani të paktën një shumë.");

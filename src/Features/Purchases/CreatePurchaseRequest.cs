@@ -8,7 +8,7 @@ public sealed record CreatePurchaseRequest(
     Guid PartnerId,
     string Number,
     string Date,
-    string Kind,
-    string Notes,
-    IReadOnlyList<PurchaseLineRequest> Lines,
+    string? Kind,
+    string? Notes,
+    IReadOnlyList<PurchaseLineRequest>? Lines,
     Guid? OrderId = null);

@@ -1,7 +1,5 @@
 namespace TelvoBex.Features.Purchases;
 
-public sealed record CancelPurchaseRequest(string Reason);
-
 public sealed record PurchaseAttachmentRequest(string FileName, string ContentBase64);
 
 /// <summary>

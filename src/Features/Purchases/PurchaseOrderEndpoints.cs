@@ -43,7 +43,7 @@ public static class PurchaseOrderEndpoints
             var doc = await orders.PdfAsync(id, ct);
             // A null result from PdfAsync means no such order, so the route answers 404 instead of
             // returning an empty file.
-            return doc is { } d ? Results.File(d.Pdf, "application/pdf", d.FileName) : Results.NotFound();
+            return doc is { } d ? Results.File(d.Bytes, "application/pdf", d.FileName) : Results.NotFound();
         })
             .WithName("PurchaseOrderPdf")
             .RequireScreen("purchases");

@@ -3,7 +3,7 @@ namespace TelvoBex.Features.Reports;
 // Katalogu i shifrave: cilat burime, fusha dhe shifra lejohen në raporte.
 // Kostot (blerja/profiti) shihen vetëm nga Menaxher/Admin — kufizimi vlen
 // edhe për burimet që tregojnë kosto.
-public static class ReportCatalog
+public static partial class ReportCatalog
 {
     public const string Sales = "sales";
     public const string Purchases = "purchases";
@@ -27,7 +27,7 @@ public static class ReportCatalog
 
     public static readonly IReadOnlyList<ReportSourceInfo> Sources = new[]
     {
-        new ReportSourceInfo(Sales, NeedsDate: false, AgeBuckets: true,
+        new ReportSourceInfo(Sales, Costs: false, HasPeriod: true,
             new ReportDimension[]
             {
                 Article, new("stockArticle", "text"), Category, Supplier, Operator,
@@ -52,7 +52,7 @@ public static class ReportCatalog
             },
             new[] { "categories", "articles", "suppliers", "operators", "weekdays",
                     "hours", "offer", "payments", "kinds" }),
-        new ReportSourceInfo(Purchases, NeedsDate: true, AgeBuckets: true,
+        new ReportSourceInfo(Purchases, Costs: true, HasPeriod: true,
             new ReportDimension[] { Supplier, Article, Category, Date, Week, Month, new ReportDimension("vat", "vatRate") },
             new ReportMeasure[]
             {
@@ -64,7 +64,7 @@ public static class ReportCatalog
                 new("avgPrice", "money", true),
             },
             new[] { "categories", "articles", "suppliers" }),
-        new ReportSourceInfo(Stock, NeedsDate: false, AgeBuckets: true,
+        new ReportSourceInfo(Stock, Costs: false, HasPeriod: true,
             new ReportDimension[] { Article, Category, Supplier },
             new ReportMeasure[]
             {
@@ -74,7 +74,7 @@ public static class ReportCatalog
                 new("daysIdle", "days", false),
             },
             new[] { "categories", "articles", "suppliers", "idleDays", "inStock" }),
-        new ReportSourceInfo(Losses, NeedsDate: false, AgeBuckets: true,
+        new ReportSourceInfo(Losses, Costs: false, HasPeriod: true,
             new ReportDimension[]
             {
                 Article, Category, Supplier, Operator,

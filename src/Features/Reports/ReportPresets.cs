@@ -30,9 +30,8 @@ public static class ReportPresets
                 ["quantity", "gross", "profit", "margin"],
                 new ReportFilters(PeriodKey: "month"),
                 SortBy: "gross",
-                Descending: true,
+                SortDesc: true,
                 Top: 20,
-                WithSummary: true,
                 Chart: "bar")),
 
         new("marginByCategory", NeedsCosts: true,
@@ -42,7 +41,7 @@ public static class ReportPresets
                 ["gross", "net", "cost", "profit", "margin"],
                 new ReportFilters(PeriodKey: "month"),
                 SortBy: "profit",
-                Descending: true,
+                SortDesc: true,
                 Chart: "bar")),
 
         new("marginBySupplier", NeedsCosts: true,
@@ -52,7 +51,7 @@ public static class ReportPresets
                 ["gross", "net", "cost", "profit", "margin"],
                 new ReportFilters(PeriodKey: "month"),
                 SortBy: "profit",
-                Descending: true,
+                SortDesc: true,
                 Chart: "bar")),
 
         new("slowMovers", NeedsCosts: false,
@@ -63,7 +62,7 @@ public static class ReportPresets
                 // "Not sold for N days" is not a measure, it is a filter computed from today.
                 new ReportFilters("last30", null, null, null, null, null, null, null, null, null, null, null, null, null, 30, true),
                 SortBy: "daysIdle",
-                Descending: true)),
+                SortDesc: true)),
 
         new("byHour", NeedsCosts: false,
             new ReportDefinition(
@@ -71,7 +70,7 @@ public static class ReportPresets
                 ["hour"],
                 ["gross", "coupons", "avgBasket"],
                 new ReportFilters(PeriodKey: "last30"),
-                Descending: true,
+                SortDesc: true,
                 Chart: "bar")), // a round 24-row answer reads well as bars
 
         new("losses", NeedsCosts: false,
@@ -81,7 +80,7 @@ public static class ReportPresets
                 ["quantity", "value", "entries"],
                 new ReportFilters(PeriodKey: "month"),
                 SortBy: "value",
-                Descending: true,
+                SortDesc: true,
                 Chart: "bar")),
 
         new("offers", NeedsCosts: false,
@@ -89,10 +88,9 @@ public static class ReportPresets
                 "sales",
                 ["article"],
                 ["quantity", "gross", "offerDiscount", "profit", "margin"],
-                new ReportFilters(PeriodKey: "month", OnAnOffer: "yes"),
+                new ReportFilters(PeriodKey: "month", Offer: "yes"),
                 SortBy: "gross",
-                Descending: true,
-                WithSummary: true,
+                SortDesc: true,
                 Chart: "bar")),
 
         new("byCashier", NeedsCosts: false,
@@ -102,8 +100,7 @@ public static class ReportPresets
                 ["gross", "coupons", "avgBasket", "discount"],
                 new ReportFilters(PeriodKey: "month"),
                 SortBy: "gross",
-                Descending: true,
-                WithSummary: true,
+                SortDesc: true,
                 Chart: "bar")),
     ];
 

@@ -60,7 +60,7 @@ public static class ReportSheetPdf
                     col.Item().Background("#FEF3C7").Padding(6)
                         .Text(s.Note).FontColor("#92400E");
 
-                // Chart reads Dimensions[0] and Dims[0], and Max over an empty sequence throws.
+                // Chart reads Dimensions[0] and Keys[0], and Max over an empty sequence throws.
                 // Both the chart and the table therefore need at least one dimension and one row.
                 if (s.Dimensions.Count > 0 && s.Rows.Count > 0)
                 {
@@ -140,7 +140,7 @@ public static class ReportSheetPdf
         container.Border(0.75f).BorderColor("#D1D5DB").Padding(8).Column(col =>
         {
             col.Spacing(3);
-            col.Item().PaddingBottom(2).Text(label + " · " + s.Dimensions[0].Label).SemiBold();
+            col.Item().PaddingBottom(2).Text(label + " · " + s.Dimensions[0].Name).SemiBold();
             foreach (var r in rows)
             {
                 var v = r.Values[mi] ?? 0;
@@ -150,7 +150,7 @@ public static class ReportSheetPdf
                 col.Item().Row(row =>
                 {
                     row.ConstantItem(150).PaddingRight(6)
-                        .Text(r.Dims[0]).FontSize(8).ClampLines(1, "…");
+                        .Text(r.Keys[0]).FontSize(8).ClampLines(1, "…");
                     row.RelativeItem().AlignMiddle().Height(8).Row(bar =>
                     {
                         // Near-zero or near-full shares skip the filled or empty segment, so a

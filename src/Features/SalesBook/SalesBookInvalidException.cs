@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using TelvoBex.Features.Invoices;
 
 namespace TelvoBex.Features.SalesBook;
 

@@ -375,7 +375,7 @@ public sealed class SalesBookService
     /// <summary>XLSX i librit të shitjes.</summary>
     public static byte[] Xlsx(string kind, IReadOnlyList<SalesBookRowDto> rows) =>
         BookCommon.Xlsx(kind == "vat" ? "LibriShitjes_TVSH" : "LibriShitjes_SM", SalesBookLayout.ColumnsOf(kind),
-            withVat: kind == "vat", firstValue: 4, rows: rows);
+            vatNumberColumn: kind == "vat", firstRow: 4, rows: rows);
 
     // ----- regjistrat manualë -----
 
@@ -443,7 +443,7 @@ public sealed class SalesBookService
             throw new ArgumentException("Numri i TVSH-së së blerësit: 9 shifra që fillojnë me 3.");
         // Zero amounts are dropped before validation, so an entry whose amounts are all zero is
         // rejected as empty.
-        var amounts = (r.Amounts ?? new()).Where(a => a.Value != 0).ToDictionary(a => a.Key, a => a.Value);
+        var amounts = (r.Amounts ?? new Dictionary<string, long>()).Where(a => a.Value != 0).ToDictionary(a => a.Key, a => a.Value);
         if (amounts.Count == 0) throw new ArgumentException("Shkruani të paktën një shumë.");
         var columns = SalesBookLayout.ColumnsOf(kind).ToDictionary(c => c.Key);
         foreach (var (code2, value) in amounts)

@@ -268,7 +268,7 @@ public sealed class SalesInvoiceService
 
                 var refundeds = await eaq.Coupons.AsNoTracking().Include(c => c.Lines)
                         .Where(c => c.ReferenceCouponNumber == coupon.CouponNumber
-                                    && (c.Type == FiscalCouponType.Refund || c.Type == FiscalCouponType.Cancel))
+                                    && (c.Type == FiscalCouponType.Return || c.Type == FiscalCouponType.Cancel))
                         .ToListAsync(ct);
                 // A coupon with a Cancel coupon pointing at it is treated as cancelled as a whole,
                 // whatever returns it also has.

@@ -4,15 +4,10 @@ using Microsoft.EntityFrameworkCore;
 using TelvoBex.Domain.Enums;
 using TelvoBex.Endpoints.Security;
 using TelvoBex.Features.Modules;
-using TelvoBex.Infrastructure.Configuration;
 using TelvoBex.Infrastructure.Time;
 using TelvoBex.Persistence;
 
 namespace TelvoBex.Features.Stock;
-
-public sealed record StockMinimumRequest(long? Minimum);
-
-public sealed record SetStockTrackingRequest(bool TracksStock);
 
 public static class StockEndpoints
 {

@@ -6,7 +6,6 @@ using Microsoft.EntityFrameworkCore.Storage;
 using TelvoBex.Domain.Entities;
 using TelvoBex.Endpoints.Security;
 using TelvoBex.Features.Modules;
-using TelvoBex.Infrastructure.Protocol;
 using TelvoBex.Infrastructure.Security;
 using TelvoBex.Infrastructure.Time;
 using TelvoBex.Persistence;

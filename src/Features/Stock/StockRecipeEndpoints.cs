@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.AspNetCore.Http;
 using TelvoBex.Endpoints.Security;
-using TelvoBex.Features.Articles;
 using TelvoBex.Features.Modules;
 using TelvoBex.Persistence;
 

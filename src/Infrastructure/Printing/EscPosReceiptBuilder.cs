@@ -4,7 +4,7 @@ using TelvoBex.Application.Receipts;
 
 namespace TelvoBex.Infrastructure.Printing;
 
-public static class EscPosReceiptBuilder
+public static partial class EscPosReceiptBuilder
 {
     private const int NarrowCellH = 20;
 

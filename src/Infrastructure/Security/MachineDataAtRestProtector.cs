@@ -76,7 +76,7 @@ public sealed class MachineDataAtRestProtector : IDataAtRestProtector
     {
         // A denied file throws rather than being overwritten, because a new KEK would leave
         // existing encrypted files unreadable.
-        var probe = DataFileAccess.Probe(path, writableFile: false);
+        var probe = DataFileAccess.Probe(path, write: false);
         if (probe == DataFileState.Usable)
             return UnwrapKek(File.ReadAllBytes(path));
 

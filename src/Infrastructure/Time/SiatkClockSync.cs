@@ -4,7 +4,6 @@ using System.Text.Json;
 using Microsoft.Extensions.Options;
 
 using TelvoBex.Infrastructure.Security;
-using TelvoBex.Shared;
 
 namespace TelvoBex.Infrastructure.Time;
 

@@ -14,6 +14,14 @@ public sealed record SetArticleBarcodesRequest(IReadOnlyList<string> Barcodes);
 /// </summary>
 public sealed class DuplicateBarcodeException : InvalidOperationException
 {
+    public DuplicateBarcodeException(string code, Guid articleId, string? articleName)
+        : base($"Barkodi {code} i përket tashmë artikullit «{articleName}».")
+    {
+        Code = code;
+        ArticleId = articleId;
+        ArticleName = articleName;
+    }
+
     /// <summary>
     /// The code that was already taken.
     /// </summary>
