@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using TelvoBex.Application.Auth;
 using TelvoBex.Application.Cloud;
@@ -203,9 +204,15 @@ public sealed class CatalogService : ICatalogService
         return (item != null) ? (await WithBarcodesAsync(item, ct)) : null;
     }
 
-    public async Task<ArticleDto> CreateArticleAsync(UpsertArticleRequest request, CancellationToken ct = default(CancellationToken), bool pushToCloud = true)
+    public async Task<ArticleDto> CreateArticleAsync(UpsertArticleRequest request, CancellationToken ct = default(CancellationToken), bool pushToCloud = true, bool recordHistory = true, bool enforceAdminPriceScreen = false)
     {
         await ValidateArticleAsync(request, ct);
+        // A new article sets a price whenever it has one or a promotion.
+        if (enforceAdminPriceScreen && (request.UnitPriceMinor != 0 || request.PromoEnabled))
+        {
+            await EnforcePriceScreenAsync(ct);
+        }
+
         Article entity = new Article
         {
             BusinessId = request.BusinessId,
@@ -222,8 +229,11 @@ public sealed class CatalogService : ICatalogService
         };
         ApplyPromo(entity, request);
         _db.Articles.Add(entity);
-        _db.AuditLogs.Add(await ArticleAuditAsync("Article.Create", entity.Id,
-            AuditArticlePayload.From(null, AuditArticlePayload.Capture(entity)), ct));
+        if (recordHistory)
+        {
+            _db.AuditLogs.Add(await ArticleAuditAsync("Article.Create", entity.Id,
+                AuditArticlePayload.From(null, AuditArticlePayload.Capture(entity)), ct));
+        }
         // The article and its audit entry are saved in one SaveChanges call, so both are written
         // together or neither is.
         await _db.SaveChangesAsync(ct);
@@ -237,7 +247,7 @@ public sealed class CatalogService : ICatalogService
         return ToDto(entity);
     }
 
-    public async Task<ArticleDto?> UpdateArticleAsync(Guid id, UpsertArticleRequest request, CancellationToken ct = default(CancellationToken), bool pushToCloud = true)
+    public async Task<ArticleDto?> UpdateArticleAsync(Guid id, UpsertArticleRequest request, CancellationToken ct = default(CancellationToken), bool pushToCloud = true, bool recordHistory = true, bool enforceAdminPriceScreen = false)
     {
         // Validation runs before the lookup, so an invalid request throws even if the id does not
         // exist. The id is passed in so the article does not conflict with its own SKU, barcode or
@@ -247,6 +257,14 @@ public sealed class CatalogService : ICatalogService
         if (item == null)
         {
             return null;
+        }
+
+        // The price screen looks at the article as stored, before any field is overwritten.
+        if (enforceAdminPriceScreen
+            && TelvoBex.Application.Permissions.ArticlePermissions.ForUpdate(ToDto(item), request)
+                .Contains(TelvoBex.Application.Permissions.PermissionCatalog.ArticlePrice))
+        {
+            await EnforcePriceScreenAsync(ct);
         }
 
         // Capture the "before" shape for the audit trail.
@@ -280,8 +298,11 @@ public sealed class CatalogService : ICatalogService
         // Clearing the sync timestamp marks the article as changed, so the next cloud push picks
         // it up.
         item.CloudSyncedAt = null;
-        _db.AuditLogs.Add(await ArticleAuditAsync("Article.Update", item.Id,
-            AuditArticlePayload.From(auditBefore, AuditArticlePayload.Capture(item)), ct));
+        if (recordHistory)
+        {
+            _db.AuditLogs.Add(await ArticleAuditAsync("Article.Update", item.Id,
+                AuditArticlePayload.From(auditBefore, AuditArticlePayload.Capture(item)), ct));
+        }
         await _db.SaveChangesAsync(ct);
         if (pushToCloud)
         {
@@ -313,6 +334,9 @@ public sealed class CatalogService : ICatalogService
     }
 
     private async Task<Guid?> CurrentOperatorIdAsync(CancellationToken ct)
+        => (await CurrentSessionAsync(ct))?.Operator.Id;
+
+    private async Task<SessionInfoDto?> CurrentSessionAsync(CancellationToken ct)
     {
         // The operator is taken from the bearer token of the current request. With no HTTP
         // context, no bearer header or an empty token, the audit entry has no operator.
@@ -329,7 +353,29 @@ public sealed class CatalogService : ICatalogService
             return null;
         }
 
-        return (await _auth.GetSessionAsync(token, ct))?.Operator.Id;
+        return await _auth.GetSessionAsync(token, ct);
+    }
+
+    /// <summary>
+    /// The admin price screen: a price set or changed through the HTTP path needs the
+    /// article.price permission of the signed-in operator (admins always hold it). Without a
+    /// session there is no operator to screen, and the endpoint's own gate applies.
+    /// </summary>
+    private async Task EnforcePriceScreenAsync(CancellationToken ct)
+    {
+        var http = _http.HttpContext;
+        var session = await CurrentSessionAsync(ct);
+        if (http is null || session is null)
+        {
+            return;
+        }
+
+        var permissions = http.RequestServices.GetRequiredService<TelvoBex.Application.Permissions.PermissionService>();
+        if (!await permissions.CanAsync(session.Operator.Id, session.Operator.Role,
+                TelvoBex.Application.Permissions.PermissionCatalog.ArticlePrice, ct))
+        {
+            throw new InvalidOperationException("Nuk keni qasje për ndryshimin e çmimit të artikullit.");
+        }
     }
 
     /// <summary>

@@ -32,15 +32,16 @@ public interface ICatalogService
 
     /// <summary>
     /// Set pushToCloud to false when the change must stay local, for example when it was written
-    /// from a cloud pull.
+    /// from a cloud pull. recordHistory false leaves out the article's audit (history) entry;
+    /// enforceAdminPriceScreen makes a price set by the signed-in operator need article.price.
     /// </summary>
-    Task<ArticleDto> CreateArticleAsync(UpsertArticleRequest request, CancellationToken ct = default, bool pushToCloud = true);
+    Task<ArticleDto> CreateArticleAsync(UpsertArticleRequest request, CancellationToken ct = default, bool pushToCloud = true, bool recordHistory = true, bool enforceAdminPriceScreen = false);
 
     /// <summary>
     /// The pushToCloud flag works as on create and decides whether the change is queued for the
     /// cloud.
     /// </summary>
-    Task<ArticleDto> UpdateArticleAsync(Guid id, UpsertArticleRequest request, CancellationToken ct = default, bool pushToCloud = true);
+    Task<ArticleDto> UpdateArticleAsync(Guid id, UpsertArticleRequest request, CancellationToken ct = default, bool pushToCloud = true, bool recordHistory = true, bool enforceAdminPriceScreen = false);
 
     /// <summary>Form-as-you-type validation (v13 §1.9 validate:true) — runs every check create runs, persists nothing.</summary>
     Task ValidateArticleAsync(UpsertArticleRequest request, Guid? excludeArticleId = null, CancellationToken ct = default);

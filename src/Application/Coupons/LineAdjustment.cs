@@ -16,6 +16,34 @@ public static partial class LineAdjustment
         => Resolve(listGrossMicro, promo, line, amountScale: 100);
 
     /// <summary>
+    /// The core: a line takes either a cashier discount or a cashier surcharge, never both. Either
+    /// is computed on the gross after the catalog promo (promo amounts are negative), and the two
+    /// are combined into one signed adjustment. A promo alone keeps its own label; a combination is
+    /// labelled by its sign ("Ulje" below zero, "Rritje" above), and a net zero is no adjustment.
+    /// </summary>
+    private static (string? Kind, long AmountMinor) Resolve(long listGross, (string Kind, long Amount)? promo, SaleLineRequest line, long amountScale)
+    {
+        var hasDiscount = line.DiscountPercent is not null || line.DiscountAmountMicro is not null || line.DiscountAmountMinor is not null;
+        var hasSurcharge = line.SurchargePercent is not null || line.SurchargeAmountMicro is not null || line.SurchargeAmountMinor is not null;
+        if (hasDiscount && hasSurcharge)
+            throw new ArgumentException("A line takes either a discount (ulje) or a surcharge (rritje), not both.");
+
+        var promoAmount = promo?.Amount ?? 0L;
+        var actualGross = listGross + promoAmount;
+        var (kind, amount) = hasSurcharge
+            ? ResolveCashierSurcharge(actualGross, line, amountScale)
+            : ResolveCashierDiscount(actualGross, line, amountScale);
+
+        if (kind is null)
+            return promo is { } only ? (only.Kind, only.Amount) : (null, 0);
+        if (promo is null)
+            return (kind, amount);
+
+        var total = promoAmount + amount;
+        return total == 0 ? (null, 0) : (total < 0 ? "Ulje" : "Rritje", total);
+    }
+
+    /// <summary>
     /// The sources are checked in order percent, then micro amount, then minor amount. Only the
     /// first one present is used.
     /// </summary>

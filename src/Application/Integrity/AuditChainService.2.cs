@@ -72,7 +72,8 @@ public sealed partial class AuditChainService
 					.Include(x => x.Lines)
 					.Include(x => x.Payments)
 					.Include(x => x.TaxGroups)
-					.OrderBy(x => x.CouponNumber).ThenBy(x => x.Id)
+					// SQLite cannot order by an unsigned column; coupon numbers fit in a signed one.
+					.OrderBy(x => (long)x.CouponNumber).ThenBy(x => x.Id)
 					.Skip(skip).Take(CouponBatch)
 					.ToListAsync(ct);
 

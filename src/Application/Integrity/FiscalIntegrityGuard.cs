@@ -311,7 +311,7 @@ public sealed class FiscalIntegrityGuard : IFiscalIntegrityGuard
     private async Task AdvanceFromDatabaseAsync(FiscalDbCursor cursor, CancellationToken ct)
     {
         var row = await _db.Coupons.AsNoTracking()
-            .OrderByDescending(x => x.CouponNumber)
+            .OrderByDescending(x => (long)x.CouponNumber)
             .Select(x => new
             {
                 x.CouponNumber,

@@ -208,7 +208,7 @@ public sealed class TechnicalOutageService : ITechnicalOutageService
         // the window is moved down so that it includes that coupon (#133).
         var firstIssuedUnix = await _db.Coupons
             .AsNoTracking()
-            .Where(x => x.IsOffline && x.CouponNumber == open.CouponNumberAtStart)
+            .Where(x => x.IsOffline && x.CouponNumber == (ulong)open.CouponNumberAtStart)
             .Select(x => (long?)x.IssuedAtUnix)
             .FirstOrDefaultAsync(ct);
         // An earlier closed outage whose end number reaches this outage's start already counts the

@@ -37,7 +37,7 @@ public static class CouponPdf
 
     /// <summary>logoBytes = фискалното лого; businessLogoBytes = логото на обекта
     /// (ако е посочено).</summary>
-    public static byte[] Render(ReceiptDocument doc, byte[] qrPng, byte[]? logoBytes,
+    public static byte[] Render(ReceiptDocument doc, byte[]? qrPng, byte[]? logoBytes,
         byte[]? businessLogoBytes = null, string? footerOverride = null)
         => Document.Create(document => document.Page(page =>
         {
@@ -55,39 +55,39 @@ public static class CouponPdf
                 col.Item().Text(t =>
                 {
                     t.Span("NUIKF: ").FontSize(8).Bold();
-                    t.Span(doc.Nuikf).FontSize(8);
+                    t.Span(doc.Nuikf ?? "").FontSize(8);
                 });
-                Pair(col, "ОПЕРАТИВЕН ИД. №: ", doc.Oin, size: 7f);
-                // When there is no fiscal symbol, the cash register id is printed in its place.
-                Pair(col, "ФИСКАЛЕН СИМВОЛ: ", doc.FiscalSymbol ?? doc.CashRegisterId, size: 7f);
+                Pair(col, "ОПЕРАТИВЕН ИД. №: ", doc.TelradorId ?? "", size: 7f);
+                // When there is no sequential number, the daily coupon number is printed in its place.
+                Pair(col, "ФИСКАЛЕН СИМВОЛ: ", doc.SequentialNo ?? doc.DailyCouponNo ?? "", size: 7f);
 
-                // The location and EIK parts are printed even when they are null, because only
-                // PayerName is checked.
-                if (doc.PayerName is not null)
-                    Pair(col, $"{doc.PayerName}, с. {doc.PayerLocation}", $"EIK: {doc.PayerEik}");
-                if (doc.PayerAddress is not null)
-                    Pair(col, doc.PayerAddress, "");
+                // The city and NUI parts are printed even when they are null, because only
+                // TaxpayerName is checked.
+                if (doc.TaxpayerName is not null)
+                    Pair(col, $"{doc.TaxpayerName}, с. {doc.City}", $"EIK: {doc.Nui}");
+                if (doc.UnitAddress is not null)
+                    Pair(col, doc.UnitAddress, "");
 
-                // Both null and empty strings skip the fiscal printers line.
-                if (!string.IsNullOrEmpty(doc.FiscalPrinters))
-                    Center(col, doc.FiscalPrinters!);
+                // Both null and empty strings skip the title line.
+                if (!string.IsNullOrEmpty(doc.Title))
+                    Center(col, doc.Title!);
                 DashedSep(col);
 
                 WriteLines(col, doc.Lines); SolidSep(col);
-                Pair(col, "СУМА EUR:", doc.TotalEur, bold: true, size: 9f);
+                Pair(col, "СУМА EUR:", Money(doc.TotalToPay), bold: true, size: 9f);
                 if (doc.ConversionRate is not null) Pair(col, "CONVERSION RATE:", doc.ConversionRate);
                 SolidSep(col);
 
-                col.Item().AlignCenter().Text(doc.Tax).FontSize(6);
+                col.Item().AlignCenter().Text(VatText(doc)).FontSize(6);
                 BoldSep(col);
 
-                col.Item().AlignCenter().Text(doc.FiscalDevice + " " + doc.ExportDate).FontSize(6);
+                col.Item().AlignCenter().Text(doc.UnitNumber + " " + doc.IssuedAt).FontSize(6);
                 SolidSep(col);
 
-                // If IssuedAt is null, the date and time become empty strings and the label still
-                // prints.
-                Pair(col, $"КАСОВА БЕЛЕЖКА №: {doc.ReceiptNo} {doc.IssuedAt?.ToString("dd.MM.yyyy") ?? ""} {doc.IssuedAt?.ToString("HH:mm") ?? ""}", "");
-                Pair(col, "КОРИГИРАЩА БЕЛЕЖКА №: ", doc.CorrectiveNote ?? "");
+                // If IssuedAt does not parse, it is printed as given; if it is null, the date and
+                // time become empty strings and the label still prints.
+                Pair(col, $"КАСОВА БЕЛЕЖКА №: {doc.DailyCouponNo} {Issued(doc.IssuedAt)?.ToString("dd.MM.yyyy") ?? doc.IssuedAt ?? ""} {Issued(doc.IssuedAt)?.ToString("HH:mm") ?? ""}", "");
+                Pair(col, "КОРИГИРАЩА БЕЛЕЖКА №: ", doc.ReferenceLabel ?? "");
 
                 // An empty logo array is treated the same as a missing one, so no blank image box
                 // is drawn.
@@ -98,8 +98,8 @@ public static class CouponPdf
                               .Image(businessLogoBytes).FitArea();
                 }
 
-                // qrPng must not be null; an empty array simply leaves out the QR code.
-                if (qrPng.Length > 0)
+                // A null or empty array simply leaves out the QR code.
+                if (qrPng is { Length: > 0 })
                 {
                     col.Item().AlignCenter().MaxWidth(34, Unit.Millimetre)
                        .Image(qrPng).FitArea();
@@ -107,7 +107,7 @@ public static class CouponPdf
 
                 col.Item().AlignCenter().Text(footerOverride ?? "БЛАГОДАРИМ ЗА ПОКУПКАТА И ПОСЕЩЕНИЕТО !")
                    .FontSize(6.5f).Bold();
-                col.Item().AlignCenter().Text(doc.PharmacyPassport).FontSize(6);
+                col.Item().AlignCenter().Text(doc.FreeText ?? "").FontSize(6);
             });
         })).GeneratePdf();
 
@@ -228,6 +228,31 @@ public static class CouponPdf
             if (italic) { l.Italic(); rr.Italic(); }
         });
     }
+
+    /// <summary>
+    /// The VAT block as one line: each rate with its amount, then the total without VAT
+    /// (e.g. "TVSH E 18% 1.80€ · TOTALI PA TVSH 10.00€"). Empty rates are left out when VAT is hidden.
+    /// </summary>
+    private static string VatText(ReceiptDocument doc)
+    {
+        var tx = ReceiptStrings.For(doc.Language);
+        var parts = doc.ShowVat
+            ? doc.VatBreakdown.Select(v => $"{tx.Vat} {v.Letter} {v.RatePercent.ToString("0.##", CultureInfo.InvariantCulture)}% {Money(v.Amount)}").ToList()
+            : [];
+        parts.Add($"{tx.TotalWithoutVat} {Money(doc.TotalWithoutVat)}");
+        return string.Join(" · ", parts);
+    }
+
+    /// <summary>
+    /// IssuedAt arrives as the clock's display text; it is read back with the display formats in
+    /// use, and null when it matches none.
+    /// </summary>
+    private static DateTime? Issued(string? issuedAt) =>
+        DateTime.TryParseExact(issuedAt?.Trim(),
+            ["dd/MM/yyyy HH:mm", "dd/MM/yyyy HH:mm:ss", "dd.MM.yyyy HH:mm", "dd.MM.yyyy HH:mm:ss", "yyyy-MM-dd HH:mm", "yyyy-MM-dd HH:mm:ss"],
+            CultureInfo.InvariantCulture, DateTimeStyles.None, out var at)
+            ? at
+            : null;
 
     private static string Money(decimal value) =>
         NumberGrouping.Group(value.ToString("0.00", CultureInfo.InvariantCulture)) + "€";

@@ -62,6 +62,8 @@ namespace TelvoBex.Application.Receipts;
 /// <param name="ShowVat">FIRMA fiscal layout hides both VAT% and VL. rows in the items table.</param>
 /// <param name="Language">"sq" or "en". Currently used for default Title / "Oper." label
 /// when the caller doesn't supply them. Renderer doesn't otherwise switch.</param>
+/// <param name="ConversionRate">Optional currency conversion rate text, printed on the PDF receipt
+/// under the total when set; nothing sets it for a domestic coupon.</param>
 public sealed record ReceiptDocument(
     Guid CouponId,
 
@@ -137,4 +139,7 @@ public sealed record ReceiptDocument(
     string? BusinessLogoUrl = null,
     string? Mark = null,
     bool ShowVat = true,
-    string Language = "sq");
+    string Language = "sq",
+
+    // ── Currency conversion line (printed on the PDF only when set) ────
+    string? ConversionRate = null);

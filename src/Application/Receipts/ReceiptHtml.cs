@@ -77,6 +77,427 @@ public static class ReceiptHtml
         return ReceiptStrings.For(doc.Language).Thanks;
     }
 
+    /// <summary>
+    /// The HTML receipt, in the same section order as the printed one: business logo and heading
+    /// marks, the unit header, the fiscal banner and references, the items, totals and payments,
+    /// the VAT block, then the fiscal numbers with the fiscal logo and QR, and the footer message.
+    /// Logos and the QR arrive as base64 and are inlined as data URIs. By default the page is the
+    /// print markup (CSS classes, 80 mm wide); <paramref name="embedLogos"/> asks for the
+    /// self-contained variant (nested tables, inline styles, images inline) that can be embedded
+    /// where no style sheet applies. <paramref name="autoPrint"/> opens the print dialog on load;
+    /// <paramref name="pdfPath"/> adds a link to the PDF copy.
+    /// </summary>
+    public static string Render(ReceiptDocument doc, string? qrBase64, string? fiscalLogoBase64 = null,
+        bool autoPrint = false, string? fiscalLogoMime = null, string? businessLogoBase64 = null,
+        string? businessLogoMime = null, bool embedLogos = false, string? pdfPath = null)
+    {
+        var tx = ReceiptStrings.For(doc.Language);
+        var fiscalMime = string.IsNullOrWhiteSpace(fiscalLogoMime) ? "image/png" : fiscalLogoMime;
+        var businessMime = string.IsNullOrWhiteSpace(businessLogoMime) ? "image/png" : businessLogoMime;
+        var body = embedLogos
+            ? RenderEmbedded(doc, tx, qrBase64, fiscalLogoBase64, fiscalMime, businessLogoBase64, businessMime, pdfPath)
+            : RenderPrint(doc, tx, qrBase64, fiscalLogoBase64, fiscalMime, businessLogoBase64, businessMime, pdfPath);
+        var title = string.IsNullOrWhiteSpace(doc.Nuikf) ? TitleOf(doc, tx) : $"{TitleOf(doc, tx)} {doc.Nuikf}";
+        var script = autoPrint
+            ? "<script>window.addEventListener('load',function(){setTimeout(function(){window.print();},150);});</script>"
+            : "";
+        return $$"""
+        <!DOCTYPE html>
+        <html lang="{{H(tx.Code)}}">
+        <head>
+        <meta charset="utf-8" />
+        <meta name="viewport" content="width=device-width, initial-scale=1" />
+        <title>{{H(title)}}</title>
+        <style>
+          @page { size: 80mm auto; margin: 0; }
+          body { margin: 0; padding: 8px 0; background: #f2f2f2; color: #111; }
+          .receipt { width: 72mm; margin: 0 auto; padding: 4mm; background: #fff; font-family: 'Courier New', Courier, monospace; font-size: 12px; line-height: 1.3; }
+          .receipt p { margin: 0; }
+          .center { text-align: center; }
+          .title { font-weight: 800; letter-spacing: 1px; font-size: 15px; }
+          .big { font-size: 17px; font-weight: 800; }
+          .row { display: flex; justify-content: space-between; gap: 6px; }
+          .row span:last-child { text-align: right; white-space: nowrap; }
+          .row.bold { font-weight: 800; }
+          .row.italic { font-style: italic; }
+          .row.total { font-size: 16px; font-weight: 800; }
+          .cols, .disc { display: grid; grid-template-columns: 34% 38% 28%; font-size: 11px; }
+          .cols.head { font-weight: 800; font-size: 10px; }
+          .qty { white-space: pre; }
+          .sum { text-align: right; white-space: nowrap; }
+          .disc { font-style: italic; }
+          .sep { margin: 5px 0; }
+          .sep.hash { text-align: center; font-size: 11px; overflow: hidden; white-space: nowrap; }
+          .sep.solid { border-top: 1px solid #111; }
+          .sep.solid.bold { border-top: 3px solid #111; }
+          .sep.dashed { border-top: 1px dashed #555; }
+          .biz-logo { display: block; margin: 0 auto 6px; max-width: 160px; max-height: 56px; }
+          .logo-ph { text-align: center; font-size: 10px; color: #666; }
+          .fiscal-logo { display: block; margin: 4px auto; max-height: 40px; }
+          .qr { display: block; margin: 6px auto; width: 40mm; height: 40mm; image-rendering: pixelated; }
+          .links { text-align: center; margin-top: 6px; font-family: Arial, Helvetica, sans-serif; }
+          @media print { body { background: #fff; padding: 0; } .receipt { margin: 0; } .links { display: none; } }
+        </style>
+        </head>
+        <body>
+        {{body}}
+        {{script}}
+        </body>
+        </html>
+        """;
+    }
+
+    /// <summary>The banner title: the document's own title, else the localized sale title.</summary>
+    private static string TitleOf(ReceiptDocument doc, ReceiptStrings tx) =>
+        string.IsNullOrWhiteSpace(doc.Title) ? tx.TitleSale : doc.Title.Trim();
+
+    /// <summary>Print markup: CSS classes, one paragraph or flex row per receipt line.</summary>
+    private static string RenderPrint(ReceiptDocument doc, ReceiptStrings tx, string? qrBase64,
+        string? fiscalLogoBase64, string fiscalMime, string? businessLogoBase64, string businessMime, string? pdfPath)
+    {
+        var sb = new System.Text.StringBuilder();
+        sb.Append("<div class=\"receipt\">");
+
+        // Business logo and heading marks.
+        sb.Append(BusinessLogoHtml(doc, businessLogoBase64, businessMime));
+        sb.Append(MarksBlock(doc));
+        if (doc.Test)
+        {
+            sb.Append("<p class=\"title center\">TEST</p>");
+        }
+
+        // Unit header.
+        sb.Append(HeaderP(tx.Taxpayer, doc.TaxpayerName ?? ""));
+        sb.Append(HeaderP(tx.UnitName, doc.UnitName ?? ""));
+        sb.Append(HeaderP(tx.UnitNumber, doc.UnitNumber ?? ""));
+        sb.Append(HeaderP(tx.UnitAddress, doc.UnitAddress ?? ""));
+        sb.Append(HeaderP(tx.City, doc.City ?? ""));
+        sb.Append(HeaderP(tx.Phone, doc.Phone ?? ""));
+        sb.Append(HeaderP(tx.Nui, doc.Nui ?? ""));
+        sb.Append(HeaderP(tx.VatNumber, doc.VatNumber ?? ""));
+        if (doc.ShowOperatorLine)
+        {
+            sb.Append(HeaderP(tx.Worker, doc.OperatorName ?? ""));
+        }
+
+        // Fiscal banner and references.
+        sb.Append(HashSep());
+        sb.Append($"<p class=\"title center big\">{H(TitleOf(doc, tx).ToUpperInvariant())}</p>");
+        if (!string.IsNullOrWhiteSpace(doc.SequentialNo))
+        {
+            sb.Append(Row(tx.ReferenceCoupon, doc.SequentialNo.Trim()));
+        }
+        AppendParagraph(sb, doc.ReferenceLabel);
+        if (!string.IsNullOrWhiteSpace(doc.CancelReason))
+        {
+            sb.Append($"<p>{H(tx.CancelReason)}: {H(doc.CancelReason.Trim())}</p>");
+        }
+        AppendParagraph(sb, doc.LineNote);
+
+        // Items.
+        if (doc.ShowItemTable)
+        {
+            sb.Append(SolidSep());
+            sb.Append($"<div class=\"cols head\"><span>{H(tx.ColItem)}</span><span>{H(tx.ColQtyPrice)}</span><span class=\"sum\">{H(tx.ColSum)}</span></div>");
+            sb.Append(SolidSep());
+            sb.Append(ItemRows(doc.Lines));
+        }
+        if (doc.ReturnedLines is { Count: > 0 } returned)
+        {
+            sb.Append(DashedSep());
+            sb.Append($"<p class=\"center\"><b>{H(tx.ReturnTitle)}</b></p>");
+            sb.Append(ItemRows(returned));
+        }
+        sb.Append(SolidSep());
+
+        // Totals and payments.
+        if (doc.Subtotal is { } subtotal)
+        {
+            sb.Append($"<div class=\"row\"><span>{H(tx.Subtotal)}</span><span>{SubtotalPlain(subtotal)}</span></div>");
+        }
+        if (doc.TotalDiscountAmount is { } discount)
+        {
+            var label = string.IsNullOrWhiteSpace(doc.TotalDiscountLabel) ? tx.Discount : doc.TotalDiscountLabel;
+            sb.Append($"<div class=\"row\"><span>{H(label)}</span><span>{Money(discount)}</span></div>");
+        }
+        if (doc.ReturnTotal is { } returnTotal)
+        {
+            sb.Append($"<div class=\"row\"><span>{H(tx.ReturnTotal)}</span><span>{Money(returnTotal)}</span></div>");
+        }
+        if (doc.RemainingTotal is { } remaining)
+        {
+            sb.Append($"<div class=\"row\"><span>{H(tx.RemainingTotal)}</span><span>{Money(remaining)}</span></div>");
+        }
+        AppendParagraph(sb, doc.ItemCountLabel);
+
+        sb.Append(BoldSep());
+        sb.Append($"<div class=\"row total\"><span>{H(tx.TotalToPay)}</span><span>{Money(doc.TotalToPay)}</span></div>");
+        sb.Append(BoldSep());
+        sb.Append(PaymentRows(doc.PaymentMethod, tx));
+        foreach (var row in doc.ExtraRows ?? [])
+        {
+            sb.Append($"<div class=\"row italic\"><span>{H(row.Label)}</span><span>{H(row.Value)}</span></div>");
+        }
+
+        // VAT block.
+        sb.Append(SolidSep());
+        if (doc.ShowVat)
+        {
+            foreach (var vat in doc.VatBreakdown)
+            {
+                sb.Append(Row($"{tx.Vat} {vat.Letter} {Rate(vat.RatePercent)}%", null, Money(vat.Amount)));
+            }
+        }
+        sb.Append(Row(tx.TotalWithoutVat, null, Money(doc.TotalWithoutVat)));
+        foreach (var row in doc.TaxBlockRows ?? [])
+        {
+            sb.Append(Row(row.Label, row.Value));
+        }
+
+        // Fiscal block.
+        if (!string.IsNullOrWhiteSpace(doc.ExtraCenteredLine))
+        {
+            sb.Append(SolidSep());
+            sb.Append($"<p class=\"center\">{H(doc.ExtraCenteredLine.Trim())}</p>");
+        }
+        sb.Append(HashSep());
+        if (!string.IsNullOrEmpty(fiscalLogoBase64))
+        {
+            sb.Append($"<img class=\"fiscal-logo\" alt=\"Logo fiskale\" src=\"data:{fiscalMime};base64,{fiscalLogoBase64}\" />");
+        }
+        if (!string.IsNullOrWhiteSpace(doc.IssuedAt))
+        {
+            sb.Append(Row(tx.DateTime, doc.IssuedAt));
+        }
+        if (!string.IsNullOrWhiteSpace(doc.DailyCouponNo))
+        {
+            sb.Append(Row(tx.DailyCoupon, doc.DailyCouponNo));
+        }
+        if (!string.IsNullOrWhiteSpace(doc.TelradorId))
+        {
+            sb.Append($"<p>{H(tx.TelradorId)}: {H(doc.TelradorId)}</p>");
+        }
+        if (!string.IsNullOrWhiteSpace(doc.Nuikf))
+        {
+            sb.Append($"<p>NUIKF: {H(doc.Nuikf)}</p>");
+        }
+        if (!string.IsNullOrEmpty(qrBase64))
+        {
+            sb.Append($"<img class=\"qr\" alt=\"QR\" src=\"data:image/png;base64,{qrBase64}\" />");
+        }
+        if (doc.ShowEkuponi)
+        {
+            sb.Append($"<p class=\"center\"><b>{H(tx.Ekuponi)}</b></p>");
+        }
+        sb.Append(HashSep());
+        if (FooterMessage(doc) is { } footer)
+        {
+            sb.Append($"<p class=\"center\"><b>{H(footer)}</b></p>");
+        }
+        sb.Append("</div>");
+        sb.Append(Links(doc, pdfPath));
+        return sb.ToString();
+    }
+
+    /// <summary>
+    /// Self-contained markup: nested tables with inline styles, so it renders the same inside an
+    /// e-mail client or a host page without the print style sheet.
+    /// </summary>
+    private static string RenderEmbedded(ReceiptDocument doc, ReceiptStrings tx, string? qrBase64,
+        string? fiscalLogoBase64, string fiscalMime, string? businessLogoBase64, string businessMime, string? pdfPath)
+    {
+        var sb = new System.Text.StringBuilder();
+        sb.Append("<table role=\"presentation\" width=\"320\" cellpadding=\"0\" cellspacing=\"0\" align=\"center\" style=\"width:320px;margin:0 auto;background:#ffffff;padding:10px;font-family:'Courier New',Courier,monospace;font-size:12px;color:#111111\">");
+
+        sb.Append(EmailBusinessLogo(doc, string.IsNullOrEmpty(businessLogoBase64) ? null : $"data:{businessMime};base64,{businessLogoBase64}"));
+        sb.Append(EmailMarks(doc));
+        if (doc.Test)
+        {
+            sb.Append(Td("<b style=\"letter-spacing:1px;font-size:17px\">TEST</b>"));
+        }
+
+        var header = string.Concat(
+            HeaderBr(tx.Taxpayer, doc.TaxpayerName ?? ""),
+            HeaderBr(tx.UnitName, doc.UnitName ?? ""),
+            HeaderBr(tx.UnitNumber, doc.UnitNumber ?? ""),
+            HeaderBr(tx.UnitAddress, doc.UnitAddress ?? ""),
+            HeaderBr(tx.City, doc.City ?? ""),
+            HeaderBr(tx.Phone, doc.Phone ?? ""),
+            HeaderBr(tx.Nui, doc.Nui ?? ""),
+            HeaderBr(tx.VatNumber, doc.VatNumber ?? ""),
+            doc.ShowOperatorLine ? HeaderBr(tx.Worker, doc.OperatorName ?? "") : "");
+        if (header.Length > 0)
+        {
+            sb.Append(Td(header, "text-align:left"));
+        }
+
+        sb.Append(EmailHashSep());
+        sb.Append(Td($"<b style=\"letter-spacing:1px;font-size:16px\">{H(TitleOf(doc, tx).ToUpperInvariant())}</b>"));
+        if (!string.IsNullOrWhiteSpace(doc.SequentialNo))
+        {
+            sb.Append(Pair(tx.ReferenceCoupon, doc.SequentialNo.Trim()));
+        }
+        if (!string.IsNullOrWhiteSpace(doc.ReferenceLabel))
+        {
+            sb.Append(Td(H(doc.ReferenceLabel.Trim()), "text-align:left"));
+        }
+        if (!string.IsNullOrWhiteSpace(doc.CancelReason))
+        {
+            sb.Append(Td($"{H(tx.CancelReason)}: {H(doc.CancelReason.Trim())}", "text-align:left"));
+        }
+        if (!string.IsNullOrWhiteSpace(doc.LineNote))
+        {
+            sb.Append(Td(H(doc.LineNote.Trim()), "text-align:left"));
+        }
+
+        if (doc.ShowItemTable)
+        {
+            sb.Append(EmailSolidSep());
+            sb.Append(Col3(tx.ColItem, tx.ColQtyPrice, tx.ColSum, bold: true));
+            sb.Append(EmailSolidSep());
+            foreach (var line in doc.Lines)
+            {
+                sb.Append(EmailItemRow(line));
+            }
+        }
+        if (doc.ReturnedLines is { Count: > 0 } returned)
+        {
+            sb.Append(EmailDashedSep());
+            sb.Append(Td($"<b>{H(tx.ReturnTitle)}</b>"));
+            foreach (var line in returned)
+            {
+                sb.Append(EmailItemRow(line));
+            }
+        }
+        sb.Append(EmailSolidSep());
+
+        if (doc.Subtotal is { } subtotal)
+        {
+            sb.Append(Pair(tx.Subtotal, G(Plain(subtotal))));
+        }
+        if (doc.TotalDiscountAmount is { } discount)
+        {
+            sb.Append(Pair(string.IsNullOrWhiteSpace(doc.TotalDiscountLabel) ? tx.Discount : doc.TotalDiscountLabel, G(Plain(discount)) + "€"));
+        }
+        if (doc.ReturnTotal is { } returnTotal)
+        {
+            sb.Append(Pair(tx.ReturnTotal, G(Plain(returnTotal)) + "€"));
+        }
+        if (doc.RemainingTotal is { } remaining)
+        {
+            sb.Append(Pair(tx.RemainingTotal, G(Plain(remaining)) + "€"));
+        }
+        if (!string.IsNullOrWhiteSpace(doc.ItemCountLabel))
+        {
+            sb.Append(Td(H(doc.ItemCountLabel.Trim()), "text-align:left"));
+        }
+
+        sb.Append(EmailBoldSep());
+        sb.Append(Pair(tx.TotalToPay, G(Plain(doc.TotalToPay)) + "€", bold: true, sizePx: 16));
+        sb.Append(EmailBoldSep());
+        sb.Append(EmailPaymentRows(doc.PaymentMethod, tx));
+        foreach (var row in doc.ExtraRows ?? [])
+        {
+            sb.Append(Pair(row.Label, row.Value, italic: true));
+        }
+
+        sb.Append(EmailSolidSep());
+        if (doc.ShowVat)
+        {
+            foreach (var vat in doc.VatBreakdown)
+            {
+                sb.Append(Pair($"{tx.Vat} {vat.Letter} {Rate(vat.RatePercent)}%", G(Plain(vat.Amount)) + "€"));
+            }
+        }
+        sb.Append(Pair(tx.TotalWithoutVat, G(Plain(doc.TotalWithoutVat)) + "€"));
+        foreach (var row in doc.TaxBlockRows ?? [])
+        {
+            sb.Append(Pair(row.Label, row.Value));
+        }
+
+        if (!string.IsNullOrWhiteSpace(doc.ExtraCenteredLine))
+        {
+            sb.Append(EmailSolidSep());
+            sb.Append(Td(H(doc.ExtraCenteredLine.Trim())));
+        }
+        sb.Append(EmailHashSep());
+        if (!string.IsNullOrEmpty(fiscalLogoBase64))
+        {
+            sb.Append(Td($"<img src=\"data:{fiscalMime};base64,{fiscalLogoBase64}\" alt=\"Logo fiskale\" height=\"40\" style=\"display:block;margin:0 auto;max-height:40px;border:0\" />"));
+        }
+        if (!string.IsNullOrWhiteSpace(doc.IssuedAt))
+        {
+            sb.Append(Pair(tx.DateTime, doc.IssuedAt));
+        }
+        if (!string.IsNullOrWhiteSpace(doc.DailyCouponNo))
+        {
+            sb.Append(Pair(tx.DailyCoupon, doc.DailyCouponNo));
+        }
+        if (!string.IsNullOrWhiteSpace(doc.TelradorId))
+        {
+            sb.Append(Td($"{H(tx.TelradorId)}: {H(doc.TelradorId)}", "text-align:left"));
+        }
+        if (!string.IsNullOrWhiteSpace(doc.Nuikf))
+        {
+            sb.Append(Td($"NUIKF: {H(doc.Nuikf)}", "text-align:left"));
+        }
+        if (!string.IsNullOrEmpty(qrBase64))
+        {
+            sb.Append(Td($"<img src=\"data:image/png;base64,{qrBase64}\" alt=\"QR\" width=\"150\" height=\"150\" style=\"display:block;margin:0 auto;border:0\" />"));
+        }
+        if (doc.ShowEkuponi)
+        {
+            sb.Append(Td($"<b>{H(tx.Ekuponi)}</b>"));
+        }
+        sb.Append(EmailHashSep());
+        if (FooterMessage(doc) is { } footer)
+        {
+            sb.Append(Td($"<b>{H(footer)}</b>"));
+        }
+        sb.Append("</table>");
+        sb.Append(Links(doc, pdfPath));
+        return sb.ToString();
+    }
+
+    /// <summary>Links under the receipt: the coupon preview page and the PDF copy, when given.</summary>
+    private static string Links(ReceiptDocument doc, string? pdfPath)
+    {
+        var links = new List<string>(2);
+        if (!string.IsNullOrWhiteSpace(doc.PreviewUrl))
+        {
+            links.Add($"<a href=\"{H(doc.PreviewUrl)}\">Previzualizo kuponin</a>");
+        }
+        if (!string.IsNullOrWhiteSpace(pdfPath))
+        {
+            links.Add($"<a href=\"{H(pdfPath)}\">Shkarko PDF</a>");
+        }
+        return links.Count == 0 ? "" : "<p class=\"links\" style=\"text-align:center;margin-top:6px\">" + string.Join(" · ", links) + "</p>";
+    }
+
+    /// <summary>
+    /// A label/value row for print. The value is printed as given (numbers such as the coupon
+    /// number keep their leading zeros), or taken as ready markup.
+    /// </summary>
+    private static string Row(string label, string? value, string? valueHtml = null) =>
+        $"<div class=\"row\"><span>{H(label)}</span><span>{valueHtml ?? H(value)}</span></div>";
+
+    /// <summary>A free-text paragraph; nothing for a blank value.</summary>
+    private static void AppendParagraph(System.Text.StringBuilder sb, string? text)
+    {
+        if (!string.IsNullOrWhiteSpace(text))
+        {
+            sb.Append($"<p>{H(text.Trim())}</p>");
+        }
+    }
+
+    /// <summary>VAT rate without trailing zeros, e.g. 18 or 8.5.</summary>
+    private static string Rate(decimal ratePercent) =>
+        ratePercent.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
+
+    /// <summary>Amount with two decimals and a point, before grouping.</summary>
+    private static string Plain(decimal value) =>
+        value.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
+
     // ---- email (HTML): nested tables + inline styles ----
 
     /// <summary>Item row (name / qty×price / sum + VAT), plus its signed discount line.</summary>

@@ -354,7 +354,7 @@ public sealed class ReceiptService : IReceiptService
             Quantity: line.Quantity,
             UnitPrice: Coupons.FiscalMoney.UnitEuro(line.UnitPriceMinor),
             LineTotal: Coupons.FiscalMoney.LineSumEuro(line.UnitPriceMinor, line.Quantity),
-            VatLetter: line.VatLetter,
+            Vat: line.VatLetter,
             DiscountLabel: line.DiscountLabel,
             DiscountAmount: line.DiscountMicro != 0
                 ? Coupons.FiscalMoney.LineEuro(line.DiscountMicro)

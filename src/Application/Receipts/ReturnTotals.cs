@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using TelvoBex.Application.Coupons;
+using TelvoBex.Domain.Enums;
 using TelvoBex.Persistence;
 
 namespace TelvoBex.Application.Receipts;
@@ -38,7 +39,7 @@ public static class ReturnTotals
         var earlier = await db.Coupons.AsNoTracking()
             .Where(x =>
                 x.ReferenceCouponNumber == saleCouponNumber &&
-                x.Type == TaxType.CancelOrReturn &&
+                (x.Type == FiscalCouponType.Cancel || x.Type == FiscalCouponType.Return) &&
                 x.Id != thisCouponId)
             .Select(x => new { x.TotalMinor, x.IssuedAtUnix, x.CreatedAt })
             .ToListAsync(ct);

@@ -275,48 +275,47 @@ public static class TelradorReceiptTemplates
         bool showOperator = true,
         bool showItems = true)
     {
-        // BuyerId is the segment of telradorId before the first '-'. For example,
-        // "5130484-812345678-11" gives "5130484". An id with no '-' yields the whole string.
-        var telradorBuyerId = telradorId.Split('-')[0];
+        // The unit number is the segment of telradorId before the first '-' (the branch). For
+        // example, "5130484-812345678-11" gives "5130484". An id with no '-' yields the whole string.
+        var telradorBranchId = telradorId.Split('-')[0];
         return new ReceiptDocument(
-            TenantId: Guid.Empty,
-            BusinessName: "BRILARIX",
+            CouponId: Guid.Empty,
+            TaxpayerName: "BRILARIX",
             UnitName: "NJËSIA 1",
-            Nuis: "ZPSXL WZSZOXL",
-            BusinessAddress: "PRISHTINË",
-            BusinessPhone: "+383XXXXXXXX",
-            BusinessMobile: "810XXXXXX",
-            BusinessFax: "30XXXXXXX",
+            Nui: "ZPSXL WZSZOXL",
+            UnitAddress: "PRISHTINË",
+            City: null,
+            Phone: "+383XXXXXXXX",
+            VatNumber: null,
             OperatorName: "FILAN FISTEKU 01",
             Title: title,
             Offline: offline,
-            InvoiceMode: false,
-            NonFiscalDetailed: false,
-            Reference: reference,
+            IsCopy: false,
+            // The samples reproduce the appendix layouts as printed, so no TEST heading is added.
+            Test: false,
+            ReferenceLabel: reference,
             CancelReason: cancelReason,
             Lines: lines,
             TotalToPay: totalToPay,
-            Payment: payment,
+            PaymentMethod: payment,
             VatBreakdown: vat,
-            WithoutVat: withoutVat,
-            SequentialNumber: sequential,
+            TotalWithoutVat: withoutVat,
+            SequentialNo: sequential,
             IssuedAt: issuedAt,
             TelradorId: telradorId,
             Nuikf: nuikf,
-            DailyNumber: daily,
-            TelradorQrContent: QrSample(nuikf),
-            QrImagePngBase64: string.Empty,
+            DailyCouponNo: daily,
+            QrPayload: QrSample(nuikf),
+            QrPngUrl: string.Empty,
             PreviewUrl: $"/api/printer/templates/{id}/preview",
-            Footer: "TEKST I LIRË",
+            FreeText: "TEKST I LIRË",
             Subtotal: subtotal,
             TotalDiscountLabel: totalDiscountLabel,
             TotalDiscountAmount: totalDiscountAmount,
-            ItemCount: itemCount,
-            ShowOperator: showOperator,
-            ShowItems: showItems,
-            EnuTop: true,
-            EnuBottom: true,
-            BuyerId: telradorBuyerId);
+            ItemCountLabel: itemCount,
+            ShowOperatorLine: showOperator,
+            ShowItemTable: showItems,
+            UnitNumber: telradorBranchId);
     }
 
     /// <summary>

@@ -337,8 +337,7 @@ public sealed class AccountingCouponReader(TelradorDbContext db)
             l.LineTotalMicro, l.DiscountMicro, l.ArticleId)).ToList(),
         x.Payments.Select(p => new CouponPaymentDto(p.Method, p.AmountMinor)).ToList(),
         x.TaxGroups.Select(g => new CouponTaxGroupDto(g.VatLetter, g.TotalForTaxMinor, g.TotalTaxMinor)).ToList(),
-        IsRecordOnly: !string.IsNullOrWhiteSpace(x.TaxBlockCode),
+        IsTaxBlock: !string.IsNullOrWhiteSpace(x.TaxBlockCode),
         TaxBlockCode: x.TaxBlockCode,
-        TaxBlockCouponNo: x.TaxBlockCouponNo,
-        ReceiptType: null);
+        TaxBlockCouponNo: x.TaxBlockCouponNo);
 }

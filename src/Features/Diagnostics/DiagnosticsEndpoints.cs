@@ -18,11 +18,11 @@ public static class DiagnosticsEndpoints
             // consistently.
             queue.Add(
                 source: "pos",
-                severity: "Error",
-                kind: string.IsNullOrWhiteSpace(body.Kind) ? "screen" : body.Kind,
-                context: string.IsNullOrWhiteSpace(body.Screen) ? null : "screen " + body.Screen,
+                level: "Error",
+                category: string.IsNullOrWhiteSpace(body.Kind) ? "screen" : body.Kind,
+                action: string.IsNullOrWhiteSpace(body.Screen) ? null : "screen " + body.Screen,
                 message: body.Message,
-                details: body.Stack,
+                detail: body.Stack,
                 operatorCode: string.IsNullOrWhiteSpace(body.OperatorCode) ? null : body.OperatorCode);
             // 202 because the report is only queued, not handled, when the response goes out.
             return Results.Accepted();

@@ -1,6 +1,7 @@
 using TelvoBex.Application.Catalog;
 using TelvoBex.Application.Cloud;
 using TelvoBex.Domain.Entities;
+using TelvoBex.Features.Purchases;
 using TelvoBex.Hosting;
 using TelvoBex.Infrastructure.Time;
 using TelvoBex.Persistence;
@@ -444,13 +445,13 @@ public sealed class PriceChangeService
         // barcode pass through unchanged too.
         try
         {
-            // syncCloud is off so a change to many articles does not push once per article. The
+            // pushToCloud is off so a change to many articles does not push once per article. The
             // callers push once, after commit.
             await _catalog.UpdateArticleAsync(articleId, new UpsertArticleRequest(
                 a.BusinessId, a.Sku, a.Name, price, a.VatLetter, a.UnitCode, a.CategoryCode,
                 a.IsActive, a.PromoEnabled, a.PromoPriceMinor, a.PromoStartsOn, a.PromoEndsOn,
-                a.PromoDailyFrom, a.PromoDailyTo, a.PromoWeekdays, Code: a.Code, FiscalName: null,
-                Barcode: a.Barcode), ct, syncCloud: false);
+                a.PromoDailyFrom, a.PromoDailyTo, a.PromoWeekdays, Code: a.Code,
+                Barcode: a.Barcode), ct, pushToCloud: false);
         }
         catch (ArgumentException ex)
         {
@@ -511,19 +512,20 @@ public sealed class PriceChangeService
     /// </summary>
     private async Task<Dictionary<Guid, LastCost>> LastCostsAsync(CancellationToken ct)
     {
-        var rows = await _db.Documents.AsNoTracking()
-            // A document still being typed (or one parked by the desktop bridge)
-            // has not been received yet: its lines, cost basis included, are
-            // provisional. Price suggestions read committed documents only.
-            .Where(d => d.Status == Domain.Enums.DocumentStatus.Committed
-                && (d.Kind == Domain.Enums.DocumentKind.BuyInvoice
-                    || d.Kind == Domain.Enums.DocumentKind.BuyReceipt))
-            .SelectMany(d => d.Lines, (d, l) => new
-            {
-                l.ArticleId, l.UnitCostMinor, d.CostBasis, d.PartnerId, Name = d.PartnerName,
-                Date = d.DocumentDate, d.CreatedAt, l.LineNo,
-            })
+        var rows = await _db.Set<PurchaseInvoiceLine>().AsNoTracking()
+            .Join(_db.Set<PurchaseInvoice>().AsNoTracking(), l => l.InvoiceId, d => d.Id, (l, d) => new { l, d })
+            // A cancelled purchase was never received: its lines, cost basis included,
+            // no longer stand. Price suggestions read posted invoices only.
+            .Where(x => x.d.Status == "Posted" && x.l.StockItemId != null)
+            // The line names a stock item; the article is the one that item keeps stock for.
+            .Join(_db.StockItems.AsNoTracking().Where(s => s.ArticleId != null),
+                x => x.l.StockItemId, s => s.Id, (x, s) => new
+                {
+                    ArticleId = s.ArticleId!.Value, x.l.UnitCostMinor, x.l.CostBasis, x.d.PartnerId,
+                    Date = x.d.Date, x.d.CreatedAt, x.l.LineNo,
+                })
             .ToListAsync(ct);
+        var partners = await _db.Partners.AsNoTracking().ToDictionaryAsync(p => p.Id, p => p.Name, ct);
 
         return rows.GroupBy(r => r.ArticleId)
             .ToDictionary(g => g.Key, g =>
@@ -536,7 +538,7 @@ public sealed class PriceChangeService
                     .First();
                 return new LastCost(
                     a.UnitCostMinor, a.CostBasis != "Gross",
-                    a.PartnerId, a.Name, a.Date);
+                    a.PartnerId, partners.GetValueOrDefault(a.PartnerId), a.Date);
             });
     }
 }

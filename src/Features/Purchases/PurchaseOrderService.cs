@@ -120,6 +120,70 @@ public sealed class PurchaseOrderService
         return result;
     }
 
+    /// <summary>
+    /// Reorder proposal for a supplier: for each stock item, what sold in the last
+    /// <paramref name="weeks"/> weeks, the weekly rate, and what to order so the stock covers
+    /// <paramref name="coverWeeks"/> weeks on top of the item's minimum. Without
+    /// <paramref name="all"/> only the items last bought from this supplier are listed; with it,
+    /// every other tracked item that needs ordering is added.
+    /// </summary>
+    public async Task<IReadOnlyList<OrderProposalRowDto>> ProposalAsync(Guid partnerId, int weeks, decimal coverWeeks, bool all,
+        CancellationToken ct = default)
+    {
+        weeks = Math.Clamp(weeks, 1, 52);
+        coverWeeks = Math.Clamp(coverWeeks, 0m, 52m);
+
+        var last = await LastPurchasesAsync(ct);
+        bool Own(StockItem i) => last.TryGetValue(i.Id, out var lp) && lp.PartnerId == partnerId;
+        var items = (await db.StockItems.AsNoTracking().Where(i => i.TracksStock).ToListAsync(ct))
+            .Where(i => all || Own(i)).ToList();
+        if (items.Count == 0) return [];
+
+        var ids = items.Select(i => i.Id).ToList();
+        var onHand = await db.StockBalances.AsNoTracking().Where(b => ids.Contains(b.StockItemId))
+            .ToDictionaryAsync(b => b.StockItemId, b => b.QuantityMilli, ct);
+        // Sales and their cancellations/returns, from coupons and from sales invoices; the window
+        // is applied in memory (OccurredAt is not comparable in SQLite).
+        string[] saleTypes = [StockMovementTypes.Sale, StockMovementTypes.Return, StockMovementTypes.Cancel,
+            StockMovementTypes.Invoice, StockMovementTypes.InvoiceCancel];
+        var since = clock.UtcNow.AddDays(-7 * weeks);
+        var sold = (await db.StockMovements.AsNoTracking()
+                .Where(m => ids.Contains(m.StockItemId) && saleTypes.Contains(m.Type))
+                .Select(m => new { m.StockItemId, m.QuantityMilli, m.OccurredAt })
+                .ToListAsync(ct))
+            .Where(m => m.OccurredAt >= since)
+            .GroupBy(m => m.StockItemId)
+            .ToDictionary(g => g.Key, g => Math.Max(0, -g.Sum(m => m.QuantityMilli)));
+
+        var supplierIds = last.Values.Select(l => l.PartnerId).Distinct().ToList();
+        var suppliers = await db.Partners.AsNoTracking().Where(p => supplierIds.Contains(p.Id))
+            .ToDictionaryAsync(p => p.Id, p => p.Name, ct);
+        var skus = await SkusAsync(ct);
+
+        var rows = new List<OrderProposalRowDto>();
+        foreach (var i in items.OrderBy(i => i.Name, StringComparer.CurrentCultureIgnoreCase))
+        {
+            var quantity = StockService.FromMilli(onHand.GetValueOrDefault(i.Id));
+            decimal? min = i.MinQuantityMilli is { } m ? StockService.FromMilli(m) : null;
+            var soldInPeriod = StockService.FromMilli(sold.GetValueOrDefault(i.Id));
+            var weekly = Math.Round(soldInPeriod / weeks, 3, MidpointRounding.AwayFromZero);
+            // Example: 14 sold in 2 weeks is 7 a week; covering 2 weeks with a minimum of 5 and
+            // 8 on hand proposes 7 × 2 + 5 − 8 = 11.
+            var need = weekly * coverWeeks + (min ?? 0m) - quantity;
+            // Weighed goods are ordered to the gram, counted goods in whole units.
+            var proposed = need <= 0 ? 0m
+                : WeightUnits.Contains(i.UnitCode) ? Math.Ceiling(need * 1000m) / 1000m : Math.Ceiling(need);
+            if (!Own(i) && proposed <= 0) continue;
+
+            Guid? lastSupplier = last.TryGetValue(i.Id, out var lp) ? lp.PartnerId : null;
+            rows.Add(new OrderProposalRowDto(i.Id, i.Name, Sku(i, skus) ?? "", i.UnitCode, quantity, min,
+                soldInPeriod, weekly, proposed, lastSupplier,
+                lastSupplier is { } s ? suppliers.GetValueOrDefault(s) : null,
+                await PriceFromAsync(partnerId, i.Id, ct)));
+        }
+        return rows;
+    }
+
     public async Task<PurchaseOrderDto?> GetAsync(Guid id, CancellationToken ct = default)
     {
         var o = await db.Set<PurchaseOrder>().AsNoTracking().Include(x => x.Lines).FirstOrDefaultAsync(x => x.Id == id, ct);

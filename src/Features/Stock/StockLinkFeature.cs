@@ -232,7 +232,7 @@ public static class StockLinkEndpoints
                 // on unlink is a normal 200 with an empty body.
                 return dto is null && body.StockArticleId is not null ? Results.NotFound() : Results.Ok(dto);
             }
-            catch (ArgumentException ex) { return Results.BadRequest(new ApiError<string>(ex.Message)); }
+            catch (ArgumentException ex) { return Results.BadRequest(new { error = ex.Message }); }
         })
             .WithName("SetStockLink").RequireScreen("articles");
 

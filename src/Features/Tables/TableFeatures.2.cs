@@ -4,7 +4,7 @@ using TelvoBex.Features.Modules;
 namespace TelvoBex.Features.Tables;
 
 /// <summary>Composition root for the dine-in feature.</summary>
-public static class TableFeatures
+public static partial class TableFeatures
 {
     public static IServiceCollection AddTableFeatures(this IServiceCollection services)
     {

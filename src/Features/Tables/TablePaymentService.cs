@@ -193,5 +193,9 @@ public sealed class TablePaymentService
 /// <summary>The coupon is fiscal and valid; the order update is not the client's problem.</summary>
 public sealed class TablePaymentNotRecordedException : InvalidOperationException
 {
+    public TablePaymentNotRecordedException(CouponDto coupon, long orderNumber)
+        : base($"Kuponi {coupon.CouponNumber} u lëshua, por porosia {orderNumber} nuk u përditësua. Mos e paguani përsëri.")
+        => Coupon = coupon;
+
     public CouponDto Coupon { get; } = null!;
 }

@@ -20,7 +20,7 @@ internal static class EscPosEuro
         "###         ", "########    ", "########    ",
         "###         ", "###         ", " ###   ###  ",
         "  #######   ", "   #####    ", "            ",
-        "            ", "            ", "            ", "            "
+        "            ", "            ", "            "
     };
 
     /// <summary>12×24 ESC * bit image, bit 1 = dot.</summary>

@@ -58,7 +58,6 @@ public sealed partial class SiatkClockSync
             var jump = (os - _lastOs).TotalSeconds - (mono - _lastMono) / 1000.0;
             if (Math.Abs(jump) >= ChangeThresholdSeconds)
             {
-                var fiscalBefore = ApplyUnlocked(os);
                 // With a sample the fiscal instant stays continuous: the jump is taken back out,
                 // the OS clock now stands that much further from ATK, and the sample's OS time
                 // moves with it so its age stays real elapsed time.
@@ -73,7 +72,7 @@ public sealed partial class SiatkClockSync
                 _osChangedAt = fiscal;
                 _events.Add(new ClockEvent(
                     "Clock.OsTimeChanged",
-                    $"deltaSeconds={jump:0}|osNow={os:u}|fiscalNow={fiscal:u}|rawFiscal={fiscalBefore:u}|hasSample={(_sampledAtOs is null ? 0 : 1)}"));
+                    $"deltaSeconds={jump:0}|osNow={os:u}|fiscalNow={fiscal:u}|hasSample={(_sampledAtOs is null ? 0 : 1)}"));
             }
 
             // Smaller moves (NTP slewing, scheduler noise) only refresh the baseline.
