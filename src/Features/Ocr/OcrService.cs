@@ -433,7 +433,7 @@ public sealed class OcrService
 
     private async Task<OwnIdentity?> OwnAsync(CancellationToken ct)
     {
-        var business = await _db.Businesses.AsNoTracking().OrderBy(b => b.CreatedAt).FirstOrDefaultAsync(ct);
+        var business = await _db.Businesses.AsNoTracking().OrderBy(b => b.Id).FirstOrDefaultAsync(ct);
         return business is null ? null : new OwnIdentity(business.Nui.ToString(CultureInfo.InvariantCulture), business.Name);
     }
 

@@ -22,7 +22,7 @@ public static class TelradorEnvelope
 
     /// <summary>
     /// Layout: "TELRADOR1", version byte, 12-byte nonce, ciphertext, 16-byte tag. An empty plaintext
-    /// yields a 33-byte envelope.
+    /// yields a 38-byte envelope.
     /// </summary>
     public static byte[] Seal(ReadOnlySpan<byte> key, ReadOnlySpan<byte> plaintext)
     {
@@ -36,20 +36,21 @@ public static class TelradorEnvelope
         using var aes = new AesGcm(key, TagSize);
         aes.Encrypt(nonce, plaintext, ciphertext, tag);
 
-        // Header is 4 + 1 = 5 bytes, which is why the fixed offsets below start at 5.
-        var envelope = new byte[Magic.Length + 1 + nonce.Length + ciphertext.Length + tag.Length];
+        // The header is the magic plus the version byte; the offsets below start after it.
+        var header = Magic.Length + 1;
+        var envelope = new byte[header + nonce.Length + ciphertext.Length + tag.Length];
         Magic.CopyTo(envelope);
-        envelope[4] = Version;
-        nonce.CopyTo(envelope.AsSpan(5));
-        ciphertext.CopyTo(envelope.AsSpan(5 + NonceSize));
-        tag.CopyTo(envelope.AsSpan(5 + NonceSize + ciphertext.Length));
+        envelope[Magic.Length] = Version;
+        nonce.CopyTo(envelope.AsSpan(header));
+        ciphertext.CopyTo(envelope.AsSpan(header + NonceSize));
+        tag.CopyTo(envelope.AsSpan(header + NonceSize + ciphertext.Length));
         return envelope;
     }
 
     public static byte[] Open(ReadOnlySpan<byte> key, ReadOnlySpan<byte> envelope)
     {
         RequireKey(key);
-        // Minimum length is 33 bytes (header, nonce, tag); anything shorter cannot hold a valid
+        // Minimum length is 38 bytes (header, nonce, tag); anything shorter cannot hold a valid
         // envelope.
         if (envelope.Length < Magic.Length + 1 + NonceSize + TagSize)
             throw new CryptographicException("Encrypted payload is truncated.");
@@ -61,11 +62,12 @@ public static class TelradorEnvelope
         if (version != Version)
             throw new CryptographicException($"Unsupported envelope version {version}.");
 
-        var nonce = envelope.Slice(5, NonceSize);
+        var header = Magic.Length + 1;
+        var nonce = envelope.Slice(header, NonceSize);
         // The tag is always the last 16 bytes; the ciphertext is whatever lies between nonce and
         // tag.
         var tag = envelope[^TagSize..];
-        var ciphertext = envelope.Slice(5 + NonceSize, envelope.Length - 5 - NonceSize - TagSize);
+        var ciphertext = envelope.Slice(header + NonceSize, envelope.Length - header - NonceSize - TagSize);
         var plaintext = new byte[ciphertext.Length];
 
         using var aes = new AesGcm(key, TagSize);

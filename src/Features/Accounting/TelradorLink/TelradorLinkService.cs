@@ -187,7 +187,15 @@ public sealed class TelradorLinkService
         if (s is null || string.IsNullOrWhiteSpace(s.TelradorUrl) || string.IsNullOrWhiteSpace(s.OperatorCode)
             || string.IsNullOrEmpty(s.PinProtected))
             throw new TelradorLinkNotConfiguredException(NotConfigured);
-        return new TelradorLinkCredentials(s.TelradorUrl, s.OperatorCode, _protector.UnprotectString(s.PinProtected));
+        try
+        {
+            return new TelradorLinkCredentials(s.TelradorUrl, s.OperatorCode, _protector.UnprotectString(s.PinProtected));
+        }
+        catch (CryptographicException)
+        {
+            // The PIN was protected with another machine's key (a database moved to this PC).
+            throw new TelradorLinkNotConfiguredException("PIN-i i ruajtur nuk lexohet në këtë PC: shkruajeni përsëri te lidhja me TELRADOR.");
+        }
     }
 
     private static string Clip(string s) => s.Length > 500 ? s[..500] : s;
