@@ -39,6 +39,8 @@ public static class AtkServerApp
             Args = args,
             ContentRootPath = AppContext.BaseDirectory,
         });
+        // Its own settings file, so it sits beside the agent's appsettings.json in a test's output.
+        builder.Configuration.AddJsonFile("atkserver.json", optional: false).AddCommandLine(args);
         builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower);
         builder.Services.AddSingleton<AtkStore>();
         builder.Services.AddSingleton(CreateCa());

@@ -88,6 +88,8 @@ public static class CloudApp
             Args = args,
             ContentRootPath = AppContext.BaseDirectory,
         });
+        // Its own settings file, so it sits beside the agent's appsettings.json in a test's output.
+        builder.Configuration.AddJsonFile("cloud.json", optional: false).AddCommandLine(args);
         builder.Services.AddSingleton<CloudStore>();
         var app = builder.Build();
         var store = app.Services.GetRequiredService<CloudStore>();

@@ -1,2 +1,7 @@
 // Stand-in for the vendor cloud: start with `dotnet run --project stubs/Cloud` (listens on its Urls setting).
-CloudStub.CloudApp.Build(args).Run();
+namespace CloudStub;
+
+public static class Program
+{
+    public static void Main(string[] args) => CloudApp.Build(args).Run();
+}

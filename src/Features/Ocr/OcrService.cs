@@ -140,7 +140,7 @@ public sealed class OcrService
         CancellationToken ct = default)
     {
         Check(document);
-        var useAi = await ChooseAiAsync(mode, ct);
+        var useAi = await ChooseAiAsync(mode, document, ct);
         var own = await OwnAsync(ct);
 
         CloudInvoiceReading reading;
@@ -359,7 +359,7 @@ public sealed class OcrService
         Func<CloudOcrAny, T?> pick, Func<string, T> parse, bool photo, CancellationToken ct) where T : class
     {
         string? fallback = null;
-        if (await ChooseAiAsync(mode, ct) is { } consentAt)
+        if (await ChooseAiAsync(mode, document, ct) is { } consentAt)
         {
             try
             {
@@ -396,9 +396,9 @@ public sealed class OcrService
     /// The consent time when this read goes to the cloud, null when it stays in the till.
     /// "local" never calls the cloud; "ai" requires the module, the link, the consent and an
     /// unpaused AI, and refuses otherwise; anything else uses the AI only when all of those hold
-    /// and the till cannot read photos.
+    /// and the till cannot read the document itself (a photo without a local engine).
     /// </summary>
-    private async Task<DateTimeOffset?> ChooseAiAsync(string? mode, CancellationToken ct)
+    private async Task<DateTimeOffset?> ChooseAiAsync(string? mode, byte[] document, CancellationToken ct)
     {
         var m = (mode ?? "").Trim().ToLowerInvariant();
         if (m == "local")
@@ -417,7 +417,8 @@ public sealed class OcrService
 
         if (m == "ai")
             return refusal is null ? settings!.ConsentAt : throw new OcrUnavailableException(refusal);
-        return refusal is null && !_local.PhotosAvailable ? settings!.ConsentAt : null;
+        var readsLocally = _local.PhotosAvailable || document.AsSpan().StartsWith("%PDF"u8);
+        return refusal is null && !readsLocally ? settings!.ConsentAt : null;
     }
 
     private bool CloudLinked()
