@@ -72,11 +72,13 @@ public static class PersistenceServiceCollectionExtensions
                 // Till: missing telrador.db + empty valid journal → create empty.
                 var fileExists = File.Exists(paths.DatabasePath);
                 // A missing file is created only when the journal read allows an empty database,
-                // or on the accounting profile. Otherwise ReadWrite is used, so opening fails
+                // on the accounting profile, or when the coupon ledger holds coupons to rebuild it
+                // from (the start-up replay). Otherwise ReadWrite is used, so opening fails
                 // instead of producing an empty telrador.db that would disagree with a fiscal journal
                 // that already holds coupons.
                 var mode = fileExists || isAccounting
                            || FiscalIntegrityRules.AllowCreateEmptyDatabase(journalRead)
+                           || sp.GetRequiredService<ICouponLedger>() is { Enabled: true } ledger && ledger.ReadAll().Coupons.Count > 0
                     ? (fileExists ? SqliteOpenMode.ReadWrite : SqliteOpenMode.ReadWriteCreate)
                     : SqliteOpenMode.ReadWrite;
                 var connectionString = SqliteAtRest.ConnectionString(
@@ -175,13 +177,6 @@ public static class PersistenceServiceCollectionExtensions
             DataDirectoryPermissions.ApplyTree(paths.DataDirectory, permLogger);
             DataDirectoryPermissions.TryLockFile(paths.DatabasePath, permLogger);
 
-            var keyStore = scope.ServiceProvider.GetRequiredService<IFiscalKeyStore>();
-            var headerOpts = app.Configuration.GetSection("Taxpayer")
-                .Get<TaxpayerHeaderOptions>() ?? new TaxpayerHeaderOptions();
-            // The header is aligned before the ledger replay, presumably so restored coupons are
-            // read against current taxpayer data. The key store comes from this scope.
-            await CouponHeaderAligner.ApplyAsync(db, keyStore, headerOpts, ct);
-
             // A failed replay is logged and startup continues. The audit chain check and the
             // integrity guard below still run, and they can flag the resulting state.
             try
@@ -202,6 +197,14 @@ public static class PersistenceServiceCollectionExtensions
                     ex,
                     "Coupon ledger reconcile failed.");
             }
+
+            var keyStore = scope.ServiceProvider.GetRequiredService<IFiscalKeyStore>();
+            var headerOpts = app.Configuration.GetSection("Taxpayer")
+                .Get<TaxpayerHeaderOptions>() ?? new TaxpayerHeaderOptions();
+            // The header is aligned after the ledger replay: a rebuilt database gets its business
+            // rows from the ledger first, so the aligner updates them instead of adding a second
+            // business with the same NUI. The key store comes from this scope.
+            await CouponHeaderAligner.ApplyAsync(db, keyStore, headerOpts, ct);
 
             // This is called only after patches and replay have finished. A crash before this
             // point leaves the snapshot step pending, so it can happen again on the next start.

@@ -162,7 +162,8 @@ public static class CloudApp
             var errors = new List<string>();
             foreach (var item in items.OfType<JsonObject>())
             {
-                if (item["couponNumber"] is not JsonValue number) { errors.Add("couponNumber mungon."); continue; }
+                // An error names the coupon's NUIKF before the colon, as the agent reads it.
+                if (item["couponNumber"] is not JsonValue number) { errors.Add($"{item["nuikf"]}: couponNumber mungon."); continue; }
                 var key = (device, number.GetValue<ulong>());
                 if (store.Coupons.ContainsKey(key)) updated++; else created++;
                 store.Coupons[key] = (JsonObject)item.DeepClone();
@@ -260,7 +261,10 @@ public static class CloudApp
             if (ticket is null) return Results.NotFound(new { error = "Kërkesa nuk gjendet." });
             lock (ticket)
             {
-                ticket.Messages.Add(new Message(Guid.NewGuid(), "client", "", body["message"]?.GetValue<string>() ?? "", DateTimeOffset.UtcNow));
+                // The reply's client id makes a resend land on the message already kept.
+                var messageId = Guid.TryParse(body["clientId"]?.GetValue<string>(), out var m) ? m : Guid.NewGuid();
+                if (ticket.Messages.Any(x => x.Id == messageId)) return Results.Ok(ticket);
+                ticket.Messages.Add(new Message(messageId, "client", "", body["message"]?.GetValue<string>() ?? "", DateTimeOffset.UtcNow));
                 ticket.UpdatedAt = DateTimeOffset.UtcNow;
                 ticket.LastFrom = "client";
             }
@@ -302,7 +306,6 @@ public static class CloudApp
 
         // ---- OCR: cloud reading is not offered here; the agent then reads locally ----------
         app.Map("/ocr/{**rest}", () => Results.Json(new Refusal("Leximi në cloud nuk është i disponueshëm.", "ocr_unavailable"), statusCode: 503));
-        app.Map("/api/ocr/{**rest}", () => Results.Json(new Refusal("Leximi në cloud nuk është i disponueshëm.", "ocr_unavailable"), statusCode: 503));
         return app;
     }
 }

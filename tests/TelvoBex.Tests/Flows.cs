@@ -3,6 +3,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
 using TelvoBex.Application.Licensing;
+using TelvoBex.Features.Modules;
 
 namespace TelvoBex.Tests;
 
@@ -15,6 +16,16 @@ public static class Flows
     /// <summary>Behind the product-key check: the test's own host registers the code's seam as not required.</summary>
     public static void WithoutProductKey(IServiceCollection services) =>
         services.AddSingleton<IProductKeyPolicy>(new ProductKeyPolicy(false));
+
+    /// <summary>Behind the module check: the test's own host registers a grant source that turns on the given modules.</summary>
+    public static Action<IServiceCollection> WithModules(params string[] keys) =>
+        services => services.AddSingleton<IModuleGrantSource>(new TestGrant(keys));
+
+    sealed class TestGrant(string[] keys) : IModuleGrantSource
+    {
+        public Task<ModuleGrant?> GetAsync(CancellationToken ct = default) =>
+            Task.FromResult<ModuleGrant?>(new ModuleGrant("Test", keys, DateTimeOffset.UtcNow));
+    }
 
     /// <summary>An agent host pointed at the ATK stand-in, past the product-key check.</summary>
     public static AgentHost FiscalHost(StandIn atk, IDictionary<string, string?>? settings = null, Action<IServiceCollection>? services = null)

@@ -23,7 +23,8 @@ public static class CouponPdf
         // constructor ahead of every Render call.
         QuestPDF.Settings.License = LicenseType.Community;
         // Fonts are registered once per process; a missing file is skipped, so rendering falls
-        // back to whatever fonts QuestPDF can resolve.
+        // back to whatever fonts QuestPDF can resolve (the first registered family of a list).
+        QuestPDF.Settings.ThrowOnMissingFontFamilies = false;
         RegisterFonts();
     }
 

@@ -177,8 +177,8 @@ public sealed class SetupService : ISetupService
             BusinessId = request.BusinessId,
             AtkBranchId = request.AtkBranchId,
             Name = request.Name.Trim(),
-            Address = request.Address.Trim(),
-            City = request.City.Trim(),
+            Address = request.Address?.Trim() ?? string.Empty,
+            City = request.City?.Trim() ?? string.Empty,
             Phone = TrimOrNull(request.Phone),
             IsActive = request.IsActive
         };
@@ -197,8 +197,8 @@ public sealed class SetupService : ISetupService
             return null;
 
         entity.Name = request.Name.Trim();
-        entity.Address = request.Address.Trim();
-        entity.City = request.City.Trim();
+        entity.Address = request.Address?.Trim() ?? string.Empty;
+        entity.City = request.City?.Trim() ?? string.Empty;
         entity.Phone = TrimOrNull(request.Phone);
         entity.IsActive = request.IsActive;
         await WriteAuditAsync(null, "Branch.Update", "Branch", id.ToString(), ct);

@@ -225,7 +225,7 @@ public sealed class OcrService
             if (gross is null) unsure.Add("gross");
             if (l.Confidence == "low" && string.IsNullOrWhiteSpace(l.Description)) unsure.Add("description");
             lines.Add(new OcrLineDraft(no, l.Description, l.SupplierCode, l.Barcode, l.Quantity, l.Unit,
-                Minor(l.UnitPrice), l.VatPercent?.ToString("0.##", CultureInfo.InvariantCulture), Minor(gross),
+                UnitMinor(l.UnitPrice), l.VatPercent?.ToString("0.##", CultureInfo.InvariantCulture), Minor(gross),
                 itemId, itemName, lineMatch, l.Confidence, unsure,
                 l.IsService ?? false, l.LotNo, l.ExpiryDate));
         }
@@ -324,7 +324,7 @@ public sealed class OcrService
             var unsure = new List<string>();
             if (row.Price is null) unsure.Add("price");
             if (letter is null) unsure.Add("vat");
-            rows.Add(new ArticleRowDraft(no, row.Name, row.Code, row.Barcode, Minor(row.Price), letter,
+            rows.Add(new ArticleRowDraft(no, row.Name, row.Code, row.Barcode, UnitMinor(row.Price), letter,
                 row.Unit, null, row.Category, row.Confidence ?? "low",
                 found?.Id, found?.Name, found?.UnitPriceMinor, unsure));
         }
@@ -440,6 +440,10 @@ public sealed class OcrService
 
     private static long? Minor(decimal? value)
         => value is { } v ? (long)Math.Round(v * 100m, MidpointRounding.AwayFromZero) : null;
+
+    /// <summary>A unit price in the units articles and purchase lines keep (10⁻⁴ EUR); totals stay in cents.</summary>
+    private static long? UnitMinor(decimal? value)
+        => value is { } v ? (long)Math.Round(v * 10000m, MidpointRounding.AwayFromZero) : null;
 
     /// <summary>The supplier line key: the supplier's code when printed, else the normalised name.</summary>
     private static string? LineKey(string? supplierCode, string? description)

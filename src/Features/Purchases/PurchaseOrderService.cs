@@ -359,6 +359,9 @@ public sealed class PurchaseOrderService
         // QuestPDF needs a license type set before a document is generated. It is set on every
         // render so that no other start-up step is needed.
         QuestPDF.Settings.License = LicenseType.Community;
+        // QuestPDF 2026.9 no longer reads installed fonts unless asked; the page names DejaVu Sans, then Arial.
+        QuestPDF.Settings.UseSystemFonts = true;
+        QuestPDF.Settings.ThrowOnMissingFontFamilies = false;
         return QuestPDF.Fluent.Document.Create(doc => doc.Page(page =>
         {
             page.Size(PageSizes.A4);

@@ -128,8 +128,8 @@ public sealed class StockSaleRuleService : ISaleCheck
             .ToDictionaryAsync(b => b.StockItemId, b => b.QuantityMilli, ct);
 
         // Coupons with no StockCouponPosts row are not yet booked into balances, so their lines
-        // are applied here: sale coupons subtract nothing yet but add back as positive,
-        // other types count as negative, each only for items this sale needs.
+        // are applied here: sale coupons take stock away, other types (cancel, return) bring it
+        // back, each only for items this sale needs.
         if (await _db.StockState.AsNoTracking().AnyAsync(ct))
         {
             List<Coupon> issued = await _db.Coupons
@@ -140,7 +140,7 @@ public sealed class StockSaleRuleService : ISaleCheck
 
             foreach ((int Sign, Guid? ArticleId, float Quantity) in issued
                 .SelectMany(c => c.Lines.Where(line => line.ArticleId != null)
-                    .Select(line => (Sign: c.Type is FiscalCouponType.Sale ? 1 : -1,
+                    .Select(line => (Sign: c.Type is FiscalCouponType.Sale ? -1 : 1,
                         line.ArticleId,
                         line.Quantity))))
             {

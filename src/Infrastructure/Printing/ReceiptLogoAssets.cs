@@ -32,7 +32,7 @@ public static class ReceiptLogoAssets
         // No fiscal logo file leaves the bytes null, so LoadedLogos carries an empty fiscal slot
         // instead of failing the receipt.
         var fiscal = fiscalPath is null ? null : await File.ReadAllBytesAsync(fiscalPath, ct);
-        var fiscalMime = FiscalLogoFiles.Mime(fiscalPath);
+        var fiscalMime = fiscalPath is null ? "image/png" : FiscalLogoFiles.Mime(fiscalPath);
         // An empty or missing file skips re-encoding, so ToPng is never handed zero bytes.
         if (email && fiscal is { Length: > 0 } && fiscalMime == "image/webp")
         {

@@ -163,6 +163,8 @@ public sealed class TelradorLinkService
             if (fresh)
                 await _client.SignInFreshAsync(link, ct);
             var result = await _importer.PullAsync(link, ct);
+            // The importer clears the change tracker, so the link row is read again before it is written.
+            s = await _db.Set<TelradorLinkSetting>().FirstAsync(x => x.Id == 1, ct);
             s.LastSyncAt = _clock.UtcNow;
             s.LastError = result.Errors.Count > 0 ? Clip(string.Join(" ", result.Errors)) : null;
             await _db.SaveChangesAsync(ct);
