@@ -29,7 +29,7 @@ public sealed class AccountingTests
     private static async Task<HttpClient> SetUpAsync(AgentHost host)
     {
         var c = host.CreateClient();
-        var setup = await MarketTests.Json(await c.PostAsJsonAsync("/api/accounting/setup", new
+        var setup = await Flows.JsonAsync(await c.PostAsJsonAsync("/api/accounting/setup", new
         {
             businessName = "Zyra Kontabël", nui = 810000009UL, address = "Rr. Dardania 4", city = "Pejë", isVatPayer = false, adminName = "Drita", adminPin = "5555",
         }));
@@ -42,20 +42,20 @@ public sealed class AccountingTests
     {
         using var host = Accounting();
         var anonymous = host.CreateClient();
-        Assert.True((await MarketTests.Json(await anonymous.GetAsync("/api/accounting/setup/status"))).GetProperty("needsSetup").GetBoolean());
-        await MarketTests.Json(await anonymous.PostAsJsonAsync("/api/accounting/setup", new { businessName = " ", nui = 810000009UL, adminName = "Drita", adminPin = "5555" }), HttpStatusCode.BadRequest);
+        Assert.True((await Flows.JsonAsync(await anonymous.GetAsync("/api/accounting/setup/status"))).GetProperty("needsSetup").GetBoolean());
+        await Flows.JsonAsync(await anonymous.PostAsJsonAsync("/api/accounting/setup", new { businessName = " ", nui = 810000009UL, adminName = "Drita", adminPin = "5555" }), HttpStatusCode.BadRequest);
         var c = await SetUpAsync(host);
-        await MarketTests.Json(await anonymous.PostAsJsonAsync("/api/accounting/setup", new { businessName = "Tjetër", nui = 810000010UL, adminName = "X", adminPin = "5555" }), HttpStatusCode.Conflict);
+        await Flows.JsonAsync(await anonymous.PostAsJsonAsync("/api/accounting/setup", new { businessName = "Tjetër", nui = 810000010UL, adminName = "X", adminPin = "5555" }), HttpStatusCode.Conflict);
 
-        await MarketTests.Json(await anonymous.PutAsJsonAsync("/api/accounting/business", new { businessName = "Pa seancë", isVatPayer = false }), HttpStatusCode.Unauthorized);
-        var business = await MarketTests.Json(await c.PutAsJsonAsync("/api/accounting/business", new { businessName = "Zyra Kontabël 2", city = "Gjakovë", isVatPayer = true, vatNumber = "330099999" }));
+        await Flows.JsonAsync(await anonymous.PutAsJsonAsync("/api/accounting/business", new { businessName = "Pa seancë", isVatPayer = false }), HttpStatusCode.Unauthorized);
+        var business = await Flows.JsonAsync(await c.PutAsJsonAsync("/api/accounting/business", new { businessName = "Zyra Kontabël 2", city = "Gjakovë", isVatPayer = true, vatNumber = "330099999" }));
         Assert.Equal(("Zyra Kontabël 2", true), (business.GetProperty("name").GetString(), business.GetProperty("isVatPayer").GetBoolean()));
-        Assert.Equal("Gjakovë", (await MarketTests.Json(await c.GetAsync("/api/accounting/setup/status"))).GetProperty("business").GetProperty("city").GetString());
+        Assert.Equal("Gjakovë", (await Flows.JsonAsync(await c.GetAsync("/api/accounting/setup/status"))).GetProperty("business").GetProperty("city").GetString());
 
-        Assert.Equal(0, (await MarketTests.Json(await c.GetAsync("/api/coupons/recent"))).GetArrayLength());
-        await MarketTests.Json(await c.GetAsync($"/api/coupons/{Guid.NewGuid()}"), HttpStatusCode.NotFound);
+        Assert.Equal(0, (await Flows.JsonAsync(await c.GetAsync("/api/coupons/recent"))).GetArrayLength());
+        await Flows.JsonAsync(await c.GetAsync($"/api/coupons/{Guid.NewGuid()}"), HttpStatusCode.NotFound);
         // The edition's modules come from its profile, not from a grant.
-        var modules = await MarketTests.Json(await c.GetAsync("/api/modules"));
+        var modules = await Flows.JsonAsync(await c.GetAsync("/api/modules"));
         Assert.Equal("profile", modules.GetProperty("source").GetString());
         var on = modules.GetProperty("modules").EnumerateArray().Where(m => m.GetProperty("enabled").GetBoolean()).Select(m => m.GetProperty("key").GetString()).ToList();
         Assert.Contains("purchases", on);
@@ -68,35 +68,35 @@ public sealed class AccountingTests
         await using var atk = await StandIn.AtkAsync();
         using var till = Flows.FiscalHost(atk);
         var t = await Flows.AdminAsync(till);
-        var tillBusiness = await MarketTests.Json(await t.GetAsync("/api/setup/business"));
-        await MarketTests.Json(await t.PostAsJsonAsync("/api/setup/operators", new { businessId = tillBusiness.GetProperty("id").GetGuid(), code = "07", name = "Kontabilisti", pin = "7777", role = "Accountant" }), HttpStatusCode.Created);
+        var tillBusiness = await Flows.JsonAsync(await t.GetAsync("/api/setup/business"));
+        await Flows.JsonAsync(await t.PostAsJsonAsync("/api/setup/operators", new { businessId = tillBusiness.GetProperty("id").GetGuid(), code = "07", name = "Kontabilisti", pin = "7777", role = "Accountant" }), HttpStatusCode.Created);
         await MarketTests.ArticleAsync(t, "1", "Kafe", 10000);
         await MarketTests.ArticleAsync(t, "2", "Ujë", 5000);
-        await AtkTests.SellAsync(t);
-        await AtkTests.SellAsync(t);
+        await Flows.SellAsync(t);
+        await Flows.SellAsync(t);
 
         using var host = Accounting(till, new() { ["Accounting:LinkPollSeconds"] = "8" });
         var c = await SetUpAsync(host);
-        await MarketTests.Json(await c.PutAsJsonAsync("/api/accounting/link", new { telradorUrl = "localhost", operatorCode = "07", pin = "7777" }), HttpStatusCode.BadRequest);
-        await MarketTests.Json(await c.PutAsJsonAsync("/api/accounting/link", new { telradorUrl = "http://localhost", operatorCode = "07", pin = "0000" }));
-        var wrongPin = await MarketTests.Json(await c.PostAsync("/api/accounting/link/test", null));
+        await Flows.JsonAsync(await c.PutAsJsonAsync("/api/accounting/link", new { telradorUrl = "localhost", operatorCode = "07", pin = "7777" }), HttpStatusCode.BadRequest);
+        await Flows.JsonAsync(await c.PutAsJsonAsync("/api/accounting/link", new { telradorUrl = "http://localhost", operatorCode = "07", pin = "0000" }));
+        var wrongPin = await Flows.JsonAsync(await c.PostAsync("/api/accounting/link/test", null));
         Assert.False(wrongPin.GetProperty("ok").GetBoolean());
-        await MarketTests.Json(await c.PutAsJsonAsync("/api/accounting/link", new { telradorUrl = "http://localhost", operatorCode = "07", pin = "7777" }));
-        var test = await MarketTests.Json(await c.PostAsync("/api/accounting/link/test", null));
+        await Flows.JsonAsync(await c.PutAsJsonAsync("/api/accounting/link", new { telradorUrl = "http://localhost", operatorCode = "07", pin = "7777" }));
+        var test = await Flows.JsonAsync(await c.PostAsync("/api/accounting/link/test", null));
         Assert.Equal((true, 810000001UL), (test.GetProperty("ok").GetBoolean(), test.GetProperty("nui").GetUInt64()));
 
-        var sync = await MarketTests.Json(await c.PostAsync("/api/accounting/link/sync", null));
+        var sync = await Flows.JsonAsync(await c.PostAsync("/api/accounting/link/sync", null));
         Assert.Equal((2, 2), (sync.GetProperty("imported").GetInt32(), sync.GetProperty("articlesNew").GetInt32()));
-        var link = await MarketTests.Json(await c.GetAsync("/api/accounting/link"));
+        var link = await Flows.JsonAsync(await c.GetAsync("/api/accounting/link"));
         Assert.NotEqual(JsonValueKind.Null, link.GetProperty("lastSyncAt").ValueKind);
-        var imported = await MarketTests.Json(await c.GetAsync("/api/coupons/recent"));
+        var imported = await Flows.JsonAsync(await c.GetAsync("/api/coupons/recent"));
         Assert.Equal(2, imported.GetArrayLength());
-        Assert.Equal("Bukë", (await MarketTests.Json(await c.GetAsync($"/api/coupons/{imported[0].GetProperty("id")}"))).GetProperty("lines")[0].GetProperty("name").GetString());
-        Assert.Equal(2, (await MarketTests.Json(await c.GetAsync("/api/catalog/articles"))).GetArrayLength());
+        Assert.Equal("Bukë", (await Flows.JsonAsync(await c.GetAsync($"/api/coupons/{imported[0].GetProperty("id")}"))).GetProperty("lines")[0].GetProperty("name").GetString());
+        Assert.Equal(2, (await Flows.JsonAsync(await c.GetAsync("/api/catalog/articles"))).GetArrayLength());
 
         // A third sale at the till arrives by TelradorLinkHostedService's poll.
-        await AtkTests.SellAsync(t);
-        for (var end = DateTime.UtcNow.AddSeconds(40); (await MarketTests.Json(await c.GetAsync("/api/coupons/recent"))).GetArrayLength() < 3; await Task.Delay(500))
+        await Flows.SellAsync(t);
+        for (var end = DateTime.UtcNow.AddSeconds(40); (await Flows.JsonAsync(await c.GetAsync("/api/coupons/recent"))).GetArrayLength() < 3; await Task.Delay(500))
             Assert.True(DateTime.UtcNow < end, "the poll did not import the new coupon");
     }
 
@@ -113,7 +113,7 @@ public sealed class AccountingTests
     {
         using var host = Accounting();
         var c = await SetUpAsync(host);
-        var refused = await MarketTests.Json(await c.SendAsync(new HttpRequestMessage(new HttpMethod(method), route) { Content = JsonContent.Create(new { }) }), HttpStatusCode.NotFound);
+        var refused = await Flows.JsonAsync(await c.SendAsync(new HttpRequestMessage(new HttpMethod(method), route) { Content = JsonContent.Create(new { }) }), HttpStatusCode.NotFound);
         Assert.Equal("profile_accounting", refused.GetProperty("code").GetString());
     }
 

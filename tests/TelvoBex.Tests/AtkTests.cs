@@ -15,24 +15,6 @@ public sealed class AtkTests
         nui = 810000001UL, fiscalizationNo = "FN-810000001", branchId = 1UL, posId = 1UL, applicationId = 7UL,
     };
 
-    internal static async Task<JsonElement> JsonAsync(HttpResponseMessage response, HttpStatusCode expected)
-    {
-        var body = await response.Content.ReadAsStringAsync();
-        Assert.True(expected == response.StatusCode, $"{(int)response.StatusCode} {body}");
-        return body.Length == 0 ? default : JsonDocument.Parse(body).RootElement.Clone();
-    }
-
-    /// <summary>One cash sale of two lines, as the till sends it (unit prices in 10⁻⁴ EUR).</summary>
-    internal static async Task<JsonElement> SellAsync(HttpClient client, HttpStatusCode expected = HttpStatusCode.Created) =>
-        await JsonAsync(await client.PostAsJsonAsync("/api/coupons/sale", new
-        {
-            lines = new object[]
-            {
-                new { name = "Bukë", unitPriceMinor = 5000L, quantity = 2f, vatLetter = "C" },
-                new { name = "Qumësht", unitPriceMinor = 12000L, quantity = 1f, vatLetter = "C" },
-            },
-        }), expected);
-
     [Fact]
     public async Task Verify_and_csr_give_a_certificate_the_agent_stores()
     {
@@ -42,9 +24,9 @@ public sealed class AtkTests
 
         var wrong = await client.PostAsJsonAsync("/api/onboarding/verify",
             new { nui = 810000001UL, fiscalizationNo = "FN-999", branchId = 1UL, posId = 1UL, applicationId = 7UL });
-        Assert.Contains("fiskalizimit", (await JsonAsync(wrong, HttpStatusCode.BadGateway)).GetProperty("error").GetString());
+        Assert.Contains("fiskalizimit", (await Flows.JsonAsync(wrong, HttpStatusCode.BadGateway)).GetProperty("error").GetString());
 
-        var verified = await JsonAsync(await client.PostAsJsonAsync("/api/onboarding/verify", Identity), HttpStatusCode.OK);
+        var verified = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/onboarding/verify", Identity), HttpStatusCode.OK);
         Assert.Equal("Dyqani Test Sh.p.k.", verified.GetProperty("businessName").GetString());
         var code = verified.GetProperty("verificationCode").GetString()!;
 
@@ -53,15 +35,15 @@ public sealed class AtkTests
             nui = 810000001UL, fiscalizationNo = "FN-810000001", branchId = 1UL, posId = 1UL, applicationId = 7UL,
             businessName = "Dyqani Test Sh.p.k.", verificationCode,
         };
-        var badCode = await JsonAsync(await client.PostAsJsonAsync("/api/onboarding/complete", Complete("000000")), HttpStatusCode.BadGateway);
+        var badCode = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/onboarding/complete", Complete("000000")), HttpStatusCode.BadGateway);
         Assert.Contains("verifikimit", badCode.GetProperty("error").GetString());
-        var complete = await JsonAsync(await client.PostAsJsonAsync("/api/onboarding/complete", Complete(code)), HttpStatusCode.OK);
+        var complete = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/onboarding/complete", Complete(code)), HttpStatusCode.OK);
         var stored = X509Certificate2.CreateFromPem(await File.ReadAllTextAsync(complete.GetProperty("certificatePath").GetString()!));
         Assert.Equal(atk.Get<AtkStore>().Issued[(810000001UL, 1UL)].Thumbprint, stored.Thumbprint);
 
-        var status = await JsonAsync(await client.GetAsync("/api/onboarding/status"), HttpStatusCode.OK);
+        var status = await Flows.JsonAsync(await client.GetAsync("/api/onboarding/status"), HttpStatusCode.OK);
         Assert.True(status.GetProperty("isOnboarded").GetBoolean());
-        var agent = await JsonAsync(await client.GetAsync("/api/status"), HttpStatusCode.OK);
+        var agent = await Flows.JsonAsync(await client.GetAsync("/api/status"), HttpStatusCode.OK);
         Assert.True(agent.GetProperty("atk").GetProperty("reachable").GetBoolean());
         Assert.True(agent.GetProperty("clock").GetProperty("telradorTimeSynced").GetBoolean(), "the ATK Date header sets the fiscal clock");
     }
@@ -73,13 +55,13 @@ public sealed class AtkTests
         using var host = Flows.FiscalHost(atk);
         var client = await Flows.AdminAsync(host);
 
-        var coupon = await SellAsync(client);
+        var coupon = await Flows.SellAsync(client);
 
         var kept = Assert.Single(atk.Get<AtkStore>().Coupons);
         Assert.Equal("Sent", coupon.GetProperty("transmitStatus").GetString());
         Assert.Equal(kept.TransactionId, coupon.GetProperty("atkTransactionId").GetInt64());
         Assert.Equal(220L, kept.Total);
-        var again = await JsonAsync(await client.GetAsync($"/api/coupons/{coupon.GetProperty("id")}"), HttpStatusCode.OK);
+        var again = await Flows.JsonAsync(await client.GetAsync($"/api/coupons/{coupon.GetProperty("id")}"), HttpStatusCode.OK);
         Assert.Equal(kept.TransactionId, again.GetProperty("atkTransactionId").GetInt64());
     }
 
@@ -94,11 +76,11 @@ public sealed class AtkTests
         atk.Get<AtkStore>().Issued[(810000001UL, 1UL)] = new CertificateRequest("CN=other", other, HashAlgorithmName.SHA256)
             .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
 
-        var refused = await SellAsync(client, HttpStatusCode.BadGateway);
+        var refused = await Flows.SellAsync(client, HttpStatusCode.BadGateway);
         Assert.Equal("AtkRejected", refused.GetProperty("code").GetString());
         Assert.Equal(400, refused.GetProperty("atkStatus").GetInt32());
 
-        var coupon = await JsonAsync(await client.GetAsync($"/api/coupons/{refused.GetProperty("couponId")}"), HttpStatusCode.OK);
+        var coupon = await Flows.JsonAsync(await client.GetAsync($"/api/coupons/{refused.GetProperty("couponId")}"), HttpStatusCode.OK);
         Assert.Equal("Dead", coupon.GetProperty("transmitStatus").GetString());
         Assert.Empty(atk.Get<AtkStore>().Coupons);
     }
@@ -111,10 +93,10 @@ public sealed class AtkTests
         var client = await Flows.AdminAsync(host);
         atk.Get<AtkStore>().UnavailableUntil = DateTimeOffset.UtcNow.AddMinutes(5);
 
-        var coupon = await SellAsync(client);
+        var coupon = await Flows.SellAsync(client);
         Assert.True(coupon.GetProperty("isOffline").GetBoolean());
         Assert.NotEqual("Sent", coupon.GetProperty("transmitStatus").GetString());
-        var outbox = await JsonAsync(await client.GetAsync("/api/outbox/status"), HttpStatusCode.OK);
+        var outbox = await Flows.JsonAsync(await client.GetAsync("/api/outbox/status"), HttpStatusCode.OK);
         Assert.Equal(1, outbox.GetProperty("pending").GetInt32());
         Assert.Empty(atk.Get<AtkStore>().Coupons);
 
@@ -125,7 +107,7 @@ public sealed class AtkTests
         Assert.Contains(resend.StatusCode, new[] { HttpStatusCode.OK, HttpStatusCode.Conflict });
         var status = "";
         for (var i = 0; i < 50 && status != "Sent"; i++, await Task.Delay(100))
-            status = (await JsonAsync(await client.GetAsync($"/api/coupons/{coupon.GetProperty("id")}"), HttpStatusCode.OK))
+            status = (await Flows.JsonAsync(await client.GetAsync($"/api/coupons/{coupon.GetProperty("id")}"), HttpStatusCode.OK))
                 .GetProperty("transmitStatus").GetString()!;
         Assert.Equal("Sent", status);
         Assert.Single(atk.Get<AtkStore>().Coupons);

@@ -13,21 +13,21 @@ public sealed class AuthTests
         var client = host.CreateClient();
         await SetupByHand.ReadyAsync(client);
 
-        await SetupByHand.Json(await client.PostAsJsonAsync("/api/auth/login", new { code = "01", pin = "0000" }), HttpStatusCode.Unauthorized);
+        await Flows.JsonAsync(await client.PostAsJsonAsync("/api/auth/login", new { code = "01", pin = "0000" }), HttpStatusCode.Unauthorized);
         var login = await Flows.SignInAsync(client, "01", SetupByHand.AdminPin);
         Assert.True(login.GetProperty("operator").GetProperty("mustChangePin").GetBoolean());
-        var me = await SetupByHand.Json(await client.GetAsync("/api/auth/me"), HttpStatusCode.OK);
+        var me = await Flows.JsonAsync(await client.GetAsync("/api/auth/me"), HttpStatusCode.OK);
         Assert.Equal("Admin", me.GetProperty("operator").GetProperty("role").GetString());
 
-        var wrong = await SetupByHand.Json(await client.PostAsJsonAsync("/api/auth/change-pin", new { currentPin = "0000", newPin = "5555" }), HttpStatusCode.BadRequest);
+        var wrong = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/auth/change-pin", new { currentPin = "0000", newPin = "5555" }), HttpStatusCode.BadRequest);
         Assert.Equal("Current PIN is incorrect.", wrong.GetProperty("error").GetString());
-        var changed = await SetupByHand.Json(await client.PostAsJsonAsync("/api/auth/change-pin", new { currentPin = SetupByHand.AdminPin, newPin = "5555" }), HttpStatusCode.OK);
+        var changed = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/auth/change-pin", new { currentPin = SetupByHand.AdminPin, newPin = "5555" }), HttpStatusCode.OK);
         Assert.False(changed.GetProperty("operator").GetProperty("mustChangePin").GetBoolean());
 
-        await SetupByHand.Json(await client.PostAsJsonAsync("/api/auth/change-name", new { name = " " }), HttpStatusCode.BadRequest);
-        var renamed = await SetupByHand.Json(await client.PostAsJsonAsync("/api/auth/change-name", new { name = "Arben Krasniqi", displayName = "Beni" }), HttpStatusCode.OK);
+        await Flows.JsonAsync(await client.PostAsJsonAsync("/api/auth/change-name", new { name = " " }), HttpStatusCode.BadRequest);
+        var renamed = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/auth/change-name", new { name = "Arben Krasniqi", displayName = "Beni" }), HttpStatusCode.OK);
         Assert.Equal("Beni", renamed.GetProperty("operator").GetProperty("displayName").GetString());
-        var permissions = await SetupByHand.Json(await client.GetAsync("/api/auth/permissions"), HttpStatusCode.OK);
+        var permissions = await Flows.JsonAsync(await client.GetAsync("/api/auth/permissions"), HttpStatusCode.OK);
         Assert.Equal(0, permissions.GetProperty("denied").GetArrayLength());
 
         Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsync("/api/auth/logout", null)).StatusCode);
@@ -71,7 +71,7 @@ public sealed class AuthTests
             var client = host.CreateClient();
             foreach (var pin in new[] { Flows.AdminPin, "0000" })
             {
-                var refused = await SetupByHand.Json(await client.PostAsJsonAsync("/api/auth/login", new { code = "01", pin }), HttpStatusCode.Forbidden);
+                var refused = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/auth/login", new { code = "01", pin }), HttpStatusCode.Forbidden);
                 Assert.Equal("license_blocked", refused.GetProperty("error").GetString());
                 Assert.Equal("Unverified", refused.GetProperty("state").GetString());
             }

@@ -21,37 +21,11 @@ public sealed class CloudTests
         ["Atk:BaseUrl"] = atk.BaseUrl,
     };
 
-    private static async Task<JsonElement> Json(HttpResponseMessage response, HttpStatusCode expected = HttpStatusCode.OK)
-    {
-        var body = await response.Content.ReadAsStringAsync();
-        Assert.True(response.StatusCode == expected, $"{response.RequestMessage?.RequestUri?.AbsolutePath}: {(int)response.StatusCode} {body}");
-        return body.Length == 0 ? default : JsonDocument.Parse(body).RootElement.Clone();
-    }
-
     private static async Task Until(Func<Task<bool>> done, int seconds = 20)
     {
         for (var end = DateTime.UtcNow.AddSeconds(seconds); !await done(); await Task.Delay(250))
             Assert.True(DateTime.UtcNow < end, "timed out");
     }
-
-    /// <summary>
-    /// The device link as the code stores it after a redeemed key (the licence server here never
-    /// gives one): the cloud ids, the catalog role and the device key in the PKI metadata, through
-    /// the agent's own key store. No licence, no module grant.
-    /// </summary>
-    internal static Guid Link(AgentHost host, string? catalogRole = null)
-    {
-        var keys = host.Services.GetRequiredService<IFiscalKeyStore>();
-        var device = Guid.NewGuid();
-        keys.SaveMetadata(keys.ReadMetadata() with
-        {
-            CloudDeviceId = device, CloudBusinessId = Business, CloudDeviceApiKey = "dk-" + device, CloudCatalogRole = catalogRole,
-            CloudDataConsent = false,
-        });
-        return device;
-    }
-
-    private static readonly Guid Business = Guid.NewGuid();
 
     /// <summary>Both stand-ins and a fiscal till (past the product key), signed in as admin, linked to the cloud.</summary>
     private sealed class Linked : IAsyncDisposable
@@ -69,7 +43,7 @@ public sealed class CloudTests
             var host = Flows.FiscalHost(atk, CloudOn(cloud, atk));
             var client = await Flows.AdminAsync(host, seedArticles: true);
             var linked = new Linked { Cloud = cloud, Atk = atk, Host = host, Client = client };
-            if (link) linked.Device = Link(host);
+            if (link) linked.Device = Flows.LinkDevice(host);
             return linked;
         }
 
@@ -81,12 +55,6 @@ public sealed class CloudTests
         }
     }
 
-    private static object Sale(params (string Name, long Price)[] lines) => new
-    {
-        lines = lines.Select(l => new { name = l.Name, unitPriceMinor = l.Price, quantity = 1, vatLetter = "C", unitCode = "copë" }).ToArray(),
-        payments = new[] { new { method = "Cash", amountMinor = (long?)null } },
-    };
-
     // ---- the licence server refuses ---------------------------------------------------------
 
     [Fact]
@@ -97,17 +65,17 @@ public sealed class CloudTests
         using var host = new AgentHost(CloudOn(cloud, atk));
         var client = host.CreateClient();
 
-        var refused = await Json(await client.PostAsJsonAsync("/api/setup/first-run/product-key",
+        var refused = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/setup/first-run/product-key",
             new { productKey = "ABCDE-12345-FGHIJ-67890", label = "Arka 1" }), HttpStatusCode.BadRequest);
         Assert.Equal("key_unknown", refused.GetProperty("code").GetString());
-        await Json(await client.PostAsJsonAsync("/api/setup/first-run/product-key", new { productKey = " " }), HttpStatusCode.BadRequest);
-        await Json(await client.PostAsJsonAsync("/api/onboarding/from-token", new { token = "t-1", label = "Arka 1" }), HttpStatusCode.BadRequest);
+        await Flows.JsonAsync(await client.PostAsJsonAsync("/api/setup/first-run/product-key", new { productKey = " " }), HttpStatusCode.BadRequest);
+        await Flows.JsonAsync(await client.PostAsJsonAsync("/api/onboarding/from-token", new { token = "t-1", label = "Arka 1" }), HttpStatusCode.BadRequest);
 
         // Without a redeemed key ATK onboarding stays shut.
-        var verify = await Json(await client.PostAsJsonAsync("/api/onboarding/verify",
+        var verify = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/onboarding/verify",
             new { nui = 810000001UL, fiscalizationNo = "FN-810000001", branchId = 1UL, posId = 1UL, applicationId = 7UL }), HttpStatusCode.Forbidden);
         Assert.Equal("product_key_required", verify.GetProperty("code").GetString());
-        Assert.False((await Json(await client.GetAsync("/api/onboarding/status"))).GetProperty("cloudLinked").GetBoolean());
+        Assert.False((await Flows.JsonAsync(await client.GetAsync("/api/onboarding/status"))).GetProperty("cloudLinked").GetBoolean());
     }
 
     [Fact]
@@ -124,17 +92,17 @@ public sealed class CloudTests
         var run = await Flows.FirstRunAsync(client);
 
         async Task<string> LicenceState() =>
-            (await Json(await client.GetAsync("/api/status"))).GetProperty("license").GetProperty("state").GetString()!;
+            (await Flows.JsonAsync(await client.GetAsync("/api/status"))).GetProperty("license").GetProperty("state").GetString()!;
         Assert.Equal("Unverified", await LicenceState());
         // The heartbeat asks the licence server, which answers 401 license_invalid: revoked for good.
         await Until(async () => await LicenceState() == "Revoked");
 
-        var login = await Json(await client.PostAsJsonAsync("/api/auth/login",
+        var login = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/auth/login",
             new { code = run.GetProperty("adminCode").GetString(), pin = Flows.AdminPin }), HttpStatusCode.Forbidden);
         Assert.Equal("license_blocked", login.GetProperty("error").GetString());
         Assert.Equal("Revoked", login.GetProperty("state").GetString());
         // A new key to reactivate with is refused too.
-        var again = await Json(await client.PostAsJsonAsync("/api/license/reactivate", new { productKey = "ABCDE-12345-FGHIJ-67890" }), HttpStatusCode.BadRequest);
+        var again = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/license/reactivate", new { productKey = "ABCDE-12345-FGHIJ-67890" }), HttpStatusCode.BadRequest);
         Assert.Equal("key_unknown", again.GetProperty("code").GetString());
         Assert.Equal("Revoked", await LicenceState());
     }
@@ -145,25 +113,25 @@ public sealed class CloudTests
     public async Task Coupons_and_catalog_go_up_with_consent_and_a_second_till_pulls_the_catalog()
     {
         await using var t = await Linked.StartAsync();
-        await Json(await t.Client.PostAsJsonAsync("/api/coupons/sale", Sale(("Kafe", 100), ("Ujë", 50))), HttpStatusCode.Created);
-        await Json(await t.Client.PostAsJsonAsync("/api/coupons/sale", Sale(("Çaj", 80))), HttpStatusCode.Created);
+        await Flows.JsonAsync(await t.Client.PostAsJsonAsync("/api/coupons/sale", Flows.Sale(("Kafe", 100), ("Ujë", 50))), HttpStatusCode.Created);
+        await Flows.JsonAsync(await t.Client.PostAsJsonAsync("/api/coupons/sale", Flows.Sale(("Çaj", 80))), HttpStatusCode.Created);
         Assert.Empty(t.Store.Coupons);
 
         // Consent sends what is pending at once; later sales go up with the heartbeat.
-        await Json(await t.Client.PutAsJsonAsync("/api/cloud/consent", new { granted = true }));
+        await Flows.JsonAsync(await t.Client.PutAsJsonAsync("/api/cloud/consent", new { granted = true }));
         Assert.Equal(2, t.Store.Coupons.Count);
-        var articles = (await Json(await t.Client.GetAsync("/api/catalog/articles"))).GetArrayLength();
+        var articles = (await Flows.JsonAsync(await t.Client.GetAsync("/api/catalog/articles"))).GetArrayLength();
         Assert.Equal(articles, t.Store.Articles.Count);
-        await Json(await t.Client.PostAsJsonAsync("/api/coupons/sale", Sale(("Lëng", 120))), HttpStatusCode.Created);
+        await Flows.JsonAsync(await t.Client.PostAsJsonAsync("/api/coupons/sale", Flows.Sale(("Lëng", 120))), HttpStatusCode.Created);
         await Until(() => Task.FromResult(t.Store.Coupons.Count == 3));
 
         // A second till of the business, on the pulling side, takes the catalog from the cloud.
         using var second = Flows.FiscalHost(t.Atk, CloudOn(t.Cloud, t.Atk));
         var client = await Flows.AdminAsync(second);
-        Link(second, catalogRole: "Pull");
-        Assert.Equal(0, (await Json(await client.PutAsJsonAsync("/api/cloud/consent", new { granted = true }))).GetProperty("deletedFromCloudCoupons").GetInt32());
-        Assert.Equal(articles, (await Json(await client.GetAsync("/api/catalog/articles"))).GetArrayLength());
-        var again = await Json(await client.PostAsync("/api/catalog/sync", null));
+        Flows.LinkDevice(second, catalogRole: "Pull");
+        Assert.Equal(0, (await Flows.JsonAsync(await client.PutAsJsonAsync("/api/cloud/consent", new { granted = true }))).GetProperty("deletedFromCloudCoupons").GetInt32());
+        Assert.Equal(articles, (await Flows.JsonAsync(await client.GetAsync("/api/catalog/articles"))).GetArrayLength());
+        var again = await Flows.JsonAsync(await client.PostAsync("/api/catalog/sync", null));
         Assert.Equal("Pull", again.GetProperty("role").GetString());
         Assert.Equal(0, again.GetProperty("pulled").GetInt32());
     }
@@ -173,30 +141,30 @@ public sealed class CloudTests
     {
         await using var t = await Linked.StartAsync(link: false);
         // Not linked yet: the agent refuses before asking the cloud.
-        await Json(await t.Client.PutAsJsonAsync("/api/cloud/consent", new { granted = true }), HttpStatusCode.Conflict);
+        await Flows.JsonAsync(await t.Client.PutAsJsonAsync("/api/cloud/consent", new { granted = true }), HttpStatusCode.Conflict);
         Assert.Empty(t.Store.Consent);
-        t.Device = Link(t.Host);
+        t.Device = Flows.LinkDevice(t.Host);
 
-        await Json(await t.Client.PostAsJsonAsync("/api/coupons/sale", Sale(("Kafe", 100))), HttpStatusCode.Created);
-        var given = await Json(await t.Client.PutAsJsonAsync("/api/cloud/consent", new { granted = true }));
+        await Flows.JsonAsync(await t.Client.PostAsJsonAsync("/api/coupons/sale", Flows.Sale(("Kafe", 100))), HttpStatusCode.Created);
+        var given = await Flows.JsonAsync(await t.Client.PutAsJsonAsync("/api/cloud/consent", new { granted = true }));
         Assert.True(given.GetProperty("status").GetProperty("granted").GetBoolean());
         Assert.True(t.Store.Consent[t.Device]);
 
-        var withdrawn = await Json(await t.Client.PutAsJsonAsync("/api/cloud/consent", new { granted = false }));
+        var withdrawn = await Flows.JsonAsync(await t.Client.PutAsJsonAsync("/api/cloud/consent", new { granted = false }));
         Assert.False(t.Store.Consent[t.Device]);
         Assert.Equal(1, withdrawn.GetProperty("deletedFromCloudCoupons").GetInt32());
         Assert.Empty(t.Store.Coupons);
-        Assert.False((await Json(await t.Client.GetAsync("/api/cloud/consent"))).GetProperty("granted").GetBoolean());
+        Assert.False((await Flows.JsonAsync(await t.Client.GetAsync("/api/cloud/consent"))).GetProperty("granted").GetBoolean());
     }
 
     [Fact]
     public async Task Heartbeat_reports_the_till_to_the_cloud()
     {
         await using var t = await Linked.StartAsync();
-        var sale = await Json(await t.Client.PostAsJsonAsync("/api/coupons/sale", Sale(("Kafe", 100))), HttpStatusCode.Created);
+        var sale = await Flows.JsonAsync(await t.Client.PostAsJsonAsync("/api/coupons/sale", Flows.Sale(("Kafe", 100))), HttpStatusCode.Created);
         await Until(() => Task.FromResult(t.Store.Devices.ContainsKey(t.Device)));
         Assert.Equal(sale.GetProperty("couponNumber").GetString(), t.Store.Devices[t.Device]["lastCouponNumber"]!.ToJsonString());
-        var cloud = (await Json(await t.Client.GetAsync("/api/status"))).GetProperty("cloud");
+        var cloud = (await Flows.JsonAsync(await t.Client.GetAsync("/api/status"))).GetProperty("cloud");
         Assert.True(cloud.GetProperty("reachable").GetBoolean());
         Assert.Equal(t.Device, cloud.GetProperty("deviceId").GetGuid());
     }
@@ -208,38 +176,38 @@ public sealed class CloudTests
         JsonElement inbox = default;
         await Until(async () =>
         {
-            inbox = await Json(await t.Client.GetAsync("/api/cloud/notifications"));
+            inbox = await Flows.JsonAsync(await t.Client.GetAsync("/api/cloud/notifications"));
             return inbox.GetProperty("notifications").GetArrayLength() > 0;
         });
         var id = inbox.GetProperty("notifications")[0].GetProperty("id").GetGuid();
-        await Json(await t.Client.PostAsync($"/api/cloud/notifications/{id}/read", null));
+        await Flows.JsonAsync(await t.Client.PostAsync($"/api/cloud/notifications/{id}/read", null));
         Assert.NotNull(t.Store.Notifications[t.Device].Single(n => n.Id == id).ReadAt);
-        Assert.Equal(0, (await Json(await t.Client.GetAsync("/api/cloud/notifications"))).GetProperty("notifications").GetArrayLength());
+        Assert.Equal(0, (await Flows.JsonAsync(await t.Client.GetAsync("/api/cloud/notifications"))).GetProperty("notifications").GetArrayLength());
         // No update is published: the limited manifest is "nothing to install".
-        await Json(await t.Client.GetAsync("/api/cloud/update-manifest"), HttpStatusCode.NotFound);
+        await Flows.JsonAsync(await t.Client.GetAsync("/api/cloud/update-manifest"), HttpStatusCode.NotFound);
     }
 
     [Fact]
     public async Task Support_tickets_are_created_listed_read_and_answered_in_the_cloud()
     {
         await using var t = await Linked.StartAsync();
-        await Json(await t.Client.PostAsJsonAsync("/api/support/tickets",
+        await Flows.JsonAsync(await t.Client.PostAsJsonAsync("/api/support/tickets",
             new { clientId = Guid.NewGuid(), subject = "", message = "Printeri nuk punon." }), HttpStatusCode.BadRequest);
-        var created = await Json(await t.Client.PostAsJsonAsync("/api/support/tickets",
+        var created = await Flows.JsonAsync(await t.Client.PostAsJsonAsync("/api/support/tickets",
             new { clientId = Guid.NewGuid(), subject = "Printeri", message = "Printeri nuk shtyp kuponin.", urgent = true, page = "till" }),
             HttpStatusCode.Created);
         var id = created.GetProperty("ticket").GetProperty("id").GetGuid();
-        await Json(await t.Client.PostAsJsonAsync("/api/support/tickets",
+        await Flows.JsonAsync(await t.Client.PostAsJsonAsync("/api/support/tickets",
             new { clientId = Guid.NewGuid(), subject = "Raporti Z", message = "Si e nxjerr raportin?" }), HttpStatusCode.Created);
 
-        var list = await Json(await t.Client.GetAsync("/api/support/tickets"));
+        var list = await Flows.JsonAsync(await t.Client.GetAsync("/api/support/tickets"));
         Assert.False(list.GetProperty("offline").GetBoolean());
         Assert.Equal(2, list.GetProperty("items").GetArrayLength());
         // A reply sent twice with its client id is kept once.
         var reply = new { message = "U rregullua, faleminderit.", clientId = Guid.NewGuid() };
-        await Json(await t.Client.PostAsJsonAsync($"/api/support/tickets/{id}/messages", reply));
-        Assert.Equal(2, (await Json(await t.Client.PostAsJsonAsync($"/api/support/tickets/{id}/messages", reply))).GetProperty("messages").GetArrayLength());
-        var read = await Json(await t.Client.GetAsync($"/api/support/tickets/{id}"));
+        await Flows.JsonAsync(await t.Client.PostAsJsonAsync($"/api/support/tickets/{id}/messages", reply));
+        Assert.Equal(2, (await Flows.JsonAsync(await t.Client.PostAsJsonAsync($"/api/support/tickets/{id}/messages", reply))).GetProperty("messages").GetArrayLength());
+        var read = await Flows.JsonAsync(await t.Client.GetAsync($"/api/support/tickets/{id}"));
         Assert.Equal("Printeri", read.GetProperty("subject").GetString());
         Assert.Equal(2, t.Store.Tickets[t.Device].Count);
     }
@@ -248,12 +216,12 @@ public sealed class CloudTests
     public async Task Business_change_requests_go_to_the_cloud()
     {
         await using var t = await Linked.StartAsync();
-        await Json(await t.Client.PostAsJsonAsync("/api/setup/business/change-requests", new { changes = new { }, note = " " }), HttpStatusCode.BadRequest);
-        var sent = await Json(await t.Client.PostAsJsonAsync("/api/setup/business/change-requests",
+        await Flows.JsonAsync(await t.Client.PostAsJsonAsync("/api/setup/business/change-requests", new { changes = new { }, note = " " }), HttpStatusCode.BadRequest);
+        var sent = await Flows.JsonAsync(await t.Client.PostAsJsonAsync("/api/setup/business/change-requests",
             new { changes = new { address = "Rr. Nëna Terezë 5", phone = "044123456" }, note = "Adresa e re" }));
         Assert.Equal("pending", sent.GetProperty("status").GetString());
-        await Json(await t.Client.PostAsJsonAsync("/api/setup/business/change-requests", new { changes = new { city = "Prizren" }, note = (string?)null }));
-        var list = await Json(await t.Client.GetAsync("/api/setup/business/change-requests"));
+        await Flows.JsonAsync(await t.Client.PostAsJsonAsync("/api/setup/business/change-requests", new { changes = new { city = "Prizren" }, note = (string?)null }));
+        var list = await Flows.JsonAsync(await t.Client.GetAsync("/api/setup/business/change-requests"));
         Assert.Equal(2, list.GetArrayLength());
         Assert.Equal("Rr. Nëna Terezë 5", list[0].GetProperty("changes").GetProperty("address").GetString());
     }
@@ -263,7 +231,7 @@ public sealed class CloudTests
     {
         await using var t = await Linked.StartAsync();
         // The registry routes sit behind the partners module, which the licence server never grants.
-        var off = await Json(await t.Client.GetAsync("/api/partners/registry/810000002"), HttpStatusCode.NotFound);
+        var off = await Flows.JsonAsync(await t.Client.GetAsync("/api/partners/registry/810000002"), HttpStatusCode.NotFound);
         Assert.Equal("module_off", off.GetProperty("code").GetString());
 
         using var scope = t.Host.Services.CreateScope();
@@ -282,10 +250,10 @@ public sealed class CloudTests
     public async Task Article_fields_are_pulled_from_the_cloud()
     {
         await using var t = await Linked.StartAsync();
-        Assert.True((await Json(await t.Client.PostAsync("/api/catalog/fields/sync", null))).GetProperty("updated").GetBoolean());
+        Assert.True((await Flows.JsonAsync(await t.Client.PostAsync("/api/catalog/fields/sync", null))).GetProperty("updated").GetBoolean());
         // The same version again changes nothing.
-        Assert.False((await Json(await t.Client.PostAsync("/api/catalog/fields/sync", null))).GetProperty("updated").GetBoolean());
-        var fields = (await Json(await t.Client.GetAsync("/api/catalog/fields"))).GetProperty("fields");
+        Assert.False((await Flows.JsonAsync(await t.Client.PostAsync("/api/catalog/fields/sync", null))).GetProperty("updated").GetBoolean());
+        var fields = (await Flows.JsonAsync(await t.Client.GetAsync("/api/catalog/fields"))).GetProperty("fields");
         Assert.Equal(["brand", "volume"], fields.EnumerateArray().Select(f => f.GetProperty("key").GetString()));
     }
 }
@@ -300,7 +268,7 @@ public sealed class CloudDiagnosticsTests
         await using var atk = await StandIn.AtkAsync();
         using var host = Flows.FiscalHost(atk, CloudTests.CloudOn(cloud, atk));
         var client = await Flows.AdminAsync(host);
-        var device = CloudTests.Link(host);
+        var device = Flows.LinkDevice(host);
 
         // A wrong PIN on the vendor's system account is a security event.
         var wrong = await client.PostAsJsonAsync("/api/auth/login", new { code = "00", pin = "0000" });

@@ -1,29 +1,15 @@
-using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
 using AtkStub;
-using static TelvoBex.Tests.AtkTests;
+using static TelvoBex.Tests.Flows;
 
 namespace TelvoBex.Tests;
 
 /// <summary>The jobs of issue 10: ATK onboarding and fiscal coupons, through the real program and the ATK stand-in.</summary>
 public sealed class CouponTests
 {
-    /// <summary>A fiscal first run for a VAT payer (so letters D 8% and E 18% are allowed), then the admin signs in.</summary>
-    private static async Task<HttpClient> VatPayerAdminAsync(AgentHost host)
-    {
-        var client = host.CreateClient();
-        var run = await JsonAsync(await client.PostAsJsonAsync("/api/setup/first-run", new
-        {
-            nui = 810000001UL, fiscalizationNo = "FN-810000001", branchId = 1UL, posId = 1UL, applicationId = 7UL,
-            adminPin = Flows.AdminPin, operatorPin = Flows.CashierPin, isVatPayer = true, vatNumber = "330000001",
-        }), HttpStatusCode.OK);
-        await Flows.SignInAsync(client, run.GetProperty("adminCode").GetString()!, Flows.AdminPin);
-        return client;
-    }
-
     /// <summary>Coffee at 8% with a 10% line discount, water at 18%, and 0.16 € off the total.</summary>
     private static object Basket(params object[] payments) => new
     {
@@ -69,7 +55,7 @@ public sealed class CouponTests
     {
         await using var atk = await StandIn.AtkAsync();
         using var host = Flows.FiscalHost(atk);
-        var client = await VatPayerAdminAsync(host);
+        var client = await Flows.AdminAsync(host, extra: Flows.VatPayer);
 
         var quote = await JsonAsync(await client.PostAsJsonAsync("/api/coupons/quote", Basket()), HttpStatusCode.OK);
         var total = quote.GetProperty("totalMinor").GetInt64();
@@ -204,57 +190,25 @@ public sealed class CouponTests
     [Fact]
     public async Task Email_a_coupon_as_pdf_through_local_smtp()
     {
-        var root = Directory.CreateTempSubdirectory("telvobex-mail-").FullName;
-        var maildir = Path.Combine(root, "Maildir"); // aiosmtpd makes the Maildir itself
-        var port = FreePort();
-        using var smtp = Process.Start(new ProcessStartInfo("/usr/bin/python3",
-            ["-m", "aiosmtpd", "-n", "-l", $"127.0.0.1:{port}", "-c", "aiosmtpd.handlers.Mailbox", maildir])
-            { RedirectStandardError = true })!;
-        try
-        {
-            await using var atk = await StandIn.AtkAsync();
-            using var host = Flows.FiscalHost(atk);
-            var client = await Flows.AdminAsync(host);
-            var sold = await SellAsync(client);
-            var id = sold.GetProperty("id").GetString();
-            await JsonAsync(await client.PutAsJsonAsync("/api/email/settings", new
-            {
-                enabled = true, smtpHost = "127.0.0.1", smtpPort = port, smtpUseStartTls = false, smtpUsername = "",
-                smtpFromAddress = "arka@dyqani.test", smtpFromName = "Dyqani Test",
-            }), HttpStatusCode.OK);
+        using var smtp = await LocalSmtp.StartAsync();
+        await using var atk = await StandIn.AtkAsync();
+        using var host = Flows.FiscalHost(atk);
+        var client = await Flows.AdminAsync(host);
+        var sold = await SellAsync(client);
+        var id = sold.GetProperty("id").GetString();
+        await JsonAsync(await client.PutAsJsonAsync("/api/email/settings", smtp.EmailSettings()), HttpStatusCode.OK);
 
-            await JsonAsync(await client.PostAsJsonAsync($"/api/coupons/{id}/email", new { to = "jo-adrese" }), HttpStatusCode.BadRequest);
-            for (var i = 0; i < 50 && !await PortOpenAsync(port); i++) await Task.Delay(100);
-            var sent = await JsonAsync(await client.PostAsJsonAsync($"/api/coupons/{id}/email", new { to = "bleresi@shembull.test" }), HttpStatusCode.OK);
-            Assert.False(sent.GetProperty("queued").GetBoolean(), sent.ToString());
+        await JsonAsync(await client.PostAsJsonAsync($"/api/coupons/{id}/email", new { to = "jo-adrese" }), HttpStatusCode.BadRequest);
+        var sent = await JsonAsync(await client.PostAsJsonAsync($"/api/coupons/{id}/email", new { to = "bleresi@shembull.test" }), HttpStatusCode.OK);
+        Assert.False(sent.GetProperty("queued").GetBoolean(), sent.ToString());
 
-            var mail = Directory.EnumerateFiles(Path.Combine(maildir, "new")).Single();
-            var message = await MimeKit.MimeMessage.LoadAsync(mail);
-            var attachment = Assert.Single(message.Attachments.OfType<MimeKit.MimePart>());
-            using var pdf = new MemoryStream();
-            await attachment.Content.DecodeToAsync(pdf);
-            using var document = UglyToad.PdfPig.PdfDocument.Open(pdf.ToArray());
-            Assert.Contains(sold.GetProperty("nuikf").GetString()!, document.GetPage(1).Text);
-            Assert.Equal("bleresi@shembull.test", message.To.Mailboxes.Single().Address);
-        }
-        finally
-        {
-            smtp.Kill();
-            Directory.Delete(root, recursive: true);
-        }
-    }
-
-    private static int FreePort()
-    {
-        using var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
-    }
-
-    private static async Task<bool> PortOpenAsync(int port)
-    {
-        using var tcp = new System.Net.Sockets.TcpClient();
-        try { await tcp.ConnectAsync(IPAddress.Loopback, port); return true; }
-        catch (System.Net.Sockets.SocketException) { return false; }
+        var mail = smtp.MessageFiles().Single();
+        var message = await MimeKit.MimeMessage.LoadAsync(mail);
+        var attachment = Assert.Single(message.Attachments.OfType<MimeKit.MimePart>());
+        using var pdf = new MemoryStream();
+        await attachment.Content.DecodeToAsync(pdf);
+        using var document = UglyToad.PdfPig.PdfDocument.Open(pdf.ToArray());
+        Assert.Contains(sold.GetProperty("nuikf").GetString()!, document.GetPage(1).Text);
+        Assert.Equal("bleresi@shembull.test", message.To.Mailboxes.Single().Address);
     }
 }

@@ -9,15 +9,8 @@ namespace TelvoBex.Tests;
 /// <summary>Sales invoices and bank accounts, invoice templates, and the VAT books (issue 15).</summary>
 public class InvoiceTests
 {
-    static async Task<JsonElement> Json(HttpResponseMessage r, HttpStatusCode expected)
-    {
-        var body = await r.Content.ReadAsStringAsync();
-        Assert.True(r.StatusCode == expected, $"{r.RequestMessage?.RequestUri}: {(int)r.StatusCode} {body}");
-        return body.Length == 0 ? default : JsonDocument.Parse(body).RootElement.Clone();
-    }
-
     static async Task<Guid> CustomerAsync(HttpClient client) =>
-        (await Json(await client.PostAsJsonAsync("/api/partners", new
+        (await Flows.JsonAsync(await client.PostAsJsonAsync("/api/partners", new
         {
             name = "Blerësi SH.P.K.", isCustomer = true, isSupplier = false, kind = "Arbk", nui = "810000002",
             city = "Prishtinë", address = "Rr. Nëna Terezë 1",
@@ -27,7 +20,7 @@ public class InvoiceTests
     static async Task<JsonElement> SaleAsync(HttpClient client)
     {
         var articles = (await client.GetFromJsonAsync<JsonElement>("/api/catalog/articles")).EnumerateArray().Take(2).ToList();
-        return await Json(await client.PostAsJsonAsync("/api/coupons/sale", new
+        return await Flows.JsonAsync(await client.PostAsJsonAsync("/api/coupons/sale", new
         {
             lines = articles.Select((a, i) => new { articleId = a.GetProperty("id").GetGuid(), quantity = i + 1, vatLetter = a.GetProperty("vatLetter").GetString() }).ToArray(),
         }), HttpStatusCode.Created);
@@ -54,7 +47,7 @@ public class InvoiceTests
         await using var atk = await StandIn.AtkAsync();
         await using var host = Flows.FiscalHost(atk);
         var client = await Flows.AdminAsync(host);
-        var body = await Json(await client.GetAsync(route), HttpStatusCode.NotFound);
+        var body = await Flows.JsonAsync(await client.GetAsync(route), HttpStatusCode.NotFound);
         Assert.Equal("module_off", body.GetProperty("code").GetString());
     }
 
@@ -66,15 +59,15 @@ public class InvoiceTests
         var client = await Flows.AdminAsync(host, seedArticles: true);
         var buyer = await CustomerAsync(client);
 
-        var bank = await Json(await client.PostAsJsonAsync("/api/bank-accounts", new
+        var bank = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/bank-accounts", new
         { bankName = "Banka Ekonomike", iban = "XK05 1212 0123 4567 8906", swift = "BAKKXKPR", accountHolder = "Dyqani", currency = "EUR", isDefault = true }), HttpStatusCode.Created);
-        await Json(await client.PostAsJsonAsync("/api/bank-accounts", new { bankName = "B", iban = "jo", currency = "EUR", isDefault = false }), HttpStatusCode.BadRequest);
-        await Json(await client.PutAsJsonAsync($"/api/bank-accounts/{bank.GetProperty("id").GetGuid()}", new
+        await Flows.JsonAsync(await client.PostAsJsonAsync("/api/bank-accounts", new { bankName = "B", iban = "jo", currency = "EUR", isDefault = false }), HttpStatusCode.BadRequest);
+        await Flows.JsonAsync(await client.PutAsJsonAsync($"/api/bank-accounts/{bank.GetProperty("id").GetGuid()}", new
         { bankName = "Banka Ekonomike SH.A.", iban = "XK051212012345678906", swift = "BAKKXKPR", accountHolder = "Dyqani", currency = "EUR", isDefault = true }), HttpStatusCode.OK);
         Assert.Equal("Banka Ekonomike SH.A.", (await client.GetFromJsonAsync<JsonElement>("/api/bank-accounts")).EnumerateArray().Single().GetProperty("bankName").GetString());
 
         // 2.5 × 12.34 € + 1 × 5.00 € (prices in 1/10000 €, totals in cents).
-        var invoice = await Json(await client.PostAsJsonAsync("/api/sales-invoices", new
+        var invoice = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/sales-invoices", new
         { partnerId = buyer, lines = Lines(("Shërbim mirëmbajtjeje", 2.5m, 123400), ("Material", 1m, 50000)), notes = "Faleminderit" }), HttpStatusCode.Created);
         var id = invoice.GetProperty("id").GetGuid();
         var number = invoice.GetProperty("number").GetString()!;
@@ -92,25 +85,25 @@ public class InvoiceTests
             Assert.Contains("35,85", text);
         }
 
-        var paid = await Json(await client.PutAsJsonAsync($"/api/sales-invoices/{id}/payment", new { paid = true, method = "Bank" }), HttpStatusCode.OK);
+        var paid = await Flows.JsonAsync(await client.PutAsJsonAsync($"/api/sales-invoices/{id}/payment", new { paid = true, method = "Bank" }), HttpStatusCode.OK);
         Assert.Equal("Paid", paid.GetProperty("paymentStatus").GetString());
-        var cancelled = await Json(await client.PostAsJsonAsync($"/api/sales-invoices/{id}/cancel", new { reason = "Blerësi i gabuar" }), HttpStatusCode.OK);
+        var cancelled = await Flows.JsonAsync(await client.PostAsJsonAsync($"/api/sales-invoices/{id}/cancel", new { reason = "Blerësi i gabuar" }), HttpStatusCode.OK);
         Assert.Equal("Cancelled", cancelled.GetProperty("status").GetString());
-        await Json(await client.PostAsJsonAsync($"/api/sales-invoices/{id}/cancel", new { reason = "sërish" }), HttpStatusCode.Conflict);
+        await Flows.JsonAsync(await client.PostAsJsonAsync($"/api/sales-invoices/{id}/cancel", new { reason = "sërish" }), HttpStatusCode.Conflict);
 
         // From a coupon: the coupon's lines, born paid; a second invoice for it is refused with the first one's id.
         var coupon = await SaleAsync(client);
-        var fromCoupon = await Json(await client.PostAsJsonAsync("/api/sales-invoices/from-coupon", new { couponNumber = ulong.Parse(coupon.GetProperty("couponNumber").GetString()!), partnerId = buyer }), HttpStatusCode.Created);
+        var fromCoupon = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/sales-invoices/from-coupon", new { couponNumber = ulong.Parse(coupon.GetProperty("couponNumber").GetString()!), partnerId = buyer }), HttpStatusCode.Created);
         Assert.Equal(coupon.GetProperty("totalMinor").GetInt64(), fromCoupon.GetProperty("grossMinor").GetInt64());
         Assert.Equal(2, fromCoupon.GetProperty("lines").GetArrayLength());
         Assert.Equal("Coupon", fromCoupon.GetProperty("paymentMethod").GetString());
-        var again = await Json(await client.PostAsJsonAsync("/api/sales-invoices/from-coupon", new { couponId = coupon.GetProperty("id").GetGuid(), partnerId = buyer }), HttpStatusCode.Conflict);
+        var again = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/sales-invoices/from-coupon", new { couponId = coupon.GetProperty("id").GetGuid(), partnerId = buyer }), HttpStatusCode.Conflict);
         Assert.Equal(fromCoupon.GetProperty("id").GetGuid(), again.GetProperty("existingId").GetGuid());
-        await Json(await client.PutAsJsonAsync($"/api/sales-invoices/{fromCoupon.GetProperty("id").GetGuid()}/payment", new { paid = false }), HttpStatusCode.Conflict);
+        await Flows.JsonAsync(await client.PutAsJsonAsync($"/api/sales-invoices/{fromCoupon.GetProperty("id").GetGuid()}/payment", new { paid = false }), HttpStatusCode.Conflict);
 
         // At the till, right after the sale.
         var tillCoupon = await SaleAsync(client);
-        var tillInvoice = await Json(await client.PostAsJsonAsync("/api/sales-invoices/for-till-sale", new { couponId = tillCoupon.GetProperty("id").GetGuid(), partnerId = buyer }), HttpStatusCode.Created);
+        var tillInvoice = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/sales-invoices/for-till-sale", new { couponId = tillCoupon.GetProperty("id").GetGuid(), partnerId = buyer }), HttpStatusCode.Created);
         Assert.Equal(tillCoupon.GetProperty("id").GetGuid(), tillInvoice.GetProperty("coveredByCouponId").GetGuid());
 
         var list = await client.GetFromJsonAsync<JsonElement>("/api/sales-invoices");
@@ -137,7 +130,7 @@ public class InvoiceTests
             "due" => new { partnerId = buyer, dueDate = "2000-01-01", lines = Lines(("Mall", 1m, 100)) },
             _ => new { partnerId = Guid.NewGuid(), lines = Lines(("Mall", 1m, 100)) },
         };
-        var error = await Json(await client.PostAsJsonAsync("/api/sales-invoices", body), HttpStatusCode.BadRequest);
+        var error = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/sales-invoices", body), HttpStatusCode.BadRequest);
         Assert.Equal(message, error.GetProperty("error").GetString());
     }
 
@@ -151,7 +144,7 @@ public class InvoiceTests
         var coupon = await SaleAsync(admin);
         var cashier = host.CreateClient();
         await Flows.SignInAsync(cashier, "02", Flows.CashierPin);
-        var error = await Json(await cashier.PostAsJsonAsync("/api/sales-invoices/for-till-sale", new { couponId = coupon.GetProperty("id").GetGuid(), partnerId = buyer }), HttpStatusCode.BadRequest);
+        var error = await Flows.JsonAsync(await cashier.PostAsJsonAsync("/api/sales-invoices/for-till-sale", new { couponId = coupon.GetProperty("id").GetGuid(), partnerId = buyer }), HttpStatusCode.BadRequest);
         Assert.Equal("Fatura për blerësin e këtij kuponi bëhet te Kuponët.", error.GetProperty("error").GetString());
     }
 
@@ -169,23 +162,23 @@ public class InvoiceTests
             columns = new object[] { new { key = "description", width = 40 }, new { key = "qty" }, new { key = "amount" } },
             accent = "#1F4E79", paper = "A5",
         };
-        var first = await Json(await client.PostAsJsonAsync("/api/document-templates", new { name = "Klasik", kind = "sales-invoice", layout }), HttpStatusCode.OK);
+        var first = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/document-templates", new { name = "Klasik", kind = "sales-invoice", layout }), HttpStatusCode.OK);
         Assert.True(first.GetProperty("isDefault").GetBoolean());
         Assert.True(first.GetProperty("layout").GetProperty("usesDesigner").GetBoolean());
-        var second = await Json(await client.PostAsJsonAsync("/api/document-templates", new { name = "Modern", kind = "sales-invoice", layout = (object?)null, isDefault = true }), HttpStatusCode.OK);
-        await Json(await client.PostAsJsonAsync("/api/document-templates", new { name = "Modern", kind = "sales-invoice", layout = (object?)null }), HttpStatusCode.BadRequest);
+        var second = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/document-templates", new { name = "Modern", kind = "sales-invoice", layout = (object?)null, isDefault = true }), HttpStatusCode.OK);
+        await Flows.JsonAsync(await client.PostAsJsonAsync("/api/document-templates", new { name = "Modern", kind = "sales-invoice", layout = (object?)null }), HttpStatusCode.BadRequest);
 
-        var edited = await Json(await client.PutAsJsonAsync($"/api/document-templates/{first.GetProperty("id").GetGuid()}", new { name = "Klasik A5", kind = "sales-invoice", layout = (object?)null }), HttpStatusCode.OK);
+        var edited = await Flows.JsonAsync(await client.PutAsJsonAsync($"/api/document-templates/{first.GetProperty("id").GetGuid()}", new { name = "Klasik A5", kind = "sales-invoice", layout = (object?)null }), HttpStatusCode.OK);
         Assert.Equal("Klasik A5", edited.GetProperty("name").GetString());
         var all = (await client.GetFromJsonAsync<JsonElement>("/api/document-templates?kind=sales-invoice")).EnumerateArray().ToList();
         Assert.Equal(second.GetProperty("id").GetGuid(), all.Single(t => t.GetProperty("isDefault").GetBoolean()).GetProperty("id").GetGuid());
-        var refused = await Json(await client.DeleteAsync($"/api/document-templates/{second.GetProperty("id").GetGuid()}"), HttpStatusCode.BadRequest);
+        var refused = await Flows.JsonAsync(await client.DeleteAsync($"/api/document-templates/{second.GetProperty("id").GetGuid()}"), HttpStatusCode.BadRequest);
         Assert.Contains("kryesor", refused.GetProperty("error").GetString());
 
         // A buyer's own template is the one its invoices carry.
         var buyer = await CustomerAsync(client);
         Assert.Equal(HttpStatusCode.NoContent, (await client.PutAsJsonAsync($"/api/document-templates/partners/{buyer}", new { templateId = first.GetProperty("id").GetGuid() })).StatusCode);
-        var invoice = await Json(await client.PostAsJsonAsync("/api/sales-invoices", new { partnerId = buyer, lines = Lines(("Mall", 1m, 10000)) }), HttpStatusCode.Created);
+        var invoice = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/sales-invoices", new { partnerId = buyer, lines = Lines(("Mall", 1m, 10000)) }), HttpStatusCode.Created);
         Assert.Equal(first.GetProperty("id").GetGuid(), invoice.GetProperty("templateId").GetGuid());
 
         var png = await client.PostAsJsonAsync("/api/document-templates/preview", new { layout, language = "sq", format = "png" });
@@ -205,7 +198,7 @@ public class InvoiceTests
         await using var host = Flows.FiscalHost(atk, services: Flows.WithModules(modules));
         var client = await Flows.AdminAsync(host);
         var layout = new { sections = new object[] { new { key = "totals", half = true }, new { key = "bank", half = true } }, columns = new object[] { new { key = "description", width = 50 } } };
-        var saved = await Json(await client.PostAsJsonAsync("/api/document-templates", new { name = "Imja", kind = "sales-invoice", layout }), HttpStatusCode.OK);
+        var saved = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/document-templates", new { name = "Imja", kind = "sales-invoice", layout }), HttpStatusCode.OK);
         Assert.Equal(designer, saved.GetProperty("layout").GetProperty("usesDesigner").GetBoolean());
     }
 
@@ -225,38 +218,32 @@ public class InvoiceTests
     {
         await using var atk = await StandIn.AtkAsync();
         await using var host = Flows.FiscalHost(atk, services: Flows.WithModules("books"));
-        var client = host.CreateClient();
-        await Json(await client.PostAsJsonAsync("/api/setup/first-run", new
-        {
-            nui = 810000001UL, fiscalizationNo = "FN-810000001", branchId = 1UL, posId = 1UL, applicationId = 7UL,
-            adminPin = Flows.AdminPin, operatorPin = Flows.CashierPin, seedArticles = true, isVatPayer = true, vatNumber = "330000001",
-        }), HttpStatusCode.OK);
-        await Flows.SignInAsync(client, "01", Flows.AdminPin);
+        var client = await Flows.AdminAsync(host, seedArticles: true, extra: Flows.VatPayer);
         var coupon = await SaleAsync(client);
         var local = await BusinessTodayAsync(client);
         var (period, today) = (local.ToString("yyyy-MM"), local.ToString("yyyy-MM-dd"));
 
-        var book = await Json(await client.GetAsync($"/api/sales-book?period={period}"), HttpStatusCode.OK);
+        var book = await Flows.JsonAsync(await client.GetAsync($"/api/sales-book?period={period}"), HttpStatusCode.OK);
         Assert.Equal("vat", book.GetProperty("kind").GetString());
         var daily = book.GetProperty("rows").EnumerateArray().Single();
         Assert.Equal("daily", daily.GetProperty("source").GetString());
         Assert.Contains(coupon.GetProperty("couponNumber").GetString()!, daily.GetProperty("detail").GetString());
-        await Json(await client.PostAsJsonAsync("/api/sales-book/entries", new
+        await Flows.JsonAsync(await client.PostAsJsonAsync("/api/sales-book/entries", new
         { date = today, number = "F-17", buyerName = "Klienti", buyerCode = "810000002", buyerVatNumber = "330000002", amounts = new Dictionary<string, long> { ["12"] = 10000 } }), HttpStatusCode.OK);
         // A box the book does not have, and a month that does not exist, are refused.
-        await Json(await client.PostAsJsonAsync("/api/sales-book/entries", new
+        await Flows.JsonAsync(await client.PostAsJsonAsync("/api/sales-book/entries", new
         { date = today, number = "F-18", buyerName = "Klienti", buyerCode = "810000002", amounts = new Dictionary<string, long> { ["a"] = 100 } }), HttpStatusCode.BadRequest);
-        await Json(await client.GetAsync("/api/sales-book?period=2026-13"), HttpStatusCode.BadRequest);
+        await Flows.JsonAsync(await client.GetAsync("/api/sales-book?period=2026-13"), HttpStatusCode.BadRequest);
 
-        var typo = await Json(await client.PostAsJsonAsync("/api/sales-book/entries", new
+        var typo = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/sales-book/entries", new
         { date = today, number = "F-19", buyerName = "Gabim", buyerCode = "810000002", amounts = new Dictionary<string, long> { ["12"] = 1 } }), HttpStatusCode.OK);
-        await Json(await client.PutAsJsonAsync($"/api/sales-book/entries/{typo.GetProperty("id").GetGuid()}", new
+        await Flows.JsonAsync(await client.PutAsJsonAsync($"/api/sales-book/entries/{typo.GetProperty("id").GetGuid()}", new
         { date = today, number = "F-19", buyerName = "Gabim", buyerCode = "810000002", amounts = new Dictionary<string, long> { ["12"] = 2 } }), HttpStatusCode.OK);
         Assert.Equal(HttpStatusCode.NoContent, (await client.DeleteAsync($"/api/sales-book/entries/{typo.GetProperty("id").GetGuid()}")).StatusCode);
-        Assert.Single((await Json(await client.GetAsync($"/api/sales-book/entries?period={period}"), HttpStatusCode.OK)).EnumerateArray());
+        Assert.Single((await Flows.JsonAsync(await client.GetAsync($"/api/sales-book/entries?period={period}"), HttpStatusCode.OK)).EnumerateArray());
 
-        var run = await Json(await client.PostAsJsonAsync("/api/sales-book/runs", new { period }), HttpStatusCode.OK);
-        Assert.Equal(run.GetProperty("id").GetGuid(), (await Json(await client.GetAsync("/api/sales-book/runs"), HttpStatusCode.OK))[0].GetProperty("id").GetGuid());
+        var run = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/sales-book/runs", new { period }), HttpStatusCode.OK);
+        Assert.Equal(run.GetProperty("id").GetGuid(), (await Flows.JsonAsync(await client.GetAsync("/api/sales-book/runs"), HttpStatusCode.OK))[0].GetProperty("id").GetGuid());
         Assert.Equal(2, run.GetProperty("rowCount").GetInt32());
         var xlsx = await client.GetAsync($"/api/sales-book/runs/{run.GetProperty("id").GetGuid()}/xlsx");
         var cells = Cells(await xlsx.Content.ReadAsByteArrayAsync());
@@ -264,9 +251,9 @@ public class InvoiceTests
         Assert.Equal(daily.GetProperty("number").GetString(), cells["C4"]);
         Assert.Equal(("F-17", "330000002", "100", "18"), (cells["C5"], cells["F5"], cells["M5"], cells["R5"]));
 
-        await Json(await client.PostAsJsonAsync("/api/purchase-book/entries", new
+        await Flows.JsonAsync(await client.PostAsJsonAsync("/api/purchase-book/entries", new
         { date = today, number = "B-5", buyerName = "Furnitori", buyerCode = "810000003", buyerVatNumber = "330000003", amounts = new Dictionary<string, long> { ["43"] = 20000 } }), HttpStatusCode.OK);
-        var purchases = await Json(await client.PostAsJsonAsync("/api/purchase-book/runs", new { period }), HttpStatusCode.OK);
+        var purchases = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/purchase-book/runs", new { period }), HttpStatusCode.OK);
         Assert.Equal(3600, purchases.GetProperty("totals").GetProperty("K1").GetInt64());
         var pcells = Cells(await (await client.GetAsync($"/api/purchase-book/runs/{purchases.GetProperty("id").GetGuid()}/xlsx")).Content.ReadAsByteArrayAsync());
         Assert.Equal(("LIBRI I BLERJES (TVSH)", "B-5", "200", "36"), (pcells["A1"], pcells["C4"], pcells["M4"], pcells["S4"]));

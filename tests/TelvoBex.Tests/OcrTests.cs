@@ -66,18 +66,20 @@ public sealed class OcrTests
         await using var atk = await StandIn.AtkAsync();
         using (var off = Flows.FiscalHost(atk))
         {
-            var refused = await MarketTests.Json(await (await Flows.AdminAsync(off)).PutAsJsonAsync("/api/ocr/consent", new { granted = true }), HttpStatusCode.NotFound);
+            var refused = await Flows.JsonAsync(await (await Flows.AdminAsync(off)).PutAsJsonAsync("/api/ocr/consent", new { granted = true }), HttpStatusCode.NotFound);
             Assert.Equal("module_off", refused.GetProperty("code").GetString());
         }
 
         using var host = Host(atk, "ocr", "purchases", "partners", "stock");
         var c = await Flows.AdminAsync(host);
-        var status = await MarketTests.Json(await c.GetAsync("/api/ocr/status"));
+        // Reading a photo runs tesseract, which takes long while the other tests load the machine.
+        c.Timeout = TimeSpan.FromMinutes(5);
+        var status = await Flows.JsonAsync(await c.GetAsync("/api/ocr/status"));
         Assert.Equal(("tesseract-cli", true), (status.GetProperty("localEngine").GetString(), status.GetProperty("localPhotos").GetBoolean()));
 
         foreach (var (document, engine) in new[] { (Png(Invoice), "tesseract-cli"), (Pdf(Invoice), "pdf-text") })
         {
-            var draft = await MarketTests.Json(await Read(c, "/api/purchases/read-invoice", document));
+            var draft = await Flows.JsonAsync(await Read(c, "/api/purchases/read-invoice", document));
             Assert.Equal((engine, "811111111", "F-2026/17", "2026-12-10"), (draft.GetProperty("engine").GetString(),
                 draft.GetProperty("supplier").GetProperty("nui").GetString(), draft.GetProperty("number").GetString(), draft.GetProperty("date").GetString()));
             var line = draft.GetProperty("lines")[0];
@@ -85,22 +87,22 @@ public sealed class OcrTests
                 line.GetProperty("unitPriceMinor").GetInt64(), line.GetProperty("grossMinor").GetInt64()));
             Assert.Equal(2200, draft.GetProperty("totalGrossMinor").GetInt64());
         }
-        await MarketTests.Json(await Read(c, "/api/purchases/read-invoice", []), HttpStatusCode.BadRequest);
+        await Flows.JsonAsync(await Read(c, "/api/purchases/read-invoice", []), HttpStatusCode.BadRequest);
         // Reading with AI needs the cloud link.
-        Assert.Equal("ocr_unavailable", (await MarketTests.Json(await Read(c, "/api/purchases/read-invoice", Pdf(Invoice), "ai"), HttpStatusCode.ServiceUnavailable)).GetProperty("code").GetString());
+        Assert.Equal("ocr_unavailable", (await Flows.JsonAsync(await Read(c, "/api/purchases/read-invoice", Pdf(Invoice), "ai"), HttpStatusCode.ServiceUnavailable)).GetProperty("code").GetString());
 
-        var partner = (await MarketTests.Json(await Read(c, "/api/partners/read-document", Png([
+        var partner = (await Flows.JsonAsync(await Read(c, "/api/partners/read-document", Png([
             "Emri i biznesit: Beta Tregti SH.P.K.", "NUI: 812345670", "Nr. i TVSH-së: 330012345", "Adresa: Rr. Agim Ramadani 12", "Komuna: Prizren"])))).GetProperty("fields");
         Assert.Equal(("812345670", "330012345", "Prizren"), (partner.GetProperty("nui").GetString(), partner.GetProperty("vat").GetString(), partner.GetProperty("city").GetString()));
 
-        var list = (await MarketTests.Json(await Read(c, "/api/catalog/articles/read-list", Pdf(["Pije", "1 Kafe espresso 1,20 €", "2 Çaj i zi 0,90 €"])))).GetProperty("rows");
+        var list = (await Flows.JsonAsync(await Read(c, "/api/catalog/articles/read-list", Pdf(["Pije", "1 Kafe espresso 1,20 €", "2 Çaj i zi 0,90 €"])))).GetProperty("rows");
         Assert.Equal(("Kafe espresso", 12000L, "Pije"), (list[0].GetProperty("name").GetString(), list[0].GetProperty("priceMinor").GetInt64(), list[0].GetProperty("category").GetString()));
 
-        var sheet = (await MarketTests.Json(await Read(c, "/api/stock/read-count-sheet", Png(["Nr. Emri Barkodi Sasia", "1. Oriz 3800000000012 14", "2. Sheqer 3800000000029 7"])))).GetProperty("rows");
+        var sheet = (await Flows.JsonAsync(await Read(c, "/api/stock/read-count-sheet", Png(["Nr. Emri Barkodi Sasia", "1. Oriz 3800000000012 14", "2. Sheqer 3800000000029 7"])))).GetProperty("rows");
         Assert.Equal(("Sheqer", 7m), (sheet[1].GetProperty("name").GetString(), sheet[1].GetProperty("counted").GetDecimal()));
 
-        Assert.Equal("Admin i biznesit", (await MarketTests.Json(await c.PutAsJsonAsync("/api/ocr/consent", new { granted = true }))).GetProperty("consentBy").GetString());
-        Assert.False((await MarketTests.Json(await c.PutAsJsonAsync("/api/ocr/ai", new { enabled = false }))).GetProperty("aiEnabled").GetBoolean());
+        Assert.Equal("Admin i biznesit", (await Flows.JsonAsync(await c.PutAsJsonAsync("/api/ocr/consent", new { granted = true }))).GetProperty("consentBy").GetString());
+        Assert.False((await Flows.JsonAsync(await c.PutAsJsonAsync("/api/ocr/ai", new { enabled = false }))).GetProperty("aiEnabled").GetBoolean());
 
         // The start-up self-check (LocalOcrCheck, 5 s after start) reads its test line back.
         var recognizer = host.Services.GetRequiredService<LocalTextRecognizer>();
@@ -115,11 +117,11 @@ public sealed class OcrTests
         await using var atk = await StandIn.AtkAsync();
         using var host = Flows.FiscalHost(atk, services: Flows.WithModules("ocr", "purchases", "partners", "stock"));
         var c = await Flows.AdminAsync(host);
-        var status = await MarketTests.Json(await c.GetAsync("/api/ocr/status"));
+        var status = await Flows.JsonAsync(await c.GetAsync("/api/ocr/status"));
         Assert.False(status.GetProperty("localPhotos").GetBoolean());
         Assert.Contains("tessdata", status.GetProperty("localProblem").GetString());
-        Assert.Equal("ocr_unavailable", (await MarketTests.Json(await Read(c, "/api/purchases/read-invoice", Png(Invoice)), HttpStatusCode.ServiceUnavailable)).GetProperty("code").GetString());
-        Assert.Equal("pdf-text", (await MarketTests.Json(await Read(c, "/api/purchases/read-invoice", Pdf(Invoice)))).GetProperty("engine").GetString());
+        Assert.Equal("ocr_unavailable", (await Flows.JsonAsync(await Read(c, "/api/purchases/read-invoice", Png(Invoice)), HttpStatusCode.ServiceUnavailable)).GetProperty("code").GetString());
+        Assert.Equal("pdf-text", (await Flows.JsonAsync(await Read(c, "/api/purchases/read-invoice", Pdf(Invoice)))).GetProperty("engine").GetString());
     }
 
     [Fact]
@@ -127,12 +129,12 @@ public sealed class OcrTests
     {
         await using var cloud = await StandIn.CloudAsync();
         await using var atk = await StandIn.AtkAsync();
-        using var host = Flows.FiscalHost(atk, new Dictionary<string, string?> { ["Cloud:Enabled"] = "true", ["Cloud:BaseUrl"] = cloud.BaseUrl },
+        using var host = Flows.FiscalHost(atk, Flows.WithCloud(cloud),
             Flows.WithModules("ocr", "purchases", "partners", "stock"));
         var c = await Flows.AdminAsync(host);
-        SupportTests.Link(host);
-        await MarketTests.Json(await c.PutAsJsonAsync("/api/ocr/consent", new { granted = true }));
-        var draft = await MarketTests.Json(await Read(c, "/api/purchases/read-invoice", Pdf(Invoice), "ai"));
+        Flows.LinkDevice(host);
+        await Flows.JsonAsync(await c.PutAsJsonAsync("/api/ocr/consent", new { granted = true }));
+        var draft = await Flows.JsonAsync(await Read(c, "/api/purchases/read-invoice", Pdf(Invoice), "ai"));
         Assert.Equal(("local", "pdf-text"), (draft.GetProperty("method").GetString(), draft.GetProperty("engine").GetString()));
         Assert.Contains("AI", draft.GetProperty("fallbackReason").GetString());
     }

@@ -9,13 +9,6 @@ namespace TelvoBex.Tests;
 /// <summary>Fixed sales reports and the report builder, over sales issued through the ATK stand-in (issue 12).</summary>
 public sealed class ReportTests
 {
-    private static async Task<JsonElement> Json(HttpResponseMessage response, HttpStatusCode expected)
-    {
-        var body = await response.Content.ReadAsStringAsync();
-        Assert.True(expected == response.StatusCode, $"{(int)response.StatusCode} {body}");
-        return body.Length == 0 ? default : JsonDocument.Parse(body).RootElement.Clone();
-    }
-
     /// <summary>The text of every cell on the first sheet of an XLSX workbook.</summary>
     private static List<string> Cells(byte[] xlsx)
     {
@@ -29,8 +22,8 @@ public sealed class ReportTests
     {
         var host = Flows.FiscalHost(atk);
         var client = await Flows.AdminAsync(host);
-        await AtkTests.SellAsync(client);
-        await AtkTests.SellAsync(client);
+        await Flows.SellAsync(client);
+        await Flows.SellAsync(client);
         return (host, client);
     }
 
@@ -47,7 +40,7 @@ public sealed class ReportTests
         var (host, client) = await TwoSalesAsync(atk);
         using var _ = host;
 
-        var preview = await Json(await client.GetAsync("/api/reports/preview?kind=sales&period=today"), HttpStatusCode.OK);
+        var preview = await Flows.JsonAsync(await client.GetAsync("/api/reports/preview?kind=sales&period=today"), HttpStatusCode.OK);
         Assert.Equal(2, preview.GetProperty("totals").GetProperty("sales").GetInt32());
         Assert.Equal("4.40", preview.GetProperty("totals").GetProperty("salesAmount").GetString()!.Replace(',', '.'));
         Assert.Equal(2, preview.GetProperty("coupons").GetArrayLength());
@@ -67,7 +60,7 @@ public sealed class ReportTests
         Assert.Contains("Raport shitjesh", cells);
         Assert.Contains(cells, c => c is "4.4" or "4.40");
 
-        var range = await Json(await client.GetAsync("/api/reports/preview?period=range&from=2026-01-01"), HttpStatusCode.BadRequest);
+        var range = await Flows.JsonAsync(await client.GetAsync("/api/reports/preview?period=range&from=2026-01-01"), HttpStatusCode.BadRequest);
         Assert.Equal("Intervali kërkon datën Prej dhe Deri.", range.GetProperty("error").GetString());
     }
 
@@ -78,7 +71,7 @@ public sealed class ReportTests
         var (host, client) = await TwoSalesAsync(atk);
         using var _ = host;
 
-        var run = await Json(await client.PostAsJsonAsync("/api/report-builder/run", ByArticle), HttpStatusCode.OK);
+        var run = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/report-builder/run", ByArticle), HttpStatusCode.OK);
         var rows = run.GetProperty("rows").EnumerateArray()
             .ToDictionary(r => r.GetProperty("keys")[0].GetProperty("label").GetString()!, r => r.GetProperty("values"));
         Assert.Equal(4m, rows["Bukë"][0].GetDecimal());
@@ -89,11 +82,11 @@ public sealed class ReportTests
         var pdf = await client.PostAsJsonAsync("/api/report-builder/export", new { definition = ByArticle, format = "pdf" });
         Assert.StartsWith("%PDF", System.Text.Encoding.ASCII.GetString((await pdf.Content.ReadAsByteArrayAsync())[..4]));
 
-        var saved = await Json(await client.PostAsJsonAsync("/api/report-builder/saved", new { name = "Më të shiturat", definition = ByArticle }), HttpStatusCode.OK);
-        var list = await Json(await client.GetAsync("/api/report-builder/saved"), HttpStatusCode.OK);
+        var saved = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/report-builder/saved", new { name = "Më të shiturat", definition = ByArticle }), HttpStatusCode.OK);
+        var list = await Flows.JsonAsync(await client.GetAsync("/api/report-builder/saved"), HttpStatusCode.OK);
         var again = Assert.Single(list.EnumerateArray());
         Assert.Equal(saved.GetProperty("id").GetGuid(), again.GetProperty("id").GetGuid());
-        var reopened = await Json(await client.PostAsync("/api/report-builder/run",
+        var reopened = await Flows.JsonAsync(await client.PostAsync("/api/report-builder/run",
             JsonContent.Create(again.GetProperty("definition"))), HttpStatusCode.OK);
         Assert.Equal(run.GetProperty("rows").ToString(), reopened.GetProperty("rows").ToString());
     }
@@ -107,12 +100,12 @@ public sealed class ReportTests
         var first = await Flows.FirstRunAsync(client);
         await Flows.SignInAsync(client, first.GetProperty("adminCode").GetString()!, Flows.AdminPin);
 
-        var empty = await Json(await client.PostAsJsonAsync("/api/report-builder/run", new { source = "sales", groupBy = new[] { "article" }, measures = Array.Empty<string>() }), HttpStatusCode.BadRequest);
+        var empty = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/report-builder/run", new { source = "sales", groupBy = new[] { "article" }, measures = Array.Empty<string>() }), HttpStatusCode.BadRequest);
         Assert.Equal("Zgjidhni të paktën një shifër.", empty.GetProperty("error").GetString());
-        var format = await Json(await client.PostAsJsonAsync("/api/report-builder/export", new { definition = ByArticle, format = "doc" }), HttpStatusCode.BadRequest);
+        var format = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/report-builder/export", new { definition = ByArticle, format = "doc" }), HttpStatusCode.BadRequest);
         Assert.Equal("Formati: xlsx ose pdf.", format.GetProperty("error").GetString());
-        await Json(await client.PostAsJsonAsync("/api/report-builder/saved", new { name = "Java", definition = ByArticle }), HttpStatusCode.OK);
-        var twice = await Json(await client.PostAsJsonAsync("/api/report-builder/saved", new { name = "Java", definition = ByArticle }), HttpStatusCode.BadRequest);
+        await Flows.JsonAsync(await client.PostAsJsonAsync("/api/report-builder/saved", new { name = "Java", definition = ByArticle }), HttpStatusCode.OK);
+        var twice = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/report-builder/saved", new { name = "Java", definition = ByArticle }), HttpStatusCode.BadRequest);
         Assert.Equal("Një raport me këtë emër ekziston.", twice.GetProperty("error").GetString());
 
         var cashier = host.CreateClient();

@@ -1,7 +1,5 @@
-using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 
@@ -10,19 +8,6 @@ namespace TelvoBex.Tests;
 /// <summary>E-mail and cloud settings and the receipt printer (issue 12).</summary>
 public sealed class SettingsTests
 {
-    private static async Task<JsonElement> Json(HttpResponseMessage response, HttpStatusCode expected)
-    {
-        var body = await response.Content.ReadAsStringAsync();
-        Assert.True(expected == response.StatusCode, $"{(int)response.StatusCode} {body}");
-        return body.Length == 0 ? default : JsonDocument.Parse(body).RootElement.Clone();
-    }
-
-    private static object Smtp(string host, int port) => new
-    {
-        enabled = true, smtpHost = host, smtpPort = port, smtpUseStartTls = false,
-        smtpFromAddress = "arka@dyqani.test", smtpFromName = "Dyqani Test",
-    };
-
     [Fact]
     public async Task Smtp_settings_and_test_mails_reach_the_local_smtp_server()
     {
@@ -31,18 +16,18 @@ public sealed class SettingsTests
         using var host = Flows.FiscalHost(atk);
         var client = await Flows.AdminAsync(host);
 
-        var defaults = await Json(await client.GetAsync("/api/email/settings"), HttpStatusCode.OK);
+        var defaults = await Flows.JsonAsync(await client.GetAsync("/api/email/settings"), HttpStatusCode.OK);
         Assert.False(defaults.GetProperty("enabled").GetBoolean());
-        var saved = await Json(await client.PutAsJsonAsync("/api/email/settings", Smtp("127.0.0.1", smtp.Port)), HttpStatusCode.OK);
+        var saved = await Flows.JsonAsync(await client.PutAsJsonAsync("/api/email/settings", smtp.EmailSettings()), HttpStatusCode.OK);
         Assert.Equal(smtp.Port, saved.GetProperty("smtpPort").GetInt32());
         Assert.False(saved.GetProperty("smtpUseStartTls").GetBoolean());
 
         foreach (var to in new[] { "klienti@example.test", "kontabilisti@example.test" })
         {
-            var sent = await Json(await client.PostAsJsonAsync("/api/email/test", new { to }), HttpStatusCode.OK);
+            var sent = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/email/test", new { to }), HttpStatusCode.OK);
             Assert.True(sent.GetProperty("ok").GetBoolean(), sent.ToString());
         }
-        var blank = await Json(await client.PostAsJsonAsync("/api/email/test", new { to = "" }), HttpStatusCode.BadRequest);
+        var blank = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/email/test", new { to = "" }), HttpStatusCode.BadRequest);
         Assert.Equal("Adresa e emailit nuk është e saktë.", blank.GetProperty("error").GetString());
 
         var mails = smtp.Messages();
@@ -60,12 +45,12 @@ public sealed class SettingsTests
         var run = await Flows.FirstRunAsync(client);
         await Flows.SignInAsync(client, run.GetProperty("adminCode").GetString()!, Flows.AdminPin);
 
-        var unset = await Json(await client.PostAsJsonAsync("/api/email/test", new { to = "a@example.test" }), HttpStatusCode.OK);
+        var unset = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/email/test", new { to = "a@example.test" }), HttpStatusCode.OK);
         Assert.False(unset.GetProperty("ok").GetBoolean());
         Assert.Contains("Email nuk është konfiguruar", unset.GetProperty("message").GetString());
 
-        await Json(await client.PutAsJsonAsync("/api/email/settings", Smtp("no-such-host.invalid", 2525)), HttpStatusCode.OK);
-        var bad = await Json(await client.PostAsJsonAsync("/api/email/test", new { to = "a@example.test" }), HttpStatusCode.OK);
+        await Flows.JsonAsync(await client.PutAsJsonAsync("/api/email/settings", LocalSmtp.EmailSettings("no-such-host.invalid", 2525)), HttpStatusCode.OK);
+        var bad = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/email/test", new { to = "a@example.test" }), HttpStatusCode.OK);
         Assert.False(bad.GetProperty("ok").GetBoolean());
         Assert.StartsWith("Emaili provë nuk u dërgua: ", bad.GetProperty("message").GetString());
 
@@ -82,9 +67,9 @@ public sealed class SettingsTests
         using var host = Flows.FiscalHost(atk);
         var client = await Flows.AdminAsync(host);
 
-        var consent = await Json(await client.GetAsync("/api/cloud/consent"), HttpStatusCode.OK);
+        var consent = await Flows.JsonAsync(await client.GetAsync("/api/cloud/consent"), HttpStatusCode.OK);
         Assert.False(consent.GetProperty("cloudConfigured").GetBoolean());
-        var grant = await Json(await client.PutAsJsonAsync("/api/cloud/consent", new { granted = true }), HttpStatusCode.Conflict);
+        var grant = await Flows.JsonAsync(await client.PutAsJsonAsync("/api/cloud/consent", new { granted = true }), HttpStatusCode.Conflict);
         Assert.Equal("Cloud is not enabled on this device.", grant.GetProperty("error").GetString());
     }
 
@@ -99,25 +84,25 @@ public sealed class SettingsTests
             using var host = Flows.FiscalHost(atk, new Dictionary<string, string?> { ["Printer:CupsQueue"] = "", ["Printer:DevicePath"] = auto });
             var client = await Flows.AdminAsync(host);
 
-            var settings = await Json(await client.GetAsync("/api/printer/settings"), HttpStatusCode.OK);
+            var settings = await Flows.JsonAsync(await client.GetAsync("/api/printer/settings"), HttpStatusCode.OK);
             Assert.Equal(auto, settings.GetProperty("status").GetProperty("devicePath").GetString());
-            var test = await Json(await client.PostAsync("/api/printer/test", null), HttpStatusCode.OK);
+            var test = await Flows.JsonAsync(await client.PostAsync("/api/printer/test", null), HttpStatusCode.OK);
             Assert.Equal("usb", test.GetProperty("transport").GetString());
             Assert.Contains("TELRADOR TEST PRINT", Encoding.Latin1.GetString(await File.ReadAllBytesAsync(auto)));
 
-            var pick = await Json(await client.PutAsJsonAsync("/api/printer/settings", new { selectedId = "usb:" + chosen, paperWidthMm = 80 }), HttpStatusCode.OK);
+            var pick = await Flows.JsonAsync(await client.PutAsJsonAsync("/api/printer/settings", new { selectedId = "usb:" + chosen, paperWidthMm = 80 }), HttpStatusCode.OK);
             Assert.True(pick.GetProperty("status").GetProperty("ready").GetBoolean());
             Assert.Contains(pick.GetProperty("printers").EnumerateArray(), p => p.GetProperty("id").GetString() == "usb:" + chosen);
-            var wrongPaper = await Json(await client.PutAsJsonAsync("/api/printer/paper", new { paperWidthMm = 70 }), HttpStatusCode.BadRequest);
+            var wrongPaper = await Flows.JsonAsync(await client.PutAsJsonAsync("/api/printer/paper", new { paperWidthMm = 70 }), HttpStatusCode.BadRequest);
             Assert.Equal("Gjerësia e letrës duhet të jetë 58 ose 80 mm.", wrongPaper.GetProperty("error").GetString());
 
-            var templates = await Json(await client.GetAsync("/api/printer/templates"), HttpStatusCode.OK);
+            var templates = await Flows.JsonAsync(await client.GetAsync("/api/printer/templates"), HttpStatusCode.OK);
             Assert.True(templates.GetArrayLength() > 1);
             var preview = await client.GetStringAsync("/api/printer/templates/f4-return/preview");
             Assert.Contains("KUPON FISKAL KTHIMI", preview);
             foreach (var id in new[] { "f1-sale", "f5-cancel" })
-                await Json(await client.PostAsync($"/api/printer/templates/{id}", null), HttpStatusCode.OK);
-            await Json(await client.PostAsync("/api/printer/templates/nope", null), HttpStatusCode.NotFound);
+                await Flows.JsonAsync(await client.PostAsync($"/api/printer/templates/{id}", null), HttpStatusCode.OK);
+            await Flows.JsonAsync(await client.PostAsync("/api/printer/templates/nope", null), HttpStatusCode.NotFound);
 
             var printed = Encoding.Latin1.GetString(await File.ReadAllBytesAsync(chosen));
             Assert.StartsWith("\u001b@", printed);
@@ -139,7 +124,7 @@ public sealed class SettingsTests
         using var host = Flows.FiscalHost(atk);
         var client = await Flows.AdminAsync(host);
 
-        var paper = await Json(await client.PutAsJsonAsync("/api/printer/paper", new { paperWidthMm = asked }), HttpStatusCode.OK);
+        var paper = await Flows.JsonAsync(await client.PutAsJsonAsync("/api/printer/paper", new { paperWidthMm = asked }), HttpStatusCode.OK);
         Assert.Equal(kept, paper.GetProperty("paperWidthMm").GetInt32());
     }
 
@@ -154,10 +139,10 @@ public sealed class SettingsTests
             var client = await Flows.AdminAsync(host);
             var gone = Path.Combine(Path.GetTempPath(), $"no-printer-{Guid.NewGuid():N}");
 
-            await Json(await client.PutAsJsonAsync("/api/printer/settings", new { selectedId = "usb:" + gone }), HttpStatusCode.OK);
-            var status = await Json(await client.GetAsync("/api/printer/status"), HttpStatusCode.OK);
+            await Flows.JsonAsync(await client.PutAsJsonAsync("/api/printer/settings", new { selectedId = "usb:" + gone }), HttpStatusCode.OK);
+            var status = await Flows.JsonAsync(await client.GetAsync("/api/printer/status"), HttpStatusCode.OK);
             Assert.False(status.GetProperty("ready").GetBoolean());
-            var test = await Json(await client.PostAsync("/api/printer/test", null), HttpStatusCode.ServiceUnavailable);
+            var test = await Flows.JsonAsync(await client.PostAsync("/api/printer/test", null), HttpStatusCode.ServiceUnavailable);
             Assert.Equal($"USB {gone} nuk u gjet.", test.GetProperty("error").GetString());
             Assert.Equal(0, new FileInfo(fallback).Length);
         }
@@ -165,63 +150,5 @@ public sealed class SettingsTests
         {
             File.Delete(fallback);
         }
-    }
-}
-
-/// <summary>Debian's aiosmtpd (python3-aiosmtpd) on a free loopback port, keeping mail in a Maildir.</summary>
-internal sealed class LocalSmtp : IDisposable
-{
-    private readonly Process _process;
-    private readonly string _folder;
-
-    private LocalSmtp(Process process, string folder, int port) => (_process, _folder, Port) = (process, folder, port);
-
-    public int Port { get; }
-
-    public static async Task<LocalSmtp> StartAsync()
-    {
-        var free = new TcpListener(IPAddress.Loopback, 0);
-        free.Start();
-        var port = ((IPEndPoint)free.LocalEndpoint).Port;
-        free.Stop();
-        // The handler creates the Maildir only when the folder does not exist yet.
-        var folder = Path.Combine(Path.GetTempPath(), $"telvobex-mail-{Guid.NewGuid():N}");
-        var python = File.Exists("/usr/bin/python3") ? "/usr/bin/python3" : "python3";
-        var process = Process.Start(new ProcessStartInfo(python,
-            ["-m", "aiosmtpd", "-n", "-l", $"127.0.0.1:{port}", "-c", "aiosmtpd.handlers.Mailbox", folder])
-        {
-            RedirectStandardError = true, RedirectStandardOutput = true,
-        })!;
-        var smtp = new LocalSmtp(process, folder, port);
-        for (var i = 0; i < 100; i++)
-        {
-            if (process.HasExited)
-                Assert.Fail("aiosmtpd did not start (apt-get install python3-aiosmtpd): " + await process.StandardError.ReadToEndAsync());
-            try
-            {
-                using var probe = new TcpClient();
-                await probe.ConnectAsync(IPAddress.Loopback, port);
-                return smtp;
-            }
-            catch (SocketException)
-            {
-                await Task.Delay(100);
-            }
-        }
-        smtp.Dispose();
-        throw new TimeoutException("aiosmtpd did not listen");
-    }
-
-    public IReadOnlyList<string> Messages()
-    {
-        var inbox = Path.Combine(_folder, "new");
-        return Directory.Exists(inbox) ? Directory.GetFiles(inbox).Select(File.ReadAllText).ToList() : [];
-    }
-
-    public void Dispose()
-    {
-        try { _process.Kill(entireProcessTree: true); _process.WaitForExit(5000); } catch (InvalidOperationException) { }
-        _process.Dispose();
-        try { Directory.Delete(_folder, recursive: true); } catch (IOException) { }
     }
 }

@@ -6,43 +6,9 @@ using TelvoBex.Domain;
 
 namespace TelvoBex.Tests;
 
-/// <summary>A till made ready by hand, with no product key: the setup routes are open until it is ready.</summary>
-internal static class SetupByHand
-{
-    public const string AdminPin = "4321";
-
-    public static object Business(string name = "Dyqani Test", string city = "Prishtinë") => new
-    {
-        nui = 810000001UL, name, vatNumber = "", address = "Rr. Nëna Terezë 1", city, phone = "044111222",
-    };
-
-    /// <summary>Business, branch 1, POS 1 and the Admin "01" (PIN <see cref="AdminPin"/>); returns the business id.</summary>
-    public static async Task<string> ReadyAsync(HttpClient client)
-    {
-        var business = await Json(await client.PutAsJsonAsync("/api/setup/business", Business()), HttpStatusCode.OK);
-        var businessId = business.GetProperty("id").GetString()!;
-        var branch = await Json(await client.PostAsJsonAsync("/api/setup/branches",
-            new { businessId, atkBranchId = 1, name = "Qendra", address = "Rr. 1", city = "Prishtinë" }), HttpStatusCode.Created);
-        await Json(await client.PostAsJsonAsync("/api/setup/pos-devices",
-            new { branchId = branch.GetProperty("id").GetString(), atkPosId = 1, applicationId = 7, label = "Arka 1" }), HttpStatusCode.Created);
-        await Json(await client.PostAsJsonAsync("/api/setup/operators",
-            new { businessId, code = "01", name = "Admin", pin = AdminPin, role = "Admin" }), HttpStatusCode.Created);
-        return businessId;
-    }
-
-    public static async Task<JsonElement> Json(HttpResponseMessage response, HttpStatusCode expected)
-    {
-        var body = await response.Content.ReadAsStringAsync();
-        Assert.True(expected == response.StatusCode, $"{response.RequestMessage?.RequestUri}: {(int)response.StatusCode} {body}");
-        return body.Length == 0 || body[0] is not ('{' or '[') ? default : JsonDocument.Parse(body).RootElement.Clone();
-    }
-}
-
 /// <summary>First-run setup, the business's own data, operators, till settings, local profiles, recovery (issue 9).</summary>
 public sealed class SetupTests
 {
-    private static Task<JsonElement> Json(HttpResponseMessage response, HttpStatusCode expected) => SetupByHand.Json(response, expected);
-
     private static string Error(JsonElement body) => body.GetProperty("error").GetString()!;
 
     private static string Png(int width, int height)
@@ -59,7 +25,7 @@ public sealed class SetupTests
 
     private static async Task<string> OperatorId(HttpClient client, string code)
     {
-        var list = await Json(await client.GetAsync("/api/setup/operators"), HttpStatusCode.OK);
+        var list = await Flows.JsonAsync(await client.GetAsync("/api/setup/operators"), HttpStatusCode.OK);
         return list.EnumerateArray().Single(o => o.GetProperty("code").GetString() == code).GetProperty("id").GetString()!;
     }
 
@@ -67,33 +33,33 @@ public sealed class SetupTests
     public async Task First_run_without_a_key_is_refused_then_setup_by_hand_makes_the_till_ready()
     {
         await using var cloud = await StandIn.CloudAsync();
-        using var host = new AgentHost(new Dictionary<string, string?> { ["Cloud:Enabled"] = "true", ["Cloud:BaseUrl"] = cloud.BaseUrl });
+        using var host = new AgentHost(Flows.WithCloud(cloud));
         var client = host.CreateClient();
 
-        var summary = await Json(await client.GetAsync("/api/setup/summary"), HttpStatusCode.OK);
+        var summary = await Flows.JsonAsync(await client.GetAsync("/api/setup/summary"), HttpStatusCode.OK);
         Assert.False(summary.GetProperty("isReady").GetBoolean());
-        var defaults = await Json(await client.GetAsync("/api/setup/first-run/defaults"), HttpStatusCode.OK);
+        var defaults = await Flows.JsonAsync(await client.GetAsync("/api/setup/first-run/defaults"), HttpStatusCode.OK);
         Assert.Equal("Test", defaults.GetProperty("atkEnvironment").GetString());
-        var status = await Json(await client.GetAsync("/api/onboarding/status"), HttpStatusCode.OK);
+        var status = await Flows.JsonAsync(await client.GetAsync("/api/onboarding/status"), HttpStatusCode.OK);
         Assert.True(status.GetProperty("productKeyRequired").GetBoolean());
         Assert.False(status.GetProperty("isOnboarded").GetBoolean());
 
         // The product-key path goes to the cloud, which refuses the key; a plain first run stops at the key check.
-        var blank = await Json(await client.PostAsJsonAsync("/api/setup/first-run/product-key", new { productKey = " " }), HttpStatusCode.BadRequest);
+        var blank = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/setup/first-run/product-key", new { productKey = " " }), HttpStatusCode.BadRequest);
         Assert.Equal("Shkruani çelësin e produktit.", Error(blank));
-        var refused = await Json(await client.PostAsJsonAsync("/api/setup/first-run/product-key", new { productKey = "ABCDE-12345-FGHIJ-67890" }), HttpStatusCode.BadRequest);
+        var refused = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/setup/first-run/product-key", new { productKey = "ABCDE-12345-FGHIJ-67890" }), HttpStatusCode.BadRequest);
         Assert.Equal("key_unknown", refused.GetProperty("code").GetString());
-        var noKey = await Json(await client.PostAsJsonAsync("/api/setup/first-run", new
+        var noKey = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/setup/first-run", new
         {
             nui = 810000001UL, fiscalizationNo = "FN-810000001", branchId = 1UL, posId = 1UL, applicationId = 7UL, adminPin = "4321", operatorPin = "1234",
         }), HttpStatusCode.Conflict);
         Assert.Equal(new TelvoBex.Application.Licensing.ProductKeyRequiredException().Message, Error(noKey));
 
         // By hand: each step is open while the till is not ready.
-        var noCity = await Json(await client.PutAsJsonAsync("/api/setup/business", SetupByHand.Business(city: "")), HttpStatusCode.BadRequest);
+        var noCity = await Flows.JsonAsync(await client.PutAsJsonAsync("/api/setup/business", SetupByHand.Business(city: "")), HttpStatusCode.BadRequest);
         Assert.Equal("City is required.", Error(noCity));
         var businessId = await SetupByHand.ReadyAsync(client);
-        summary = await Json(await client.GetAsync("/api/setup/summary"), HttpStatusCode.OK);
+        summary = await Flows.JsonAsync(await client.GetAsync("/api/setup/summary"), HttpStatusCode.OK);
         Assert.True(summary.GetProperty("isReady").GetBoolean());
         Assert.Equal(1, summary.GetProperty("operatorCount").GetInt32());
 
@@ -101,7 +67,7 @@ public sealed class SetupTests
         Assert.Equal(HttpStatusCode.Unauthorized, (await client.PostAsJsonAsync("/api/setup/operators",
             new { businessId, code = "02", name = "Kasier", pin = "1234", role = "Cashier" })).StatusCode);
         await Flows.SignInAsync(client, "01", SetupByHand.AdminPin);
-        await Json(await client.PostAsJsonAsync("/api/setup/operators",
+        await Flows.JsonAsync(await client.PostAsJsonAsync("/api/setup/operators",
             new { businessId, code = "02", name = "Kasier", pin = "1234", role = "Cashier" }), HttpStatusCode.Created);
     }
 
@@ -117,12 +83,12 @@ public sealed class SetupTests
         Assert.Equal("02", run.GetProperty("operatorCode").GetString());
         Assert.False(string.IsNullOrWhiteSpace(run.GetProperty("recoveryKey").GetString()));
 
-        var summary = await Json(await client.GetAsync("/api/setup/summary"), HttpStatusCode.OK);
+        var summary = await Flows.JsonAsync(await client.GetAsync("/api/setup/summary"), HttpStatusCode.OK);
         Assert.True(summary.GetProperty("isReady").GetBoolean());
         Assert.Equal(810000001UL, summary.GetProperty("business").GetProperty("nui").GetUInt64());
-        var operators = await Json(await client.GetAsync("/api/setup/operators"), HttpStatusCode.OK);
+        var operators = await Flows.JsonAsync(await client.GetAsync("/api/setup/operators"), HttpStatusCode.OK);
         Assert.Equal(["00", "01", "02", "ATK"], operators.EnumerateArray().Select(o => o.GetProperty("code").GetString()).Order(StringComparer.Ordinal));
-        Assert.True((await Json(await client.GetAsync("/api/onboarding/status"), HttpStatusCode.OK)).GetProperty("isOnboarded").GetBoolean());
+        Assert.True((await Flows.JsonAsync(await client.GetAsync("/api/onboarding/status"), HttpStatusCode.OK)).GetProperty("isOnboarded").GetBoolean());
 
         var again = await client.PostAsJsonAsync("/api/setup/first-run", new
         {
@@ -130,7 +96,7 @@ public sealed class SetupTests
         });
         Assert.Equal(HttpStatusCode.Conflict, again.StatusCode);
         await Flows.SignInAsync(client, "02", Flows.CashierPin);
-        var articles = await Json(await client.GetAsync("/api/catalog/articles"), HttpStatusCode.OK);
+        var articles = await Flows.JsonAsync(await client.GetAsync("/api/catalog/articles"), HttpStatusCode.OK);
         Assert.True(articles.GetArrayLength() > 1, "the demo catalogue is seeded");
     }
 
@@ -141,7 +107,7 @@ public sealed class SetupTests
     public async Task First_run_checks_its_input_before_calling_atk(ulong nui, string operatorPin, bool isVatPayer, string? error)
     {
         using var host = new AgentHost();
-        var response = await Json(await host.CreateClient().PostAsJsonAsync("/api/setup/first-run", new
+        var response = await Flows.JsonAsync(await host.CreateClient().PostAsJsonAsync("/api/setup/first-run", new
         {
             nui, fiscalizationNo = "FN-810000001", branchId = 1UL, posId = 1UL, applicationId = 7UL, adminPin = "4321", operatorPin, isVatPayer,
         }), HttpStatusCode.BadRequest);
@@ -158,46 +124,46 @@ public sealed class SetupTests
         await Flows.SignInAsync(client, "01", SetupByHand.AdminPin);
 
         // The business card itself is the vendor's (Administrator "00") once the till is ready.
-        await Json(await client.PutAsJsonAsync("/api/setup/business", SetupByHand.Business("Emër tjetër")), HttpStatusCode.Forbidden);
+        await Flows.JsonAsync(await client.PutAsJsonAsync("/api/setup/business", SetupByHand.Business("Emër tjetër")), HttpStatusCode.Forbidden);
 
-        var bad = await Json(await client.PutAsJsonAsync("/api/setup/business/logo", new { imageBase64 = "bm90IGFuIGltYWdl" }), HttpStatusCode.BadRequest);
+        var bad = await Flows.JsonAsync(await client.PutAsJsonAsync("/api/setup/business/logo", new { imageBase64 = "bm90IGFuIGltYWdl" }), HttpStatusCode.BadRequest);
         Assert.Equal("Formati duhet të jetë PNG ose JPEG.", Error(bad));
-        var withLogo = await Json(await client.PutAsJsonAsync("/api/setup/business/logo", new { imageBase64 = "data:image/png;base64," + Png(1200, 300) }), HttpStatusCode.OK);
+        var withLogo = await Flows.JsonAsync(await client.PutAsJsonAsync("/api/setup/business/logo", new { imageBase64 = "data:image/png;base64," + Png(1200, 300) }), HttpStatusCode.OK);
         Assert.True(withLogo.GetProperty("hasLogo").GetBoolean());
         using (var logo = SKBitmap.Decode(await client.GetByteArrayAsync("/api/setup/business/logo")))
             Assert.Equal((800, 200), (logo.Width, logo.Height));
 
-        await Json(await client.PutAsJsonAsync("/api/setup/business/icon", new { imageBase64 = "" }), HttpStatusCode.BadRequest);
-        var icon = await Json(await client.PutAsJsonAsync("/api/setup/business/icon", new { imageBase64 = Png(300, 120) }), HttpStatusCode.OK);
+        await Flows.JsonAsync(await client.PutAsJsonAsync("/api/setup/business/icon", new { imageBase64 = "" }), HttpStatusCode.BadRequest);
+        var icon = await Flows.JsonAsync(await client.PutAsJsonAsync("/api/setup/business/icon", new { imageBase64 = Png(300, 120) }), HttpStatusCode.OK);
         Assert.StartsWith("/api/setup/business/icon?v=", icon.GetProperty("iconUrl").GetString());
         using (var square = SKBitmap.Decode(await client.GetByteArrayAsync("/api/setup/business/icon")))
             Assert.Equal((256, 256), (square.Width, square.Height));
-        var business = await Json(await client.GetAsync("/api/setup/business"), HttpStatusCode.OK);
+        var business = await Flows.JsonAsync(await client.GetAsync("/api/setup/business"), HttpStatusCode.OK);
         Assert.NotNull(business.GetProperty("iconUrl").GetString());
 
-        await Json(await client.DeleteAsync("/api/setup/business/logo"), HttpStatusCode.OK);
-        await Json(await client.DeleteAsync("/api/setup/business/icon"), HttpStatusCode.OK);
+        await Flows.JsonAsync(await client.DeleteAsync("/api/setup/business/logo"), HttpStatusCode.OK);
+        await Flows.JsonAsync(await client.DeleteAsync("/api/setup/business/icon"), HttpStatusCode.OK);
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/api/setup/business/logo")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/api/setup/business/icon")).StatusCode);
 
         // A second branch without address or city, a duplicate ATK branch number, an edit.
-        var second = await Json(await client.PostAsJsonAsync("/api/setup/branches", new { businessId, atkBranchId = 2, name = "Dega Pejë" }), HttpStatusCode.Created);
-        await Json(await client.PostAsJsonAsync("/api/setup/branches", new { businessId, atkBranchId = 2, name = "Dyfish" }), HttpStatusCode.Conflict);
+        var second = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/setup/branches", new { businessId, atkBranchId = 2, name = "Dega Pejë" }), HttpStatusCode.Created);
+        await Flows.JsonAsync(await client.PostAsJsonAsync("/api/setup/branches", new { businessId, atkBranchId = 2, name = "Dyfish" }), HttpStatusCode.Conflict);
         var branchId = second.GetProperty("id").GetString();
-        var edited = await Json(await client.PutAsJsonAsync($"/api/setup/branches/{branchId}",
+        var edited = await Flows.JsonAsync(await client.PutAsJsonAsync($"/api/setup/branches/{branchId}",
             new { businessId, atkBranchId = 2, name = "Dega Pejë", address = "Rr. Mbretëresha Teutë", city = "Pejë", phone = "039" }), HttpStatusCode.OK);
         Assert.Equal("Pejë", edited.GetProperty("city").GetString());
-        await Json(await client.PutAsJsonAsync($"/api/setup/branches/{Guid.NewGuid()}", new { businessId, atkBranchId = 2, name = "x" }), HttpStatusCode.NotFound);
+        await Flows.JsonAsync(await client.PutAsJsonAsync($"/api/setup/branches/{Guid.NewGuid()}", new { businessId, atkBranchId = 2, name = "x" }), HttpStatusCode.NotFound);
 
-        await Json(await client.PostAsJsonAsync("/api/setup/pos-devices", new { branchId, atkPosId = 0, label = "x" }), HttpStatusCode.BadRequest);
-        var pos = await Json(await client.PostAsJsonAsync("/api/setup/pos-devices", new { branchId, atkPosId = 3, label = "" }), HttpStatusCode.Created);
+        await Flows.JsonAsync(await client.PostAsJsonAsync("/api/setup/pos-devices", new { branchId, atkPosId = 0, label = "x" }), HttpStatusCode.BadRequest);
+        var pos = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/setup/pos-devices", new { branchId, atkPosId = 3, label = "" }), HttpStatusCode.Created);
         Assert.Equal(("POS-1", "2-810000001-3"), (pos.GetProperty("label").GetString(), pos.GetProperty("telradorIdentifier").GetString()));
-        var posEdited = await Json(await client.PutAsJsonAsync($"/api/setup/pos-devices/{pos.GetProperty("id").GetString()}",
+        var posEdited = await Flows.JsonAsync(await client.PutAsJsonAsync($"/api/setup/pos-devices/{pos.GetProperty("id").GetString()}",
             new { branchId, atkPosId = 3, applicationId = 9, label = "Arka Pejë", isActive = false }), HttpStatusCode.OK);
         Assert.False(posEdited.GetProperty("isActive").GetBoolean());
-        var devices = await Json(await client.GetAsync("/api/setup/pos-devices"), HttpStatusCode.OK);
+        var devices = await Flows.JsonAsync(await client.GetAsync("/api/setup/pos-devices"), HttpStatusCode.OK);
         Assert.Equal(2, devices.GetArrayLength());
-        Assert.Equal(2, (await Json(await client.GetAsync("/api/setup/branches"), HttpStatusCode.OK)).GetArrayLength());
+        Assert.Equal(2, (await Flows.JsonAsync(await client.GetAsync("/api/setup/branches"), HttpStatusCode.OK)).GetArrayLength());
     }
 
     [Fact]
@@ -208,36 +174,36 @@ public sealed class SetupTests
         var businessId = await SetupByHand.ReadyAsync(admin);
         await Flows.SignInAsync(admin, "01", SetupByHand.AdminPin);
 
-        await Json(await admin.PostAsJsonAsync("/api/setup/operators", new { businessId, code = "02", name = "Kasier", pin = "1234", role = "Cashier" }), HttpStatusCode.Created);
-        await Json(await admin.PostAsJsonAsync("/api/setup/operators", new { businessId, code = "03", name = "Menaxher", pin = "1234", role = "Manager" }), HttpStatusCode.Created);
-        Assert.Equal("Role is invalid.", Error(await Json(await admin.PostAsJsonAsync("/api/setup/operators",
+        await Flows.JsonAsync(await admin.PostAsJsonAsync("/api/setup/operators", new { businessId, code = "02", name = "Kasier", pin = "1234", role = "Cashier" }), HttpStatusCode.Created);
+        await Flows.JsonAsync(await admin.PostAsJsonAsync("/api/setup/operators", new { businessId, code = "03", name = "Menaxher", pin = "1234", role = "Manager" }), HttpStatusCode.Created);
+        Assert.Equal("Role is invalid.", Error(await Flows.JsonAsync(await admin.PostAsJsonAsync("/api/setup/operators",
             new { businessId, code = "04", name = "X", pin = "1234", role = "Pilot" }), HttpStatusCode.BadRequest)));
-        await Json(await admin.PostAsJsonAsync("/api/setup/operators", new { businessId, code = "02", name = "Dyfish", pin = "1234" }), HttpStatusCode.Conflict);
-        await Json(await admin.PostAsJsonAsync("/api/setup/operators", new { businessId, code = "05", name = "X", pin = "1234", role = "Administrator" }), HttpStatusCode.Forbidden);
+        await Flows.JsonAsync(await admin.PostAsJsonAsync("/api/setup/operators", new { businessId, code = "02", name = "Dyfish", pin = "1234" }), HttpStatusCode.Conflict);
+        await Flows.JsonAsync(await admin.PostAsJsonAsync("/api/setup/operators", new { businessId, code = "05", name = "X", pin = "1234", role = "Administrator" }), HttpStatusCode.Forbidden);
 
         // Rename and reset the cashier's PIN; the new PIN signs in and must be changed.
         var cashierId = await OperatorId(admin, "02");
-        var reset = await Json(await admin.PutAsJsonAsync($"/api/setup/operators/{cashierId}",
+        var reset = await Flows.JsonAsync(await admin.PutAsJsonAsync($"/api/setup/operators/{cashierId}",
             new { businessId, code = "02", name = "Kasier Një", pin = "7777", role = "Cashier" }), HttpStatusCode.OK);
         Assert.True(reset.GetProperty("mustChangePin").GetBoolean());
         var cashier = host.CreateClient();
         var signedIn = await Flows.SignInAsync(cashier, "02", "7777");
         Assert.Equal("Kasier Një", signedIn.GetProperty("operator").GetProperty("name").GetString());
-        await Json(await cashier.PutAsJsonAsync($"/api/setup/operators/{cashierId}", new { businessId, code = "02", name = "Unë", pin = "", role = "Cashier" }), HttpStatusCode.Forbidden);
+        await Flows.JsonAsync(await cashier.PutAsJsonAsync($"/api/setup/operators/{cashierId}", new { businessId, code = "02", name = "Unë", pin = "", role = "Cashier" }), HttpStatusCode.Forbidden);
 
         // Deactivated: no more sign-in.
         var managerId = await OperatorId(admin, "03");
-        await Json(await admin.PutAsJsonAsync($"/api/setup/operators/{managerId}",
+        await Flows.JsonAsync(await admin.PutAsJsonAsync($"/api/setup/operators/{managerId}",
             new { businessId, code = "03", name = "Menaxher", pin = "", role = "Manager", isActive = false }), HttpStatusCode.OK);
         Assert.Equal(HttpStatusCode.Unauthorized, (await host.CreateClient().PostAsJsonAsync("/api/auth/login", new { code = "03", pin = "1234" })).StatusCode);
 
         // Only the vendor touches an Admin; a cashier with no coupons is deleted outright and loses the session.
-        await Json(await admin.DeleteAsync($"/api/setup/operators/{await OperatorId(admin, "01")}"), HttpStatusCode.Forbidden);
-        var deleted = await Json(await admin.DeleteAsync($"/api/setup/operators/{cashierId}"), HttpStatusCode.OK);
+        await Flows.JsonAsync(await admin.DeleteAsync($"/api/setup/operators/{await OperatorId(admin, "01")}"), HttpStatusCode.Forbidden);
+        var deleted = await Flows.JsonAsync(await admin.DeleteAsync($"/api/setup/operators/{cashierId}"), HttpStatusCode.OK);
         Assert.True(deleted.GetProperty("deleted").GetBoolean());
         Assert.Equal(HttpStatusCode.Unauthorized, (await cashier.GetAsync("/api/auth/me")).StatusCode);
-        await Json(await admin.DeleteAsync($"/api/setup/operators/{cashierId}"), HttpStatusCode.NotFound);
-        Assert.Equal(["01", "03"], (await Json(await admin.GetAsync("/api/setup/operators"), HttpStatusCode.OK)).EnumerateArray().Select(o => o.GetProperty("code").GetString()));
+        await Flows.JsonAsync(await admin.DeleteAsync($"/api/setup/operators/{cashierId}"), HttpStatusCode.NotFound);
+        Assert.Equal(["01", "03"], (await Flows.JsonAsync(await admin.GetAsync("/api/setup/operators"), HttpStatusCode.OK)).EnumerateArray().Select(o => o.GetProperty("code").GetString()));
     }
 
     [Fact]
@@ -247,44 +213,44 @@ public sealed class SetupTests
         var admin = host.CreateClient();
         var businessId = await SetupByHand.ReadyAsync(admin);
         await Flows.SignInAsync(admin, "01", SetupByHand.AdminPin);
-        await Json(await admin.PostAsJsonAsync("/api/setup/operators", new { businessId, code = "02", name = "Kasier", pin = "1234", role = "Cashier" }), HttpStatusCode.Created);
+        await Flows.JsonAsync(await admin.PostAsJsonAsync("/api/setup/operators", new { businessId, code = "02", name = "Kasier", pin = "1234", role = "Cashier" }), HttpStatusCode.Created);
         var cashier = host.CreateClient();
         await Flows.SignInAsync(cashier, "02", "1234");
 
-        Assert.Equal("Mënyrë pagese e panjohur: Bitcoin.", Error(await Json(await admin.PutAsJsonAsync("/api/setup/payments", new { enabled = new[] { "Cash", "Bitcoin" } }), HttpStatusCode.BadRequest)));
-        await Json(await admin.PutAsJsonAsync("/api/setup/payments", new { enabled = new[] { "Cash", "Cheque" } }), HttpStatusCode.OK);
-        await Json(await cashier.PutAsJsonAsync("/api/setup/payments", new { enabled = new[] { "Cash" } }), HttpStatusCode.Forbidden);
-        var payments = await Json(await cashier.GetAsync("/api/setup/payments"), HttpStatusCode.OK);
+        Assert.Equal("Mënyrë pagese e panjohur: Bitcoin.", Error(await Flows.JsonAsync(await admin.PutAsJsonAsync("/api/setup/payments", new { enabled = new[] { "Cash", "Bitcoin" } }), HttpStatusCode.BadRequest)));
+        await Flows.JsonAsync(await admin.PutAsJsonAsync("/api/setup/payments", new { enabled = new[] { "Cash", "Cheque" } }), HttpStatusCode.OK);
+        await Flows.JsonAsync(await cashier.PutAsJsonAsync("/api/setup/payments", new { enabled = new[] { "Cash" } }), HttpStatusCode.Forbidden);
+        var payments = await Flows.JsonAsync(await cashier.GetAsync("/api/setup/payments"), HttpStatusCode.OK);
         Assert.Equal(["Cash", "Cheque"], payments.GetProperty("methods").EnumerateArray().Where(m => m.GetProperty("enabled").GetBoolean()).Select(m => m.GetProperty("id").GetString()));
 
-        await Json(await admin.PutAsJsonAsync("/api/setup/ui-language", new { language = "en-US" }), HttpStatusCode.OK);
-        Assert.Equal("en", (await Json(await host.CreateClient().GetAsync("/api/setup/ui-language"), HttpStatusCode.OK)).GetProperty("language").GetString());
+        await Flows.JsonAsync(await admin.PutAsJsonAsync("/api/setup/ui-language", new { language = "en-US" }), HttpStatusCode.OK);
+        Assert.Equal("en", (await Flows.JsonAsync(await host.CreateClient().GetAsync("/api/setup/ui-language"), HttpStatusCode.OK)).GetProperty("language").GetString());
 
         // Screen access: the cashier has no "reports" screen until the Admin grants it.
         Assert.Equal(HttpStatusCode.Forbidden, (await cashier.GetAsync("/api/report-builder/catalog")).StatusCode);
-        await Json(await admin.PutAsJsonAsync("/api/setup/role-access", new { roles = new[] { new { id = "Cashier", label = "Arkëtar" } }, access = new Dictionary<string, string[]> { ["Pilot"] = ["till"] } }), HttpStatusCode.BadRequest);
-        await Json(await admin.PutAsJsonAsync("/api/setup/role-access", new
+        await Flows.JsonAsync(await admin.PutAsJsonAsync("/api/setup/role-access", new { roles = new[] { new { id = "Cashier", label = "Arkëtar" } }, access = new Dictionary<string, string[]> { ["Pilot"] = ["till"] } }), HttpStatusCode.BadRequest);
+        await Flows.JsonAsync(await admin.PutAsJsonAsync("/api/setup/role-access", new
         {
             roles = new[] { new { id = "Cashier", label = "Arkëtar" }, new { id = "Manager", label = "Menaxher" } },
             access = new Dictionary<string, string[]> { ["Cashier"] = ["till", "reports"], ["Manager"] = ["till"] },
         }), HttpStatusCode.OK);
-        var access = await Json(await cashier.GetAsync("/api/setup/role-access"), HttpStatusCode.OK);
+        var access = await Flows.JsonAsync(await cashier.GetAsync("/api/setup/role-access"), HttpStatusCode.OK);
         Assert.Equal(2, access.GetProperty("roles").GetArrayLength());
         Assert.Equal(HttpStatusCode.OK, (await cashier.GetAsync("/api/report-builder/catalog")).StatusCode);
 
         // Permission matrix: the role denies two keys, the operator's own override lifts one and adds another.
-        Assert.Equal("Funksioni 'nope' nuk ekziston.", Error(await Json(await admin.PutAsJsonAsync("/api/setup/permissions/roles",
+        Assert.Equal("Funksioni 'nope' nuk ekziston.", Error(await Flows.JsonAsync(await admin.PutAsJsonAsync("/api/setup/permissions/roles",
             new { roles = new Dictionary<string, object> { ["Cashier"] = new { denied = new[] { "nope" } } } }), HttpStatusCode.BadRequest)));
-        await Json(await admin.PutAsJsonAsync("/api/setup/permissions/roles",
+        await Flows.JsonAsync(await admin.PutAsJsonAsync("/api/setup/permissions/roles",
             new { roles = new Dictionary<string, object> { ["Cashier"] = new { denied = new[] { "report.export", "coupon.cancel" } } } }), HttpStatusCode.OK);
         var cashierId = await OperatorId(admin, "02");
-        var document = await Json(await admin.PutAsJsonAsync($"/api/setup/permissions/operators/{cashierId}",
+        var document = await Flows.JsonAsync(await admin.PutAsJsonAsync($"/api/setup/permissions/operators/{cashierId}",
             new { overrides = new Dictionary<string, string> { ["coupon.cancel"] = "allow", ["article.create"] = "deny" } }), HttpStatusCode.OK);
         Assert.Single(document.GetProperty("operators").EnumerateArray());
-        await Json(await cashier.GetAsync("/api/setup/permissions"), HttpStatusCode.Forbidden);
-        var mine = await Json(await cashier.GetAsync("/api/auth/permissions"), HttpStatusCode.OK);
+        await Flows.JsonAsync(await cashier.GetAsync("/api/setup/permissions"), HttpStatusCode.Forbidden);
+        var mine = await Flows.JsonAsync(await cashier.GetAsync("/api/auth/permissions"), HttpStatusCode.OK);
         Assert.Equal(["article.create", "report.export"], mine.GetProperty("denied").EnumerateArray().Select(x => x.GetString()));
-        var denied = await Json(await cashier.GetAsync("/api/reports/export?format=csv"), HttpStatusCode.Forbidden);
+        var denied = await Flows.JsonAsync(await cashier.GetAsync("/api/reports/export?format=csv"), HttpStatusCode.Forbidden);
         Assert.Equal("report.export", denied.GetProperty("permission").GetString());
         Assert.Equal(HttpStatusCode.OK, (await admin.GetAsync("/api/reports/export?format=csv")).StatusCode);
     }
@@ -295,8 +261,8 @@ public sealed class SetupTests
         using (var production = new AgentHost(new Dictionary<string, string?> { ["Atk:Environment"] = "Production" }))
         {
             var client = production.CreateClient();
-            Assert.False((await Json(await client.GetAsync("/api/setup/local-profiles"), HttpStatusCode.OK)).GetProperty("allowed").GetBoolean());
-            await Json(await client.PostAsJsonAsync("/api/setup/local-profiles", new { label = "x" }), HttpStatusCode.Forbidden);
+            Assert.False((await Flows.JsonAsync(await client.GetAsync("/api/setup/local-profiles"), HttpStatusCode.OK)).GetProperty("allowed").GetBoolean());
+            await Flows.JsonAsync(await client.PostAsJsonAsync("/api/setup/local-profiles", new { label = "x" }), HttpStatusCode.Forbidden);
         }
 
         // The switch stops the host; the start's run loop (Program.cs) then builds the app again on
@@ -304,13 +270,13 @@ public sealed class SetupTests
         using var host = new AgentHost();
         var till = host.CreateClient();
         await SetupByHand.ReadyAsync(till);
-        var list = await Json(await till.GetAsync("/api/setup/local-profiles"), HttpStatusCode.OK);
+        var list = await Flows.JsonAsync(await till.GetAsync("/api/setup/local-profiles"), HttpStatusCode.OK);
         Assert.Equal(("default", 1), (list.GetProperty("activeId").GetString(), list.GetProperty("profiles").GetArrayLength()));
-        await Json(await till.PostAsync("/api/setup/local-profiles/nope/activate", null), HttpStatusCode.Conflict);
-        var same = await Json(await till.PostAsync("/api/setup/local-profiles/DEFAULT/activate", null), HttpStatusCode.OK);
+        await Flows.JsonAsync(await till.PostAsync("/api/setup/local-profiles/nope/activate", null), HttpStatusCode.Conflict);
+        var same = await Flows.JsonAsync(await till.PostAsync("/api/setup/local-profiles/DEFAULT/activate", null), HttpStatusCode.OK);
         Assert.True(same.GetProperty("isActive").GetBoolean());
 
-        var created = await Json(await till.PostAsJsonAsync("/api/setup/local-profiles", new { label = "Arka e dytë" }), HttpStatusCode.OK);
+        var created = await Flows.JsonAsync(await till.PostAsJsonAsync("/api/setup/local-profiles", new { label = "Arka e dytë" }), HttpStatusCode.OK);
         var id = created.GetProperty("id").GetString()!;
         Assert.Equal(("Arka e dytë", true), (created.GetProperty("label").GetString(), created.GetProperty("isActive").GetBoolean()));
         Assert.Contains(id, await File.ReadAllTextAsync(Path.Combine(host.Root, "profiles", "active.json")));
@@ -324,19 +290,19 @@ public sealed class SetupTests
     {
         using var host = new AgentHost();
         var client = host.CreateClient();
-        var key = (await Json(await client.GetAsync("/api/setup/recovery/install-backup"), HttpStatusCode.OK)).GetProperty("plaintext").GetString()!;
+        var key = (await Flows.JsonAsync(await client.GetAsync("/api/setup/recovery/install-backup"), HttpStatusCode.OK)).GetProperty("plaintext").GetString()!;
         await SetupByHand.ReadyAsync(client);
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/api/setup/recovery/install-backup")).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await client.DeleteAsync("/api/setup/recovery/install-backup")).StatusCode);
 
         var admin = host.CreateClient();
         await Flows.SignInAsync(admin, "01", SetupByHand.AdminPin);
-        var removed = await Json(await admin.DeleteAsync("/api/setup/recovery/install-backup"), HttpStatusCode.OK);
+        var removed = await Flows.JsonAsync(await admin.DeleteAsync("/api/setup/recovery/install-backup"), HttpStatusCode.OK);
         Assert.Equal((true, false), (removed.GetProperty("deleted").GetBoolean(), removed.GetProperty("exists").GetBoolean()));
 
-        Assert.Equal("Invalid recovery key.", Error(await Json(await client.PostAsJsonAsync("/api/setup/recovery/reset-admin", new { recoveryKey = "gabim", newPin = "9999" }), HttpStatusCode.BadRequest)));
-        await Json(await client.PostAsJsonAsync("/api/setup/recovery/reset-admin", new { recoveryKey = key, newPin = "99" }), HttpStatusCode.BadRequest);
-        var reset = await Json(await client.PostAsJsonAsync("/api/setup/recovery/reset-admin", new { recoveryKey = key, newPin = "9999" }), HttpStatusCode.OK);
+        Assert.Equal("Invalid recovery key.", Error(await Flows.JsonAsync(await client.PostAsJsonAsync("/api/setup/recovery/reset-admin", new { recoveryKey = "gabim", newPin = "9999" }), HttpStatusCode.BadRequest)));
+        await Flows.JsonAsync(await client.PostAsJsonAsync("/api/setup/recovery/reset-admin", new { recoveryKey = key, newPin = "99" }), HttpStatusCode.BadRequest);
+        var reset = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/setup/recovery/reset-admin", new { recoveryKey = key, newPin = "9999" }), HttpStatusCode.OK);
         Assert.Equal("01", reset.GetProperty("code").GetString());
 
         Assert.Equal(HttpStatusCode.Unauthorized, (await admin.GetAsync("/api/auth/me")).StatusCode);
@@ -348,17 +314,17 @@ public sealed class SetupTests
     public async Task Business_change_request_is_refused_while_the_till_has_no_device_link()
     {
         await using var cloud = await StandIn.CloudAsync();
-        using var host = new AgentHost(new Dictionary<string, string?> { ["Cloud:Enabled"] = "true", ["Cloud:BaseUrl"] = cloud.BaseUrl });
+        using var host = new AgentHost(Flows.WithCloud(cloud));
         var client = host.CreateClient();
         await SetupByHand.ReadyAsync(client);
         Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("/api/setup/business/change-requests")).StatusCode);
         await Flows.SignInAsync(client, "01", SetupByHand.AdminPin);
 
-        var list = await Json(await client.GetAsync("/api/setup/business/change-requests"), HttpStatusCode.ServiceUnavailable);
+        var list = await Flows.JsonAsync(await client.GetAsync("/api/setup/business/change-requests"), HttpStatusCode.ServiceUnavailable);
         Assert.Equal("cloud_unavailable", list.GetProperty("code").GetString());
-        var empty = await Json(await client.PostAsJsonAsync("/api/setup/business/change-requests", new { changes = new { name = " " }, note = "" }), HttpStatusCode.BadRequest);
+        var empty = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/setup/business/change-requests", new { changes = new { name = " " }, note = "" }), HttpStatusCode.BadRequest);
         Assert.Equal("Shkruani çfarë duhet ndryshuar.", Error(empty));
-        await Json(await client.PostAsJsonAsync("/api/setup/business/change-requests",
+        await Flows.JsonAsync(await client.PostAsJsonAsync("/api/setup/business/change-requests",
             new { changes = new { name = "Dyqani i Ri", city = "Gjakovë" }, note = "Ndryshim adrese" }), HttpStatusCode.ServiceUnavailable);
         Assert.Empty(cloud.Get<CloudStub.CloudStore>().ChangeRequests);
     }

@@ -31,7 +31,7 @@ public class StockTests
         await using var atk = await StandIn.AtkAsync();
         await using var host = Flows.FiscalHost(atk);
         var client = await Flows.AdminAsync(host);
-        var off = await CatalogSteps.JsonAsync(await client.GetAsync(route), HttpStatusCode.NotFound);
+        var off = await Flows.JsonAsync(await client.GetAsync(route), HttpStatusCode.NotFound);
         Assert.Equal("module_off", off.GetProperty("code").GetString());
         Assert.Equal(module, off.GetProperty("module").GetString());
     }
@@ -42,35 +42,34 @@ public class StockTests
         await using var atk = await StandIn.AtkAsync();
         var (host, client, biz) = await StartAsync(atk, "stock");
         await using var _ = host;
-        var kafe = await CatalogSteps.ArticleAsync(client, biz, "K1", "Kafe", "CP", 10000);
-        var qum = await CatalogSteps.ArticleAsync(client, biz, "Q1", "Qumësht", "LTR", 8000);
+        var (kafe, qum) = await KafeAndMilkAsync(client, biz);
         var items = await ItemsAsync(client);
 
-        var opened = await CatalogSteps.JsonAsync(await client.PostAsJsonAsync($"/api/stock/items/{items[kafe]}/count", new { quantity = 12, reason = "Gjendja fillestare", unitCostMinor = 4000 }), HttpStatusCode.OK);
+        var opened = await Flows.JsonAsync(await client.PostAsJsonAsync($"/api/stock/items/{items[kafe]}/count", new { quantity = 12, reason = "Gjendja fillestare", unitCostMinor = 4000 }), HttpStatusCode.OK);
         Assert.Equal(12m, opened.GetProperty("quantity").GetDecimal());
-        var again = await CatalogSteps.JsonAsync(await client.PostAsJsonAsync($"/api/stock/items/{items[kafe]}/count", new { quantity = 10, reason = "x" }), HttpStatusCode.BadRequest);
+        var again = await Flows.JsonAsync(await client.PostAsJsonAsync($"/api/stock/items/{items[kafe]}/count", new { quantity = 10, reason = "x" }), HttpStatusCode.BadRequest);
         Assert.Contains("ka lëvizje", again.GetProperty("error").GetString());
 
-        var lot = await CatalogSteps.JsonAsync(await client.PostAsJsonAsync($"/api/stock/items/{items[kafe]}/lots", new { lotNo = "L-7", expiryDate = "2099-01-31", quantity = 12 }), HttpStatusCode.OK);
+        var lot = await Flows.JsonAsync(await client.PostAsJsonAsync($"/api/stock/items/{items[kafe]}/lots", new { lotNo = "L-7", expiryDate = "2099-01-31", quantity = 12 }), HttpStatusCode.OK);
         Assert.Equal("L-7", lot.GetProperty("lotNo").GetString());
-        await CatalogSteps.JsonAsync(await client.PostAsJsonAsync($"/api/stock/items/{items[kafe]}/lots", new { lotNo = "L-8", expiryDate = "31.01.2099", quantity = 1 }), HttpStatusCode.BadRequest);
-        Assert.Single((await CatalogSteps.JsonAsync(await client.GetAsync("/api/stock/lots"), HttpStatusCode.OK)).EnumerateArray());
+        await Flows.JsonAsync(await client.PostAsJsonAsync($"/api/stock/items/{items[kafe]}/lots", new { lotNo = "L-8", expiryDate = "31.01.2099", quantity = 1 }), HttpStatusCode.BadRequest);
+        Assert.Single((await Flows.JsonAsync(await client.GetAsync("/api/stock/lots"), HttpStatusCode.OK)).EnumerateArray());
 
-        await CatalogSteps.JsonAsync(await client.PutAsJsonAsync($"/api/stock/items/{items[kafe]}/minimum", new { minimum = -1 }), HttpStatusCode.BadRequest);
-        Assert.Equal(20m, (await CatalogSteps.JsonAsync(await client.PutAsJsonAsync($"/api/stock/items/{items[kafe]}/minimum", new { minimum = 20 }), HttpStatusCode.OK)).GetProperty("minQuantity").GetDecimal());
-        Assert.False((await CatalogSteps.JsonAsync(await client.PutAsJsonAsync($"/api/stock/items/{items[qum]}/tracking", new { tracksStock = false }), HttpStatusCode.OK)).GetProperty("tracksStock").GetBoolean());
+        await Flows.JsonAsync(await client.PutAsJsonAsync($"/api/stock/items/{items[kafe]}/minimum", new { minimum = -1 }), HttpStatusCode.BadRequest);
+        Assert.Equal(20m, (await Flows.JsonAsync(await client.PutAsJsonAsync($"/api/stock/items/{items[kafe]}/minimum", new { minimum = 20 }), HttpStatusCode.OK)).GetProperty("minQuantity").GetDecimal());
+        Assert.False((await Flows.JsonAsync(await client.PutAsJsonAsync($"/api/stock/items/{items[qum]}/tracking", new { tracksStock = false }), HttpStatusCode.OK)).GetProperty("tracksStock").GetBoolean());
 
-        var summary = await CatalogSteps.JsonAsync(await client.GetAsync("/api/stock/summary"), HttpStatusCode.OK);
+        var summary = await Flows.JsonAsync(await client.GetAsync("/api/stock/summary"), HttpStatusCode.OK);
         Assert.Equal(1, summary.GetProperty("tracked").GetInt32());
         Assert.Equal(1, summary.GetProperty("belowMinimum").GetInt32());
-        var moves = await CatalogSteps.JsonAsync(await client.GetAsync($"/api/stock/items/{items[kafe]}/movements"), HttpStatusCode.OK);
+        var moves = await Flows.JsonAsync(await client.GetAsync($"/api/stock/items/{items[kafe]}/movements"), HttpStatusCode.OK);
         Assert.Equal("Opening", Assert.Single(moves.EnumerateArray()).GetProperty("type").GetString());
-        Assert.True((await CatalogSteps.JsonAsync(await client.GetAsync("/api/stock/integrity"), HttpStatusCode.OK)).GetProperty("ok").GetBoolean());
-        Assert.Single((await CatalogSteps.JsonAsync(await client.GetAsync("/api/stock/log"), HttpStatusCode.OK)).EnumerateArray());
-        await CatalogSteps.JsonAsync(await client.GetAsync("/api/stock/log?from=13.12.2026"), HttpStatusCode.BadRequest);
+        Assert.True((await Flows.JsonAsync(await client.GetAsync("/api/stock/integrity"), HttpStatusCode.OK)).GetProperty("ok").GetBoolean());
+        Assert.Single((await Flows.JsonAsync(await client.GetAsync("/api/stock/log"), HttpStatusCode.OK)).EnumerateArray());
+        await Flows.JsonAsync(await client.GetAsync("/api/stock/log?from=13.12.2026"), HttpStatusCode.BadRequest);
 
-        Assert.False((await CatalogSteps.JsonAsync(await client.PostAsync("/api/stock/opening/close", null), HttpStatusCode.OK)).GetProperty("open").GetBoolean());
-        var closed = await CatalogSteps.JsonAsync(await client.PostAsJsonAsync($"/api/stock/items/{items[qum]}/count", new { quantity = 3, reason = "vonë" }), HttpStatusCode.BadRequest);
+        Assert.False((await Flows.JsonAsync(await client.PostAsync("/api/stock/opening/close", null), HttpStatusCode.OK)).GetProperty("open").GetBoolean());
+        var closed = await Flows.JsonAsync(await client.PostAsJsonAsync($"/api/stock/items/{items[qum]}/count", new { quantity = 3, reason = "vonë" }), HttpStatusCode.BadRequest);
         Assert.Contains("mbyllur", closed.GetProperty("error").GetString());
     }
 
@@ -80,24 +79,23 @@ public class StockTests
         await using var atk = await StandIn.AtkAsync();
         var (host, client, biz) = await StartAsync(atk, "stock");
         await using var _ = host;
-        var kafe = await CatalogSteps.ArticleAsync(client, biz, "K1", "Kafe", "CP", 10000);
-        var qum = await CatalogSteps.ArticleAsync(client, biz, "Q1", "Qumësht", "LTR", 8000);
+        var (kafe, qum) = await KafeAndMilkAsync(client, biz);
         var items = await ItemsAsync(client);
 
         var pdf = await client.GetAsync("/api/stock/count-sheet.pdf");
         Assert.Equal("application/pdf", pdf.Content.Headers.ContentType?.MediaType);
         Assert.Equal("%PDF"u8.ToArray(), (await pdf.Content.ReadAsByteArrayAsync())[..4]);
 
-        var sheet = await CatalogSteps.JsonAsync(await client.PostAsJsonAsync("/api/stock/counts", new { lines = new[] { new { stockItemId = items[kafe], quantity = 10m }, new { stockItemId = items[qum], quantity = 4.5m } }, reason = "Numërimi i parë" }), HttpStatusCode.OK);
+        var sheet = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/stock/counts", new { lines = new[] { new { stockItemId = items[kafe], quantity = 10m }, new { stockItemId = items[qum], quantity = 4.5m } }, reason = "Numërimi i parë" }), HttpStatusCode.OK);
         Assert.Equal(2, sheet.GetProperty("openings").GetInt32());
-        var recount = await CatalogSteps.JsonAsync(await client.PostAsJsonAsync("/api/stock/counts", new { lines = new[] { new { stockItemId = items[kafe], quantity = 9m }, new { stockItemId = items[qum], quantity = 4.5m } }, reason = "Inventar" }), HttpStatusCode.OK);
+        var recount = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/stock/counts", new { lines = new[] { new { stockItemId = items[kafe], quantity = 9m }, new { stockItemId = items[qum], quantity = 4.5m } }, reason = "Inventar" }), HttpStatusCode.OK);
         Assert.Equal((1, 1), (recount.GetProperty("adjustments").GetInt32(), recount.GetProperty("unchanged").GetInt32()));
 
-        await CatalogSteps.JsonAsync(await client.PostAsJsonAsync($"/api/stock/items/{items[qum]}/waste", new { quantity = 1, reason = " " }), HttpStatusCode.BadRequest);
-        Assert.Equal(4m, (await CatalogSteps.JsonAsync(await client.PostAsJsonAsync($"/api/stock/items/{items[qum]}/waste", new { quantity = 0.5m, reason = "Prishur" }), HttpStatusCode.OK)).GetProperty("quantity").GetDecimal());
-        Assert.Equal(1, (await CatalogSteps.JsonAsync(await client.PostAsJsonAsync("/api/stock/waste", new { lines = new[] { new { stockItemId = items[kafe], quantity = 2m } }, reason = "Thyer" }), HttpStatusCode.OK)).GetProperty("recorded").GetInt32());
+        await Flows.JsonAsync(await client.PostAsJsonAsync($"/api/stock/items/{items[qum]}/waste", new { quantity = 1, reason = " " }), HttpStatusCode.BadRequest);
+        Assert.Equal(4m, (await Flows.JsonAsync(await client.PostAsJsonAsync($"/api/stock/items/{items[qum]}/waste", new { quantity = 0.5m, reason = "Prishur" }), HttpStatusCode.OK)).GetProperty("quantity").GetDecimal());
+        Assert.Equal(1, (await Flows.JsonAsync(await client.PostAsJsonAsync("/api/stock/waste", new { lines = new[] { new { stockItemId = items[kafe], quantity = 2m } }, reason = "Thyer" }), HttpStatusCode.OK)).GetProperty("recorded").GetInt32());
 
-        var waste = await CatalogSteps.JsonAsync(await client.GetAsync("/api/stock/log?type=Waste"), HttpStatusCode.OK);
+        var waste = await Flows.JsonAsync(await client.GetAsync("/api/stock/log?type=Waste"), HttpStatusCode.OK);
         Assert.Equal(["Thyer", "Prishur"], waste.EnumerateArray().Select(r => r.GetProperty("reason").GetString()));
         Assert.Equal(7m, (await QuantitiesAsync(client))[kafe]);
     }
@@ -108,32 +106,31 @@ public class StockTests
         await using var atk = await StandIn.AtkAsync();
         var (host, client, biz) = await StartAsync(atk, "stock");
         await using var _ = host;
-        var kafe = await CatalogSteps.ArticleAsync(client, biz, "K1", "Kafe", "CP", 10000);
-        var qum = await CatalogSteps.ArticleAsync(client, biz, "Q1", "Qumësht", "LTR", 8000);
+        var (kafe, qum) = await KafeAndMilkAsync(client, biz);
         var mak = await CatalogSteps.ArticleAsync(client, biz, "M1", "Makiato", "CP", 12000);
         var pako = await CatalogSteps.ArticleAsync(client, biz, "P6", "Kafe pako 6", "PK", 50000);
         var items = await ItemsAsync(client);
         await client.PostAsJsonAsync("/api/stock/counts", new { lines = new[] { new { stockItemId = items[kafe], quantity = 8m }, new { stockItemId = items[qum], quantity = 1m } }, reason = "Fillim" });
 
-        await CatalogSteps.JsonAsync(await client.PutAsJsonAsync($"/api/stock/recipes/{mak}", new { lines = new[] { new { componentArticleId = mak, quantity = 1m } } }), HttpStatusCode.BadRequest);
-        var recipe = await CatalogSteps.JsonAsync(await client.PutAsJsonAsync($"/api/stock/recipes/{mak}", new { lines = new[] { new { componentArticleId = kafe, quantity = 1m }, new { componentArticleId = qum, quantity = 0.1m } } }), HttpStatusCode.OK);
+        await Flows.JsonAsync(await client.PutAsJsonAsync($"/api/stock/recipes/{mak}", new { lines = new[] { new { componentArticleId = mak, quantity = 1m } } }), HttpStatusCode.BadRequest);
+        var recipe = await Flows.JsonAsync(await client.PutAsJsonAsync($"/api/stock/recipes/{mak}", new { lines = new[] { new { componentArticleId = kafe, quantity = 1m }, new { componentArticleId = qum, quantity = 0.1m } } }), HttpStatusCode.OK);
         Assert.Equal(2, recipe.GetProperty("lines").GetArrayLength());
-        Assert.Single((await CatalogSteps.JsonAsync(await client.GetAsync("/api/stock/recipes"), HttpStatusCode.OK)).EnumerateArray());
-        await CatalogSteps.JsonAsync(await client.PutAsJsonAsync($"/api/stock/links/{pako}", new { stockArticleId = kafe, kind = "pack", units = 6 }), HttpStatusCode.OK);
-        Assert.Equal("pack", Assert.Single((await CatalogSteps.JsonAsync(await client.GetAsync("/api/stock/links"), HttpStatusCode.OK)).EnumerateArray()).GetProperty("kind").GetString());
+        Assert.Single((await Flows.JsonAsync(await client.GetAsync("/api/stock/recipes"), HttpStatusCode.OK)).EnumerateArray());
+        await Flows.JsonAsync(await client.PutAsJsonAsync($"/api/stock/links/{pako}", new { stockArticleId = kafe, kind = "pack", units = 6 }), HttpStatusCode.OK);
+        Assert.Equal("pack", Assert.Single((await Flows.JsonAsync(await client.GetAsync("/api/stock/links"), HttpStatusCode.OK)).EnumerateArray()).GetProperty("kind").GetString());
 
-        Assert.Equal("warn", (await CatalogSteps.JsonAsync(await client.GetAsync("/api/stock/settings"), HttpStatusCode.OK)).GetProperty("sellWithoutStock").GetString());
-        await CatalogSteps.JsonAsync(await client.PutAsJsonAsync("/api/stock/settings", new { sellWithoutStock = "maybe" }), HttpStatusCode.BadRequest);
-        await CatalogSteps.JsonAsync(await client.PutAsJsonAsync("/api/stock/settings", new { sellWithoutStock = "block" }), HttpStatusCode.OK);
+        Assert.Equal("warn", (await Flows.JsonAsync(await client.GetAsync("/api/stock/settings"), HttpStatusCode.OK)).GetProperty("sellWithoutStock").GetString());
+        await Flows.JsonAsync(await client.PutAsJsonAsync("/api/stock/settings", new { sellWithoutStock = "maybe" }), HttpStatusCode.BadRequest);
+        await Flows.JsonAsync(await client.PutAsJsonAsync("/api/stock/settings", new { sellWithoutStock = "block" }), HttpStatusCode.OK);
 
         // 8 Kafe on hand: a pack of 6 and a makiato pass; a second pack needs 6 more and is refused,
         // although the first sale is not booked into stock yet.
         await CatalogSteps.SellAsync(client, HttpStatusCode.Created, (pako, 1f), (mak, 1f));
-        var refused = await CatalogSteps.JsonAsync(await CatalogSteps.SaleAsync(client, new { lines = CatalogSteps.Lines((pako, 1f)) }), HttpStatusCode.BadRequest);
+        var refused = await Flows.JsonAsync(await CatalogSteps.SaleAsync(client, new { lines = CatalogSteps.Lines((pako, 1f)) }), HttpStatusCode.BadRequest);
         Assert.Contains("në stok ka vetëm 1", refused.GetProperty("error").GetString());
-        await CatalogSteps.JsonAsync(await CatalogSteps.SaleAsync(client, new { lines = CatalogSteps.Lines((pako, 1f)), allowWithoutStock = true, allowWithoutStockReason = "ok" }), HttpStatusCode.BadRequest);
-        await CatalogSteps.JsonAsync(await CatalogSteps.SaleAsync(client, new { lines = CatalogSteps.Lines((pako, 1f)), allowWithoutStock = true, allowWithoutStockReason = "Malli erdhi sot" }), HttpStatusCode.Created);
-        var exceptional = Assert.Single((await CatalogSteps.JsonAsync(await client.GetAsync("/api/stock/settings/sold-without-stock"), HttpStatusCode.OK)).EnumerateArray());
+        await Flows.JsonAsync(await CatalogSteps.SaleAsync(client, new { lines = CatalogSteps.Lines((pako, 1f)), allowWithoutStock = true, allowWithoutStockReason = "ok" }), HttpStatusCode.BadRequest);
+        await Flows.JsonAsync(await CatalogSteps.SaleAsync(client, new { lines = CatalogSteps.Lines((pako, 1f)), allowWithoutStock = true, allowWithoutStockReason = "Malli erdhi sot" }), HttpStatusCode.Created);
+        var exceptional = Assert.Single((await Flows.JsonAsync(await client.GetAsync("/api/stock/settings/sold-without-stock"), HttpStatusCode.OK)).EnumerateArray());
         Assert.Equal("Malli erdhi sot", exceptional.GetProperty("reason").GetString());
 
         var on = await QuantitiesAsync(client);
@@ -146,8 +143,7 @@ public class StockTests
         await using var atk = await StandIn.AtkAsync();
         var (host, client, biz) = await StartAsync(atk, "stock");
         await using var _ = host;
-        var kafe = await CatalogSteps.ArticleAsync(client, biz, "K1", "Kafe", "CP", 10000);
-        var qum = await CatalogSteps.ArticleAsync(client, biz, "Q1", "Qumësht", "LTR", 8000);
+        var (kafe, qum) = await KafeAndMilkAsync(client, biz);
         var mak = await CatalogSteps.ArticleAsync(client, biz, "M1", "Makiato", "CP", 12000);
         await client.PutAsJsonAsync($"/api/stock/recipes/{mak}", new { lines = new[] { new { componentArticleId = kafe, quantity = 1m }, new { componentArticleId = qum, quantity = 0.1m } } });
         await ItemsAsync(client); // the stock starts here; coupons from now on are booked
@@ -173,24 +169,24 @@ public class StockTests
         var (host, client, biz) = await StartAsync(atk, "partners", "debts");
         await using var _ = host;
         var kafe = await CatalogSteps.ArticleAsync(client, biz, "K1", "Kafe", "CP", 100000); // 10 €
-        var agim = (await CatalogSteps.JsonAsync(await client.PostAsJsonAsync("/api/partners", new { name = "Agim Berisha", isCustomer = true, isSupplier = false, kind = "Person", phone = "044 111 222" }), HttpStatusCode.Created)).GetProperty("id").GetGuid();
+        var agim = (await Flows.JsonAsync(await client.PostAsJsonAsync("/api/partners", new { name = "Agim Berisha", isCustomer = true, isSupplier = false, kind = "Person", phone = "044 111 222" }), HttpStatusCode.Created)).GetProperty("id").GetGuid();
         object OnAccount(float qty, long amount) => new { lines = CatalogSteps.Lines((kafe, qty)), payments = new[] { new { method = "Other", amountMinor = amount } }, debtPartnerId = agim };
 
-        var notAllowed = await CatalogSteps.JsonAsync(await CatalogSteps.SaleAsync(client, OnAccount(1, 1000)), HttpStatusCode.BadRequest);
+        var notAllowed = await Flows.JsonAsync(await CatalogSteps.SaleAsync(client, OnAccount(1, 1000)), HttpStatusCode.BadRequest);
         Assert.Contains("nuk blen me borxh", notAllowed.GetProperty("error").GetString());
-        await CatalogSteps.JsonAsync(await client.PutAsJsonAsync($"/api/debts/{agim}/credit", new { allowed = true, limitMinor = 5000, dueDays = 30 }), HttpStatusCode.OK);
-        await CatalogSteps.JsonAsync(await CatalogSteps.SaleAsync(client, OnAccount(2, 2000)), HttpStatusCode.Created);
-        var over = await CatalogSteps.JsonAsync(await CatalogSteps.SaleAsync(client, OnAccount(4, 4000)), HttpStatusCode.BadRequest);
+        await Flows.JsonAsync(await client.PutAsJsonAsync($"/api/debts/{agim}/credit", new { allowed = true, limitMinor = 5000, dueDays = 30 }), HttpStatusCode.OK);
+        await Flows.JsonAsync(await CatalogSteps.SaleAsync(client, OnAccount(2, 2000)), HttpStatusCode.Created);
+        var over = await Flows.JsonAsync(await CatalogSteps.SaleAsync(client, OnAccount(4, 4000)), HttpStatusCode.BadRequest);
         Assert.Contains("kufiri", over.GetProperty("error").GetString());
-        Assert.Equal(3000, (await CatalogSteps.JsonAsync(await client.GetAsync($"/api/debts/{agim}/credit"), HttpStatusCode.OK)).GetProperty("availableMinor").GetInt64());
+        Assert.Equal(3000, (await Flows.JsonAsync(await client.GetAsync($"/api/debts/{agim}/credit"), HttpStatusCode.OK)).GetProperty("availableMinor").GetInt64());
 
-        await CatalogSteps.JsonAsync(await client.PostAsJsonAsync($"/api/debts/{agim}/payments", new { amountMinor = 500, method = "Cash" }), HttpStatusCode.BadRequest);
-        var paid = await CatalogSteps.JsonAsync(await client.PostAsJsonAsync($"/api/debts/{agim}/payments", new { amountMinor = 500, method = "cash", note = "pjesa e parë" }), HttpStatusCode.OK);
+        await Flows.JsonAsync(await client.PostAsJsonAsync($"/api/debts/{agim}/payments", new { amountMinor = 500, method = "Cash" }), HttpStatusCode.BadRequest);
+        var paid = await Flows.JsonAsync(await client.PostAsJsonAsync($"/api/debts/{agim}/payments", new { amountMinor = 500, method = "cash", note = "pjesa e parë" }), HttpStatusCode.OK);
         Assert.Equal(1500, paid.GetProperty("customer").GetProperty("balanceMinor").GetInt64());
         var payment = paid.GetProperty("entries").EnumerateArray().First(e => e.GetProperty("kind").GetString() == "payment").GetProperty("id").GetGuid();
-        var reversed = await CatalogSteps.JsonAsync(await client.PostAsJsonAsync($"/api/debts/entries/{payment}/reverse", new { reason = "Gabim në shumë" }), HttpStatusCode.OK);
+        var reversed = await Flows.JsonAsync(await client.PostAsJsonAsync($"/api/debts/entries/{payment}/reverse", new { reason = "Gabim në shumë" }), HttpStatusCode.OK);
         Assert.Equal(2000, reversed.GetProperty("customer").GetProperty("balanceMinor").GetInt64());
-        var list = Assert.Single((await CatalogSteps.JsonAsync(await client.GetAsync("/api/debts"), HttpStatusCode.OK)).EnumerateArray());
+        var list = Assert.Single((await Flows.JsonAsync(await client.GetAsync("/api/debts"), HttpStatusCode.OK)).EnumerateArray());
         Assert.Equal(2000, list.GetProperty("balanceMinor").GetInt64());
     }
 
@@ -200,8 +196,7 @@ public class StockTests
         await using var atk = await StandIn.AtkAsync();
         var (host, client, biz) = await StartAsync(atk, All);
         await using var _ = host;
-        var kafe = await CatalogSteps.ArticleAsync(client, biz, "K1", "Kafe", "CP", 10000);
-        var qum = await CatalogSteps.ArticleAsync(client, biz, "Q1", "Qumësht", "LTR", 8000);
+        var (kafe, qum) = await KafeAndMilkAsync(client, biz);
         var items = await ItemsAsync(client);
         var sup = await SupplierAsync(client);
         object Invoice(string number, decimal qty) => new { partnerId = sup, number, date = "2026-12-10", kind = "Domestic", lines = new object[] {
@@ -209,87 +204,78 @@ public class StockTests
             new { stockItemId = items[qum], quantity = 5m, unitPriceMinor = 6000, vatRate = "8", purpose = "Resale" },
             new { description = "Transporti", quantity = 1m, unitPriceMinor = 20000, vatRate = "18", purpose = "Expense" } } };
 
-        await CatalogSteps.JsonAsync(await client.PostAsJsonAsync("/api/purchases", new { partnerId = sup, number = " ", date = "2026-12-10", kind = "Domestic", lines = Array.Empty<object>() }), HttpStatusCode.BadRequest);
-        var doc = await CatalogSteps.JsonAsync(await client.PostAsJsonAsync("/api/purchases", Invoice("F-1", 10m)), HttpStatusCode.Created);
+        await Flows.JsonAsync(await client.PostAsJsonAsync("/api/purchases", new { partnerId = sup, number = " ", date = "2026-12-10", kind = "Domestic", lines = Array.Empty<object>() }), HttpStatusCode.BadRequest);
+        var doc = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/purchases", Invoice("F-1", 10m)), HttpStatusCode.Created);
         Assert.Equal((500 + 300 + 200, 90 + 24 + 36), (doc.GetProperty("netMinor").GetInt64(), doc.GetProperty("vatMinor").GetInt64()));
-        await CatalogSteps.JsonAsync(await client.PostAsJsonAsync("/api/purchases", Invoice("F-1", 1m)), HttpStatusCode.Conflict);
+        await Flows.JsonAsync(await client.PostAsJsonAsync("/api/purchases", Invoice("F-1", 1m)), HttpStatusCode.Conflict);
         var id = doc.GetProperty("id").GetGuid();
 
-        await CatalogSteps.JsonAsync(await client.PutAsJsonAsync($"/api/purchases/{id}/attachment", new { fileName = "f1.pdf", contentBase64 = "not base64!" }), HttpStatusCode.BadRequest);
-        await CatalogSteps.JsonAsync(await client.PutAsJsonAsync($"/api/purchases/{id}/attachment", new { fileName = "f1.pdf", contentBase64 = Convert.ToBase64String("%PDF-1.4 fatura"u8.ToArray()) }), HttpStatusCode.OK);
+        await Flows.JsonAsync(await client.PutAsJsonAsync($"/api/purchases/{id}/attachment", new { fileName = "f1.pdf", contentBase64 = "not base64!" }), HttpStatusCode.BadRequest);
+        await Flows.JsonAsync(await client.PutAsJsonAsync($"/api/purchases/{id}/attachment", new { fileName = "f1.pdf", contentBase64 = Convert.ToBase64String("%PDF-1.4 fatura"u8.ToArray()) }), HttpStatusCode.OK);
         var file = await client.GetAsync($"/api/purchases/{id}/attachment");
         Assert.Equal("application/pdf", file.Content.Headers.ContentType?.MediaType);
         Assert.Equal("%PDF-1.4 fatura", await file.Content.ReadAsStringAsync());
 
-        var last = await CatalogSteps.JsonAsync(await client.GetAsync($"/api/purchases/last-price?partnerId={sup}&stockItemId={items[kafe]}"), HttpStatusCode.OK);
+        var last = await Flows.JsonAsync(await client.GetAsync($"/api/purchases/last-price?partnerId={sup}&stockItemId={items[kafe]}"), HttpStatusCode.OK);
         Assert.Equal((5000, "F-1"), (last.GetProperty("unitPriceMinor").GetInt64(), last.GetProperty("number").GetString()));
-        Assert.True(Assert.Single((await CatalogSteps.JsonAsync(await client.GetAsync("/api/purchases?from=2026-12-01&to=2026-12-31"), HttpStatusCode.OK)).EnumerateArray()).GetProperty("hasAttachment").GetBoolean());
+        Assert.True(Assert.Single((await Flows.JsonAsync(await client.GetAsync("/api/purchases?from=2026-12-01&to=2026-12-31"), HttpStatusCode.OK)).EnumerateArray()).GetProperty("hasAttachment").GetBoolean());
         Assert.Equal((10m, 5m), ((await QuantitiesAsync(client))[kafe], (await QuantitiesAsync(client))[qum]));
 
-        await CatalogSteps.JsonAsync(await client.PostAsJsonAsync($"/api/purchases/{id}/cancel", new { reason = "" }), HttpStatusCode.BadRequest);
-        Assert.Equal("Cancelled", (await CatalogSteps.JsonAsync(await client.PostAsJsonAsync($"/api/purchases/{id}/cancel", new { reason = "Fatura e gabuar" }), HttpStatusCode.OK)).GetProperty("status").GetString());
-        await CatalogSteps.JsonAsync(await client.PostAsJsonAsync($"/api/purchases/{id}/cancel", new { reason = "Përsëri" }), HttpStatusCode.Conflict);
+        await Flows.JsonAsync(await client.PostAsJsonAsync($"/api/purchases/{id}/cancel", new { reason = "" }), HttpStatusCode.BadRequest);
+        Assert.Equal("Cancelled", (await Flows.JsonAsync(await client.PostAsJsonAsync($"/api/purchases/{id}/cancel", new { reason = "Fatura e gabuar" }), HttpStatusCode.OK)).GetProperty("status").GetString());
+        await Flows.JsonAsync(await client.PostAsJsonAsync($"/api/purchases/{id}/cancel", new { reason = "Përsëri" }), HttpStatusCode.Conflict);
         Assert.Equal(0m, (await QuantitiesAsync(client))[kafe]);
     }
 
     [Fact]
     public async Task Purchase_order_from_the_proposal_as_pdf_and_email_to_the_supplier()
     {
-        // Debian's aiosmtpd (python3-aiosmtpd) on a free loopback port keeps the mail in a Maildir.
-        var maildir = Path.Combine(Path.GetTempPath(), $"telvobex-orders-{Guid.NewGuid():N}");
-        var port = CatalogSteps.FreePort();
-        using var smtp = System.Diagnostics.Process.Start("/usr/bin/python3", ["-m", "aiosmtpd", "-n", "-l", $"127.0.0.1:{port}", "-c", "aiosmtpd.handlers.Mailbox", maildir])!;
-        try
-        {
-            await using var atk = await StandIn.AtkAsync();
-            var (host, client, biz) = await StartAsync(atk, All);
-            await using var _ = host;
-            var kafe = await CatalogSteps.ArticleAsync(client, biz, "K1", "Kafe", "CP", 10000);
-            var qum = await CatalogSteps.ArticleAsync(client, biz, "Q1", "Qumësht", "LTR", 8000);
-            var items = await ItemsAsync(client);
-            var sup = await SupplierAsync(client);
-            await client.PostAsJsonAsync("/api/purchases", new { partnerId = sup, number = "F-9", date = "2026-12-01", kind = "Domestic", lines = new[] {
-                new { stockItemId = items[kafe], quantity = 4m, unitPriceMinor = 5000, vatRate = "0", purpose = "Resale" },
-                new { stockItemId = items[qum], quantity = 2m, unitPriceMinor = 6000, vatRate = "0", purpose = "Resale" } } });
-            await client.PutAsJsonAsync($"/api/stock/items/{items[kafe]}/minimum", new { minimum = 10 });
+        using var smtp = await LocalSmtp.StartAsync();
+        await using var atk = await StandIn.AtkAsync();
+        var (host, client, biz) = await StartAsync(atk, All);
+        await using var _ = host;
+        var (kafe, qum) = await KafeAndMilkAsync(client, biz);
+        var items = await ItemsAsync(client);
+        var sup = await SupplierAsync(client);
+        await client.PostAsJsonAsync("/api/purchases", new { partnerId = sup, number = "F-9", date = "2026-12-01", kind = "Domestic", lines = new[] {
+            new { stockItemId = items[kafe], quantity = 4m, unitPriceMinor = 5000, vatRate = "0", purpose = "Resale" },
+            new { stockItemId = items[qum], quantity = 2m, unitPriceMinor = 6000, vatRate = "0", purpose = "Resale" } } });
+        await client.PutAsJsonAsync($"/api/stock/items/{items[kafe]}/minimum", new { minimum = 10 });
 
-            var proposal = await CatalogSteps.JsonAsync(await client.GetAsync($"/api/purchases/orders/proposal?partnerId={sup}"), HttpStatusCode.OK);
-            var proposed = proposal.EnumerateArray().ToDictionary(r => r.GetProperty("stockItemId").GetGuid(), r => r.GetProperty("proposed").GetDecimal());
-            Assert.Equal((6m, 0m), (proposed[items[kafe]], proposed[items[qum]]));
-            await CatalogSteps.JsonAsync(await client.PostAsJsonAsync("/api/purchases/orders", new { partnerId = sup, lines = Array.Empty<object>() }), HttpStatusCode.BadRequest);
-            var order = await CatalogSteps.JsonAsync(await client.PostAsJsonAsync("/api/purchases/orders", new { partnerId = sup, notes = "Sa më shpejt", lines = new object[] {
-                new { stockItemId = items[kafe], quantity = 6m, expectedPriceMinor = 5000L }, new { stockItemId = items[qum], quantity = 3m } } }), HttpStatusCode.OK);
-            var id = order.GetProperty("id").GetGuid();
-            var pdf = await client.GetAsync($"/api/purchases/orders/{id}/pdf");
-            Assert.Equal("%PDF"u8.ToArray(), (await pdf.Content.ReadAsByteArrayAsync())[..4]);
+        var proposal = await Flows.JsonAsync(await client.GetAsync($"/api/purchases/orders/proposal?partnerId={sup}"), HttpStatusCode.OK);
+        var proposed = proposal.EnumerateArray().ToDictionary(r => r.GetProperty("stockItemId").GetGuid(), r => r.GetProperty("proposed").GetDecimal());
+        Assert.Equal((6m, 0m), (proposed[items[kafe]], proposed[items[qum]]));
+        await Flows.JsonAsync(await client.PostAsJsonAsync("/api/purchases/orders", new { partnerId = sup, lines = Array.Empty<object>() }), HttpStatusCode.BadRequest);
+        var order = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/purchases/orders", new { partnerId = sup, notes = "Sa më shpejt", lines = new object[] {
+            new { stockItemId = items[kafe], quantity = 6m, expectedPriceMinor = 5000L }, new { stockItemId = items[qum], quantity = 3m } } }), HttpStatusCode.OK);
+        var id = order.GetProperty("id").GetGuid();
+        var pdf = await client.GetAsync($"/api/purchases/orders/{id}/pdf");
+        Assert.Equal("%PDF"u8.ToArray(), (await pdf.Content.ReadAsByteArrayAsync())[..4]);
 
-            await client.PutAsJsonAsync("/api/email/settings", new { enabled = true, smtpHost = "127.0.0.1", smtpPort = port, smtpUseStartTls = false, smtpUsername = "", smtpFromAddress = "arka@dyqani.test", smtpFromName = "Dyqani Test" });
-            await CatalogSteps.JsonAsync(await client.PostAsJsonAsync($"/api/purchases/orders/{id}/send", new { to = "pa-adrese" }), HttpStatusCode.BadRequest);
-            var sent = await CatalogSteps.JsonAsync(await client.PostAsJsonAsync($"/api/purchases/orders/{id}/send", new { to = "" }), HttpStatusCode.OK);
-            Assert.Equal(("Sent", "porosi@furnitori.test"), (sent.GetProperty("status").GetString(), sent.GetProperty("sentTo").GetString()));
-            var mail = File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(maildir, "new"))));
-            Assert.Contains("porosi@furnitori.test", mail);
-            Assert.Contains("application/pdf", mail);
-            Assert.Equal("Cancelled", (await CatalogSteps.JsonAsync(await client.PostAsync($"/api/purchases/orders/{id}/cancel", null), HttpStatusCode.OK)).GetProperty("status").GetString());
-        }
-        finally
-        {
-            smtp.Kill();
-            smtp.WaitForExit(5000);
-            if (Directory.Exists(maildir)) Directory.Delete(maildir, recursive: true);
-        }
+        await client.PutAsJsonAsync("/api/email/settings", smtp.EmailSettings());
+        await Flows.JsonAsync(await client.PostAsJsonAsync($"/api/purchases/orders/{id}/send", new { to = "pa-adrese" }), HttpStatusCode.BadRequest);
+        var sent = await Flows.JsonAsync(await client.PostAsJsonAsync($"/api/purchases/orders/{id}/send", new { to = "" }), HttpStatusCode.OK);
+        Assert.Equal(("Sent", "porosi@furnitori.test"), (sent.GetProperty("status").GetString(), sent.GetProperty("sentTo").GetString()));
+        var mail = Assert.Single(smtp.Messages());
+        Assert.Contains("porosi@furnitori.test", mail);
+        Assert.Contains("application/pdf", mail);
+        Assert.Equal("Cancelled", (await Flows.JsonAsync(await client.PostAsync($"/api/purchases/orders/{id}/cancel", null), HttpStatusCode.OK)).GetProperty("status").GetString());
     }
 
+    /// <summary>The two articles most stock jobs start from: Kafe (CP, 1.00 €) and Qumësht (LTR, 0.80 €).</summary>
+    static async Task<(Guid Kafe, Guid Qum)> KafeAndMilkAsync(HttpClient client, Guid business) =>
+        (await CatalogSteps.ArticleAsync(client, business, "K1", "Kafe", "CP", 10000), await CatalogSteps.ArticleAsync(client, business, "Q1", "Qumësht", "LTR", 8000));
+
     static async Task<Guid> SupplierAsync(HttpClient client) =>
-        (await CatalogSteps.JsonAsync(await client.PostAsJsonAsync("/api/partners", new { name = "Furnitori A", isCustomer = false, isSupplier = true, kind = "Arbk", nui = "811111111", email = "porosi@furnitori.test" }), HttpStatusCode.Created)).GetProperty("id").GetGuid();
+        (await Flows.JsonAsync(await client.PostAsJsonAsync("/api/partners", new { name = "Furnitori A", isCustomer = false, isSupplier = true, kind = "Arbk", nui = "811111111", email = "porosi@furnitori.test" }), HttpStatusCode.Created)).GetProperty("id").GetGuid();
 
     /// <summary>Article id → stock item id.</summary>
     static async Task<Dictionary<Guid, Guid>> ItemsAsync(HttpClient client) =>
-        (await CatalogSteps.JsonAsync(await client.GetAsync("/api/stock/items"), HttpStatusCode.OK)).EnumerateArray()
+        (await Flows.JsonAsync(await client.GetAsync("/api/stock/items"), HttpStatusCode.OK)).EnumerateArray()
             .ToDictionary(i => i.GetProperty("articleId").GetGuid(), i => i.GetProperty("id").GetGuid());
 
     /// <summary>Article id → quantity on hand.</summary>
     static async Task<Dictionary<Guid, decimal>> QuantitiesAsync(HttpClient client) =>
-        (await CatalogSteps.JsonAsync(await client.GetAsync("/api/stock/items"), HttpStatusCode.OK)).EnumerateArray()
+        (await Flows.JsonAsync(await client.GetAsync("/api/stock/items"), HttpStatusCode.OK)).EnumerateArray()
             .ToDictionary(i => i.GetProperty("articleId").GetGuid(), i => i.GetProperty("quantity").GetDecimal());
 }

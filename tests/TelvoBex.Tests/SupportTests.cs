@@ -1,25 +1,13 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Text.Json;
-using Microsoft.Extensions.DependencyInjection;
-using TelvoBex.Infrastructure.Signing;
 
 namespace TelvoBex.Tests;
 
 /// <summary>Support tickets through the cloud stand-in, the development tools and service mode (issue 18).</summary>
 public sealed class SupportTests
 {
-    /// <summary>The device link as the code stores it after a redeemed key: cloud ids and device key in the PKI metadata.</summary>
-    internal static Guid Link(AgentHost host)
-    {
-        var keys = host.Services.GetRequiredService<IFiscalKeyStore>();
-        var device = Guid.NewGuid();
-        keys.SaveMetadata(keys.ReadMetadata() with { CloudDeviceId = device, CloudBusinessId = Guid.NewGuid(), CloudDeviceApiKey = "dk-test" });
-        return device;
-    }
-
     private static object Ticket(string subject, string message, bool urgent = false) =>
         new { clientId = Guid.NewGuid(), subject, message, urgent, includeLogs = true, problemFrom = DateTimeOffset.UtcNow.AddMinutes(-5) };
 
@@ -28,31 +16,31 @@ public sealed class SupportTests
     {
         await using var cloud = await StandIn.CloudAsync();
         await using var atk = await StandIn.AtkAsync();
-        using var host = Flows.FiscalHost(atk, new Dictionary<string, string?> { ["Cloud:Enabled"] = "true", ["Cloud:BaseUrl"] = cloud.BaseUrl });
+        using var host = Flows.FiscalHost(atk, Flows.WithCloud(cloud));
         var c = await Flows.AdminAsync(host);
 
         // Before the device link the ticket waits in the local queue.
-        var queued = await MarketTests.Json(await c.PostAsJsonAsync("/api/support/tickets", Ticket("Printeri", "Printeri nuk printon.")), HttpStatusCode.Accepted);
+        var queued = await Flows.JsonAsync(await c.PostAsJsonAsync("/api/support/tickets", Ticket("Printeri", "Printeri nuk printon.")), HttpStatusCode.Accepted);
         Assert.True(queued.GetProperty("queued").GetBoolean());
-        Link(host);
+        Flows.LinkDevice(host);
 
-        var created = (await MarketTests.Json(await c.PostAsJsonAsync("/api/support/tickets", Ticket("Kuponi", "Kuponi doli dy herë.", urgent: true)), HttpStatusCode.Created)).GetProperty("ticket");
+        var created = (await Flows.JsonAsync(await c.PostAsJsonAsync("/api/support/tickets", Ticket("Kuponi", "Kuponi doli dy herë.", urgent: true)), HttpStatusCode.Created)).GetProperty("ticket");
         Assert.Equal(("01", true), (created.GetProperty("messages")[0].GetProperty("author").GetString(), created.GetProperty("urgent").GetBoolean()));
-        await MarketTests.Json(await c.PostAsJsonAsync("/api/support/tickets", Ticket("", "Pa titull.")), HttpStatusCode.BadRequest);
-        await MarketTests.Json(await c.PostAsJsonAsync("/api/support/tickets", new { subject = "Pa id", message = "Pa identifikues." }), HttpStatusCode.BadRequest);
+        await Flows.JsonAsync(await c.PostAsJsonAsync("/api/support/tickets", Ticket("", "Pa titull.")), HttpStatusCode.BadRequest);
+        await Flows.JsonAsync(await c.PostAsJsonAsync("/api/support/tickets", new { subject = "Pa id", message = "Pa identifikues." }), HttpStatusCode.BadRequest);
 
-        var list = await MarketTests.Json(await c.GetAsync("/api/support/tickets"));
+        var list = await Flows.JsonAsync(await c.GetAsync("/api/support/tickets"));
         Assert.Equal((1, 1), (list.GetProperty("items").GetArrayLength(), list.GetProperty("pending").GetArrayLength()));
         var id = created.GetProperty("id").GetGuid();
-        await MarketTests.Json(await c.PostAsJsonAsync($"/api/support/tickets/{id}/messages", new { message = "Edhe sot në mëngjes." }));
-        await MarketTests.Json(await c.PostAsJsonAsync($"/api/support/tickets/{id}/messages", new { message = "" }), HttpStatusCode.BadRequest);
-        Assert.Equal(2, (await MarketTests.Json(await c.GetAsync($"/api/support/tickets/{id}"))).GetProperty("messageCount").GetInt32());
-        await MarketTests.Json(await c.GetAsync($"/api/support/tickets/{Guid.NewGuid()}"), HttpStatusCode.NotFound);
+        await Flows.JsonAsync(await c.PostAsJsonAsync($"/api/support/tickets/{id}/messages", new { message = "Edhe sot në mëngjes." }));
+        await Flows.JsonAsync(await c.PostAsJsonAsync($"/api/support/tickets/{id}/messages", new { message = "" }), HttpStatusCode.BadRequest);
+        Assert.Equal(2, (await Flows.JsonAsync(await c.GetAsync($"/api/support/tickets/{id}"))).GetProperty("messageCount").GetInt32());
+        await Flows.JsonAsync(await c.GetAsync($"/api/support/tickets/{Guid.NewGuid()}"), HttpStatusCode.NotFound);
 
         // SupportOutboxHostedService drains the queue (first pass 20 s after start).
         for (var end = DateTime.UtcNow.AddSeconds(40); ; await Task.Delay(500))
         {
-            list = await MarketTests.Json(await c.GetAsync("/api/support/tickets"));
+            list = await Flows.JsonAsync(await c.GetAsync("/api/support/tickets"));
             if (list.GetProperty("pending").GetArrayLength() == 0) break;
             Assert.True(DateTime.UtcNow < end, "the queued ticket was not sent");
         }
@@ -72,14 +60,14 @@ public sealed class SupportTests
 
         using var host = Flows.FiscalHost(atk);
         var c = await Flows.AdminAsync(host);
-        var openApi = await MarketTests.Json(await c.GetAsync("/openapi/v1.json"));
+        var openApi = await Flows.JsonAsync(await c.GetAsync("/openapi/v1.json"));
         Assert.True(openApi.GetProperty("paths").TryGetProperty("/api/dev/atk/offline", out _));
         Assert.Equal(HttpStatusCode.OK, (await c.GetAsync("/scalar/")).StatusCode);
 
-        Assert.True((await MarketTests.Json(await c.PostAsJsonAsync("/api/dev/atk/offline", new { enabled = true }))).GetProperty("forceOffline").GetBoolean());
-        Assert.True((await AtkTests.SellAsync(c)).GetProperty("isOffline").GetBoolean());
-        Assert.False((await MarketTests.Json(await c.PostAsJsonAsync("/api/dev/atk/offline", new { enabled = false }))).GetProperty("forceOffline").GetBoolean());
-        Assert.False((await AtkTests.SellAsync(c)).GetProperty("isOffline").GetBoolean());
+        Assert.True((await Flows.JsonAsync(await c.PostAsJsonAsync("/api/dev/atk/offline", new { enabled = true }))).GetProperty("forceOffline").GetBoolean());
+        Assert.True((await Flows.SellAsync(c)).GetProperty("isOffline").GetBoolean());
+        Assert.False((await Flows.JsonAsync(await c.PostAsJsonAsync("/api/dev/atk/offline", new { enabled = false }))).GetProperty("forceOffline").GetBoolean());
+        Assert.False((await Flows.SellAsync(c)).GetProperty("isOffline").GetBoolean());
     }
 
     /// <summary>
@@ -91,10 +79,7 @@ public sealed class SupportTests
     {
         var root = Directory.CreateTempSubdirectory("telvobex-service-").FullName;
         var env = Path.Combine(AppContext.BaseDirectory, "service.env");
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        var port = Flows.FreePort();
         try
         {
             await File.WriteAllLinesAsync(env, [

@@ -45,49 +45,6 @@ public class TableTests
         public void Dispose() => _listener.Stop();
     }
 
-    /// <summary>Debian's aiosmtpd (python3-aiosmtpd) on a free loopback port, keeping mail in a Maildir.</summary>
-    sealed class Smtp : IDisposable
-    {
-        readonly string _folder = Path.Combine(Path.GetTempPath(), $"telvobex-mail-{Guid.NewGuid():N}");
-        Process? _process;
-        public int Port { get; private set; }
-
-        public static async Task<Smtp> StartAsync()
-        {
-            var smtp = new Smtp();
-            var free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            smtp.Port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
-            smtp._process = Process.Start(new ProcessStartInfo(File.Exists("/usr/bin/python3") ? "/usr/bin/python3" : "python3",
-                ["-m", "aiosmtpd", "-n", "-l", $"127.0.0.1:{smtp.Port}", "-c", "aiosmtpd.handlers.Mailbox", smtp._folder]))!;
-            for (var i = 0; i < 100 && !smtp._process.HasExited; i++)
-            {
-                try { using var probe = new TcpClient(); await probe.ConnectAsync(IPAddress.Loopback, smtp.Port); return smtp; }
-                catch (SocketException) { await Task.Delay(100); }
-            }
-            smtp.Dispose();
-            throw new InvalidOperationException("aiosmtpd did not start (apt-get install python3-aiosmtpd)");
-        }
-
-        public IReadOnlyList<string> Messages() =>
-            Directory.Exists(Path.Combine(_folder, "new")) ? Directory.GetFiles(Path.Combine(_folder, "new")).Select(File.ReadAllText).ToList() : [];
-
-        public void Dispose()
-        {
-            try { _process?.Kill(true); _process?.WaitForExit(5000); } catch (InvalidOperationException) { }
-            _process?.Dispose();
-            try { Directory.Delete(_folder, true); } catch (IOException) { }
-        }
-    }
-
-    static async Task<JsonElement> Json(HttpResponseMessage r, HttpStatusCode expected = HttpStatusCode.OK)
-    {
-        var body = await r.Content.ReadAsStringAsync();
-        Assert.True(r.StatusCode == expected, $"{r.RequestMessage?.Method} {r.RequestMessage?.RequestUri}: {(int)r.StatusCode} {body}");
-        return body.Length == 0 ? default : JsonDocument.Parse(body).RootElement.Clone();
-    }
-
     static Guid Id(JsonElement e) => e.GetProperty("id").GetGuid();
 
     static async Task<(AgentHost Host, HttpClient Client, List<JsonElement> Articles)> StartAsync(StandIn atk, params string[] modules)
@@ -104,9 +61,9 @@ public class TableTests
     /// <summary>Two network printers: drinks (category PJA) go to the bar, everything else to the kitchen.</summary>
     static async Task RouteKitchenAsync(HttpClient client, NetworkPrinter printer)
     {
-        var kitchen = await Json(await client.PostAsJsonAsync("/api/printing/destinations", new { name = "Kuzhina", kind = "network", host = "127.0.0.1", port = printer.Port }));
-        var bar = await Json(await client.PostAsJsonAsync("/api/printing/destinations", new { name = "Bari", kind = "network", host = "127.0.0.1", port = printer.Port, paperWidthMm = 58 }));
-        await Json(await client.PutAsJsonAsync("/api/printing/routes/kitchen", new
+        var kitchen = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/printing/destinations", new { name = "Kuzhina", kind = "network", host = "127.0.0.1", port = printer.Port }));
+        var bar = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/printing/destinations", new { name = "Bari", kind = "network", host = "127.0.0.1", port = printer.Port, paperWidthMm = 58 }));
+        await Flows.JsonAsync(await client.PutAsJsonAsync("/api/printing/routes/kitchen", new
         {
             routes = new object[]
             {
@@ -125,7 +82,7 @@ public class TableTests
         await using var atk = await StandIn.AtkAsync();
         await using var host = Flows.FiscalHost(atk);
         var client = await Flows.AdminAsync(host);
-        Assert.Equal("module_off", (await Json(await client.GetAsync(route), HttpStatusCode.NotFound)).GetProperty("code").GetString());
+        Assert.Equal("module_off", (await Flows.JsonAsync(await client.GetAsync(route), HttpStatusCode.NotFound)).GetProperty("code").GetString());
     }
 
     [Fact]
@@ -134,19 +91,19 @@ public class TableTests
         await using var atk = await StandIn.AtkAsync();
         var (host, client, _) = await StartAsync(atk, "tables");
         await using var _h = host;
-        var hall = await Json(await client.PostAsJsonAsync("/api/tables/areas", new { name = "Salla", sortOrder = 1 }));
-        var terrace = await Json(await client.PostAsJsonAsync("/api/tables/areas", new { name = "Tarraca", sortOrder = 2 }));
-        await Json(await client.PostAsJsonAsync("/api/tables/areas", new { name = " " }), HttpStatusCode.BadRequest);
-        await Json(await client.PutAsJsonAsync($"/api/tables/areas/{Id(terrace)}", new { name = "Tarraca verore", sortOrder = 2 }));
+        var hall = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/tables/areas", new { name = "Salla", sortOrder = 1 }));
+        var terrace = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/tables/areas", new { name = "Tarraca", sortOrder = 2 }));
+        await Flows.JsonAsync(await client.PostAsJsonAsync("/api/tables/areas", new { name = " " }), HttpStatusCode.BadRequest);
+        await Flows.JsonAsync(await client.PutAsJsonAsync($"/api/tables/areas/{Id(terrace)}", new { name = "Tarraca verore", sortOrder = 2 }));
 
-        var t1 = await Json(await client.PostAsJsonAsync("/api/tables/", new { areaId = Id(hall), name = "T1", seats = 4, shape = "square", x = 0, y = 0, width = 2, height = 2 }));
-        await Json(await client.PostAsJsonAsync("/api/tables/", new { areaId = Id(hall), name = "T2", seats = 2, shape = "round", x = 3, y = 0, width = 2, height = 2 }));
-        await Json(await client.PostAsJsonAsync("/api/tables/", new { areaId = Id(terrace), name = "V1", seats = 6, shape = "square", x = 0, y = 0, width = 3, height = 2 }));
-        var outside = await Json(await client.PostAsJsonAsync("/api/tables/", new { areaId = Id(hall), name = "T9", seats = 2, shape = "round", x = 23, y = 0, width = 2, height = 2 }), HttpStatusCode.BadRequest);
+        var t1 = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/tables/", new { areaId = Id(hall), name = "T1", seats = 4, shape = "square", x = 0, y = 0, width = 2, height = 2 }));
+        await Flows.JsonAsync(await client.PostAsJsonAsync("/api/tables/", new { areaId = Id(hall), name = "T2", seats = 2, shape = "round", x = 3, y = 0, width = 2, height = 2 }));
+        await Flows.JsonAsync(await client.PostAsJsonAsync("/api/tables/", new { areaId = Id(terrace), name = "V1", seats = 6, shape = "square", x = 0, y = 0, width = 3, height = 2 }));
+        var outside = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/tables/", new { areaId = Id(hall), name = "T9", seats = 2, shape = "round", x = 23, y = 0, width = 2, height = 2 }), HttpStatusCode.BadRequest);
         Assert.Contains("jashtë planit", outside.GetProperty("error").GetString());
 
-        await Json(await client.PutAsJsonAsync($"/api/tables/areas/{Id(hall)}/layout", new { tables = new[] { new { tableId = Id(t1), x = 1, y = 4, width = 3, height = 2 } } }));
-        var floor = await Json(await client.GetAsync("/api/tables/floor"));
+        await Flows.JsonAsync(await client.PutAsJsonAsync($"/api/tables/areas/{Id(hall)}/layout", new { tables = new[] { new { tableId = Id(t1), x = 1, y = 4, width = 3, height = 2 } } }));
+        var floor = await Flows.JsonAsync(await client.GetAsync("/api/tables/floor"));
         Assert.Equal(new[] { "Salla", "Tarraca verore" }, floor.GetProperty("areas").EnumerateArray().Select(a => a.GetProperty("name").GetString()));
         var moved = floor.GetProperty("tables").EnumerateArray().Single(t => t.GetProperty("name").GetString() == "T1");
         Assert.Equal((1, 4, 3), (moved.GetProperty("x").GetInt32(), moved.GetProperty("y").GetInt32(), moved.GetProperty("width").GetInt32()));
@@ -156,10 +113,10 @@ public class TableTests
     /// <summary>A hall with tables T1..Tn.</summary>
     static async Task<List<Guid>> TablesAsync(HttpClient client, int count)
     {
-        var hall = await Json(await client.PostAsJsonAsync("/api/tables/areas", new { name = "Salla" }));
+        var hall = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/tables/areas", new { name = "Salla" }));
         var ids = new List<Guid>();
         for (var i = 0; i < count; i++)
-            ids.Add(Id(await Json(await client.PostAsJsonAsync("/api/tables/", new { areaId = Id(hall), name = $"T{i + 1}", seats = 4, shape = "square", x = 3 * i, y = 0, width = 2, height = 2 }))));
+            ids.Add(Id(await Flows.JsonAsync(await client.PostAsJsonAsync("/api/tables/", new { areaId = Id(hall), name = $"T{i + 1}", seats = 4, shape = "square", x = 3 * i, y = 0, width = 2, height = 2 }))));
         return ids;
     }
 
@@ -174,39 +131,39 @@ public class TableTests
         var tables = await TablesAsync(client, 3);
         var (drink, food) = (Article(articles, "PJA"), articles.First(a => a.GetProperty("categoryCode").GetString() != "PJA"));
 
-        var order = await Json(await client.PostAsJsonAsync($"/api/tables/{tables[0]}/order", new { guests = 2 }));
-        var busy = await Json(await client.PostAsJsonAsync($"/api/tables/{tables[0]}/order", new { guests = 2 }), HttpStatusCode.Conflict);
+        var order = await Flows.JsonAsync(await client.PostAsJsonAsync($"/api/tables/{tables[0]}/order", new { guests = 2 }));
+        var busy = await Flows.JsonAsync(await client.PostAsJsonAsync($"/api/tables/{tables[0]}/order", new { guests = 2 }), HttpStatusCode.Conflict);
         Assert.Equal(Id(order), busy.GetProperty("orderId").GetGuid());
         var url = $"/api/tables/orders/{Id(order)}";
-        order = await Json(await client.PostAsJsonAsync($"{url}/lines", new { lines = new object[] { new { articleId = Id(drink), quantity = 2 }, new { articleId = Id(food), quantity = 1, note = "pa kripë" } } }));
-        await Json(await client.PostAsJsonAsync($"{url}/lines", new { lines = new object[] { new { articleId = Guid.NewGuid(), quantity = 1 } } }), HttpStatusCode.BadRequest);
+        order = await Flows.JsonAsync(await client.PostAsJsonAsync($"{url}/lines", new { lines = new object[] { new { articleId = Id(drink), quantity = 2 }, new { articleId = Id(food), quantity = 1, note = "pa kripë" } } }));
+        await Flows.JsonAsync(await client.PostAsJsonAsync($"{url}/lines", new { lines = new object[] { new { articleId = Guid.NewGuid(), quantity = 1 } } }), HttpStatusCode.BadRequest);
         Assert.Equal(2, order.GetProperty("unsentLines").GetInt32());
 
-        var sent = await Json(await client.PostAsync($"{url}/send", null));
+        var sent = await Flows.JsonAsync(await client.PostAsync($"{url}/send", null));
         Assert.Equal(new[] { "Printed", "Printed" }, sent.GetProperty("prints").EnumerateArray().Select(p => p.GetProperty("status").GetString()));
         var tickets = await printer.JobsAsync(2);
         Assert.Contains(tickets, t => t.Contains("BARI") && t.Contains("2 x " + drink.GetProperty("name").GetString()));
         Assert.Contains(tickets, t => t.Contains("KUZHINA") && t.Contains("pa kripë") && t.Contains("JO KUPON FISKAL"));
-        await Json(await client.PutAsJsonAsync($"{url}/lines/{order.GetProperty("lines")[1].GetProperty("id").GetGuid()}", new { quantity = 3 }), HttpStatusCode.Conflict);
-        var voided = await Json(await client.PostAsJsonAsync($"{url}/lines/{order.GetProperty("lines")[1].GetProperty("id").GetGuid()}/void", new { reason = "Klienti ndryshoi mendje" }));
+        await Flows.JsonAsync(await client.PutAsJsonAsync($"{url}/lines/{order.GetProperty("lines")[1].GetProperty("id").GetGuid()}", new { quantity = 3 }), HttpStatusCode.Conflict);
+        var voided = await Flows.JsonAsync(await client.PostAsJsonAsync($"{url}/lines/{order.GetProperty("lines")[1].GetProperty("id").GetGuid()}/void", new { reason = "Klienti ndryshoi mendje" }));
         Assert.Single(voided.GetProperty("prints").EnumerateArray());
         Assert.Contains("ANULUAR", (await printer.JobsAsync(3))[2]);
 
-        order = await Json(await client.PostAsJsonAsync($"{url}/move", new { tableId = tables[1] }));
+        order = await Flows.JsonAsync(await client.PostAsJsonAsync($"{url}/move", new { tableId = tables[1] }));
         Assert.Equal("T2", order.GetProperty("tableName").GetString());
-        var other = await Json(await client.PostAsJsonAsync($"/api/tables/{tables[2]}/order", new { guests = 1 }));
-        await Json(await client.PostAsJsonAsync($"/api/tables/orders/{Id(other)}/lines", new { lines = new object[] { new { articleId = Id(drink), quantity = 1 } } }));
-        order = await Json(await client.PostAsJsonAsync($"/api/tables/orders/{Id(other)}/merge", new { intoOrderId = Id(order) }));
+        var other = await Flows.JsonAsync(await client.PostAsJsonAsync($"/api/tables/{tables[2]}/order", new { guests = 1 }));
+        await Flows.JsonAsync(await client.PostAsJsonAsync($"/api/tables/orders/{Id(other)}/lines", new { lines = new object[] { new { articleId = Id(drink), quantity = 1 } } }));
+        order = await Flows.JsonAsync(await client.PostAsJsonAsync($"/api/tables/orders/{Id(other)}/merge", new { intoOrderId = Id(order) }));
         Assert.Equal((3, 150L), (order.GetProperty("guests").GetInt32(), order.GetProperty("totalMinor").GetInt64()));
 
         var operators = await client.GetFromJsonAsync<JsonElement>("/api/setup/operators");
         var cashier = operators.EnumerateArray().Single(o => o.GetProperty("role").GetString() == "Cashier");
-        order = await Json(await client.PostAsJsonAsync($"{url}/transfer", new { waiterId = Id(cashier) }));
+        order = await Flows.JsonAsync(await client.PostAsJsonAsync($"{url}/transfer", new { waiterId = Id(cashier) }));
         Assert.Equal(cashier.GetProperty("name").GetString(), order.GetProperty("waiterName").GetString());
-        await Json(await client.PutAsJsonAsync($"{url}/guests", new { guests = 500 }), HttpStatusCode.BadRequest);
-        var cancelled = await Json(await client.PostAsJsonAsync($"{url}/cancel", new { reason = "U larguan" }));
+        await Flows.JsonAsync(await client.PutAsJsonAsync($"{url}/guests", new { guests = 500 }), HttpStatusCode.BadRequest);
+        var cancelled = await Flows.JsonAsync(await client.PostAsJsonAsync($"{url}/cancel", new { reason = "U larguan" }));
         Assert.Equal("Cancelled", cancelled.GetProperty("status").GetString());
-        Assert.All((await Json(await client.GetAsync("/api/tables/floor"))).GetProperty("tables").EnumerateArray(), t => Assert.Equal(JsonValueKind.Null, t.GetProperty("orderId").ValueKind));
+        Assert.All((await Flows.JsonAsync(await client.GetAsync("/api/tables/floor"))).GetProperty("tables").EnumerateArray(), t => Assert.Equal(JsonValueKind.Null, t.GetProperty("orderId").ValueKind));
     }
 
     [Fact]
@@ -217,25 +174,25 @@ public class TableTests
         await using var _h = host;
         var tables = await TablesAsync(client, 1);
         var (drink, food) = (Article(articles, "PJA"), articles.First(a => a.GetProperty("categoryCode").GetString() != "PJA"));
-        var order = await Json(await client.PostAsJsonAsync($"/api/tables/{tables[0]}/order", new { guests = 2 }));
+        var order = await Flows.JsonAsync(await client.PostAsJsonAsync($"/api/tables/{tables[0]}/order", new { guests = 2 }));
         var url = $"/api/tables/orders/{Id(order)}";
-        order = await Json(await client.PostAsJsonAsync($"{url}/lines", new { lines = new object[] { new { articleId = Id(drink), quantity = 2 }, new { articleId = Id(food), quantity = 1 } } }));
+        order = await Flows.JsonAsync(await client.PostAsJsonAsync($"{url}/lines", new { lines = new object[] { new { articleId = Id(drink), quantity = 2 }, new { articleId = Id(food), quantity = 1 } } }));
         var drinkLine = order.GetProperty("lines")[0].GetProperty("id").GetGuid();
 
         var part = new { lines = new[] { new { lineId = drinkLine, quantity = 1m } } };
-        var quote = await Json(await client.PostAsJsonAsync($"{url}/quote", part));
-        var first = await Json(await client.PostAsJsonAsync($"{url}/pay", part));
+        var quote = await Flows.JsonAsync(await client.PostAsJsonAsync($"{url}/quote", part));
+        var first = await Flows.JsonAsync(await client.PostAsJsonAsync($"{url}/pay", part));
         Assert.False(first.GetProperty("closed").GetBoolean());
         Assert.Equal(quote.GetProperty("totalMinor").GetInt64(), first.GetProperty("coupon").GetProperty("totalMinor").GetInt64());
-        await Json(await client.PostAsJsonAsync($"{url}/cancel", new { reason = "x" }), HttpStatusCode.Conflict);
+        await Flows.JsonAsync(await client.PostAsJsonAsync($"{url}/cancel", new { reason = "x" }), HttpStatusCode.Conflict);
 
-        var rest = await Json(await client.PostAsJsonAsync($"{url}/pay", new { }));
+        var rest = await Flows.JsonAsync(await client.PostAsJsonAsync($"{url}/pay", new { }));
         Assert.True(rest.GetProperty("closed").GetBoolean());
         Assert.Equal("Paid", rest.GetProperty("order").GetProperty("status").GetString());
-        var payments = (await Json(await client.GetAsync($"{url}/payments"))).EnumerateArray().ToList();
+        var payments = (await Flows.JsonAsync(await client.GetAsync($"{url}/payments"))).EnumerateArray().ToList();
         Assert.Equal(order.GetProperty("totalMinor").GetInt64(), payments.Sum(p => p.GetProperty("amountMinor").GetInt64()));
-        Assert.Equal(2, (await Json(await client.GetAsync("/api/coupons/recent"))).GetArrayLength());
-        await Json(await client.PostAsJsonAsync($"{url}/pay", new { }), HttpStatusCode.Conflict);
+        Assert.Equal(2, (await Flows.JsonAsync(await client.GetAsync("/api/coupons/recent"))).GetArrayLength());
+        await Flows.JsonAsync(await client.PostAsJsonAsync($"{url}/pay", new { }), HttpStatusCode.Conflict);
     }
 
     [Fact]
@@ -245,22 +202,22 @@ public class TableTests
         var (host, client, articles) = await StartAsync(atk, "fastfood");
         await using var _h = host;
         var sauce = Article(articles, "PJA");
-        var group = await Json(await client.PostAsJsonAsync("/api/fastfood/modifier-groups", new
+        var group = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/fastfood/modifier-groups", new
         {
             name = "Salcat", minChoices = 0, maxChoices = 2, isActive = true,
             options = new object[] { new { name = "Ketchup" }, new { name = "Salcë kosi", articleId = Id(sauce), included = true } },
         }));
         Assert.Equal(0, group.GetProperty("options")[1].GetProperty("priceMinor").GetInt64());
-        await Json(await client.PostAsJsonAsync("/api/fastfood/modifier-groups", new { name = "", minChoices = 0, maxChoices = 1, isActive = true, options = Array.Empty<object>() }), HttpStatusCode.BadRequest);
-        await Json(await client.PutAsJsonAsync($"/api/fastfood/modifier-groups/{Id(group)}", new
+        await Flows.JsonAsync(await client.PostAsJsonAsync("/api/fastfood/modifier-groups", new { name = "", minChoices = 0, maxChoices = 1, isActive = true, options = Array.Empty<object>() }), HttpStatusCode.BadRequest);
+        await Flows.JsonAsync(await client.PutAsJsonAsync($"/api/fastfood/modifier-groups/{Id(group)}", new
         { name = "Salcat e shtëpisë", minChoices = 1, maxChoices = 1, isActive = true, options = new object[] { new { name = "Ketchup" } } }));
-        var groups = await Json(await client.GetAsync("/api/fastfood/modifier-groups"));
+        var groups = await Flows.JsonAsync(await client.GetAsync("/api/fastfood/modifier-groups"));
         Assert.Equal("Salcat e shtëpisë", groups.EnumerateArray().Single().GetProperty("name").GetString());
 
         var burger = articles.First(a => a.GetProperty("categoryCode").GetString() != "PJA");
-        await Json(await client.PutAsJsonAsync($"/api/fastfood/article-modifiers/{Id(burger)}", new { groupIds = new[] { Id(group) } }));
-        await Json(await client.PutAsJsonAsync($"/api/fastfood/article-modifiers/{Id(burger)}", new { groupIds = new[] { Guid.NewGuid() } }), HttpStatusCode.BadRequest);
-        var map = (await Json(await client.GetAsync("/api/fastfood/article-modifiers"))).EnumerateArray().Single();
+        await Flows.JsonAsync(await client.PutAsJsonAsync($"/api/fastfood/article-modifiers/{Id(burger)}", new { groupIds = new[] { Id(group) } }));
+        await Flows.JsonAsync(await client.PutAsJsonAsync($"/api/fastfood/article-modifiers/{Id(burger)}", new { groupIds = new[] { Guid.NewGuid() } }), HttpStatusCode.BadRequest);
+        var map = (await Flows.JsonAsync(await client.GetAsync("/api/fastfood/article-modifiers"))).EnumerateArray().Single();
         Assert.Equal((Id(burger), Id(group)), (map.GetProperty("articleId").GetGuid(), map.GetProperty("groupIds")[0].GetGuid()));
     }
 
@@ -283,45 +240,45 @@ public class TableTests
         await RouteKitchenAsync(client, printer);
         var (drink, food) = (Article(articles, "PJA"), articles.First(a => a.GetProperty("categoryCode").GetString() != "PJA"));
 
-        var order = await Json(await client.PostAsJsonAsync("/api/fastfood/orders", new
+        var order = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/fastfood/orders", new
         {
             type = "takeaway",
             items = new object[] { new { name = "Burger", quantity = 2, notes = new[] { "pa qepë" } }, new { name = "Ayran", quantity = 1, notes = Array.Empty<string>(), categoryCode = "PJA" } },
         }));
         Assert.Equal(("draft", 1), (order.GetProperty("status").GetString(), order.GetProperty("number").GetInt32()));
-        await Json(await client.PostAsJsonAsync("/api/fastfood/orders", new { type = "takeaway", items = Array.Empty<object>() }), HttpStatusCode.BadRequest);
+        await Flows.JsonAsync(await client.PostAsJsonAsync("/api/fastfood/orders", new { type = "takeaway", items = Array.Empty<object>() }), HttpStatusCode.BadRequest);
 
         // The till sells it (with a 0 € included line) and hands the coupon to the order: it goes to the kitchen.
-        var coupon = await Json(await client.PostAsJsonAsync("/api/coupons/sale", Sale(food, drink)), HttpStatusCode.Created);
+        var coupon = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/coupons/sale", Sale(food, drink)), HttpStatusCode.Created);
         Assert.Equal(0, coupon.GetProperty("lines")[1].GetProperty("lineTotalMinor").GetInt64());
-        order = await Json(await client.PostAsJsonAsync($"/api/fastfood/orders/{Id(order)}/coupon", new { couponId = Id(coupon) }));
+        order = await Flows.JsonAsync(await client.PostAsJsonAsync($"/api/fastfood/orders/{Id(order)}/coupon", new { couponId = Id(coupon) }));
         Assert.Equal("new", order.GetProperty("status").GetString());
         var tickets = await printer.JobsAsync(2);
         Assert.Contains(tickets, t => t.Contains("POROSIA 1") && t.Contains("Kuzhina") && t.Contains("2 x Burger") && t.Contains("pa qepë"));
         Assert.Contains(tickets, t => t.Contains("Bari") && t.Contains("1 x Ayran"));
 
         var url = $"/api/fastfood/orders/{Id(order)}/status";
-        await Json(await client.PutAsJsonAsync(url, new { status = "collected" }), HttpStatusCode.BadRequest);
-        Assert.Equal("ready", (await Json(await client.PutAsJsonAsync(url, new { status = "ready" }))).GetProperty("status").GetString());
-        Assert.Equal("ready", (await Json(await client.GetAsync("/api/fastfood/orders"))).EnumerateArray().Single().GetProperty("status").GetString());
-        await Json(await client.PutAsJsonAsync(url, new { status = "collected" }));
+        await Flows.JsonAsync(await client.PutAsJsonAsync(url, new { status = "collected" }), HttpStatusCode.BadRequest);
+        Assert.Equal("ready", (await Flows.JsonAsync(await client.PutAsJsonAsync(url, new { status = "ready" }))).GetProperty("status").GetString());
+        Assert.Equal("ready", (await Flows.JsonAsync(await client.GetAsync("/api/fastfood/orders"))).EnumerateArray().Single().GetProperty("status").GetString());
+        await Flows.JsonAsync(await client.PutAsJsonAsync(url, new { status = "collected" }));
 
         // A delivery paid on arrival: in the kitchen at once, the coupon later.
-        Assert.Equal("at-order", (await Json(await client.GetAsync("/api/fastfood/settings"))).GetProperty("deliveryCoupon").GetString());
-        await Json(await client.PutAsJsonAsync("/api/fastfood/settings", new { deliveryCoupon = "on-payment" }));
-        var delivery = await Json(await client.PostAsJsonAsync("/api/fastfood/orders", new
+        Assert.Equal("at-order", (await Flows.JsonAsync(await client.GetAsync("/api/fastfood/settings"))).GetProperty("deliveryCoupon").GetString());
+        await Flows.JsonAsync(await client.PutAsJsonAsync("/api/fastfood/settings", new { deliveryCoupon = "on-payment" }));
+        var delivery = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/fastfood/orders", new
         { type = "delivery", items = new object[] { new { name = "Pica", quantity = 1, notes = Array.Empty<string>() } }, sale = Sale(food, drink) }));
         Assert.True(delivery.GetProperty("unpaid").GetBoolean());
-        var unpaid = (await Json(await client.GetAsync("/api/fastfood/orders/unpaid"))).EnumerateArray().Single();
-        await Json(await client.PutAsJsonAsync($"/api/fastfood/orders/{Id(delivery)}/status", new { status = "ready" }));
-        await Json(await client.PutAsJsonAsync($"/api/fastfood/orders/{Id(delivery)}/status", new { status = "collected" }), HttpStatusCode.BadRequest);
-        var paid = await Json(await client.PostAsJsonAsync("/api/coupons/sale", unpaid.GetProperty("sale")), HttpStatusCode.Created);
-        await Json(await client.PostAsJsonAsync($"/api/fastfood/orders/{Id(delivery)}/coupon", new { couponId = Id(paid) }));
-        Assert.Empty((await Json(await client.GetAsync("/api/fastfood/orders/unpaid"))).EnumerateArray());
-        await Json(await client.PutAsJsonAsync($"/api/fastfood/orders/{Id(delivery)}/status", new { status = "collected" }));
+        var unpaid = (await Flows.JsonAsync(await client.GetAsync("/api/fastfood/orders/unpaid"))).EnumerateArray().Single();
+        await Flows.JsonAsync(await client.PutAsJsonAsync($"/api/fastfood/orders/{Id(delivery)}/status", new { status = "ready" }));
+        await Flows.JsonAsync(await client.PutAsJsonAsync($"/api/fastfood/orders/{Id(delivery)}/status", new { status = "collected" }), HttpStatusCode.BadRequest);
+        var paid = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/coupons/sale", unpaid.GetProperty("sale")), HttpStatusCode.Created);
+        await Flows.JsonAsync(await client.PostAsJsonAsync($"/api/fastfood/orders/{Id(delivery)}/coupon", new { couponId = Id(paid) }));
+        Assert.Empty((await Flows.JsonAsync(await client.GetAsync("/api/fastfood/orders/unpaid"))).EnumerateArray());
+        await Flows.JsonAsync(await client.PutAsJsonAsync($"/api/fastfood/orders/{Id(delivery)}/status", new { status = "collected" }));
         Assert.Equal(3, (await printer.JobsAsync(3)).Count);
 
-        var draft = await Json(await client.PostAsJsonAsync("/api/fastfood/orders", new { type = "eatin", items = new object[] { new { name = "Sallatë", quantity = 1, notes = Array.Empty<string>() } } }));
+        var draft = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/fastfood/orders", new { type = "eatin", items = new object[] { new { name = "Sallatë", quantity = 1, notes = Array.Empty<string>() } } }));
         Assert.Equal(HttpStatusCode.NoContent, (await client.DeleteAsync($"/api/fastfood/orders/{Id(draft)}")).StatusCode);
     }
 
@@ -331,7 +288,7 @@ public class TableTests
         await using var atk = await StandIn.AtkAsync();
         var (host, client, articles) = await StartAsync(atk, "tables");
         await using var _h = host;
-        var error = await Json(await client.PostAsJsonAsync("/api/coupons/sale", Sale(articles[0], articles[1])), HttpStatusCode.BadRequest);
+        var error = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/coupons/sale", Sale(articles[0], articles[1])), HttpStatusCode.BadRequest);
         Assert.Equal("Rreshtat 0 € në meny janë vetëm me modulin FastFood.", error.GetProperty("error").GetString());
     }
 
@@ -342,10 +299,10 @@ public class TableTests
         var (host, client, articles) = await StartAsync(atk);
         await using var _h = host;
         var empty = await client.GetAsync("/api/till/quick-buttons");
-        Assert.Empty((await Json(empty)).EnumerateArray());
+        Assert.Empty((await Flows.JsonAsync(empty)).EnumerateArray());
         var chosen = articles.Take(3).Select(Id).Reverse().ToArray();
-        Assert.Equal(chosen, (await Json(await client.PutAsJsonAsync("/api/till/quick-buttons", new { articleIds = chosen }))).EnumerateArray().Select(x => x.GetGuid()));
-        await Json(await client.PutAsJsonAsync("/api/till/quick-buttons", new { articleIds = new[] { Guid.NewGuid() } }), HttpStatusCode.BadRequest);
+        Assert.Equal(chosen, (await Flows.JsonAsync(await client.PutAsJsonAsync("/api/till/quick-buttons", new { articleIds = chosen }))).EnumerateArray().Select(x => x.GetGuid()));
+        await Flows.JsonAsync(await client.PutAsJsonAsync("/api/till/quick-buttons", new { articleIds = new[] { Guid.NewGuid() } }), HttpStatusCode.BadRequest);
 
         async Task<HttpResponseMessage> IfNoneMatch(HttpResponseMessage earlier)
         {
@@ -354,7 +311,7 @@ public class TableTests
             return await client.SendAsync(request);
         }
         var changed = await IfNoneMatch(empty);
-        Assert.Equal(chosen, (await Json(changed)).EnumerateArray().Select(x => x.GetGuid()));
+        Assert.Equal(chosen, (await Flows.JsonAsync(changed)).EnumerateArray().Select(x => x.GetGuid()));
         Assert.Equal(HttpStatusCode.NotModified, (await IfNoneMatch(changed)).StatusCode);
     }
 
@@ -370,7 +327,7 @@ public class TableTests
     public async Task Print_destinations_network_os_queue_and_email_with_routes_job_log_and_retry()
     {
         using var printer = new NetworkPrinter();
-        using var smtp = await Smtp.StartAsync();
+        using var smtp = await LocalSmtp.StartAsync();
         // An OS queue: a raw CUPS queue whose device is the network printer (Debian cups; the scheduler is started if none runs).
         Process? scheduler = null;
         if (!Cups("lpstat", "-r"))
@@ -385,18 +342,17 @@ public class TableTests
             await using var atk = await StandIn.AtkAsync();
             var (host, client, _) = await StartAsync(atk);
             await using var _h = host;
-            await Json(await client.PutAsJsonAsync("/api/email/settings", new
-            { enabled = true, smtpHost = "127.0.0.1", smtpPort = smtp.Port, smtpUseStartTls = false, smtpFromAddress = "arka@dyqani.test", smtpFromName = "Dyqani Test" }));
+            await Flows.JsonAsync(await client.PutAsJsonAsync("/api/email/settings", smtp.EmailSettings()));
 
-            var network = await Json(await client.PostAsJsonAsync("/api/printing/destinations", new { name = "Kuzhina", kind = "network", host = "127.0.0.1", port = printer.Port }));
-            var system = await Json(await client.PostAsJsonAsync("/api/printing/destinations", new { name = "Bari", kind = "system", printerName = queue, copies = 2 }));
-            var email = await Json(await client.PostAsJsonAsync("/api/printing/destinations", new { name = "Zyra", kind = "email", emailTo = "shefi@dyqani.test, kuzhinieri@dyqani.test" }));
-            await Json(await client.PostAsJsonAsync("/api/printing/destinations", new { name = "Pa IP", kind = "network" }), HttpStatusCode.BadRequest);
-            await Json(await client.PostAsJsonAsync("/api/printing/destinations", new { name = "Kuzhina", kind = "email", emailTo = "a@b.test" }), HttpStatusCode.BadRequest);
-            Assert.Equal(3, (await Json(await client.GetAsync("/api/printing/destinations"))).GetArrayLength());
+            var network = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/printing/destinations", new { name = "Kuzhina", kind = "network", host = "127.0.0.1", port = printer.Port }));
+            var system = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/printing/destinations", new { name = "Bari", kind = "system", printerName = queue, copies = 2 }));
+            var email = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/printing/destinations", new { name = "Zyra", kind = "email", emailTo = "shefi@dyqani.test, kuzhinieri@dyqani.test" }));
+            await Flows.JsonAsync(await client.PostAsJsonAsync("/api/printing/destinations", new { name = "Pa IP", kind = "network" }), HttpStatusCode.BadRequest);
+            await Flows.JsonAsync(await client.PostAsJsonAsync("/api/printing/destinations", new { name = "Kuzhina", kind = "email", emailTo = "a@b.test" }), HttpStatusCode.BadRequest);
+            Assert.Equal(3, (await Flows.JsonAsync(await client.GetAsync("/api/printing/destinations"))).GetArrayLength());
 
             foreach (var d in new[] { network, system, email })
-                Assert.Equal("Printed", (await Json(await client.PostAsync($"/api/printing/destinations/{Id(d)}/test", null))).GetProperty("status").GetString());
+                Assert.Equal("Printed", (await Flows.JsonAsync(await client.PostAsync($"/api/printing/destinations/{Id(d)}/test", null))).GetProperty("status").GetString());
             var printed = await printer.JobsAsync(2);
             Assert.Equal(2, printed.Count(t => t.Contains("Provë printimi") && t.Contains("Çaj me limon")));
             Assert.Contains(printed, t => t.Contains("BARI"));
@@ -405,25 +361,22 @@ public class TableTests
             Assert.Contains("application/pdf", mail);
             Assert.Contains("kuzhinieri@dyqani.test", mail);
 
-            await Json(await client.PutAsJsonAsync("/api/printing/routes/kitchen", new { routes = new[] { new { purpose = "kitchen", categoryCode = "pja", destinationId = Id(system) } } }));
-            Assert.Equal("PJA", (await Json(await client.GetAsync("/api/printing/routes/kitchen")))[0].GetProperty("categoryCode").GetString());
-            await Json(await client.PutAsJsonAsync("/api/printing/routes/kitchen", new { routes = new[] { new { purpose = "kitchen", categoryCode = "X", destinationId = Guid.NewGuid() } } }), HttpStatusCode.BadRequest);
-            await Json(await client.PutAsJsonAsync("/api/printing/routes/nowhere", new { routes = Array.Empty<object>() }), HttpStatusCode.BadRequest);
+            await Flows.JsonAsync(await client.PutAsJsonAsync("/api/printing/routes/kitchen", new { routes = new[] { new { purpose = "kitchen", categoryCode = "pja", destinationId = Id(system) } } }));
+            Assert.Equal("PJA", (await Flows.JsonAsync(await client.GetAsync("/api/printing/routes/kitchen")))[0].GetProperty("categoryCode").GetString());
+            await Flows.JsonAsync(await client.PutAsJsonAsync("/api/printing/routes/kitchen", new { routes = new[] { new { purpose = "kitchen", categoryCode = "X", destinationId = Guid.NewGuid() } } }), HttpStatusCode.BadRequest);
+            await Flows.JsonAsync(await client.PutAsJsonAsync("/api/printing/routes/nowhere", new { routes = Array.Empty<object>() }), HttpStatusCode.BadRequest);
 
             // A printer that does not answer: the job fails with the reason, and prints on retry once the address is right.
-            var closed = new TcpListener(IPAddress.Loopback, 0);
-            closed.Start();
-            var deadPort = ((IPEndPoint)closed.LocalEndpoint).Port;
-            closed.Stop();
-            await Json(await client.PutAsJsonAsync($"/api/printing/destinations/{Id(network)}", new { name = "Kuzhina", kind = "network", host = "127.0.0.1", port = deadPort }));
-            var failed = await Json(await client.PostAsync($"/api/printing/destinations/{Id(network)}/test", null));
+            var deadPort = Flows.FreePort();
+            await Flows.JsonAsync(await client.PutAsJsonAsync($"/api/printing/destinations/{Id(network)}", new { name = "Kuzhina", kind = "network", host = "127.0.0.1", port = deadPort }));
+            var failed = await Flows.JsonAsync(await client.PostAsync($"/api/printing/destinations/{Id(network)}/test", null));
             Assert.Equal("Failed", failed.GetProperty("status").GetString());
             Assert.Contains($"127.0.0.1:{deadPort}", failed.GetProperty("lastError").GetString());
-            await Json(await client.PutAsJsonAsync($"/api/printing/destinations/{Id(network)}", new { name = "Kuzhina", kind = "network", host = "127.0.0.1", port = printer.Port }));
-            var retried = await Json(await client.PostAsync($"/api/printing/jobs/{Id(failed)}/retry", null));
+            await Flows.JsonAsync(await client.PutAsJsonAsync($"/api/printing/destinations/{Id(network)}", new { name = "Kuzhina", kind = "network", host = "127.0.0.1", port = printer.Port }));
+            var retried = await Flows.JsonAsync(await client.PostAsync($"/api/printing/jobs/{Id(failed)}/retry", null));
             Assert.Equal(("Printed", 2), (retried.GetProperty("status").GetString(), retried.GetProperty("attempts").GetInt32()));
-            Assert.Equal(4, (await Json(await client.GetAsync("/api/printing/jobs"))).GetArrayLength());
-            await Json(await client.PostAsync($"/api/printing/jobs/{Guid.NewGuid()}/retry", null), HttpStatusCode.NotFound);
+            Assert.Equal(4, (await Flows.JsonAsync(await client.GetAsync("/api/printing/jobs"))).GetArrayLength());
+            await Flows.JsonAsync(await client.PostAsync($"/api/printing/jobs/{Guid.NewGuid()}/retry", null), HttpStatusCode.NotFound);
         }
         finally
         {

@@ -21,28 +21,11 @@ public sealed class UpkeepTests
     private const string SupportPin = "555555";
     private const string AtkPin = "777777";
 
-    private static object Sale(params (string Name, long Price)[] lines) => new
-    {
-        lines = lines.Select(l => new { name = l.Name, unitPriceMinor = l.Price, quantity = 1, vatLetter = "C", unitCode = "copë" }).ToArray(),
-        payments = new[] { new { method = "Cash", amountMinor = (long?)null } },
-    };
-
-    private static async Task<JsonElement> Json(HttpResponseMessage response, HttpStatusCode expected = HttpStatusCode.OK)
-    {
-        var body = await response.Content.ReadAsStringAsync();
-        Assert.True(response.StatusCode == expected, $"{response.RequestMessage?.RequestUri}: {(int)response.StatusCode} {body}");
-        return body.Length == 0 ? default : JsonDocument.Parse(body).RootElement.Clone();
-    }
-
     /// <summary>First run with known support/ATK PINs, signed in as the vendor account "00"; returns the recovery key.</summary>
     private static async Task<(HttpClient Client, string RecoveryKey)> VendorAsync(AgentHost host)
     {
         var client = host.CreateClient();
-        var run = await Json(await client.PostAsJsonAsync("/api/setup/first-run", new
-        {
-            nui = 810000001UL, fiscalizationNo = "FN-810000001", branchId = 1UL, posId = 1UL, applicationId = 7UL,
-            adminPin = Flows.AdminPin, operatorPin = Flows.CashierPin, supportPin = SupportPin, atkPin = AtkPin,
-        }));
+        var run = await Flows.FirstRunAsync(client, extra: new Dictionary<string, object?> { ["supportPin"] = SupportPin, ["atkPin"] = AtkPin });
         await Flows.SignInAsync(client, "00", SupportPin);
         return (client, run.GetProperty("recoveryKey").GetString()!);
     }
@@ -63,26 +46,27 @@ public sealed class UpkeepTests
         await using var atk = await StandIn.AtkAsync();
         using var host = Flows.FiscalHost(atk);
         var client = await Flows.AdminAsync(host);
-        var online = await Json(await client.PostAsJsonAsync("/api/coupons/sale", Sale(("Kafe", 100), ("Ujë", 50))), HttpStatusCode.Created);
+        var online = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/coupons/sale", Flows.Sale(("Kafe", 100), ("Ujë", 50))), HttpStatusCode.Created);
 
         await new HttpClient().PostAsync($"{atk.BaseUrl}/stub/outage?seconds=3", null);
-        var offline = await Json(await client.PostAsJsonAsync("/api/coupons/sale", Sale(("Çaj", 80))), HttpStatusCode.Created);
+        var offline = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/coupons/sale", Flows.Sale(("Çaj", 80))), HttpStatusCode.Created);
         Assert.True(offline.GetProperty("isOffline").GetBoolean());
-        Assert.Equal(1, (await Json(await client.GetAsync("/api/outbox/status"))).GetProperty("pending").GetInt32());
-        Assert.True((await Json(await client.GetAsync("/api/outages"))).GetProperty("current").GetProperty("open").GetBoolean());
+        Assert.Equal(1, (await Flows.JsonAsync(await client.GetAsync("/api/outbox/status"))).GetProperty("pending").GetInt32());
+        Assert.True((await Flows.JsonAsync(await client.GetAsync("/api/outages"))).GetProperty("current").GetProperty("open").GetBoolean());
         // A coupon ATK already holds is not sent again.
-        await Json(await client.PostAsync($"/api/coupons/{online.GetProperty("id")}/resend", null), HttpStatusCode.Conflict);
+        await Flows.JsonAsync(await client.PostAsync($"/api/coupons/{online.GetProperty("id")}/resend", null), HttpStatusCode.Conflict);
 
         // OutboxSyncHostedService drains the queue once ATK answers again.
+        // Its retry waits grow (10, 20, 40 s), so a loaded machine may need a while.
         await Task.Delay(TimeSpan.FromSeconds(3.5));
-        for (var i = 0; i < 30 && atk.Get<AtkStub.AtkStore>().Coupons.Count < 2; i++)
+        for (var end = DateTime.UtcNow.AddSeconds(90); DateTime.UtcNow < end && atk.Get<AtkStub.AtkStore>().Coupons.Count < 2;)
             await Task.Delay(500);
         Assert.Equal(2, atk.Get<AtkStub.AtkStore>().Coupons.Count);
-        Assert.Equal("Sent", (await Json(await client.GetAsync($"/api/coupons/{offline.GetProperty("id")}"))).GetProperty("transmitStatus").GetString());
-        var outages = await Json(await client.GetAsync("/api/outages"));
+        Assert.Equal("Sent", (await Flows.JsonAsync(await client.GetAsync($"/api/coupons/{offline.GetProperty("id")}"))).GetProperty("transmitStatus").GetString());
+        var outages = await Flows.JsonAsync(await client.GetAsync("/api/outages"));
         Assert.Equal(JsonValueKind.Null, outages.GetProperty("current").ValueKind);
         Assert.False(outages.GetProperty("items")[0].GetProperty("open").GetBoolean());
-        Assert.Equal(0, (await Json(await client.PostAsync("/api/outbox/flush", null))).GetProperty("stillPending").GetInt32());
+        Assert.Equal(0, (await Flows.JsonAsync(await client.PostAsync("/api/outbox/flush", null))).GetProperty("stillPending").GetInt32());
     }
 
     [Fact]
@@ -92,33 +76,33 @@ public sealed class UpkeepTests
         using var host = Flows.FiscalHost(atk);
         var (client, _) = await VendorAsync(host);
         await new HttpClient().PostAsync($"{atk.BaseUrl}/stub/outage?seconds=60", null);
-        await Json(await client.PostAsJsonAsync("/api/coupons/sale", Sale(("Kafe", 100), ("Ujë", 50))), HttpStatusCode.Created);
-        await Json(await client.PostAsJsonAsync("/api/coupons/sale", Sale(("Çaj", 80))), HttpStatusCode.Created);
+        await Flows.JsonAsync(await client.PostAsJsonAsync("/api/coupons/sale", Flows.Sale(("Kafe", 100), ("Ujë", 50))), HttpStatusCode.Created);
+        await Flows.JsonAsync(await client.PostAsJsonAsync("/api/coupons/sale", Flows.Sale(("Çaj", 80))), HttpStatusCode.Created);
 
-        Assert.Equal(2, (await Json(await client.GetAsync("/api/export/unsent"))).GetProperty("count").GetInt32());
+        Assert.Equal(2, (await Flows.JsonAsync(await client.GetAsync("/api/export/unsent"))).GetProperty("count").GetInt32());
         Assert.Equal(2, (await client.GetStringAsync("/api/export/unsent.csv")).Trim().Split('\n').Length - 1);
         Assert.Contains("ATK 503", await client.GetStringAsync("/api/export/outages.csv"));
         foreach (var pdf in new[] { "/api/export/unsent.pdf", "/api/export/outages.pdf" })
             Assert.StartsWith("%PDF", await client.GetStringAsync(pdf));
-        await Json(await client.GetAsync("/api/export/unsent?from=13.12.2026"), HttpStatusCode.BadRequest);
+        await Flows.JsonAsync(await client.GetAsync("/api/export/unsent?from=13.12.2026"), HttpStatusCode.BadRequest);
 
         // The audit files: refused until the cloud hands the till its audit password, then only with it.
-        Assert.False((await Json(await client.GetAsync("/api/setup/atk-audit"))).GetProperty("configured").GetBoolean());
-        await Json(await client.GetAsync("/api/export/audit.csv"), HttpStatusCode.Forbidden);
+        Assert.False((await Flows.JsonAsync(await client.GetAsync("/api/setup/atk-audit"))).GetProperty("configured").GetBoolean());
+        await Flows.JsonAsync(await client.GetAsync("/api/export/audit.csv"), HttpStatusCode.Forbidden);
         using (var scope = host.Services.CreateScope())
             Assert.True(await scope.ServiceProvider.GetRequiredService<ITillSettingsService>().ApplyAtkAuditPasswordFromCloudAsync("kontroll-2026"));
-        Assert.True((await Json(await client.GetAsync("/api/setup/atk-audit"))).GetProperty("configured").GetBoolean());
+        Assert.True((await Flows.JsonAsync(await client.GetAsync("/api/setup/atk-audit"))).GetProperty("configured").GetBoolean());
         async Task<HttpResponseMessage> Audit(string path, string password)
         {
             var request = new HttpRequestMessage(HttpMethod.Get, path);
             request.Headers.Add("X-Atk-Audit-Password", password);
             return await client.SendAsync(request);
         }
-        await Json(await Audit("/api/export/audit.csv", "gabim"), HttpStatusCode.Forbidden);
+        await Flows.JsonAsync(await Audit("/api/export/audit.csv", "gabim"), HttpStatusCode.Forbidden);
         var csv = await (await Audit("/api/export/audit.csv", "kontroll-2026")).Content.ReadAsStringAsync();
         Assert.Contains("Outage.Start", csv);
         Assert.StartsWith("%PDF", await (await Audit("/api/export/audit.pdf", "kontroll-2026")).Content.ReadAsStringAsync());
-        Assert.True((await Json(await Audit("/api/export/audit/integrity", "kontroll-2026"))).GetProperty("ok").GetBoolean());
+        Assert.True((await Flows.JsonAsync(await Audit("/api/export/audit/integrity", "kontroll-2026"))).GetProperty("ok").GetBoolean());
 
         // The ATK inspector's own account needs no password.
         var inspector = host.CreateClient();
@@ -132,20 +116,20 @@ public sealed class UpkeepTests
         await using var atk = await StandIn.AtkAsync();
         using var host = Flows.FiscalHost(atk);
         var (client, recoveryKey) = await VendorAsync(host);
-        await Json(await client.PostAsJsonAsync("/api/coupons/sale", Sale(("Kafe", 100))), HttpStatusCode.Created);
-        Assert.True((await Json(await client.GetAsync("/api/integrity/"))).GetProperty("ok").GetBoolean());
+        await Flows.JsonAsync(await client.PostAsJsonAsync("/api/coupons/sale", Flows.Sale(("Kafe", 100))), HttpStatusCode.Created);
+        Assert.True((await Flows.JsonAsync(await client.GetAsync("/api/integrity/"))).GetProperty("ok").GetBoolean());
 
         Sql(Path.Combine(host.Root, "data"), "UPDATE AuditLogs SET Details = 'ndryshuar' WHERE Id = (SELECT Id FROM AuditLogs ORDER BY At LIMIT 1 OFFSET 2)");
-        var verdict = await Json(await client.PostAsync("/api/integrity/verify", null));
+        var verdict = await Flows.JsonAsync(await client.PostAsync("/api/integrity/verify", null));
         Assert.False(verdict.GetProperty("chain").GetProperty("ok").GetBoolean());
         Assert.True(verdict.GetProperty("chain").GetProperty("breakPending").GetBoolean());
-        Assert.False((await Json(await host.CreateClient().GetAsync("/api/integrity/"))).GetProperty("ok").GetBoolean());
-        Assert.False((await client.PostAsJsonAsync("/api/coupons/sale", Sale(("Ujë", 50)))).IsSuccessStatusCode);
+        Assert.False((await Flows.JsonAsync(await host.CreateClient().GetAsync("/api/integrity/"))).GetProperty("ok").GetBoolean());
+        Assert.False((await client.PostAsJsonAsync("/api/coupons/sale", Flows.Sale(("Ujë", 50)))).IsSuccessStatusCode);
 
-        await Json(await client.PostAsJsonAsync("/api/integrity/acknowledge", new { recoveryKey = "jo-ky" }), HttpStatusCode.BadRequest);
-        var acknowledged = await Json(await client.PostAsJsonAsync("/api/integrity/acknowledge", new { recoveryKey }));
+        await Flows.JsonAsync(await client.PostAsJsonAsync("/api/integrity/acknowledge", new { recoveryKey = "jo-ky" }), HttpStatusCode.BadRequest);
+        var acknowledged = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/integrity/acknowledge", new { recoveryKey }));
         Assert.True(acknowledged.GetProperty("chain").GetProperty("acknowledged").GetBoolean());
-        await Json(await client.PostAsJsonAsync("/api/coupons/sale", Sale(("Ujë", 50))), HttpStatusCode.Created);
+        await Flows.JsonAsync(await client.PostAsJsonAsync("/api/coupons/sale", Flows.Sale(("Ujë", 50))), HttpStatusCode.Created);
     }
 
     [Fact]
@@ -155,10 +139,10 @@ public sealed class UpkeepTests
         var mirror = Directory.CreateTempSubdirectory("telvobex-mirror-").FullName;
         using var host = Flows.FiscalHost(atk, new Dictionary<string, string?> { ["Ledger:SecondaryDirectory"] = mirror });
         var (client, recoveryKey) = await VendorAsync(host);
-        await Json(await client.PostAsJsonAsync("/api/coupons/sale", Sale(("Kafe", 100))), HttpStatusCode.Created);
-        await Json(await client.PostAsJsonAsync("/api/coupons/sale", Sale(("Ujë", 50))), HttpStatusCode.Created);
+        await Flows.JsonAsync(await client.PostAsJsonAsync("/api/coupons/sale", Flows.Sale(("Kafe", 100))), HttpStatusCode.Created);
+        await Flows.JsonAsync(await client.PostAsJsonAsync("/api/coupons/sale", Flows.Sale(("Ujë", 50))), HttpStatusCode.Created);
 
-        var status = await Json(await client.GetAsync("/api/ledger"));
+        var status = await Flows.JsonAsync(await client.GetAsync("/api/ledger"));
         Assert.Equal(2, status.GetProperty("couponCount").GetInt32());
         Assert.True(status.GetProperty("secondaryOk").GetBoolean());
         var bytes = await client.GetByteArrayAsync("/api/ledger/download");
@@ -169,8 +153,8 @@ public sealed class UpkeepTests
             var form = new MultipartFormDataContent { { new ByteArrayContent(bytes), "file", "coupon-ledger.sefledger" }, { new StringContent(key), "recoveryKey" } };
             return await client.PostAsync("/api/ledger/restore-upload", form);
         }
-        await Json(await Restore(""), HttpStatusCode.BadRequest);
-        await Json(await Restore("jo-ky"), HttpStatusCode.BadRequest);
+        await Flows.JsonAsync(await Restore(""), HttpStatusCode.BadRequest);
+        await Flows.JsonAsync(await Restore("jo-ky"), HttpStatusCode.BadRequest);
         // With the right key the upload is taken in (the endpoint then restarts the agent, which a test host can't).
         Assert.Equal(2, host.Services.GetRequiredService<ICouponLedger>().ImportPrimary(bytes, recoveryKey));
         Directory.Delete(mirror, true);
@@ -182,20 +166,20 @@ public sealed class UpkeepTests
         await using var atk = await StandIn.AtkAsync();
         using var host = Flows.FiscalHost(atk);
         var (client, _) = await VendorAsync(host);
-        await Json(await client.PostAsJsonAsync("/api/coupons/sale", Sale(("Kafe", 100))), HttpStatusCode.Created);
-        var first = await Json(await client.PostAsync("/api/backup", null));
+        await Flows.JsonAsync(await client.PostAsJsonAsync("/api/coupons/sale", Flows.Sale(("Kafe", 100))), HttpStatusCode.Created);
+        var first = await Flows.JsonAsync(await client.PostAsync("/api/backup", null));
         await Task.Delay(1100); // the file name carries the second
-        await Json(await client.PostAsJsonAsync("/api/coupons/sale", Sale(("Ujë", 50))), HttpStatusCode.Created);
-        var second = await Json(await client.PostAsync("/api/backup", null));
+        await Flows.JsonAsync(await client.PostAsJsonAsync("/api/coupons/sale", Flows.Sale(("Ujë", 50))), HttpStatusCode.Created);
+        var second = await Flows.JsonAsync(await client.PostAsync("/api/backup", null));
         Assert.Equal(2, second.GetProperty("couponCount").GetInt32());
 
-        var list = (await Json(await client.GetAsync("/api/backup"))).GetProperty("data");
+        var list = (await Flows.JsonAsync(await client.GetAsync("/api/backup"))).GetProperty("data");
         Assert.Equal(2, list.GetArrayLength());
         var name = first.GetProperty("fileName").GetString();
         Assert.NotEmpty(await client.GetByteArrayAsync($"/api/backup/{name}"));
-        await Json(await client.GetAsync("/api/backup/mungon.sefbackup"), HttpStatusCode.NotFound);
-        await Json(await client.PostAsJsonAsync("/api/backup/restore", new { fileName = name, recoveryKey = "" }), HttpStatusCode.BadRequest);
-        await Json(await client.PostAsJsonAsync("/api/backup/restore", new { fileName = name, recoveryKey = "jo-ky" }), HttpStatusCode.BadRequest);
+        await Flows.JsonAsync(await client.GetAsync("/api/backup/mungon.sefbackup"), HttpStatusCode.NotFound);
+        await Flows.JsonAsync(await client.PostAsJsonAsync("/api/backup/restore", new { fileName = name, recoveryKey = "" }), HttpStatusCode.BadRequest);
+        await Flows.JsonAsync(await client.PostAsJsonAsync("/api/backup/restore", new { fileName = name, recoveryKey = "jo-ky" }), HttpStatusCode.BadRequest);
         // A cashier may not touch backups.
         var cashier = host.CreateClient();
         await Flows.SignInAsync(cashier, "02", Flows.CashierPin);
@@ -213,17 +197,17 @@ public sealed class UpkeepTests
             ["Cloud:Enabled"] = "true", ["Cloud:BaseUrl"] = cloud.BaseUrl,
         });
         var (client, _) = await VendorAsync(host);
-        await Json(await client.PostAsJsonAsync("/api/coupons/sale", Sale(("Kafe", 100))), HttpStatusCode.Created);
-        await Json(await client.PostAsJsonAsync("/api/diagnostics/client-errors", new { message = "TypeError: x is undefined", screen = "till" }), HttpStatusCode.Accepted);
-        await Json(await client.PostAsJsonAsync("/api/diagnostics/client-errors", new { message = " " }), HttpStatusCode.BadRequest);
+        await Flows.JsonAsync(await client.PostAsJsonAsync("/api/coupons/sale", Flows.Sale(("Kafe", 100))), HttpStatusCode.Created);
+        await Flows.JsonAsync(await client.PostAsJsonAsync("/api/diagnostics/client-errors", new { message = "TypeError: x is undefined", screen = "till" }), HttpStatusCode.Accepted);
+        await Flows.JsonAsync(await client.PostAsJsonAsync("/api/diagnostics/client-errors", new { message = " " }), HttpStatusCode.BadRequest);
         Sql(Path.Combine(host.Root, "data"), "UPDATE AuditLogs SET Details = 'ndryshuar' WHERE Id = (SELECT Id FROM AuditLogs ORDER BY At LIMIT 1 OFFSET 2)");
 
         await Task.Delay(TimeSpan.FromSeconds(70)); // both first run one minute after start
-        var integrity = await Json(await client.GetAsync("/api/integrity/"));
+        var integrity = await Flows.JsonAsync(await client.GetAsync("/api/integrity/"));
         Assert.False(integrity.GetProperty("chain").GetProperty("ok").GetBoolean());
-        Assert.Single((await Json(await client.GetAsync("/api/backup"))).GetProperty("data").EnumerateArray());
+        Assert.Single((await Flows.JsonAsync(await client.GetAsync("/api/backup"))).GetProperty("data").EnumerateArray());
         // The cloud refuses the device link: the dashboard says so, and ErrorReportSender keeps the reports queued.
-        var cloudStatus = (await Json(await client.GetAsync("/api/status"))).GetProperty("cloud");
+        var cloudStatus = (await Flows.JsonAsync(await client.GetAsync("/api/status"))).GetProperty("cloud");
         Assert.True(cloudStatus.GetProperty("configured").GetBoolean());
         Assert.Equal("not linked", cloudStatus.GetProperty("error").GetString());
         var reports = host.Services.GetRequiredService<ErrorReportQueue>().Peek(50);
@@ -238,8 +222,8 @@ public sealed class UpkeepTests
         using var host = Flows.FiscalHost(atk);
         var (client, _) = await VendorAsync(host);
         var anon = host.CreateClient();
-        Assert.Equal("ok", (await Json(await anon.GetAsync("/health"))).GetProperty("status").GetString());
-        var up = await Json(await anon.GetAsync("/api/status"));
+        Assert.Equal("ok", (await Flows.JsonAsync(await anon.GetAsync("/health"))).GetProperty("status").GetString());
+        var up = await Flows.JsonAsync(await anon.GetAsync("/api/status"));
         Assert.True(up.GetProperty("atk").GetProperty("reachable").GetBoolean());
         Assert.True(up.GetProperty("certificate").GetProperty("ready").GetBoolean());
         Assert.True(up.GetProperty("integrity").GetProperty("ok").GetBoolean());
@@ -249,13 +233,13 @@ public sealed class UpkeepTests
         Assert.True(up.GetProperty("clock").GetProperty("telradorTimeSynced").GetBoolean());
 
         await atk.DisposeAsync();
-        var down = await Json(await anon.GetAsync("/api/status"));
+        var down = await Flows.JsonAsync(await anon.GetAsync("/api/status"));
         Assert.False(down.GetProperty("atk").GetProperty("reachable").GetBoolean());
         Assert.True(down.GetProperty("atkOffline").GetBoolean());
         Assert.Equal("Internet", down.GetProperty("openOutage").GetProperty("kind").GetString());
-        var queued = await Json(await client.PostAsJsonAsync("/api/coupons/sale", Sale(("Kafe", 100))), HttpStatusCode.Created);
+        var queued = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/coupons/sale", Flows.Sale(("Kafe", 100))), HttpStatusCode.Created);
         Assert.True(queued.GetProperty("isOffline").GetBoolean());
-        Assert.Equal(1, (await Json(await anon.GetAsync("/api/status"))).GetProperty("outboxCount").GetInt32());
+        Assert.Equal(1, (await Flows.JsonAsync(await anon.GetAsync("/api/status"))).GetProperty("outboxCount").GetInt32());
     }
 
     [Fact]
@@ -277,16 +261,16 @@ public sealed class UpkeepTests
             var cashier = host.CreateClient();
             await Flows.SignInAsync(cashier, "02", Flows.CashierPin);
 
-            var clock = (await Json(await cashier.GetAsync("/health"))).GetProperty("clock");
+            var clock = (await Flows.JsonAsync(await cashier.GetAsync("/health"))).GetProperty("clock");
             Assert.True(clock.GetProperty("timeFresh").GetBoolean());
             Assert.InRange(clock.GetProperty("osSkewSeconds").GetDouble(), -3610, -3590);
-            Assert.InRange((await Json(await client.GetAsync("/api/status"))).GetProperty("clock").GetProperty("osSkewSeconds").GetDouble(), -3610, -3590);
+            Assert.InRange((await Flows.JsonAsync(await client.GetAsync("/api/status"))).GetProperty("clock").GetProperty("osSkewSeconds").GetDouble(), -3610, -3590);
             // Receipts carry ATK time, not the OS time.
-            var coupon = await Json(await cashier.PostAsJsonAsync("/api/coupons/sale", Sale(("Kafe", 100))), HttpStatusCode.Created);
+            var coupon = await Flows.JsonAsync(await cashier.PostAsJsonAsync("/api/coupons/sale", Flows.Sale(("Kafe", 100))), HttpStatusCode.Created);
             Assert.InRange((coupon.GetProperty("issuedAt").GetDateTimeOffset() - DateTimeOffset.UtcNow).TotalMinutes, 55, 65);
 
             Assert.Equal(HttpStatusCode.Forbidden, (await cashier.PostAsync("/api/status/clock/sync", null)).StatusCode);
-            var refused = await Json(await client.PostAsync("/api/status/clock/sync", null), HttpStatusCode.Conflict);
+            var refused = await Flows.JsonAsync(await client.PostAsync("/api/status/clock/sync", null), HttpStatusCode.Conflict);
             Assert.Contains("Windows", refused.GetProperty("error").GetString());
 
             // ATK's clock falls back behind the receipt already issued: the clock monitor logs it.
@@ -353,11 +337,11 @@ public sealed class UpkeepTests
             using (var host = Flows.FiscalHost(atk, folders))
             {
                 var client = await Flows.AdminAsync(host);
-                var catalog = (await Json(await client.GetAsync("/api/status"))).GetProperty("catalog");
+                var catalog = (await Flows.JsonAsync(await client.GetAsync("/api/status"))).GetProperty("catalog");
                 Assert.Equal(4, catalog.GetProperty("vatCount").GetInt32());
                 Assert.True(catalog.GetProperty("unitCount").GetInt32() > 0 && catalog.GetProperty("categoryCount").GetInt32() > 0);
-                await Json(await client.PostAsJsonAsync("/api/coupons/sale", Sale(("Kafe", 100))), HttpStatusCode.Created);
-                await Json(await client.PostAsJsonAsync("/api/coupons/sale", Sale(("Ujë", 50))), HttpStatusCode.Created);
+                await Flows.JsonAsync(await client.PostAsJsonAsync("/api/coupons/sale", Flows.Sale(("Kafe", 100))), HttpStatusCode.Created);
+                await Flows.JsonAsync(await client.PostAsJsonAsync("/api/coupons/sale", Flows.Sale(("Ujë", 50))), HttpStatusCode.Created);
             }
 
             // An older database, last opened by an older version: a column added later is missing.
@@ -368,7 +352,7 @@ public sealed class UpkeepTests
             {
                 var client = host.CreateClient();
                 await Flows.SignInAsync(client, "01", Flows.AdminPin);
-                Assert.False((await Json(await client.GetAsync("/api/setup/atk-audit"))).GetProperty("configured").GetBoolean());
+                Assert.False((await Flows.JsonAsync(await client.GetAsync("/api/setup/atk-audit"))).GetProperty("configured").GetBoolean());
                 // The database was copied aside before the upgrade patches touched it.
                 Assert.Single(Directory.GetDirectories(Path.Combine(root, "keys", "backups", "pre-update"), "*-0.9.0-to-*"));
             }
@@ -378,13 +362,13 @@ public sealed class UpkeepTests
             using (var host = Flows.FiscalHost(atk, folders))
             {
                 var client = host.CreateClient();
-                var status = await Json(await client.GetAsync("/api/status"));
+                var status = await Flows.JsonAsync(await client.GetAsync("/api/status"));
                 Assert.Equal(2, status.GetProperty("catalog").GetProperty("couponCount").GetInt32());
                 // The lost audit rows show as a chain break that blocks sales until acknowledged.
                 Assert.Equal("AuditChainBroken", status.GetProperty("integrity").GetProperty("code").GetString());
                 // The operator who issued them comes back with the ledger's context.
                 await Flows.SignInAsync(client, "01", Flows.AdminPin);
-                Assert.Equal(2, (await Json(await client.GetAsync("/api/coupons/recent"))).GetArrayLength());
+                Assert.Equal(2, (await Flows.JsonAsync(await client.GetAsync("/api/coupons/recent"))).GetArrayLength());
             }
         }
         finally
