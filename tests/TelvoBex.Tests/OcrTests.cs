@@ -71,9 +71,10 @@ public sealed class OcrTests
         }
 
         using var host = Host(atk, "ocr", "purchases", "partners", "stock");
-        var c = await Flows.AdminAsync(host);
         // Reading a photo runs tesseract, which takes long while the other tests load the machine.
+        var c = host.CreateClient();
         c.Timeout = TimeSpan.FromMinutes(5);
+        c.DefaultRequestHeaders.Authorization = (await Flows.AdminAsync(host)).DefaultRequestHeaders.Authorization;
         var status = await Flows.JsonAsync(await c.GetAsync("/api/ocr/status"));
         Assert.Equal(("tesseract-cli", true), (status.GetProperty("localEngine").GetString(), status.GetProperty("localPhotos").GetBoolean()));
 
