@@ -211,4 +211,28 @@ public sealed class CouponTests
         Assert.Contains(sold.GetProperty("nuikf").GetString()!, document.GetPage(1).Text);
         Assert.Equal("bleresi@shembull.test", message.To.Mailboxes.Single().Address);
     }
+
+    [Fact]
+    public async Task A_coupon_mailed_while_smtp_is_down_is_sent_by_the_program_once_it_is_up()
+    {
+        var port = FreePort();
+        await using var atk = await StandIn.AtkAsync();
+        using var host = Flows.FiscalHost(atk);
+        var client = await Flows.AdminAsync(host);
+        var sold = await SellAsync(client);
+        await JsonAsync(await client.PutAsJsonAsync("/api/email/settings", LocalSmtp.EmailSettings("127.0.0.1", port)), HttpStatusCode.OK);
+
+        var queued = await JsonAsync(await client.PostAsJsonAsync($"/api/coupons/{sold.GetProperty("id").GetString()}/email",
+            new { to = "bleresi@shembull.test" }), HttpStatusCode.OK);
+        Assert.True(queued.GetProperty("queued").GetBoolean(), queued.ToString());
+
+        // Nothing calls the route again: the background outbox pass (every 60 s) sends the queued row.
+        using var smtp = await LocalSmtp.StartAsync(port);
+        for (var i = 0; i < 180 && smtp.MessageFiles().Count == 0; i++)
+            await Task.Delay(1000);
+        var message = await MimeKit.MimeMessage.LoadAsync(Assert.Single(smtp.MessageFiles()));
+        Assert.Equal("bleresi@shembull.test", message.To.Mailboxes.Single().Address);
+        var attachment = Assert.Single(message.Attachments.OfType<MimeKit.MimePart>());
+        Assert.Equal("application/pdf", attachment.ContentType.MimeType);
+    }
 }

@@ -21,9 +21,9 @@ internal sealed class LocalSmtp : IDisposable
     /// <summary>The Maildir's "new" folder, where each delivered message is one file.</summary>
     public string Inbox => Path.Combine(_folder, "new");
 
-    public static async Task<LocalSmtp> StartAsync()
+    public static async Task<LocalSmtp> StartAsync(int? port = null)
     {
-        var port = Flows.FreePort();
+        port ??= Flows.FreePort();
         // The handler creates the Maildir only when the folder does not exist yet.
         var folder = Path.Combine(Path.GetTempPath(), $"telvobex-mail-{Guid.NewGuid():N}");
         var python = File.Exists("/usr/bin/python3") ? "/usr/bin/python3" : "python3";
@@ -43,7 +43,7 @@ internal sealed class LocalSmtp : IDisposable
         process.Start();
         process.BeginErrorReadLine();
         process.BeginOutputReadLine();
-        var smtp = new LocalSmtp(process, folder, port);
+        var smtp = new LocalSmtp(process, folder, port.Value);
         for (var i = 0; i < 100; i++)
         {
             if (process.HasExited)
@@ -55,7 +55,7 @@ internal sealed class LocalSmtp : IDisposable
             try
             {
                 using var probe = new TcpClient();
-                await probe.ConnectAsync(IPAddress.Loopback, port);
+                await probe.ConnectAsync(IPAddress.Loopback, port.Value);
                 return smtp;
             }
             catch (SocketException)
