@@ -247,7 +247,7 @@ public sealed class CloudTests
     }
 
     [Fact]
-    public async Task Article_fields_are_pulled_from_the_cloud()
+    public async Task Article_fields_are_pulled_from_the_cloud_and_searchable_ones_find_their_article()
     {
         await using var t = await Linked.StartAsync();
         Assert.True((await Flows.JsonAsync(await t.Client.PostAsync("/api/catalog/fields/sync", null))).GetProperty("updated").GetBoolean());
@@ -255,6 +255,14 @@ public sealed class CloudTests
         Assert.False((await Flows.JsonAsync(await t.Client.PostAsync("/api/catalog/fields/sync", null))).GetProperty("updated").GetBoolean());
         var fields = (await Flows.JsonAsync(await t.Client.GetAsync("/api/catalog/fields"))).GetProperty("fields");
         Assert.Equal(["brand", "volume"], fields.EnumerateArray().Select(f => f.GetProperty("key").GetString()));
+
+        // "brand" is searchable and "volume" is not: the article search finds the first value only.
+        var article = (await Flows.JsonAsync(await t.Client.GetAsync("/api/catalog/articles")))[0].GetProperty("id").GetGuid();
+        await Flows.JsonAsync(await t.Client.PutAsJsonAsync($"/api/catalog/articles/{article}/fields", new { values = new { brand = "Jehona", volume = 4321 } }));
+        async Task<IEnumerable<Guid>> Search(string q) =>
+            (await Flows.JsonAsync(await t.Client.GetAsync($"/api/catalog/articles?q={q}"))).EnumerateArray().Select(a => a.GetProperty("id").GetGuid());
+        Assert.Equal([article], await Search("Jehona"));
+        Assert.DoesNotContain(article, await Search("4321"));
     }
 }
 

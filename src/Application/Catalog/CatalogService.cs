@@ -7,6 +7,7 @@ using TelvoBex.Application.Cloud;
 using TelvoBex.Domain;
 using TelvoBex.Domain.Entities;
 using TelvoBex.Features.Catalog.Barcodes;
+using TelvoBex.Features.Catalog.Fields;
 using TelvoBex.Infrastructure.Time;
 using TelvoBex.Persistence;
 
@@ -182,12 +183,15 @@ public sealed class CatalogService : ICatalogService
         if (!string.IsNullOrWhiteSpace(q))
         {
             string term = q.Trim();
-            // The search term is matched as a substring of the name, SKU, barcode or code; null
-            // optional fields are skipped.
+            List<Guid> byFields = (await new ArticleFieldService(_db, _clock).SearchTextAsync(ct))
+                .Where(x => x.Value.Contains(term)).Select(x => x.Key).ToList();
+            // The search term is matched as a substring of the name, SKU, barcode, code or the
+            // text of the searchable extra fields; null optional fields are skipped.
             query = query.Where(x => x.Name.Contains(term) ||
                                      (x.Sku != null && x.Sku.Contains(term)) ||
                                      (x.Barcode != null && x.Barcode.Contains(term)) ||
-                                     (x.Code != null && x.Code.Contains(term)));
+                                     (x.Code != null && x.Code.Contains(term)) ||
+                                     byFields.Contains(x.Id));
         }
 
         List<Article> rows = await query.ToListAsync(ct);
