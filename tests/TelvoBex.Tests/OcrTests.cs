@@ -75,6 +75,9 @@ public sealed class OcrTests
         var c = host.CreateClient();
         c.Timeout = TimeSpan.FromMinutes(5);
         c.DefaultRequestHeaders.Authorization = (await Flows.AdminAsync(host)).DefaultRequestHeaders.Authorization;
+        // Articles only: nothing opens the stock list before the count sheet is read.
+        var business = await CatalogSteps.BusinessAsync(c);
+        foreach (var name in new[] { "Oriz", "Sheqer" }) await CatalogSteps.ArticleAsync(c, business, name, name, "CP", 10000);
         var status = await Flows.JsonAsync(await c.GetAsync("/api/ocr/status"));
         Assert.Equal(("tesseract-cli", true), (status.GetProperty("localEngine").GetString(), status.GetProperty("localPhotos").GetBoolean()));
 
@@ -101,6 +104,7 @@ public sealed class OcrTests
 
         var sheet = (await Flows.JsonAsync(await Read(c, "/api/stock/read-count-sheet", Png(["Nr. Emri Barkodi Sasia", "1. Oriz 3800000000012 14", "2. Sheqer 3800000000029 7"])))).GetProperty("rows");
         Assert.Equal(("Sheqer", 7m), (sheet[1].GetProperty("name").GetString(), sheet[1].GetProperty("counted").GetDecimal()));
+        Assert.Equal(["Oriz", "Sheqer"], sheet.EnumerateArray().Select(r => r.GetProperty("stockItemName").GetString()));
 
         Assert.Equal("Admin i biznesit", (await Flows.JsonAsync(await c.PutAsJsonAsync("/api/ocr/consent", new { granted = true }))).GetProperty("consentBy").GetString());
         Assert.False((await Flows.JsonAsync(await c.PutAsJsonAsync("/api/ocr/ai", new { enabled = false }))).GetProperty("aiEnabled").GetBoolean());

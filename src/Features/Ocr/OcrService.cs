@@ -459,6 +459,7 @@ public sealed class OcrService
 
     private async Task<StockMatcher> StockMatcherAsync(Guid? partnerId, CancellationToken ct)
     {
+        await StockService.EnsureItemsAsync(_db, _clock.UtcNow, ct);
         var items = await _db.Set<StockItem>().AsNoTracking().ToListAsync(ct);
         var articles = await _db.Articles.AsNoTracking().Select(a => new { a.Id, a.Barcode }).ToListAsync(ct);
         var barcodes = await _db.Set<ArticleBarcode>().AsNoTracking().Select(b => new { b.Code, b.ArticleId }).ToListAsync(ct);
