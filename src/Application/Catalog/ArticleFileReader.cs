@@ -313,7 +313,7 @@ public static class ArticleFileReader
     {
         try
         {
-            return JsonDocument.Parse(content, new JsonDocumentOptions
+            return JsonDocument.Parse(content.AsMemory(content.AsSpan().StartsWith(Encoding.UTF8.Preamble) ? Encoding.UTF8.Preamble.Length : 0), new JsonDocumentOptions
             {
                 AllowTrailingCommas = true,
                 CommentHandling = JsonCommentHandling.Skip,
