@@ -16,6 +16,8 @@ public sealed class CloudCouponSyncService(
     IOptions<CloudOptions> options,
     ILogger<CloudCouponSyncService> logger) : ICloudCouponSyncService
 {
+    private int _skip;
+
     /// <summary>
     /// Returns 0 without contacting the cloud when it is not configured, the device is unlinked, or
     /// consent is not explicitly true (null counts as no).
@@ -28,14 +30,16 @@ public sealed class CloudCouponSyncService(
         if (meta.CloudDataConsent != true) return 0;
 
         var pushed = 0;
+        _skip = 0;
         // At most 10 batches of 50, so one call pushes up to 500 receipts; the rest wait for the
         // next call.
         for (var batch = 0; batch < 10; batch++)
         {
+            var skipped = _skip;
             var count = await PushBatchAsync(deviceId, ct);
-            // Stops early when a batch marks nothing. A batch where every row errored also returns
-            // 0 and ends the loop, so the same failing rows are not resent within this call.
-            if (count == 0) break;
+            // Stops early when a batch finds nothing. A batch where every row errored returns 0
+            // but moves past those rows, so the same failing rows are not resent within this call.
+            if (count == 0 && _skip == skipped) break;
             pushed += count;
         }
 
@@ -58,6 +62,7 @@ public sealed class CloudCouponSyncService(
             .Where(x => x.TransmitStatus != TransmitStatus.Sending)
             .Where(x => x.IsOffline || x.TransmitStatus != TransmitStatus.Pending)
             .OrderBy(x => x.IssuedAtUnix)
+            .Skip(_skip)
             .Take(50)
             .ToListAsync(ct);
 
@@ -80,14 +85,14 @@ public sealed class CloudCouponSyncService(
         var marked = 0;
         foreach (var row in rows)
         {
-            // Rows named in an error keep a null CloudSyncedAt and are retried in a later batch or
-            // call.
+            // Rows named in an error keep a null CloudSyncedAt and are retried in a later call.
             if (erroredSuids.Contains(row.Nuikf)) continue;
             row.CloudSyncedAt = now;
             marked++;
         }
 
         await db.SaveChangesAsync(ct);
+        _skip += rows.Count - marked;
         return marked;
     }
 
