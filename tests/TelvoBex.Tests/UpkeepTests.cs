@@ -157,6 +157,14 @@ public sealed class UpkeepTests
         await Flows.JsonAsync(await Restore("jo-ky"), HttpStatusCode.BadRequest);
         // With the right key the upload is taken in (the endpoint then restarts the agent, which a test host can't).
         Assert.Equal(2, host.Services.GetRequiredService<ICouponLedger>().ImportPrimary(bytes, recoveryKey));
+
+        // Another till's ledger opens here only with that till's recovery key; once taken in, this till reads it with its own key.
+        using var other = Flows.FiscalHost(atk);
+        var (otherClient, otherKey) = await VendorAsync(other);
+        await Flows.JsonAsync(await otherClient.PostAsJsonAsync("/api/coupons/sale", Flows.Sale(("Çaj", 80))), HttpStatusCode.Created);
+        host.Services.GetRequiredService<ICouponLedger>().ImportPrimary(await otherClient.GetByteArrayAsync("/api/ledger/download"), otherKey);
+        status = await Flows.JsonAsync(await client.GetAsync("/api/ledger"));
+        Assert.Equal((false, 2), (status.GetProperty("locked").GetBoolean(), status.GetProperty("couponCount").GetInt32()));
         Directory.Delete(mirror, true);
     }
 

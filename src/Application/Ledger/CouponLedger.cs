@@ -309,9 +309,8 @@ public sealed class CouponLedger : ICouponLedger
         if (!CouponLedgerFile.LooksLikeLedger(uploaded))
             throw new InvalidDataException("Skedari nuk është regjistër kuponësh (.sefledger).");
 
-        // First read without this device's protector: if the upload opens only with a recovery
-        // key, that key must pass verification before it is accepted. A file this device's own key
-        // opens is not locked here and skips the check.
+        // First read without this device's protector: a recovery key that opens the upload is
+        // accepted as it is; one that does not must be this device's own recovery key.
         if (CouponLedgerFile.Read(uploaded, null, recoveryKey).Locked && !SafeVerify(recoveryKey))
             throw new UnauthorizedAccessException("Çelësi i rikuperimit nuk e hap këtë regjistër.");
 
@@ -325,6 +324,26 @@ public sealed class CouponLedger : ICouponLedger
         {
             // The uploaded bytes without a truncated tail.
             var uploadedBytes = uploaded.AsSpan(0, uploaded.Length - (uploadedAll.Truncated ? TailLength(uploaded, uploadedAll) : 0)).ToArray();
+            var importKey = uploadedAll.Key!;
+            // An upload this device's protector cannot open is re-created under this device's
+            // protector, so the ledger still opens after a restart.
+            if (CouponLedgerFile.Read(uploaded, _protector, null).Locked)
+            {
+                string? recovery = null;
+                try { recovery = _recovery.ReadPlaintext(); }
+                catch (Exception ex)
+                {
+                    _logger.LogWarning(ex,
+                        "Coupon ledger imported without a recovery-key wrap (recovery key unavailable).");
+                }
+                var (header, newKey) = CouponLedgerFile.Create(_protector, recovery, _clock.UtcNow);
+                using var rekeyed = new MemoryStream();
+                rekeyed.Write(header);
+                foreach (var recordBytes in uploadedAll.Records)
+                    rekeyed.Write(CouponLedgerFile.Frame(newKey, recordBytes));
+                uploadedBytes = rekeyed.ToArray();
+                importKey = newKey;
+            }
 
             var importedCoupons = new HashSet<ulong>();
             foreach (var recordBytes in uploadedAll.Records)
@@ -353,9 +372,9 @@ public sealed class CouponLedger : ICouponLedger
                         && (record.Coupon is null || !importedCoupons.Add(record.Coupon.CouponNumber)))
                         continue;
 
-                    // Re-framed with the upload's key because the merged file is read with a
-                    // single key, the upload's.
-                    merged.Write(CouponLedgerFile.Frame(uploadedAll.Key!, recordBytes));
+                    // Re-framed with the imported file's key because the merged file is read with a
+                    // single key, the imported file's.
+                    merged.Write(CouponLedgerFile.Frame(importKey, recordBytes));
                     otherKept++;
                 }
                 uploadedBytes = merged.ToArray();
@@ -369,7 +388,7 @@ public sealed class CouponLedger : ICouponLedger
             // Atomic swap: a failed copy must not leave a truncated ledger in place of a
             // readable one.
             WriteAtomic(_paths.CouponLedgerPath, uploadedBytes);
-            _key = uploadedAll.Key;
+            _key = importKey;
             // Cleared so the next coupon writes a fresh context record; the merged file may not
             // end with the context the in-memory hash described.
             _lastContextHash = null;
@@ -430,7 +449,7 @@ public sealed class CouponLedger : ICouponLedger
         }
         // A file that exists but yields no key is neither replaced nor rebuilt from the secondary,
         // so its records are never overwritten.
-        if (existing is not null)
+        if (existing is not null || File.Exists(_paths.CouponLedgerPath))
         {
             // Present but unreadable with this machine's key. Hand the clear error up
             // rather than silently overwriting it.
