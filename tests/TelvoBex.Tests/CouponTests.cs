@@ -209,6 +209,7 @@ public sealed class CouponTests
         await attachment.Content.DecodeToAsync(pdf);
         using var document = UglyToad.PdfPig.PdfDocument.Open(pdf.ToArray());
         Assert.Contains(sold.GetProperty("nuikf").GetString()!, document.GetPage(1).Text);
+        Assert.Contains("RKSMF", document.GetPage(1).Text.Replace(" ", "")); // the fiscal mark
         Assert.Equal("bleresi@shembull.test", message.To.Mailboxes.Single().Address);
     }
 

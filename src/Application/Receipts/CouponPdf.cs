@@ -106,6 +106,8 @@ public static class CouponPdf
                        .Image(qrPng).FitArea();
                 }
 
+                FiscalMark(col, logoBytes);
+
                 col.Item().AlignCenter().Text(footerOverride ?? "БЛАГОДАРИМ ЗА ПОКУПКАТА И ПОСЕЩЕНИЕТО !")
                    .FontSize(6.5f).Bold();
                 col.Item().AlignCenter().Text(doc.FreeText ?? "").FontSize(6);
