@@ -128,7 +128,7 @@ public static class TelradorReceiptTemplates
                 Vat("D", 8m, 0.33m),
                 Vat("E", 18m, 1.08m)
             ],
-            withoutVat: 10.02m,
+            withoutVat: 10.20m,
             itemCount: "ARTIKUJ - 3",
             subtotal: 12.90m,
             totalDiscountLabel: "ULJE 10%",
