@@ -231,7 +231,7 @@ public static class StatusEndpoints
 
             // Without a readable database a placeholder status is used so the VAT query never runs
             // against it.
-            var vatStatus = signingMaterialPresent
+            var vatStatus = signingMaterialPresent && integrity.Code != "DbUnreadable"
                 ? await vatRegistration.StatusAsync(ct)
                 : new VatStatusDto(0, false, null);
 
