@@ -51,8 +51,8 @@ public static class AccountingBootstrap
                             .FirstOrDefaultAsync(b => b.BusinessId == business.Id, ct);
         if (branch is null)
         {
-            // A branch created here gets its id from the database only on save, so it may still be
-            // unset when the device below is built.
+            // A branch created here gets its id from the database only on save, so it is saved
+            // before the device below is built.
             branch = new Branch
             {
                 BusinessId = business.Id,
@@ -63,6 +63,7 @@ public static class AccountingBootstrap
                 Phone = business.Phone,
             };
             db.Branches.Add(branch);
+            await db.SaveChangesAsync(ct);
         }
 
         PosDevice? pos = await db.PosDevices.OrderBy(p => p.Id)
