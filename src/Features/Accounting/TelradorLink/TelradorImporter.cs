@@ -236,11 +236,13 @@ public sealed class TelradorImporter
                 code2Article.Remove(stale.Code);
                 mine.Remove(stale);
             }
+            var blocked = false;
             foreach (var code in wanted.Where(c => mine.All(b => b.Code != c)))
             {
                 if (code2Article.TryGetValue(code, out var owner) && owner != dto.Id)
                 {
                     errors.Add($"Barkodi {code} i artikullit «{dto.Name}» e ka tashmë një artikull tjetër; nuk u shtua.");
+                    blocked = true;
                     continue;
                 }
                 var row = new ArticleBarcode { BusinessId = businessId, ArticleId = dto.Id, Code = code, CreatedAt = now };
@@ -257,7 +259,8 @@ public sealed class TelradorImporter
                 _db.TelradorImports.Add(mark);
                 marks[key] = mark;
             }
-            mark.Hash = hash;
+            // A barcode left out for being taken keeps the hash unmatched, so the next sync retries it.
+            mark.Hash = blocked ? string.Empty : hash;
             mark.UpdatedAt = now;
         }
         if (_db.ChangeTracker.HasChanges())
