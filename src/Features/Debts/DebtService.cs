@@ -271,12 +271,14 @@ public sealed partial class DebtService : ISaleCheck, ICouponFollowUp
     {
         var balance = entries.Sum(e => e.AmountMinor);
         // Every credit (payments, returns, cancellations) is pooled and applied to debts oldest
-        // first, so "since" is the date of the oldest sale not fully covered.
-        var unpaid = -entries.Where(e => e.AmountMinor < 0).Sum(e => e.AmountMinor);
+        // first, so "since" is the date of the oldest sale not fully covered. A reversed payment
+        // and its reversal cancel out and take no part.
+        var reversedPayments = entries.Where(e => e.Kind == "reversal" && e.ReversesId is not null).Select(e => e.ReversesId!.Value).ToHashSet();
+        var unpaid = -entries.Where(e => e.AmountMinor < 0 && !reversedPayments.Contains(e.Id)).Sum(e => e.AmountMinor);
         DateTimeOffset? since = null;
         if (balance > 0)
         {
-            foreach (var debt in Ordered(entries.Where(e => e.AmountMinor > 0)))
+            foreach (var debt in Ordered(entries.Where(e => e.AmountMinor > 0 && e.Kind != "reversal")))
             {
                 // Example: sales of 30 and 50, credits of 40. The first sale leaves 10 of credit,
                 // the second drives it to −40, so the debt dates from the second sale.
