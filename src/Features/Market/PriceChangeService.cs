@@ -265,7 +265,9 @@ public sealed class PriceChangeService
                 await tx.RollbackAsync(ct);
                 // Clearing the tracker also drops the tracked entities of batches already
                 // committed in this loop. That is harmless because their changes are saved.
+                // The batches still to come are attached again so their outcome is saved.
                 _db.ChangeTracker.Clear();
+                _db.AttachRange(due.Skip(due.IndexOf(batch) + 1));
                 _logger.LogWarning("Planned price change {Batch} is held back: {Reason}",
                     batch.Id, ex.Message);
                 continue;
@@ -313,7 +315,14 @@ public sealed class PriceChangeService
             Details = batch.Rule + " · nga " + batch.PlannedFor,
         });
         await _db.SaveChangesAsync(ct);
-        return (await BatchesAsync(ct)).First(b => b.Id == batch.Id);
+        return (await BatchesAsync(ct)).FirstOrDefault(b => b.Id == batch.Id)
+            ?? new PriceChangeBatchDto(
+                batch.Id, batch.At,
+                batch.OperatorId is { } o
+                    ? await _db.Operators.AsNoTracking().Where(x => x.Id == o).Select(x => x.Name).FirstOrDefaultAsync(ct)
+                    : null,
+                batch.Rule, batch.Count, batch.UndoneAt,
+                batch.PlannedFor, batch.AppliedAt, batch.CancelledAt);
     }
 
     /// <summary>Set explicit target prices in one transaction, log it as a batch, push.</summary>
