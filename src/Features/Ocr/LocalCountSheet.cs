@@ -141,7 +141,7 @@ public sealed class TesseractCliRecognizer : ITextRecognizer
 {
     private readonly Infrastructure.Security.LocalDataDirectory _paths;
     private string? _exe;
-    private bool _looked;
+    private volatile bool _looked;
 
     public TesseractCliRecognizer(Infrastructure.Security.LocalDataDirectory paths)
     {
@@ -199,7 +199,6 @@ public sealed class TesseractCliRecognizer : ITextRecognizer
         // The search runs once and its result is cached, including a miss, so a program installed
         // after the first look is not found until restart.
         if (_looked) return _exe;
-        _looked = true;
         var names = OperatingSystem.IsWindows() ? new[] { "tesseract.exe" } : new[] { "tesseract" };
         IEnumerable<string> roots = (Environment.GetEnvironmentVariable("PATH") ?? "")
             .Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries)
@@ -209,6 +208,7 @@ public sealed class TesseractCliRecognizer : ITextRecognizer
         // Order decides the winner: PATH entries first, then the folder next to the app, then the
         // default Windows install folder.
         _exe = roots.SelectMany(d => names.Select(n => Path.Combine(d, n))).FirstOrDefault(File.Exists);
+        _looked = true;
         return _exe;
     }
 }
