@@ -145,11 +145,10 @@ public sealed partial class PrintService
             .Where(r => r.Purpose == "kitchen").ToListAsync(ct);
         var destinations = await db.Set<PrintDestination>().AsNoTracking()
             .Where(d => d.IsActive).ToDictionaryAsync(d => d.Id, ct);
-        // Kitchen tickets route by the category code exactly as it arrives, with no trim or
-        // upper-casing, while stored routes are upper-cased when saved. A lower-case category on a
-        // line therefore falls through to the default route.
+        // Kitchen tickets route by the category code trimmed and upper-cased, matching how stored
+        // routes are upper-cased when saved.
         Guid? Route(string category) =>
-            routes.FirstOrDefault(r => r.CategoryCode == category)?.DestinationId
+            routes.FirstOrDefault(r => r.CategoryCode == (category ?? "").Trim().ToUpperInvariant())?.DestinationId
             ?? routes.FirstOrDefault(r => r.CategoryCode is null)?.DestinationId;
 
         var jobs = new List<PrintJobDto>();
@@ -195,7 +194,7 @@ public sealed partial class PrintService
             return [];
         var destinations = await db.Set<PrintDestination>().AsNoTracking()
             .Where(d => d.IsActive).ToDictionaryAsync(d => d.Id, ct);
-        // Unlike the table-order path, this lookup trims and upper-cases the category, matching
+        // Like the table-order path, this lookup trims and upper-cases the category, matching
         // how SetRoutesAsync stores codes. A null or blank category becomes "", which matches no
         // stored route because blank codes are saved as null, so it goes to the default.
         Guid? Route(string? category) =>
