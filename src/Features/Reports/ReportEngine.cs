@@ -152,7 +152,7 @@ public sealed partial class ReportEngine
 
         var coupon = await db.StockMovements.AsNoTracking()
             .Join(db.Coupons.AsNoTracking(), m => m.CouponId, c => c.Id, (m, c) => new { m, c })
-            .Where(x => x.m.Type == "Sale")
+            .Where(x => x.m.Type == "Sale" && x.c.IssuedAtUnix < b)
             .GroupBy(x => x.m.StockItemId, x => x.c.IssuedAtUnix)
             .Select(g => new { Item = g.Key, Last = g.Max() })
             .ToListAsync(ct);
@@ -170,7 +170,7 @@ public sealed partial class ReportEngine
             if (occ >= from && occ <= to) sold[m.StockItemId] = sold.GetValueOrDefault(m.StockItemId) - m.QuantityMilli;
             // Only an "Invoice" can move the last sale forward, never a cancel, and only if it is
             // later than the coupon date already known.
-            if (m.Type == "Invoice" && (!lastSale.TryGetValue(m.StockItemId, out var prev) || prev < occ)) lastSale[m.StockItemId] = occ;
+            if (m.Type == "Invoice" && occ <= to && (!lastSale.TryGetValue(m.StockItemId, out var prev) || prev < occ)) lastSale[m.StockItemId] = occ;
         }
 
         // What was on the shelf when it ended — stock as of this day, like every stock
