@@ -517,10 +517,10 @@ public sealed class SalesInvoiceService
                         throw new ArgumentException($"Rreshti {lineNo}: njësia ka deri në 16 shenja.");
                 }
 
-                // Quantity is in thousandths and the price in minor units per whole unit, so
-                // dividing by 100_000 gives the line total in whole major units. For example, 2.5
-                // units (2500 milli) at 1234 minor gives 2500 * 1234 / 100_000 = 30.85, which
-                // rounds away from zero to 31.
+                // Quantity is in thousandths and the price in ten-thousandths of a euro per whole
+                // unit, so dividing by 100_000 gives the line total in cents. For example, 2.5
+                // units (2500 milli) at 1234 gives 2500 * 1234 / 100_000 = 30.85, which rounds
+                // away from zero to 31.
                 var gross = (long)Math.Round(milli * (decimal)unitPrice / 100_000, MidpointRounding.AwayFromZero);
                 return new SalesInvoiceLine
                 {
