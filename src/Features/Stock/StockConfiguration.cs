@@ -22,8 +22,8 @@ public sealed class StockConfiguration :
     {
         e.ToTable("StockMovements");
         e.Property(x => x.Type).HasMaxLength(24);
-        // 8 characters is enough for both "Account" and "Synthetic".
-        e.Property(x => x.CostBasis).HasMaxLength(8);
+        // 9 characters is enough for both "Account" and "Synthetic".
+        e.Property(x => x.CostBasis).HasMaxLength(9);
         e.Property(x => x.Reason).HasMaxLength(300);
         // 64 characters fits a hash written as hex.
         e.Property(x => x.PrevHash).HasMaxLength(64);
