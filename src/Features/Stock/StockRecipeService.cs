@@ -140,6 +140,7 @@ public sealed class StockRecipeService(TelradorDbContext db, ITelradorClock cloc
         var changed = old.Count != lines.Count || old.Zip(lines).Any(p => p.First.ComponentArticleId != p.Second.ComponentArticleId || p.First.QuantityMilli != p.Second.QuantityMilli);
         if (changed)
         {
+            await using var tx = await db.Database.BeginTransactionAsync(ct);
             table.RemoveRange(old);
             // The old rows are removed and saved before the new ones are added. The new rows reuse
             // the same article and line numbers 1..n, so inserts happen only after the old rows
@@ -152,6 +153,7 @@ public sealed class StockRecipeService(TelradorDbContext db, ITelradorClock cloc
             var lista = string.Join(" + ", lines.Select(l => $"{(decimal)l.QuantityMilli / 1000:0.###} × {Clean(components[l.ComponentArticleId].Name)}"));
             db.AuditLogs.Add(Audit(article, "recetë: " + lista, operatorId, now));
             await db.SaveChangesAsync(ct);
+            await tx.CommitAsync(ct);
         }
         // At this point the article has at least one line, so First always finds its recipe.
         return (await ListAsync(ct)).First(x => x.ArticleId == articleId);
