@@ -66,6 +66,7 @@ public class StockTests
         Assert.Equal("Opening", Assert.Single(moves.EnumerateArray()).GetProperty("type").GetString());
         Assert.True((await Flows.JsonAsync(await client.GetAsync("/api/stock/integrity"), HttpStatusCode.OK)).GetProperty("ok").GetBoolean());
         Assert.Single((await Flows.JsonAsync(await client.GetAsync("/api/stock/log"), HttpStatusCode.OK)).EnumerateArray());
+        Assert.Single((await Flows.JsonAsync(await client.GetAsync("/api/stock/log?from=2026-01-01&to=2099-12-31"), HttpStatusCode.OK)).EnumerateArray());
         await Flows.JsonAsync(await client.GetAsync("/api/stock/log?from=13.12.2026"), HttpStatusCode.BadRequest);
 
         Assert.False((await Flows.JsonAsync(await client.PostAsync("/api/stock/opening/close", null), HttpStatusCode.OK)).GetProperty("open").GetBoolean());

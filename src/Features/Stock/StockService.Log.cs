@@ -17,10 +17,12 @@ public sealed partial class StockService
         if (!types.All(LogTypes.Contains)) throw new ArgumentException("Lloji: Waste, Adjustment ose Opening.");
         var period = ExportPeriod.Parse(from, to);
         var q = db.StockMovements.AsNoTracking().Where(m => types.Contains(m.Type));
-        // Only the newest 20 000 matching movements are read. The period filter applies after
-        // this, so older entries inside a period can be left out.
-        var moves = await q.OrderByDescending(m => m.Seq).Take(20_000).ToListAsync(ct);
+        // Only the newest 20 000 matching movements are kept. The period filter applies before
+        // this, so the limit counts only entries inside the period; it runs in memory because
+        // OccurredAt is not comparable in SQLite.
+        var moves = await q.OrderByDescending(m => m.Seq).ToListAsync(ct);
         if (period is not null) { var (start, end) = period.Instants(clock); moves = moves.Where(m => (start == null || m.OccurredAt >= start) && (end == null || m.OccurredAt < end)).ToList(); }
+        moves = moves.Take(20_000).ToList();
         var itemIds = moves.Select(m => m.StockItemId).Distinct().ToList();
         var items = await db.StockItems.AsNoTracking().Where(i => itemIds.Contains(i.Id)).ToDictionaryAsync(i => i.Id, ct);
         var articleIds = items.Values.Where(i => i.ArticleId != null).Select(i => i.ArticleId!.Value).ToList();
