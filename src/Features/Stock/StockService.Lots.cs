@@ -66,7 +66,7 @@ public sealed partial class StockService
             if (request.Quantity is not > 0) throw new ArgumentException("Shkruani sasinë e këtij loti.");
             var milli = ToMilli(request.Quantity.Value);
             // The ledger lock keeps the balance and the lots' total consistent while they are
-            // read.
+            // read and the new lot is saved.
             using var serial = await StockLedger.LockAsync(ct);
             var balance = await db.StockBalances.AsNoTracking().FirstOrDefaultAsync(b => b.StockItemId == itemId, ct);
             var inStock = balance?.QuantityMilli ?? 0;
@@ -80,6 +80,7 @@ public sealed partial class StockService
             db.Set<StockLot>().Add(lot);
             db.Set<StockLotMove>().Add(new StockLotMove { LotId = lot.Id, QuantityMilli = milli, CreatedAt = now });
             db.AuditLogs.Add(Audit(LotAction, item, $"loti={lotNo};afati={expiry};sasia={Fmt(milli)}", operatorId, now));
+            await db.SaveChangesAsync(ct);
         }
         await db.SaveChangesAsync(ct);
         // The lot is read back with all set, so a lot at zero is still found.
