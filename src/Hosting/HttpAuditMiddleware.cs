@@ -145,7 +145,7 @@ public static class HttpAuditMiddleware
 
         // With no GUID, this falls back to the first segment after "api". If "api" is the only
         // segment, it uses that segment itself.
-        type ??= segments.Length > start + 1 ? segments[start + 1] : segments[start];
+        type ??= segments.Length > start ? segments[start] : segments[0];
 
         // Lengths are capped at 100 and 64, presumably to fit the audit columns.
         if (type is { Length: > 100 })
