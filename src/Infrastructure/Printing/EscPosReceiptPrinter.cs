@@ -53,7 +53,7 @@ public sealed class EscPosReceiptPrinter : IReceiptPrinter
                 present ? $"USB {port}" : $"USB {port} nuk u gjet.");
         }
 
-        if (chosen.Kind == "windows")
+        if (chosen.Kind == "windows" && chosen.Id.Length > 0)
         {
             var printers = InstalledPrinterProbe.List();
             var present = printers.Any(p => string.Equals(p.Id, chosen.Id, StringComparison.OrdinalIgnoreCase));
