@@ -358,9 +358,10 @@ public static class FiscalLogoRaster
     private static void DrawText(SKCanvas canvas, SKFont font, string word, float x, float y)
     {
         using var paint = new SKPaint { Color = SKColors.Black, IsAntialias = true };
-        // The ascent is negative, so subtracting it places the top of the glyphs at y rather than
-        // the baseline.
-        canvas.DrawText(word, x, y - font.Metrics.Ascent, SKTextAlign.Left, font, paint);
+        font.MeasureText(word, out var bounds);
+        // The bounds top is negative, so subtracting it places the top of the glyphs at y rather
+        // than the baseline.
+        canvas.DrawText(word, x, y - bounds.Top, SKTextAlign.Left, font, paint);
     }
 
     private static SKFont NewFont(SKTypeface typeface, float size) => new(typeface, size)
