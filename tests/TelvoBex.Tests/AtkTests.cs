@@ -30,13 +30,15 @@ public sealed class AtkTests
         Assert.Equal("Dyqani Test Sh.p.k.", verified.GetProperty("businessName").GetString());
         var code = verified.GetProperty("verificationCode").GetString()!;
 
-        object Complete(string verificationCode) => new
+        object Complete(string verificationCode, string businessName = "Dyqani Test Sh.p.k.") => new
         {
             nui = 810000001UL, fiscalizationNo = "FN-810000001", branchId = 1UL, posId = 1UL, applicationId = 7UL,
-            businessName = "Dyqani Test Sh.p.k.", verificationCode,
+            businessName, verificationCode,
         };
         var badCode = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/onboarding/complete", Complete("000000")), HttpStatusCode.BadGateway);
         Assert.Contains("verifikimit", badCode.GetProperty("error").GetString());
+        // A comma in the business name still gives a CSR that reaches ATK (which refuses only the code here).
+        await Flows.JsonAsync(await client.PostAsJsonAsync("/api/onboarding/complete", Complete("000000", "Dyqani Test, Sh.p.k.")), HttpStatusCode.BadGateway);
         var complete = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/onboarding/complete", Complete(code)), HttpStatusCode.OK);
         var stored = X509Certificate2.CreateFromPem(await File.ReadAllTextAsync(complete.GetProperty("certificatePath").GetString()!));
         Assert.Equal(atk.Get<AtkStore>().Issued[(810000001UL, 1UL)].Thumbprint, stored.Thumbprint);

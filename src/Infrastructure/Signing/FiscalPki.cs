@@ -22,8 +22,8 @@ public static class FiscalPki
         ArgumentException.ThrowIfNullOrWhiteSpace(country);
         ArgumentException.ThrowIfNullOrWhiteSpace(businessName);
 
-        // RDN values must not contain raw commas (parser treats comma as RDN separator).
-        var cn = businessName.Trim().Replace(",", "\\,", StringComparison.Ordinal);
+        // The CN value is quoted so commas and other special characters stay inside the RDN; inner quotes are doubled.
+        var cn = "\"" + businessName.Trim().Replace("\"", "\"\"", StringComparison.Ordinal) + "\"";
         // NUI, POS ID and branch ID are written as decimal text, for example OU=12 for posId 12.
         var subject = $"C={country.Trim()}, O={nui}, OU={posId}, L={branchId}, CN={cn}";
         var request = new CertificateRequest(subject, privateKey, HashAlgorithmName.SHA256);
