@@ -71,8 +71,10 @@ public static class UpgradeSnapshot
         DataDirectoryPermissions.TryLockDirectory(paths.BackupsDirectory);
         DataDirectoryPermissions.TryLockDirectory(root);
 
-        // A second startup under the same from -> to transition does not take another copy.
-        if (FindSnapshot(paths, stakeholder, to) != null)
+        // A second startup under the same from -> to transition does not take another copy, as
+        // long as the data has not been opened (marker rewritten) since that copy was taken.
+        (string Folder, Meta Meta)? existing = FindSnapshot(paths, stakeholder, to);
+        if (existing != null && existing.Value.Meta.CreatedUtc >= File.GetLastWriteTimeUtc(MarkerPath(paths)))
             return Outcome.None;
 
         // The yyyyMMddHHmmss prefix makes ordinal name order match creation order, which
