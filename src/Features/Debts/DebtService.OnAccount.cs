@@ -11,7 +11,7 @@ public sealed partial class DebtService
     /// </summary>
     public async Task<(Guid Partner, Guid SaleId, long OnAccountMinor)?> OnAccountAsync(Guid couponId, CancellationToken ct = default)
     {
-        var sale = await fuf.Set<DebtEntry>().AsNoTracking()
+        var sale = await _db.Set<DebtEntry>().AsNoTracking()
             .Where(e => e.CouponId == couponId && e.Kind == DebtKinds.Sale)
             .Select(e => new { e.Id, e.PartnerId, e.AmountMinor })
             .FirstOrDefaultAsync(ct);
@@ -20,7 +20,7 @@ public sealed partial class DebtService
             return null;
         }
 
-        var offset = await fuf.Set<DebtEntry>().AsNoTracking()
+        var offset = await _db.Set<DebtEntry>().AsNoTracking()
             .Where(e => e.ReversesId == sale.Id && (e.Kind == DebtKinds.Cancel || e.Kind == DebtKinds.Return))
             .SumAsync(e => e.AmountMinor, ct);
         return (sale.PartnerId, sale.Id, Math.Max(0, sale.AmountMinor + offset));

@@ -22,9 +22,9 @@ namespace TelvoBex.Features.Debts;
 /// </summary>
 public sealed partial class DebtService : ISaleCheck, ICouponFollowUp
 {
-    TelradorDbContext fuf;
-    ITelradorClock fug;
-    Modules.ModuleState fuh;
+    TelradorDbContext _db;
+    ITelradorClock _clock;
+    Modules.ModuleState _modules;
 
     public const string CreditAction = "Debts.Credit";
     public const string PaymentAction = "Debts.Payment";
@@ -36,9 +36,9 @@ public sealed partial class DebtService : ISaleCheck, ICouponFollowUp
 
     public DebtService(TelradorDbContext db, ITelradorClock clock, Modules.ModuleState modules)
     {
-        fuf = db;
-        fug = clock;
-        fuh = modules;
+        _db = db;
+        _clock = clock;
+        _modules = modules;
     }
 
     // -- korniza: ISaleCheck / ICouponFollowUp -------------------------------
@@ -54,14 +54,14 @@ public sealed partial class DebtService : ISaleCheck, ICouponFollowUp
         }
 
         // Shitja me borxh lejohet vetëm kur biznesi e ka këtë modul.
-        if (!await fuh.IsOnAsync("debts", ct))
+        if (!await _modules.IsOnAsync("debts", ct))
         {
             throw new ArgumentException("Borxhet nuk janë pjesë e paketës së këtij biznesi.");
         }
 
-        var partner = await fuf.Partners.AsNoTracking().FirstOrDefaultAsync(p => p.Id == partnerId, ct)
+        var partner = await _db.Partners.AsNoTracking().FirstOrDefaultAsync(p => p.Id == partnerId, ct)
             ?? throw new ArgumentException("Klienti nuk u gjet.");
-        var credit = await fuf.Set<CustomerCredit>().AsNoTracking().FirstOrDefaultAsync(c => c.PartnerId == partnerId, ct);
+        var credit = await _db.Set<CustomerCredit>().AsNoTracking().FirstOrDefaultAsync(c => c.PartnerId == partnerId, ct);
         if (credit is null || !credit.Allowed || !partner.IsActive)
         {
             throw new ArgumentException($"«{partner.Name}» nuk blen me borxh. Lejojeni te Borxhet.");
@@ -97,17 +97,17 @@ public sealed partial class DebtService : ISaleCheck, ICouponFollowUp
         // Cleared before the write, so even a failed save cannot record the same sale twice on a
         // later coupon.
         _pending = null;
-        fuf.Set<DebtEntry>().Add(new DebtEntry
+        _db.Set<DebtEntry>().Add(new DebtEntry
         {
             PartnerId = partnerId,
             Kind = "sale",
             AmountMinor = amount,
             CouponId = couponId,
             CouponNumber = couponNumber.ToString(),
-            OccurredAt = fug.UtcNow,
+            OccurredAt = _clock.UtcNow,
             OperatorId = operatorId,
         });
-        await fuf.SaveChangesAsync(ct);
+        await _db.SaveChangesAsync(ct);
     }
 
     // -- kthime e anulim (nga CouponService) ---------------------------------
@@ -142,7 +142,7 @@ public sealed partial class DebtService : ISaleCheck, ICouponFollowUp
 
         // A cancellation offsets the whole on-account amount of the original coupon, unlike a
         // return, whose amount comes from the caller.
-        fuf.Set<DebtEntry>().Add(new DebtEntry
+        _db.Set<DebtEntry>().Add(new DebtEntry
         {
             PartnerId = partner,
             Kind = "cancel",
@@ -151,10 +151,10 @@ public sealed partial class DebtService : ISaleCheck, ICouponFollowUp
             CouponId = cancelCouponId,
             CouponNumber = cancelNumber.ToString(),
             Note = await CouponNumberAsync(originalCouponId, ct),
-            OccurredAt = fug.UtcNow,
+            OccurredAt = _clock.UtcNow,
             OperatorId = operatorId,
         });
-        await fuf.SaveChangesAsync(ct);
+        await _db.SaveChangesAsync(ct);
     }
 
     public async Task ReturnedAsync(Guid originalCouponId, Guid returnCouponId, ulong returnNumber, long onAccountMinor, Guid? operatorId, CancellationToken ct = default)
@@ -166,7 +166,7 @@ public sealed partial class DebtService : ISaleCheck, ICouponFollowUp
             return;
         }
 
-        fuf.Set<DebtEntry>().Add(new DebtEntry
+        _db.Set<DebtEntry>().Add(new DebtEntry
         {
             PartnerId = open.Partner,
             Kind = "return",
@@ -175,16 +175,16 @@ public sealed partial class DebtService : ISaleCheck, ICouponFollowUp
             CouponId = returnCouponId,
             CouponNumber = returnNumber.ToString(),
             Note = await CouponNumberAsync(originalCouponId, ct),
-            OccurredAt = fug.UtcNow,
+            OccurredAt = _clock.UtcNow,
             OperatorId = operatorId,
         });
-        await fuf.SaveChangesAsync(ct);
+        await _db.SaveChangesAsync(ct);
     }
 
     /// <summary>Numri i kuponit origjinal.</summary>
     async Task<string?> CouponNumberAsync(Guid couponId, CancellationToken ct)
     {
-        var nr = await fuf.Coupons.AsNoTracking().Where(c => c.Id == couponId).Select(c => (ulong?)c.CouponNumber).FirstOrDefaultAsync(ct);
+        var nr = await _db.Coupons.AsNoTracking().Where(c => c.Id == couponId).Select(c => (ulong?)c.CouponNumber).FirstOrDefaultAsync(ct);
         // Null when the coupon is not found, so the entry is saved with no note rather than
         // failing.
         return nr is { } n ? n.ToString() : null;
@@ -195,11 +195,11 @@ public sealed partial class DebtService : ISaleCheck, ICouponFollowUp
     /// <summary>Gjendja e borxhit të një klienti.</summary>
     public async Task<DebtCreditDto?> CreditAsync(Guid partnerId, CancellationToken ct = default)
     {
-        var credit = await fuf.Set<CustomerCredit>().AsNoTracking().FirstOrDefaultAsync(c => c.PartnerId == partnerId, ct);
+        var credit = await _db.Set<CustomerCredit>().AsNoTracking().FirstOrDefaultAsync(c => c.PartnerId == partnerId, ct);
         // A customer counts as allowed only with a credit record marked allowed and an active
         // partner, the same rule CheckSaleAsync enforces.
         var allowed = credit is not null && credit.Allowed
-            && await fuf.Partners.AsNoTracking().AnyAsync(p => p.Id == partnerId && p.IsActive, ct);
+            && await _db.Partners.AsNoTracking().AnyAsync(p => p.Id == partnerId && p.IsActive, ct);
         var balance = await BalanceAsync(partnerId, ct);
         return new DebtCreditDto(
             partnerId,
@@ -212,13 +212,13 @@ public sealed partial class DebtService : ISaleCheck, ICouponFollowUp
     /// <summary>Klientët me borxh ose të lejuar: lista e ekranit Borxhet.</summary>
     public async Task<IReadOnlyList<DebtCustomerDto>> ListAsync(CancellationToken ct = default)
     {
-        var credits = await fuf.Set<CustomerCredit>().AsNoTracking().ToDictionaryAsync(c => c.PartnerId, ct);
-        var entriesList = await fuf.Set<DebtEntry>().AsNoTracking().ToListAsync(ct);
+        var credits = await _db.Set<CustomerCredit>().AsNoTracking().ToDictionaryAsync(c => c.PartnerId, ct);
+        var entriesList = await _db.Set<DebtEntry>().AsNoTracking().ToListAsync(ct);
         var entries = entriesList.GroupBy(e => e.PartnerId).ToDictionary(g => g.Key, g => g.ToList());
         // The union keeps customers who are no longer allowed but still owe, and allowed customers
         // with no entries yet.
         var ids = credits.Keys.Union(entries.Keys).ToList();
-        var partners = await fuf.Partners.AsNoTracking().Where(p => ids.Contains(p.Id)).ToDictionaryAsync(p => p.Id, ct);
+        var partners = await _db.Partners.AsNoTracking().Where(p => ids.Contains(p.Id)).ToDictionaryAsync(p => p.Id, ct);
 
         // Ids without a partner row are dropped instead of failing the whole list.
         var rows = ids.Where(partners.ContainsKey)
@@ -234,16 +234,16 @@ public sealed partial class DebtService : ISaleCheck, ICouponFollowUp
     /// <summary>Libri analitik: çfarë ka bërë, me ç’pagu e sa u ka mbetur.</summary>
     public async Task<DebtAccountDto?> AccountAsync(Guid partnerId, CancellationToken ct = default)
     {
-        var partner = await fuf.Partners.AsNoTracking().FirstOrDefaultAsync(p => p.Id == partnerId, ct);
+        var partner = await _db.Partners.AsNoTracking().FirstOrDefaultAsync(p => p.Id == partnerId, ct);
         if (partner is null)
         {
             return null;
         }
 
-        var credit = await fuf.Set<CustomerCredit>().AsNoTracking().FirstOrDefaultAsync(c => c.PartnerId == partnerId, ct);
-        var entries = await fuf.Set<DebtEntry>().AsNoTracking().Where(e => e.PartnerId == partnerId).ToListAsync(ct);
+        var credit = await _db.Set<CustomerCredit>().AsNoTracking().FirstOrDefaultAsync(c => c.PartnerId == partnerId, ct);
+        var entries = await _db.Set<DebtEntry>().AsNoTracking().Where(e => e.PartnerId == partnerId).ToListAsync(ct);
         var opIds = entries.Where(e => e.OperatorId is not null).Select(e => e.OperatorId!.Value).Distinct().ToList();
-        var ops = await fuf.Operators.AsNoTracking().Where(o => opIds.Contains(o.Id)).ToDictionaryAsync(o => o.Id, o => o.Name, ct);
+        var ops = await _db.Operators.AsNoTracking().Where(o => opIds.Contains(o.Id)).ToDictionaryAsync(o => o.Id, o => o.Name, ct);
         // Marks payments that a later reversal cancelled, so the row can be shown as reversed.
         var reversed = entries.Where(e => e.Kind == "reversal" && e.ReversesId is not null).Select(e => e.ReversesId!.Value).ToHashSet();
 
@@ -293,7 +293,7 @@ public sealed partial class DebtService : ISaleCheck, ICouponFollowUp
 
         // Late only when there is an open debt and a number of due days is set; a customer with no
         // due days is never late.
-        var late = since is { } s && credit?.DueDays is { } days && (fug.UtcNow - s).TotalDays > days;
+        var late = since is { } s && credit?.DueDays is { } days && (_clock.UtcNow - s).TotalDays > days;
         var reversed = entries.Where(e => e.Kind == "reversal").Select(e => e.ReversesId).ToHashSet();
         // A reversed payment does not count as the last payment.
         var lastPayment = entries.Where(e => e.Kind == "payment" && !reversed.Contains(e.Id))
@@ -309,7 +309,7 @@ public sealed partial class DebtService : ISaleCheck, ICouponFollowUp
 
     public async Task<DebtCustomerDto?> SetCreditAsync(Guid partnerId, SetCustomerCreditRequest r, Guid? operatorId, CancellationToken ct = default)
     {
-        var partner = await fuf.Partners.AsNoTracking().FirstOrDefaultAsync(p => p.Id == partnerId, ct);
+        var partner = await _db.Partners.AsNoTracking().FirstOrDefaultAsync(p => p.Id == partnerId, ct);
         if (partner is null)
         {
             return null;
@@ -331,30 +331,30 @@ public sealed partial class DebtService : ISaleCheck, ICouponFollowUp
             throw new ArgumentException("Ditët për pagesë: nga 1 deri në 365.");
         }
 
-        var credit = await fuf.Set<CustomerCredit>().FirstOrDefaultAsync(c => c.PartnerId == partnerId, ct);
+        var credit = await _db.Set<CustomerCredit>().FirstOrDefaultAsync(c => c.PartnerId == partnerId, ct);
         if (credit is null)
         {
             credit = new CustomerCredit { PartnerId = partnerId };
-            fuf.Add(credit);
+            _db.Add(credit);
         }
 
-        var now = fug.UtcNow;
+        var now = _clock.UtcNow;
         credit.Allowed = r.Allowed;
         credit.LimitMinor = r.LimitMinor;
         credit.DueDays = r.DueDays;
         credit.UpdatedAt = now;
         // Audit details are "key=value" pairs joined by ';', which is why notes and names have ';'
         // replaced.
-        fuf.AuditLogs.Add(Audit(CreditAction, partner, $"lejohet={(r.Allowed ? "po" : "jo")};kufiri={(r.LimitMinor is { } k ? Euro(k) : "pa kufi")};ditet={r.DueDays?.ToString() ?? "-"}", operatorId, now));
+        _db.AuditLogs.Add(Audit(CreditAction, partner, $"lejohet={(r.Allowed ? "po" : "jo")};kufiri={(r.LimitMinor is { } k ? Euro(k) : "pa kufi")};ditet={r.DueDays?.ToString() ?? "-"}", operatorId, now));
 
-        await fuf.SaveChangesAsync(ct);
+        await _db.SaveChangesAsync(ct);
         return (await AccountAsync(partnerId, ct))?.Customer;
     }
 
     /// <summary>Pagesa. Kthimi mbrapsht: <see cref="ReverseAsync"/>.</summary>
     public async Task<DebtAccountDto?> PayAsync(Guid partnerId, DebtPaymentRequest r, Guid? operatorId, CancellationToken ct = default)
     {
-        var partner = await fuf.Partners.AsNoTracking().FirstOrDefaultAsync(p => p.Id == partnerId, ct);
+        var partner = await _db.Partners.AsNoTracking().FirstOrDefaultAsync(p => p.Id == partnerId, ct);
         if (partner is null)
         {
             return null;
@@ -379,8 +379,8 @@ public sealed partial class DebtService : ISaleCheck, ICouponFollowUp
             throw new ArgumentException(balance > 0 ? $"«{partner.Name}» ka borxh vetëm {Euro(balance)} €." : $"«{partner.Name}» nuk ka borxh.");
         }
 
-        var now = fug.UtcNow;
-        fuf.Set<DebtEntry>().Add(new DebtEntry
+        var now = _clock.UtcNow;
+        _db.Set<DebtEntry>().Add(new DebtEntry
         {
             PartnerId = partnerId,
             Kind = "payment",
@@ -390,15 +390,15 @@ public sealed partial class DebtService : ISaleCheck, ICouponFollowUp
             OccurredAt = now,
             OperatorId = operatorId,
         });
-        fuf.AuditLogs.Add(Audit(PaymentAction, partner, $"shuma={Euro(r.AmountMinor)};menyra={method};mbetet={Euro(balance - r.AmountMinor)}", operatorId, now));
-        await fuf.SaveChangesAsync(ct);
+        _db.AuditLogs.Add(Audit(PaymentAction, partner, $"shuma={Euro(r.AmountMinor)};menyra={method};mbetet={Euro(balance - r.AmountMinor)}", operatorId, now));
+        await _db.SaveChangesAsync(ct);
 
         return await AccountAsync(partnerId, ct);
     }
 
     public async Task<DebtAccountDto?> ReverseAsync(Guid entryId, DebtReverseRequest r, Guid? operatorId, CancellationToken ct = default)
     {
-        if (await fuf.Set<DebtEntry>().AsNoTracking().FirstOrDefaultAsync(e => e.Id == entryId, ct) is not { } entry)
+        if (await _db.Set<DebtEntry>().AsNoTracking().FirstOrDefaultAsync(e => e.Id == entryId, ct) is not { } entry)
         {
             return null;
         }
@@ -408,7 +408,7 @@ public sealed partial class DebtService : ISaleCheck, ICouponFollowUp
         {
             throw new ArgumentException("Kthehet mbrapsht vetëm një pagesë; shitjet ndryshojnë me anulimin ose kthimin e kuponit.");
         }
-        if (await fuf.Set<DebtEntry>().AnyAsync(e => e.ReversesId == entryId && e.Kind == "reversal", ct))
+        if (await _db.Set<DebtEntry>().AnyAsync(e => e.ReversesId == entryId && e.Kind == "reversal", ct))
         {
             throw new ArgumentException("Kjo pagesë është kthyer mbrapsht tashmë.");
         }
@@ -419,9 +419,9 @@ public sealed partial class DebtService : ISaleCheck, ICouponFollowUp
             throw new ArgumentException("Shkruani arsyen.");
         }
 
-        var partner = await fuf.Partners.AsNoTracking().FirstAsync(p => p.Id == entry.PartnerId, ct);
-        var now = fug.UtcNow;
-        fuf.Set<DebtEntry>().Add(new DebtEntry
+        var partner = await _db.Partners.AsNoTracking().FirstAsync(p => p.Id == entry.PartnerId, ct);
+        var now = _clock.UtcNow;
+        _db.Set<DebtEntry>().Add(new DebtEntry
         {
             PartnerId = entry.PartnerId,
             Kind = "reversal",
@@ -432,8 +432,8 @@ public sealed partial class DebtService : ISaleCheck, ICouponFollowUp
             OccurredAt = now,
             OperatorId = operatorId,
         });
-        fuf.AuditLogs.Add(Audit(ReversalAction, partner, "shuma=" + Euro(-entry.AmountMinor) + ";arsye=" + reason, operatorId, now));
-        await fuf.SaveChangesAsync(ct);
+        _db.AuditLogs.Add(Audit(ReversalAction, partner, "shuma=" + Euro(-entry.AmountMinor) + ";arsye=" + reason, operatorId, now));
+        await _db.SaveChangesAsync(ct);
 
         return await AccountAsync(entry.PartnerId, ct);
     }
@@ -464,5 +464,5 @@ public sealed partial class DebtService : ISaleCheck, ICouponFollowUp
     /// The balance is always the sum of the entries; no stored balance exists to keep in step.
     /// </summary>
     public Task<long> BalanceAsync(Guid partnerId, CancellationToken ct = default) =>
-        fuf.Set<DebtEntry>().Where(e => e.PartnerId == partnerId).SumAsync(e => e.AmountMinor, ct);
+        _db.Set<DebtEntry>().Where(e => e.PartnerId == partnerId).SumAsync(e => e.AmountMinor, ct);
 }

@@ -10,32 +10,32 @@ namespace TelvoBex.Features.FastFood;
 
 public sealed class OrderService : ICouponFollowUp
 {
-    private readonly TelradorDbContext fpu;
-    private readonly ITelradorClock fpv;
-    private readonly PrintService? fpw;
+    private readonly TelradorDbContext _db;
+    private readonly ITelradorClock _clock;
+    private readonly PrintService? _printing;
     public const int MaxItems = 100;
     /// <summary>Si shfaqet tek "Veprimet e fundit" kur ndryshon opsioni i porosisë.</summary>
     public const string SettingsAction = "FastFood.Settings";
 
     public OrderService(TelradorDbContext db, ITelradorClock clock, PrintService? printing = null)
     {
-        fpu = db;
-        fpv = clock;
-        fpw = printing;
+        _db = db;
+        _clock = clock;
+        _printing = printing;
     }
 
     private static string TypeLabel(string type) => type switch { "takeaway" => "Me vete", "delivery" => "Dërgesë", _ => "Këtu" };
 
     private async Task PrintAsync(FastFoodOrder o, CancellationToken ct)
     {
-        if (fpw is null) return;
+        if (_printing is null) return;
         var items = JsonSerializer.Deserialize<List<OrderItemDto>>(o.ItemsJson, Json) ?? [];
-        await fpw.FastFoodTicketsAsync(o.Number, TypeLabel(o.Type),
+        await _printing.FastFoodTicketsAsync(o.Number, TypeLabel(o.Type),
             items.Select(i => (i.Name, i.Quantity, i.CategoryCode, i.Notes is { Count: > 0 } ? string.Join(", ", i.Notes) : null)).ToList(),
             o.OperatorId, ct);
     }
 
-    private string Today() => DateOnly.FromDateTime(fpv.LocalNow.DateTime).ToString("yyyy-MM-dd");
+    private string Today() => DateOnly.FromDateTime(_clock.LocalNow.DateTime).ToString("yyyy-MM-dd");
 
     public async Task<FastFoodOrderDto> CreateAsync(CreateOrderRequest r, Guid? operatorId, CancellationToken ct = default)
     {
@@ -71,14 +71,14 @@ public sealed class OrderService : ICouponFollowUp
             saleJson = JsonSerializer.Serialize(sale with { Payments = null, OperatorId = null, PosDeviceId = null }, Json);
         }
         var day = Today();
-        var now = fpv.UtcNow;
+        var now = _clock.UtcNow;
         // Retries up to three failed saves (attempts 0 to 2) when a concurrent order takes the
         // same number; the fourth failure propagates.
         for (var attempt = 0; ; attempt++)
         {
             // Numbers restart each day because the maximum is taken only over today's rows; an
             // empty day yields null, coerced to 0, so the first order is 1.
-            var number = await fpu.Set<FastFoodOrder>().Where(o => o.Day == day).MaxAsync(o => (int?)o.Number, ct) ?? 0;
+            var number = await _db.Set<FastFoodOrder>().Where(o => o.Day == day).MaxAsync(o => (int?)o.Number, ct) ?? 0;
             var order = new FastFoodOrder
             {
                 Day = day, Number = number + 1, Type = type,
@@ -87,10 +87,10 @@ public sealed class OrderService : ICouponFollowUp
                 SaleJson = saleJson,
                 Status = saleJson is null ? "draft" : "new"
             };
-            fpu.Add(order);
+            _db.Add(order);
             try
             {
-                await fpu.SaveChangesAsync(ct);
+                await _db.SaveChangesAsync(ct);
                 // Porosia pa kupon shkon në kuzhinë vetëm kur del i pagur.
                 if (order.Status == "new")
                 {
@@ -103,7 +103,7 @@ public sealed class OrderService : ICouponFollowUp
             catch (DbUpdateException) when (attempt < 3)
             {
                 // Dy porosi të njëkohshme morën të njëjtin numër dhe dyshja e rreshtit e refuzoi.
-                fpu.Entry(order).State = EntityState.Detached;
+                _db.Entry(order).State = EntityState.Detached;
             }
         }
     }
@@ -112,7 +112,7 @@ public sealed class OrderService : ICouponFollowUp
     /// porosia shkon në kuzhinë edhe me numrin që ka marrë. Idempotente me të njëjtin kupon.</summary>
     public async Task<FastFoodOrderDto?> AttachAsync(Guid id, Guid couponId, CancellationToken ct = default)
     {
-        var order = await fpu.Set<FastFoodOrder>().FirstOrDefaultAsync(o => o.Id == id, ct);
+        var order = await _db.Set<FastFoodOrder>().FirstOrDefaultAsync(o => o.Id == id, ct);
         if (order is null)
         {
             return null;
@@ -130,7 +130,7 @@ public sealed class OrderService : ICouponFollowUp
         {
             throw new ArgumentException("Kjo porosi nuk pret kupon.");
         }
-        if (!await fpu.Coupons.AnyAsync(c => c.Id == couponId, ct))
+        if (!await _db.Coupons.AnyAsync(c => c.Id == couponId, ct))
         {
             throw new ArgumentException("Kuponi nuk u gjet.");
         }
@@ -142,7 +142,7 @@ public sealed class OrderService : ICouponFollowUp
         {
             order.Status = "new";
         }
-        await fpu.SaveChangesAsync(ct);
+        await _db.SaveChangesAsync(ct);
         if (toKitchen)
         {
             await PrintAsync(order, ct);
@@ -152,7 +152,7 @@ public sealed class OrderService : ICouponFollowUp
 
     public async Task<bool> DiscardAsync(Guid id, CancellationToken ct = default)
     {
-        var order = await fpu.Set<FastFoodOrder>().FirstOrDefaultAsync(o => o.Id == id, ct);
+        var order = await _db.Set<FastFoodOrder>().FirstOrDefaultAsync(o => o.Id == id, ct);
         // Orders with a receipt or already cancelled are left alone; false becomes a 404 at the
         // endpoint.
         if (order is not { CouponId: null, Status: not "cancelled" })
@@ -164,7 +164,7 @@ public sealed class OrderService : ICouponFollowUp
             return false;
         }
         order.Status = "cancelled";
-        await fpu.SaveChangesAsync(ct);
+        await _db.SaveChangesAsync(ct);
         return true;
     }
 
@@ -172,8 +172,8 @@ public sealed class OrderService : ICouponFollowUp
     public async Task<IReadOnlyList<FastFoodOrderDto>> ActiveAsync(CancellationToken ct = default)
     {
         var day = Today();
-        var since = fpv.UtcNow - CollectedShown;
-        var rows = await fpu.Set<FastFoodOrder>().AsNoTracking()
+        var since = _clock.UtcNow - CollectedShown;
+        var rows = await _db.Set<FastFoodOrder>().AsNoTracking()
             .Where(o => o.Day == day && (o.Status == "new" || o.Status == "ready"
                 || o.Status == "collected"))
             .ToListAsync(ct);
@@ -190,7 +190,7 @@ public sealed class OrderService : ICouponFollowUp
     /// kuponi ende nuk është lëshuar.</summary>
     public async Task<IReadOnlyList<FastFoodOrderDto>> UnpaidAsync(CancellationToken ct = default)
     {
-        var rows = await fpu.Set<FastFoodOrder>().AsNoTracking()
+        var rows = await _db.Set<FastFoodOrder>().AsNoTracking()
             .Where(o => o.SaleJson != null && o.CouponId == null && o.Status != "cancelled")
             .ToListAsync(ct);
         // Sorting by UtcTicks runs after loading, so orders with different offsets sort by actual
@@ -199,7 +199,7 @@ public sealed class OrderService : ICouponFollowUp
     }
 
     public async Task<string> DeliveryModeAsync(CancellationToken ct = default)
-        => await fpu.Set<FastFoodSetting>().AsNoTracking().Where(x => x.Id == 1)
+        => await _db.Set<FastFoodSetting>().AsNoTracking().Where(x => x.Id == 1)
             .Select(x => x.DeliveryCoupon).FirstOrDefaultAsync(ct) ?? "at-order";
 
     public async Task<FastFoodSettingsDto> SetDeliveryModeAsync(string mode, Guid? operatorId, CancellationToken ct = default)
@@ -208,30 +208,30 @@ public sealed class OrderService : ICouponFollowUp
         {
             throw new ArgumentException("Zgjidhni: kuponi kur merret porosia ose kur paguhet dërgesa.");
         }
-        var row = await fpu.Set<FastFoodSetting>().FirstOrDefaultAsync(x => x.Id == 1, ct);
+        var row = await _db.Set<FastFoodSetting>().FirstOrDefaultAsync(x => x.Id == 1, ct);
         if (row is null)
         {
             row = new FastFoodSetting();
-            fpu.Add(row);
+            _db.Add(row);
         }
-        var nowUtc = fpv.UtcNow;
+        var nowUtc = _clock.UtcNow;
         // An audit entry is written only when the mode changes or the settings row is first
         // created; saving the same value again logs nothing.
-        if (row.DeliveryCoupon != mode || fpu.Entry(row).State == EntityState.Added)
+        if (row.DeliveryCoupon != mode || _db.Entry(row).State == EntityState.Added)
         {
             // Opsioni i porosisë ndryshon punën e tërë ditës, si çdo shkëmbim tjetër.
-            fpu.AuditLogs.Add(new AuditLog { Action = SettingsAction, EntityType = "FastFoodSettings", EntityId = "1",
+            _db.AuditLogs.Add(new AuditLog { Action = SettingsAction, EntityType = "FastFoodSettings", EntityId = "1",
                 Details = $"kuponiDergeses={mode}", OperatorId = operatorId, At = nowUtc });
         }
         row.DeliveryCoupon = mode;
         row.UpdatedAt = nowUtc;
-        await fpu.SaveChangesAsync(ct);
+        await _db.SaveChangesAsync(ct);
         return new FastFoodSettingsDto(mode);
     }
 
     public async Task<FastFoodOrderDto?> SetStatusAsync(Guid id, string status, CancellationToken ct = default)
     {
-        var order = await fpu.Set<FastFoodOrder>().FirstOrDefaultAsync(o => o.Id == id, ct);
+        var order = await _db.Set<FastFoodOrder>().FirstOrDefaultAsync(o => o.Id == id, ct);
         if (order is null or { Status: "draft" or "cancelled" })
         {
             return null;
@@ -252,7 +252,7 @@ public sealed class OrderService : ICouponFollowUp
         {
             throw new ArgumentException("Kjo porosi nuk kalon dot aty.");
         }
-        var now = fpv.UtcNow;
+        var now = _clock.UtcNow;
         if (status == "ready" && order.Status == "new")
         {
             order.ReadyAt = now;
@@ -272,7 +272,7 @@ public sealed class OrderService : ICouponFollowUp
             order.CollectedAt = null;
         }
         order.Status = status;
-        await fpu.SaveChangesAsync(ct);
+        await _db.SaveChangesAsync(ct);
         return Dto(order);
     }
 
@@ -282,7 +282,7 @@ public sealed class OrderService : ICouponFollowUp
     /// </summary>
     public async Task CancelledAsync(Guid originalCouponId, Guid cancelCouponId, ulong cancelNumber, Guid? operatorId, CancellationToken ct = default)
     {
-        var rows = await fpu.Set<FastFoodOrder>().Where(o => o.CouponId == originalCouponId && o.Status != "cancelled").ToListAsync(ct);
+        var rows = await _db.Set<FastFoodOrder>().Where(o => o.CouponId == originalCouponId && o.Status != "cancelled").ToListAsync(ct);
         if (rows.Count == 0)
         {
             return;
@@ -291,7 +291,7 @@ public sealed class OrderService : ICouponFollowUp
         {
             row.Status = "cancelled";
         }
-        await fpu.SaveChangesAsync(ct);
+        await _db.SaveChangesAsync(ct);
     }
 
     /// <summary>Sa kohë shihet porosia pasi del e mbledhur.</summary>

@@ -17,7 +17,7 @@ namespace TelvoBex.Features.SalesInvoices;
 
 public sealed class SalesInvoiceService
 {
-        TelradorDbContext eaq; ITelradorClock ear;
+        TelradorDbContext _db; ITelradorClock _clock;
 
         public const string CreateAction = "SalesInvoice.Create";
         public const string PaymentAction = "SalesInvoice.Payment";
@@ -27,15 +27,15 @@ public sealed class SalesInvoiceService
 
         public SalesInvoiceService(TelradorDbContext db, ITelradorClock clock)
         {
-                eaq = db;
-                ear = clock;
+                _db = db;
+                _clock = clock;
         }
 
         /// <summary>Numëruesi vjetor i faturave të shitjes: FS-{viti}-{0000}.</summary>
         public static string NumberOf(int year, int seq) =>
                 $"FS-{year}-{seq.ToString("0000", CultureInfo.InvariantCulture)}";
 
-        private string Today => ear.LocalNow.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+        private string Today => _clock.LocalNow.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
         /// <summary>
         /// Lista e faturave, të rejat lart. <paramref name="from"/> dhe
@@ -45,7 +45,7 @@ public sealed class SalesInvoiceService
         public async Task<IReadOnlyList<SalesInvoiceSummaryDto>> ListAsync(string from = null, string to = null,
                 Guid? partnerId = null, Guid? couponId = null, CancellationToken ct = default)
         {
-                var q = eaq.Set<SalesInvoice>().AsNoTracking();
+                var q = _db.Set<SalesInvoice>().AsNoTracking();
                 if (partnerId.HasValue) {
                         var pid = partnerId.Value;
                         q = q.Where(x => x.PartnerId == pid);
@@ -84,7 +84,7 @@ public sealed class SalesInvoiceService
         /// <summary>Fatura me rreshtat.</summary>
         public async Task<SalesInvoiceDto?> GetAsync(Guid id, CancellationToken ct = default)
         {
-                var x = await eaq.Set<SalesInvoice>().AsNoTracking()
+                var x = await _db.Set<SalesInvoice>().AsNoTracking()
                         .Include(i => i.Lines)
                         .FirstOrDefaultAsync(i => i.Id == id, ct);
                 if (x == null) {
@@ -92,7 +92,7 @@ public sealed class SalesInvoiceService
                 }
 
                 var createdBy = x.OperatorId is { } oid
-                        ? await eaq.Operators.AsNoTracking().Where(o => o.Id == oid).Select(o => o.Name).FirstOrDefaultAsync(ct)
+                        ? await _db.Operators.AsNoTracking().Where(o => o.Id == oid).Select(o => o.Name).FirstOrDefaultAsync(ct)
                         : null;
                 var lines = x.Lines.OrderBy(l => l.LineNo).ToList();
                 return new SalesInvoiceDto(
@@ -124,7 +124,7 @@ public sealed class SalesInvoiceService
         private async Task<string> BankAccountsJsonAsync(IReadOnlyList<Guid>? ids,
                         bool defaultWhenNull, CancellationToken ct)
         {
-                var active = eaq.Set<BankAccount>().AsNoTracking().Where(a => a.IsActive);
+                var active = _db.Set<BankAccount>().AsNoTracking().Where(a => a.IsActive);
                 List<BankAccount> chosen;
                 if (ids == null) {
                         // When ids are null, only a new manual invoice falls back to the default
@@ -178,12 +178,12 @@ public sealed class SalesInvoiceService
                 var rates = await RatesAsync(ct);
                 var articleIds = reqLines.Where(l => l.ArticleId != null).Select(l => l.ArticleId!.Value).Distinct()
                         .ToList();
-                var articles = await eaq.Articles.AsNoTracking().Where(a => articleIds.Contains(a.Id))
+                var articles = await _db.Articles.AsNoTracking().Where(a => articleIds.Contains(a.Id))
                         .ToDictionaryAsync(a => a.Id, ct);
                 var invoice = NewInvoice(business, buyer, kind, today, due, notes, operatorId);
                 invoice.Language = TillSettingsService.NormalizeLanguage(request.Language);
                 invoice.BankAccountsJson = await BankAccountsJsonAsync(request.BankAccountIds, true, ct);
-                invoice.TemplateId = await DocumentTemplateChoice.ForAsync(eaq, "sales-invoice", request.TemplateId, buyer.InvoiceTemplateId, ct);
+                invoice.TemplateId = await DocumentTemplateChoice.ForAsync(_db, "sales-invoice", request.TemplateId, buyer.InvoiceTemplateId, ct);
 
                 var line = 1;
                 foreach (var l in reqLines) {
@@ -194,9 +194,9 @@ public sealed class SalesInvoiceService
 
                 // Stoku zbret për çdo rresht që sjell artikull. Lëvizja e ledgerit
                 // bëhet brenda të njëjtës ruajtje (StockMovementId i rreshtit).
-                await StockService.EnsureItemsAsync(eaq, ear.UtcNow, ct);
-                var items = await eaq.StockItems.AsNoTracking().Where(i => i.ArticleId != null).ToListAsync(ct);
-                var split = await StockSplit.LoadAsync(eaq, StockService.Keepers(items), ct);
+                await StockService.EnsureItemsAsync(_db, _clock.UtcNow, ct);
+                var items = await _db.StockItems.AsNoTracking().Where(i => i.ArticleId != null).ToListAsync(ct);
+                var split = await StockSplit.LoadAsync(_db, StockService.Keepers(items), ct);
 
                 await SaveNewAsync(invoice, buyer, async now => {
                         // This runs inside SaveNewAsync after the number has been taken, so each
@@ -204,7 +204,7 @@ public sealed class SalesInvoiceService
                         // on that Reason to find movements that no line references.
                         var parts = invoice.Lines.Where(l => l.ArticleId != null)
                                 .SelectMany(l => split.Parts(l.ArticleId.Value, l.QuantityMilli).Select(p => (l, p))).ToList();
-                        var appended = await StockLedger.AppendAsync(eaq, parts.Select(x => new NewStockMovement(
+                        var appended = await StockLedger.AppendAsync(_db, parts.Select(x => new NewStockMovement(
                                 business.Id, x.p.Item.Id, "Invoice", -x.p.Milli, now,
                                 operatorId, Reason: invoice.Number)).ToList(), now, ct);
                         // AppendAsync is relied on to return movements in the same order as the
@@ -229,7 +229,7 @@ public sealed class SalesInvoiceService
         public async Task<SalesInvoiceDto> ForTillSaleAsync(TillSaleInvoiceRequest request, Guid operatorId, string? language,
                         CancellationToken ct = default)
         {
-                var issued = await eaq.Coupons.AsNoTracking()
+                var issued = await _db.Coupons.AsNoTracking()
                         .Where(c => c.Id == request.CouponId)
                         .Select(c => new { c.OperatorId, c.IssuedAt })
                         .FirstOrDefaultAsync(ct)
@@ -237,7 +237,7 @@ public sealed class SalesInvoiceService
                 // Only the operator who issued the coupon can invoice it from the till, and only
                 // within TillSaleWindow of issue. All other cases must go through the full coupon
                 // flow.
-                if (issued.OperatorId != operatorId || ear.UtcNow - issued.IssuedAt > TillSaleWindow) {
+                if (issued.OperatorId != operatorId || _clock.UtcNow - issued.IssuedAt > TillSaleWindow) {
                         throw new ArgumentException("Fatura për blerësin e këtij kuponi bëhet te Kuponët.");
                 }
                 return await FromCouponAsync(new SalesInvoiceFromCouponRequest(request.CouponId, null, request.PartnerId, null, language, null, null), operatorId, ct);
@@ -255,9 +255,9 @@ public sealed class SalesInvoiceService
                 var notes = NotesOf(request.Notes);
 
                 var coupon = request.CouponId is { } cid
-                        ? await eaq.Coupons.AsNoTracking().Include(c => c.Lines).FirstOrDefaultAsync(c => c.Id == cid, ct)
+                        ? await _db.Coupons.AsNoTracking().Include(c => c.Lines).FirstOrDefaultAsync(c => c.Id == cid, ct)
                         : request.CouponNumber is { } cn
-                                ? await eaq.Coupons.AsNoTracking().Include(c => c.Lines).FirstOrDefaultAsync(c => c.CouponNumber == cn, ct)
+                                ? await _db.Coupons.AsNoTracking().Include(c => c.Lines).FirstOrDefaultAsync(c => c.CouponNumber == cn, ct)
                                 : throw new ArgumentException("Zgjidhni kuponin.");
                 if (coupon == null) {
                         throw new ArgumentException("Kuponi nuk u gjet.");
@@ -266,7 +266,7 @@ public sealed class SalesInvoiceService
                         throw new ArgumentException("Faturë lëshohet vetëm për një kupon shitjeje.");
                 }
 
-                var refundeds = await eaq.Coupons.AsNoTracking().Include(c => c.Lines)
+                var refundeds = await _db.Coupons.AsNoTracking().Include(c => c.Lines)
                         .Where(c => c.ReferenceCouponNumber == coupon.CouponNumber
                                     && (c.Type == FiscalCouponType.Return || c.Type == FiscalCouponType.Cancel))
                         .ToListAsync(ct);
@@ -286,7 +286,7 @@ public sealed class SalesInvoiceService
 
                 // Only one Issued invoice may cover a coupon. A cancelled invoice does not block a
                 // new one, so a coupon can be invoiced again after its invoice is cancelled.
-                var existing = await eaq.Set<SalesInvoice>().AsNoTracking()
+                var existing = await _db.Set<SalesInvoice>().AsNoTracking()
                         .Where(x => x.CoveredByCouponId == coupon.Id && x.Status == "Issued")
                         .Select(x => new { x.Id, x.Number })
                         .FirstOrDefaultAsync(ct);
@@ -297,11 +297,11 @@ public sealed class SalesInvoiceService
                 var business = await BusinessAsync(ct);
                 var rates = await RatesAsync(ct);
                 var today = Today;
-                var issuedDate = ear.ToLocal(coupon.IssuedAt).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+                var issuedDate = _clock.ToLocal(coupon.IssuedAt).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
                 var invoice = NewInvoice(business, buyer, "Domestic", today, null, notes, operatorId);
                 invoice.Language = TillSettingsService.NormalizeLanguage(request.Language);
                 invoice.BankAccountsJson = await BankAccountsJsonAsync(request.BankAccountIds, false, ct);
-                invoice.TemplateId = await DocumentTemplateChoice.ForAsync(eaq, "sales-invoice", request.TemplateId, buyer.InvoiceTemplateId, ct);
+                invoice.TemplateId = await DocumentTemplateChoice.ForAsync(_db, "sales-invoice", request.TemplateId, buyer.InvoiceTemplateId, ct);
                 invoice.CoveredByCouponId = coupon.Id;
                 invoice.CoveredByCouponNumber = coupon.CouponNumber;
                 // A coupon invoice is born paid on the coupon's local issue date, and
@@ -359,7 +359,7 @@ public sealed class SalesInvoiceService
         public async Task<SalesInvoiceDto?> SetPaymentAsync(Guid id, SalesInvoicePaymentRequest request,
                         Guid? operatorId, CancellationToken ct = default)
         {
-                var invoice = await eaq.Set<SalesInvoice>().FirstOrDefaultAsync(x => x.Id == id, ct);
+                var invoice = await _db.Set<SalesInvoice>().FirstOrDefaultAsync(x => x.Id == id, ct);
                 if (invoice == null) {
                         return null;
                 }
@@ -370,7 +370,7 @@ public sealed class SalesInvoiceService
                         throw new InvalidOperationException("Kjo faturë është paguar me kuponin.");
                 }
 
-                var now = ear.UtcNow;
+                var now = _clock.UtcNow;
                 if (request.Paid) {
                         // The paid date must fall between the invoice date and today. Both checks
                         // use normalized yyyy-MM-dd strings.
@@ -398,10 +398,10 @@ public sealed class SalesInvoiceService
                         invoice.PaymentMethod = null;
                 }
 
-                eaq.AuditLogs.Add(Audit(PaymentAction, invoice,
+                _db.AuditLogs.Add(Audit(PaymentAction, invoice,
                         $"nr={invoice.Number};pagesa={invoice.PaymentStatus};data={invoice.PaidOn};menyra={invoice.PaymentMethod}",
                         operatorId, now));
-                await eaq.SaveChangesAsync(ct);
+                await _db.SaveChangesAsync(ct);
                 return await GetAsync(id, ct);
         }
 
@@ -425,8 +425,8 @@ public sealed class SalesInvoiceService
                 // cancellations cannot both pass the "already cancelled" test and reverse the
                 // stock twice.
                 using (await StockLedger.LockAsync(ct)) {
-                        await using var tx = await eaq.Database.BeginTransactionAsync(ct);
-                        var invoice = await eaq.Set<SalesInvoice>().Include(x => x.Lines)
+                        await using var tx = await _db.Database.BeginTransactionAsync(ct);
+                        var invoice = await _db.Set<SalesInvoice>().Include(x => x.Lines)
                                 .FirstOrDefaultAsync(x => x.Id == id, ct);
                         if (invoice == null) {
                                 return null;
@@ -439,13 +439,13 @@ public sealed class SalesInvoiceService
                         var moveIds = invoice.Lines.Where(l => l.StockMovementId != null).Select(l => l.StockMovementId!.Value).ToList();
                         var moves = moveIds.Count == 0
                                 ? new List<StockMovement>()
-                                : await eaq.StockMovements.AsNoTracking()
+                                : await _db.StockMovements.AsNoTracking()
                                   .Where(m => moveIds.Contains(m.Id) || m.Type == "Invoice" && m.Reason == invoice.Number
                                               && m.ReversesMovementId == null)
                                   .ToListAsync(ct);
 
-                        var now = ear.UtcNow;
-                        await StockLedger.AppendAsync(eaq, moves.Select(m => new NewStockMovement(
+                        var now = _clock.UtcNow;
+                        await StockLedger.AppendAsync(_db, moves.Select(m => new NewStockMovement(
                                 m.BusinessId, m.StockItemId, "InvoiceCancel", -m.QuantityMilli, now,
                                 operatorId, ReversesMovementId: m.Id, Reason: invoice.Number + ": " + why)).ToList(), now, ct);
 
@@ -454,9 +454,9 @@ public sealed class SalesInvoiceService
                         invoice.CancelledBy = operatorId;
                         invoice.CancelReason = why;
 
-                        eaq.AuditLogs.Add(Audit(CancelAction, invoice,
+                        _db.AuditLogs.Add(Audit(CancelAction, invoice,
                                 Summary(invoice) + ";arsye=" + Clean(why), operatorId, now));
-                        await eaq.SaveChangesAsync(ct);
+                        await _db.SaveChangesAsync(ct);
                         await tx.CommitAsync(ct);
                 }
                 return await GetAsync(id, ct);
@@ -566,11 +566,11 @@ public sealed class SalesInvoiceService
                 // commit, the counter increment rolls back together with the invoice, and no
                 // number is lost.
                 using var applying = await StockLedger.LockAsync(ct);
-                await using var tx = await eaq.Database.BeginTransactionAsync(ct);
-                var counter = await eaq.Set<SalesInvoiceCounter>().FirstOrDefaultAsync(c => c.Year == invoice.Year, ct);
+                await using var tx = await _db.Database.BeginTransactionAsync(ct);
+                var counter = await _db.Set<SalesInvoiceCounter>().FirstOrDefaultAsync(c => c.Year == invoice.Year, ct);
                 if (counter == null) {
                         counter = new SalesInvoiceCounter { Year = invoice.Year };
-                        eaq.Add(counter);
+                        _db.Add(counter);
                 }
                 // A new counter starts at Last = 0, so the first invoice of a year gets Seq 1, for
                 // example FS-2024-0001. Seq values above 9999 simply print with more digits.
@@ -578,12 +578,12 @@ public sealed class SalesInvoiceService
                 invoice.Seq = counter.Last;
                 invoice.Number = NumberOf(invoice.Year, invoice.Seq);
 
-                var now = ear.UtcNow;
+                var now = _clock.UtcNow;
                 invoice.CreatedAt = now;
-                eaq.Add(invoice);
+                _db.Add(invoice);
                 await alsoInside(now);
-                eaq.AuditLogs.Add(Audit(CreateAction, invoice, Summary(invoice), operatorId, now));
-                await eaq.SaveChangesAsync(ct);
+                _db.AuditLogs.Add(Audit(CreateAction, invoice, Summary(invoice), operatorId, now));
+                await _db.SaveChangesAsync(ct);
                 await tx.CommitAsync(ct);
         }
 
@@ -607,7 +607,7 @@ public sealed class SalesInvoiceService
 
         private async Task<Partner> BuyerAsync(Guid partnerId, CancellationToken ct)
         {
-                var partner = await eaq.Partners.AsNoTracking().FirstOrDefaultAsync(x => x.Id == partnerId, ct)
+                var partner = await _db.Partners.AsNoTracking().FirstOrDefaultAsync(x => x.Id == partnerId, ct)
                         ?? throw new ArgumentException("Zgjidhni blerësin.");
                 if (!partner.IsCustomer || !partner.IsActive) {
                         throw new ArgumentException("Partneri nuk është blerës aktiv.");
@@ -616,11 +616,11 @@ public sealed class SalesInvoiceService
         }
 
         private async Task<Business> BusinessAsync(CancellationToken ct) =>
-                await eaq.Businesses.AsNoTracking().OrderBy(b => b.Id).FirstOrDefaultAsync(ct)
+                await _db.Businesses.AsNoTracking().OrderBy(b => b.Id).FirstOrDefaultAsync(ct)
                 ?? throw new InvalidOperationException("Biznesi nuk është konfiguruar ende në këtë arkë.");
 
         private async Task<Dictionary<string, VatRate>> RatesAsync(CancellationToken ct) =>
-                await eaq.VatRates.AsNoTracking().Where(r => r.IsActive)
+                await _db.VatRates.AsNoTracking().Where(r => r.IsActive)
                         .ToDictionaryAsync(r => r.Letter, StringComparer.OrdinalIgnoreCase, ct);
 
         private static string NotesOf(string raw)
