@@ -182,7 +182,7 @@ public static partial class EscPosReceiptBuilder
     }
 
     [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-    private struct Mx
+    private struct ReceiptRenderState
     {
         public MemoryStream ms;
         public Encoding encoding;
@@ -196,21 +196,21 @@ public static partial class EscPosReceiptBuilder
         public int normalH;
     }
 
-    private static void Write(byte[] bytes, ref Mx g) => g.ms.Write(bytes, 0, bytes.Length);
+    private static void Write(byte[] bytes, ref ReceiptRenderState state) => state.ms.Write(bytes, 0, bytes.Length);
 
-    private static void Text(string value, ref Mx g) => WriteLatin(g.ms, g.encoding, value, g.options.UsesFontEuro());
+    private static void Text(string value, ref ReceiptRenderState state) => WriteLatin(state.ms, state.encoding, value, state.options.UsesFontEuro());
 
-    private static string Fit(string text, ref Mx g)
+    private static string Fit(string text, ref ReceiptRenderState state)
     {
         // Double-width characters take two columns, so half as many fit.
-        var width = g.doubleWide ? g.width / 2 : g.width;
+        var width = state.doubleWide ? state.width / 2 : state.width;
         if (text.Length >= width)
         {
             return text;
         }
 
         string s;
-        switch (g.logicalAlign)
+        switch (state.logicalAlign)
         {
             case 1:
                 var pad = width - text.Length;
@@ -230,182 +230,182 @@ public static partial class EscPosReceiptBuilder
     }
 
     private static void Line([System.Runtime.InteropServices.Optional]
-        [System.Runtime.InteropServices.DefaultParameterValue("")] string value, ref Mx g)
+        [System.Runtime.InteropServices.DefaultParameterValue("")] string value, ref ReceiptRenderState state)
     {
         // Narrow paper always uses centre hardware alignment, so left/right alignment is done by
         // padding here.
-        if (g.narrow)
+        if (state.narrow)
         {
             // Pad each line to the logical alignment.
             foreach (var sub in (value ?? string.Empty).Split('\n'))
             {
-                Text(Fit(sub, ref g), ref g);
-                Write([0x0A], ref g);
+                Text(Fit(sub, ref state), ref state);
+                Write([0x0A], ref state);
             }
 
             return;
         }
 
-        Text(value, ref g);
-        Write([0x0A], ref g);
+        Text(value, ref state);
+        Write([0x0A], ref state);
     }
 
-    private static void Align(byte n, ref Mx g)
+    private static void Align(byte n, ref ReceiptRenderState state)
     {
-        g.logicalAlign = n;
+        state.logicalAlign = n;
         // Stores the requested alignment for Fit while the printer gets 1 whenever narrow.
-        Write([0x1B, 0x61, g.narrow ? (byte)1 : n], ref g);
+        Write([0x1B, 0x61, state.narrow ? (byte)1 : n], ref state);
     }
 
-    private static void BoldMode(bool on, ref Mx g) => Write([0x1B, 0x45, on ? (byte)1 : (byte)0], ref g);
+    private static void BoldMode(bool on, ref ReceiptRenderState state) => Write([0x1B, 0x45, on ? (byte)1 : (byte)0], ref state);
 
-    private static void DoubleWidth(bool on, ref Mx g)
+    private static void DoubleWidth(bool on, ref ReceiptRenderState state)
     {
-        g.doubleWide = on;
+        state.doubleWide = on;
         // 0x11 doubles width and height, so Fit halves the width.
-        Write([0x1D, 0x21, on ? (byte)0x11 : (byte)0x00], ref g);
+        Write([0x1D, 0x21, on ? (byte)0x11 : (byte)0x00], ref state);
     }
 
-    private static void CharSize(bool on, ref Mx g) => Write([0x1D, 0x21, on ? (byte)0x01 : (byte)0x00], ref g);
+    private static void CharSize(bool on, ref ReceiptRenderState state) => Write([0x1D, 0x21, on ? (byte)0x01 : (byte)0x00], ref state);
 
-    private static void Block(string text, ref Mx g)
+    private static void Block(string text, ref ReceiptRenderState state)
     {
-        if (!g.narrow)
+        if (!state.narrow)
         {
-            Line(text, ref g);
+            Line(text, ref state);
             return;
         }
 
-        foreach (var sub in WrapWords(text, g.width))
+        foreach (var sub in WrapWords(text, state.width))
         {
-            Line(sub, ref g);
+            Line(sub, ref state);
         }
     }
 
-    private static string Rule(ref Mx g) => new('#', g.width);
+    private static string Rule(ref ReceiptRenderState state) => new('#', state.width);
 
-    private static string ThinRule(ref Mx g) => new('─', g.width);
+    private static string ThinRule(ref ReceiptRenderState state) => new('─', state.width);
 
-    private static string DotRule(ref Mx g) => new('.', g.width);
+    private static string DotRule(ref ReceiptRenderState state) => new('.', state.width);
 
-    private static string Pair(string left, string right, ref Mx g)
+    private static string Pair(string left, string right, ref ReceiptRenderState state)
     {
         left = left.Trim();
         right = right.Trim();
 
         // Fits on one line with at least one space between.
-        if (left.Length + 1 + right.Length <= g.width)
+        if (left.Length + 1 + right.Length <= state.width)
         {
-            return left + new string(' ', g.width - left.Length - right.Length) + right;
+            return left + new string(' ', state.width - left.Length - right.Length) + right;
         }
 
         var s = new System.Text.StringBuilder();
-        foreach (var sub in g.narrow ? WrapWords(left, g.width) : Wrap(left, g.width))
+        foreach (var sub in state.narrow ? WrapWords(left, state.width) : Wrap(left, state.width))
         {
             s.Append(sub).Append('\n');
         }
 
         // The right part goes on its own line, right-aligned or cut to the width.
-        var r = right.Length >= g.width ? right[..g.width] : new string(' ', g.width - right.Length) + right;
+        var r = right.Length >= state.width ? right[..state.width] : new string(' ', state.width - right.Length) + right;
         s.Append(r);
         return s.ToString().TrimEnd('\n');
     }
 
-    private static void KeyValue(string left, string right, ref Mx g) => Line(Pair(left, right, ref g), ref g);
+    private static void KeyValue(string left, string right, ref ReceiptRenderState state) => Line(Pair(left, right, ref state), ref state);
 
-    private static void PaymentRows(string paymentMethod, ref Mx g)
+    private static void PaymentRows(string paymentMethod, ref ReceiptRenderState state)
     {
         var lines = ReceiptHtml.PaymentLines(paymentMethod);
         // One or no payment lines: a single row, with an empty value when there are none.
         if (lines.Count <= 1)
         {
-            KeyValue(g.tx.PaymentMethod, lines.Count == 0 ? string.Empty : lines[0], ref g);
+            KeyValue(state.tx.PaymentMethod, lines.Count == 0 ? string.Empty : lines[0], ref state);
             return;
         }
 
-        KeyValue(g.tx.PaymentMethod, lines[0], ref g);
+        KeyValue(state.tx.PaymentMethod, lines[0], ref state);
         for (var i = 1; i < lines.Count; i++)
         {
-            KeyValue(string.Empty, lines[i], ref g);
+            KeyValue(string.Empty, lines[i], ref state);
         }
     }
 
-    private static void BigPair(string left, string right, int cellH, ref Mx g)
+    private static void BigPair(string left, string right, int cellH, ref ReceiptRenderState state)
     {
         left = Fold(left);
         right = Fold(right);
         // Raster first; null means the text cannot be drawn as glyphs, so bold double-height
         // printer text is used.
-        byte[]? raster = EscPosBigText.PairLine(left, right, g.paperDots, cellH);
+        byte[]? raster = EscPosBigText.PairLine(left, right, state.paperDots, cellH);
         if (raster != null)
         {
-            Write(raster, ref g);
+            Write(raster, ref state);
             return;
         }
 
-        BoldMode(true, ref g);
-        CharSize(true, ref g);
-        KeyValue(left, right, ref g);
-        CharSize(false, ref g);
-        BoldMode(false, ref g);
+        BoldMode(true, ref state);
+        CharSize(true, ref state);
+        KeyValue(left, right, ref state);
+        CharSize(false, ref state);
+        BoldMode(false, ref state);
     }
 
-    private static void BigCenter(string text, ref Mx g)
+    private static void BigCenter(string text, ref ReceiptRenderState state)
     {
         text = Fold(text);
-        byte[]? raster = EscPosBigText.CenterLine(text, g.paperDots, EscPosBigText.MediumHeight);
+        byte[]? raster = EscPosBigText.CenterLine(text, state.paperDots, EscPosBigText.MediumHeight);
         if (raster != null)
         {
-            Write(raster, ref g);
+            Write(raster, ref state);
             return;
         }
 
-        BoldMode(true, ref g);
-        DoubleWidth(true, ref g);
-        Line(text, ref g);
-        DoubleWidth(false, ref g);
-        BoldMode(false, ref g);
+        BoldMode(true, ref state);
+        DoubleWidth(true, ref state);
+        Line(text, ref state);
+        DoubleWidth(false, ref state);
+        BoldMode(false, ref state);
     }
 
-    private static void BigRule(ref Mx g) => Write(EscPosBigText.Rule(g.paperDots), ref g);
+    private static void BigRule(ref ReceiptRenderState state) => Write(EscPosBigText.Rule(state.paperDots), ref state);
 
-    private static void ItalicPair(string label, string value, ref Mx g)
+    private static void ItalicPair(string label, string value, ref ReceiptRenderState state)
     {
         label = Fold(label);
         value = Fold(value);
-        byte[]? raster = EscPosBigText.PairLine(label, value, g.paperDots, g.normalH, true,
-            g.narrow ? 0 : 4, g.narrow ? 2 : 0);
+        byte[]? raster = EscPosBigText.PairLine(label, value, state.paperDots, state.normalH, true,
+            state.narrow ? 0 : 4, state.narrow ? 2 : 0);
         if (raster != null)
         {
-            Write(raster, ref g);
+            Write(raster, ref state);
             return;
         }
 
         // At least one space even when the row overflows.
-        var pad = Math.Max(1, g.width - label.Length - value.Length);
-        Line(label + new string(' ', pad) + value, ref g);
+        var pad = Math.Max(1, state.width - label.Length - value.Length);
+        Line(label + new string(' ', pad) + value, ref state);
     }
 
-    private static (int leftWidth, int midWidth, int rightWidth) LineWidths(string mid, string right, ref Mx g)
+    private static (int leftWidth, int midWidth, int rightWidth) LineWidths(string mid, string right, ref ReceiptRenderState state)
     {
         // Right column 8–9 wide or its text plus one, kept between 7 and a third of the width.
-        int rightWidth = Math.Clamp(Math.Max(g.narrow ? 8 : 9, right.Length + 1), 7, Math.Max(7, g.width / 3));
-        int midWidth = Math.Clamp(Math.Max(g.narrow ? 12 : 15, mid.Length + 1), 11, Math.Max(11, g.width / 2));
+        int rightWidth = Math.Clamp(Math.Max(state.narrow ? 8 : 9, right.Length + 1), 7, Math.Max(7, state.width / 3));
+        int midWidth = Math.Clamp(Math.Max(state.narrow ? 12 : 15, mid.Length + 1), 11, Math.Max(11, state.width / 2));
         // If mid and right leave fewer than 6 columns, mid shrinks to leave 8 but stays at least
         // 9.
-        if (midWidth + rightWidth >= g.width - 6)
+        if (midWidth + rightWidth >= state.width - 6)
         {
-            midWidth = Math.Max(9, g.width - rightWidth - 8);
+            midWidth = Math.Max(9, state.width - rightWidth - 8);
         }
 
         // Left never drops below 6, so on very narrow widths the row can exceed the width.
-        int leftWidth = Math.Max(6, g.width - midWidth - rightWidth);
+        int leftWidth = Math.Max(6, state.width - midWidth - rightWidth);
         return (leftWidth, midWidth, rightWidth);
     }
 
-    private static string ItemRow(string left, string mid, string right, ref Mx g)
+    private static string ItemRow(string left, string mid, string right, ref ReceiptRenderState state)
     {
-        var (leftWidth, midWidth, rightWidth) = LineWidths(mid, right, ref g);
+        var (leftWidth, midWidth, rightWidth) = LineWidths(mid, right, ref state);
         left = left.Length < leftWidth
             ? left.PadRight(leftWidth)
             : left[..(leftWidth - 1)] + ' ';
@@ -417,7 +417,7 @@ public static partial class EscPosReceiptBuilder
         return left + mid.PadRight(midWidth) + right.PadLeft(rightWidth);
     }
 
-    private static void Items(IReadOnlyList<ReceiptLineDto> items, ref Mx g)
+    private static void Items(IReadOnlyList<ReceiptLineDto> items, ref ReceiptRenderState state)
     {
         foreach (var line in items)
         {
@@ -427,24 +427,24 @@ public static partial class EscPosReceiptBuilder
             var name = Up(line.Name);
             // Narrow paper wraps long names: the first line goes in the row, the rest on their own
             // lines.
-            if (g.narrow && name.Length > LineWidths(priceCell, totalCell, ref g).leftWidth - 1)
+            if (state.narrow && name.Length > LineWidths(priceCell, totalCell, ref state).leftWidth - 1)
             {
-                var nameLines = WrapWords(name, LineWidths(priceCell, totalCell, ref g).leftWidth - 1).ToList();
-                Line(ItemRow(nameLines[0], priceCell, totalCell, ref g), ref g);
+                var nameLines = WrapWords(name, LineWidths(priceCell, totalCell, ref state).leftWidth - 1).ToList();
+                Line(ItemRow(nameLines[0], priceCell, totalCell, ref state), ref state);
                 foreach (var extra in nameLines.Skip(1))
                 {
-                    Line(extra, ref g);
+                    Line(extra, ref state);
                 }
             }
             else
             {
-                Line(ItemRow(name, priceCell, totalCell, ref g), ref g);
+                Line(ItemRow(name, priceCell, totalCell, ref state), ref state);
             }
 
             // Both a label and an amount are needed for the discount row.
             if (line.DiscountLabel != null && line.DiscountAmount is { } disc)
             {
-                ItalicPair(" " + Up(line.DiscountLabel), FiscalMoney.FormatSignedUnit(disc), ref g);
+                ItalicPair(" " + Up(line.DiscountLabel), FiscalMoney.FormatSignedUnit(disc), ref state);
             }
         }
     }
