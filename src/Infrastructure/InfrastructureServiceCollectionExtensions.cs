@@ -15,9 +15,9 @@ public static class InfrastructureServiceCollectionExtensions
     {
         // Options are bound before the services that read them are registered; TelradorClock reads
         // TelradorTimeOptions once in its constructor.
-        services.Configure<TelvoBexOptions>(configuration.GetSection("TelvoBex"));
+        services.Configure<TelvoBexOptions>(configuration.GetSection(TelvoBexOptions.SectionName));
         services.Configure<TelradorTimeOptions>(configuration.GetSection(TelradorTimeOptions.SectionName));
-        services.Configure<PrinterOptions>(configuration.GetSection("Printer"));
+        services.Configure<PrinterOptions>(configuration.GetSection(PrinterOptions.SectionName));
 
         services.AddSingleton<PrinterSelectionState>();
         services.AddScoped<IPrinterCatalog, PrinterCatalog>();

@@ -27,7 +27,7 @@ internal static class EscPosBigText
         int paperDots,
         int cellH = FullHeight,
         bool italic = false,
-        int padTop = 4,
+        int padTop = PadTop,
         int rightInsetCells = 0)
     {
         var glyphs = italic ? EscPosBigFont.ItalicGlyphs : EscPosBigFont.Glyphs;
@@ -99,7 +99,7 @@ internal static class EscPosBigText
                 if (bit != 0 && x0 + x < paperDots)
                 {
                     // Starts below the default 4-row top pad of NewRows.
-                    rows[4 + y][x0 + x] = true;
+                    rows[PadTop + y][x0 + x] = true;
                 }
             }
         }

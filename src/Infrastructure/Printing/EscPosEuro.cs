@@ -37,8 +37,8 @@ internal static class EscPosEuro
     /// Selects table n with <c>GS t n</c> / <c>ESC t n</c>, writes that code page's € byte,
     /// then switches back with <c>GS t 2</c> / <c>ESC t 2</c>.
     /// </summary>
-    public static readonly byte[] FontPc858 = FontEuro(table: 19, codePage: 858);
-    public static readonly byte[] Font1252 = FontEuro(table: 16, codePage: 1252);
+    public static readonly byte[] FontPc858 = FontEuro(table: TablePc858, codePage: 858);
+    public static readonly byte[] Font1252 = FontEuro(table: TableWpc1252, codePage: 1252);
 
     private static byte[] FontEuro(byte table, int codePage)
     {
@@ -49,16 +49,15 @@ internal static class EscPosEuro
         using var ms = new MemoryStream(6 + euro.Length + 6);
         SelectTable(ms, table);
         ms.Write(euro);
-        SelectTable(ms, EscPosEuro.TablePc850); // restore CP850
+        SelectTable(ms, TablePc850); // restore CP850
         return ms.ToArray();
     }
 
     private static byte[] Build()
     {
-        var glyphRows = EuroRows;
         // The packing below indexes rows 0–23 and columns 0–11, so any other shape would go out of
         // range.
-        if (glyphRows.Length != 24 || glyphRows.Any(r => r.Length != 12))
+        if (EuroRows.Length != 24 || EuroRows.Any(r => r.Length != 12))
         {
             throw new InvalidOperationException("Euro glyph must be 12×24.");
         }
@@ -79,18 +78,18 @@ internal static class EscPosEuro
             byte b0 = 0, b1 = 0, b2 = 0;
             for (var y = 0; y < 8; y++)
             {
-                if (glyphRows[y][x] == '#')
+                if (EuroRows[y][x] == '#')
                 {
                     // Bit 7 is the top dot of each 8-dot band.
                     b0 |= (byte)(0x80 >> y);
                 }
 
-                if (glyphRows[y + 8][x] == '#')
+                if (EuroRows[y + 8][x] == '#')
                 {
                     b1 |= (byte)(0x80 >> y);
                 }
 
-                if (glyphRows[y + 16][x] == '#')
+                if (EuroRows[y + 16][x] == '#')
                 {
                     b2 |= (byte)(0x80 >> y);
                 }

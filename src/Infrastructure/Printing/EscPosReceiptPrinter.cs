@@ -2,7 +2,6 @@ using System.Diagnostics;
 using Microsoft.Extensions.Options;
 using TelvoBex.Application.Receipts;
 using TelvoBex.Application.Setup;
-using DeviceFile = System.IO.File;
 
 namespace TelvoBex.Infrastructure.Printing;
 
@@ -16,7 +15,7 @@ public sealed class EscPosReceiptPrinter : IReceiptPrinter
     private readonly SemaphoreSlim _gate = new(1, 1);
 
     /// <summary>Logoja fiskale e lexuar nga disku një herë; <c>[]</c> kur nuk ka logo.</summary>
-    private byte[]? _logoPng;
+    private byte[]? _fiscalLogo;
 
     public EscPosReceiptPrinter(
         IOptions<PrinterOptions> options,
@@ -48,7 +47,7 @@ public sealed class EscPosReceiptPrinter : IReceiptPrinter
             // Id keeps the "usb:" prefix; dropping the first four characters gives the device
             // path, e.g. "usb:/dev/usb/lp0" becomes "/dev/usb/lp0".
             var port = chosen.Id[4..];
-            var present = DeviceFile.Exists(port);
+            var present = File.Exists(port);
             return new PrinterStatusDto(true, present, null, port, "usb",
                 present ? $"USB {port}" : $"USB {port} nuk u gjet.");
         }
@@ -83,7 +82,7 @@ public sealed class EscPosReceiptPrinter : IReceiptPrinter
     public async Task<PrintResultDto> PrintAsync(ReceiptDocument doc, CancellationToken ct = default)
     {
         var paper = _options.ForPaper(_selection.PaperMm);
-        var logo = LoadLogo();
+        var logo = LoadFiscalLogo();
         var businessLogoPng = await _businessLogos.ReadAsync(ct);
         var payload = EscPosReceiptBuilder.Build(doc, paper, logo, businessLogoPng);
         return await SendAsync(payload, ct);
@@ -264,7 +263,7 @@ public sealed class EscPosReceiptPrinter : IReceiptPrinter
     {
         if (string.IsNullOrWhiteSpace(_options.DevicePath)) return null;
         var p = _options.DevicePath.Trim();
-        return DeviceFile.Exists(p) ? p : null;
+        return File.Exists(p) ? p : null;
     }
 
     /// <summary>Asks <c>lpstat</c> whether the queue is usable: not reported unavailable, its USB
@@ -279,10 +278,9 @@ public sealed class EscPosReceiptPrinter : IReceiptPrinter
             if (code != 0 && string.IsNullOrWhiteSpace(output))
                 return (false, "lpstat dështoi.");
 
-            var line = output;
             // A CUPS queue that exists but whose device is gone is not ready to print.
-            if (InstalledPrinterProbe.LooksUnavailable(line))
-                return (false, line.Trim());
+            if (InstalledPrinterProbe.LooksUnavailable(output))
+                return (false, output.Trim());
             // CUPS can keep a queue available after its USB device disappears, so the configured
             // device must still be present before a raw job is accepted. This runs after the
             // unavailable check and before the idle/printing parsing, which would otherwise
@@ -294,10 +292,10 @@ public sealed class EscPosReceiptPrinter : IReceiptPrinter
             if (!InstalledPrinterProbe.UsbDevicePresent(cupsDevice))
                 return (false, "not connected");
 
-            if (line.Contains("idle", StringComparison.OrdinalIgnoreCase) ||
-                line.Contains("printing", StringComparison.OrdinalIgnoreCase))
-                return (true, line.Trim());
-            return (false, string.IsNullOrWhiteSpace(line) ? "Printeri nuk u gjet." : line.Trim());
+            if (output.Contains("idle", StringComparison.OrdinalIgnoreCase) ||
+                output.Contains("printing", StringComparison.OrdinalIgnoreCase))
+                return (true, output.Trim());
+            return (false, string.IsNullOrWhiteSpace(output) ? "Printeri nuk u gjet." : output.Trim());
         }
         catch (Exception ex)
         {
@@ -311,7 +309,7 @@ public sealed class EscPosReceiptPrinter : IReceiptPrinter
     private async Task CupsRawAsync(string queue, byte[] payload, CancellationToken ct)
     {
         var tmp = Path.Combine(Path.GetTempPath(), $"telrador-receipt-{Guid.NewGuid():N}.bin");
-        await DeviceFile.WriteAllBytesAsync(tmp, payload, ct);
+        await File.WriteAllBytesAsync(tmp, payload, ct);
         try
         {
             // CUPS never rejects a job just because its destination is gone: "lp" returns a request
@@ -340,7 +338,7 @@ public sealed class EscPosReceiptPrinter : IReceiptPrinter
         {
             // The temp file is deleted whether the send succeeds or fails; a failed delete must
             // not hide the print result.
-            try { DeviceFile.Delete(tmp); } catch { /* temp file cleanup is best-effort */ }
+            try { File.Delete(tmp); } catch { /* temp file cleanup is best-effort */ }
         }
     }
 
@@ -424,20 +422,20 @@ public sealed class EscPosReceiptPrinter : IReceiptPrinter
         return (p.ExitCode, string.Join('\n', new[] { output, error }.Where(s => !string.IsNullOrWhiteSpace(s))));
     }
 
-    private byte[]? LoadLogo()
+    private byte[]? LoadFiscalLogo()
     {
         // An empty array caches "no logo found", so the fiscal folder is searched only once; a
         // logo added later needs a restart to be seen.
-        if (_logoPng != null) return _logoPng.Length == 0 ? null : _logoPng;
+        if (_fiscalLogo != null) return _fiscalLogo.Length == 0 ? null : _fiscalLogo;
         var path = FiscalLogoFiles.Find(_env.WebRootPath);
         if (path == null)
         {
             // Left null, this would repeat the disk lookup on every receipt.
-            _logoPng = [];
+            _fiscalLogo = [];
             return null;
         }
-        _logoPng = DeviceFile.ReadAllBytes(path);
-        return _logoPng;
+        _fiscalLogo = File.ReadAllBytes(path);
+        return _fiscalLogo;
     }
 
     private static string? NullIfEmpty(string? value)
@@ -497,7 +495,7 @@ public static class FiscalLogoFiles
         foreach (var n in names)
         {
             var f = Path.Combine(dir, n);
-            if (DeviceFile.Exists(f)) return f;
+            if (File.Exists(f)) return f;
         }
         return null;
     }

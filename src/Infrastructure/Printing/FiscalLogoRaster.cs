@@ -45,11 +45,11 @@ public static class FiscalLogoRaster
     {
         // Same layout as the receipt composition: shield left, the two
         // wordmarks stacked in the column to its right.
-        var (shield, wordX, font) = Layout(shieldPng, MaxHeightDots);
+        var (shield, wordWidth, font) = Layout(shieldPng, MaxHeightDots);
         using var layoutFont = font;
         // The same width and height formulas appear in BuildCanvas; keep both in step so the
         // preview matches the printed band.
-        int width    = Math.Min(MaxWidthDots, shield.Width + (font is null ? 0 : TextGap + wordX));
+        int width    = Math.Min(MaxWidthDots, shield.Width + (font is null ? 0 : TextGap + wordWidth));
         int wordBox  = LineBoxHeight(font);
         // The band is at least as tall as two word boxes with their padding, and never taller than
         // 80 dots even if the shield is.

@@ -29,10 +29,10 @@ public static class InstalledPrinterProbe
         }
 
         var uris = ParseDeviceUris(Run("lpstat", ["-v"], TimeSpan.FromSeconds(5)));
-        foreach (var (name, idle) in ParseLpstat(Run("lpstat", ["-p", "-l"], TimeSpan.FromSeconds(5))))
+        foreach (var (name, available) in ParseLpstat(Run("lpstat", ["-p", "-l"], TimeSpan.FromSeconds(5))))
         {
             uris.TryGetValue(name, out var uri);
-            Add(name, name, "cups", idle && UsbDevicePresent(uri));
+            Add(name, name, "cups", available && UsbDevicePresent(uri));
         }
 
         // Raw device nodes get a "usb:" prefix so they cannot collide with a queue of the same
@@ -222,9 +222,9 @@ public static class InstalledPrinterProbe
 
     private static IReadOnlyList<string> ListWindowsNames()
     {
-        var name = Run("powershell", ["-NoProfile", "-NonInteractive", "-Command", "Get-CimInstance -ClassName Win32_Printer | ForEach-Object { $_.Name }"], TimeSpan.FromSeconds(8));
-        if (string.IsNullOrWhiteSpace(name)) return [];
-        return name.Split(['\n', '\r'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+        var output = Run("powershell", ["-NoProfile", "-NonInteractive", "-Command", "Get-CimInstance -ClassName Win32_Printer | ForEach-Object { $_.Name }"], TimeSpan.FromSeconds(8));
+        if (string.IsNullOrWhiteSpace(output)) return [];
+        return output.Split(['\n', '\r'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
             .Where(x => x.Length > 0 && !x.StartsWith("Get-CimInstance", StringComparison.OrdinalIgnoreCase))
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToArray();

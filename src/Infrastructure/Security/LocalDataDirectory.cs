@@ -15,7 +15,7 @@ public sealed class LocalDataDirectory
     {
         // Keeps the caller's string unnormalised, so a relative root stays relative here while
         // every other path below is absolute.
-        ContentRoot = dataDirectory;
+        ConfiguredDataDirectory = dataDirectory;
 
         DataDirectory       = Path.GetFullPath(dataDirectory);
         MachineKeyDirectory = Path.GetFullPath(machineKeyDirectory);
@@ -32,7 +32,7 @@ public sealed class LocalDataDirectory
     }
 
     /// <summary>Rrënja e të dhënave siç u dha (para normalizimit).</summary>
-    public string ContentRoot { get; }
+    public string ConfiguredDataDirectory { get; }
 
     public string DataDirectory { get; }
     public string MachineKeyDirectory { get; }

@@ -146,7 +146,7 @@ public sealed class LocalProfileStore
 
         var accountingDatabasePath = Path.Combine(
             ActiveDataDirectory,
-            "dalronix-accounting.db");
+            ProfileDataGuard.AccountingDatabaseFile);
 
         return new LocalDataDirectory(
             ActiveDataDirectory,

@@ -70,11 +70,11 @@ public static class SqliteAtRest
             return false;
 
         using var fs = new FileStream(dbPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
-        Span<byte> header = stackalloc byte[16];
+        Span<byte> header = stackalloc byte[SqliteHeader.Length];
         var read = fs.Read(header);
         // An SQLCipher file has a random first page, so only an unencrypted file starts with this
         // 16-byte header.
-        return read >= 16 && header.StartsWith(SqliteHeader);
+        return read >= SqliteHeader.Length && header.StartsWith(SqliteHeader);
     }
 
     public static void EnsureEncrypted(string dbPath, byte[] key, bool encrypt, ILogger? logger)
@@ -137,9 +137,9 @@ public static class SqliteAtRest
             raw.Open();
             // Folding the WAL into the main file first, so the rekey covers all committed pages.
             Checkpoint(raw);
-            using var attach = raw.CreateCommand();
-            attach.CommandText = "PRAGMA rekey = '" + hex + "';";
-            attach.ExecuteNonQuery();
+            using var rekey = raw.CreateCommand();
+            rekey.CommandText = "PRAGMA rekey = '" + hex + "';";
+            rekey.ExecuteNonQuery();
         }
 
         // Both checks are needed: the keyed open must succeed and the header must no longer be
