@@ -70,10 +70,10 @@ public sealed class MarketArticleInfoService(TelradorDbContext db, ITelradorCloc
         var brand = string.IsNullOrWhiteSpace(r.Brand) ? null : r.Brand.Trim() is var t && t.Length > 80 ? t[..80] : r.Brand.Trim();
         if (brand is not null)
         {
-            var known2 = await BrandsAsync(ct);
+            var brands = await BrandsAsync(ct);
             // A case-insensitive match replaces the typed text with the stored spelling, so "coca"
             // reuses "Coca" and no near-duplicate brand is created.
-            known = known2.FirstOrDefault(x => string.Equals(x, brand, StringComparison.CurrentCultureIgnoreCase));
+            known = brands.FirstOrDefault(x => string.Equals(x, brand, StringComparison.CurrentCultureIgnoreCase));
             brand = known ?? brand;
         }
         var row = await db.Set<MarketArticleInfo>().FirstOrDefaultAsync(x => x.ArticleId == articleId, ct);

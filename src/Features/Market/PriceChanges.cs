@@ -122,13 +122,13 @@ public static class PriceRules
         // pushed up one cent. For 1.231 € this gives 124 cents. "5" then gives 125, "10" gives
         // 130, "x9" gives 129 and "99" gives 199.
         decimal cent = euros * 100m;
-        var poshte = (long)Math.Ceiling(cent - 0.000001m);
+        var ceilCents = (long)Math.Ceiling(cent - 0.000001m);
         return rounding switch
         {
-            "5" => (long)(Math.Ceiling(decimal.Divide(poshte, 5)) * 5),
-            "10" => (long)(Math.Ceiling(decimal.Divide(poshte, 10)) * 10),
-            "x9" => poshte % 10 == 9 ? poshte : poshte - poshte % 10 + 9,
-            "99" => poshte % 100 == 99 ? poshte : poshte - poshte % 100 + 99,
+            "5" => (long)(Math.Ceiling(decimal.Divide(ceilCents, 5)) * 5),
+            "10" => (long)(Math.Ceiling(decimal.Divide(ceilCents, 10)) * 10),
+            "x9" => ceilCents % 10 == 9 ? ceilCents : ceilCents - ceilCents % 10 + 9,
+            "99" => ceilCents % 100 == 99 ? ceilCents : ceilCents - ceilCents % 100 + 99,
             _ => (long)Math.Round(cent, MidpointRounding.AwayFromZero)
         };
     }
@@ -142,14 +142,14 @@ public static class PriceRules
         // so 12.50 shows as "12,5". Negative values keep their own minus sign, and zero gets no
         // plus.
         string n = rule.Value.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture).Replace('.', ',');
-        string writhing = rule.Kind switch
+        string valuePart = rule.Kind switch
         {
             "percent" => (rule.Value > 0 ? "+" : "") + n + " %",
             "amount" => (rule.Value > 0 ? "+" : "") + n + " €",
             "markup" => "Marzh " + n + " % mbi koston",
             _ => "Çmimi " + n + " €"
         };
-        return writhing + (rule.Rounding ?? "cent") switch
+        return valuePart + (rule.Rounding ?? "cent") switch
         {
             "5" => " · lart në 0,05",
             "10" => " · lart në 0,10",

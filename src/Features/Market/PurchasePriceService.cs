@@ -120,13 +120,13 @@ public sealed partial class PurchasePriceService
             decimal rate = ratePercent.GetValueOrDefault(article.VatLetter);
             // Any basis other than "Gross" is treated as net, including an empty or unknown value.
             bool newNet = line.CostBasis != "Gross";
-            decimal rowW = Weight(before.Value.Cost, before.Value.Net, rate);
+            decimal oldWeight = Weight(before.Value.Cost, before.Value.Net, rate);
             decimal newW = Weight(line.UnitCostMinor, newNet, rate);
 
             // The change is measured on VAT-inclusive costs, so net and gross bases compare
             // fairly. Example: a previous net cost of 1000 at 20% VAT weighs 1200, and a new gross
             // cost of 1260 stays 1260, giving a change of 5.0%.
-            decimal changePct = Math.Round((newW - rowW) * 100m / rowW, 1, MidpointRounding.AwayFromZero);
+            decimal changePct = Math.Round((newW - oldWeight) * 100m / oldWeight, 1, MidpointRounding.AwayFromZero);
 
             if (Math.Abs(changePct) < MinChangePercent)
             {
@@ -143,7 +143,7 @@ public sealed partial class PurchasePriceService
                 // works on the price divided by 10,000, and multiplying its result by 100 brings
                 // it back to minor units. Example: 250000 with a 5% rise gives 26.25 before
                 // rounding.
-                decimal raw = article.UnitPriceMinor / 10_000m * newW / rowW;
+                decimal raw = article.UnitPriceMinor / 10_000m * newW / oldWeight;
                 long rounded = PriceRules.Round(raw, roundingMode) * 100;
                 // A suggestion appears only if rounding still leaves the price above the current
                 // one. Otherwise the row is shown without a suggestion.
@@ -163,7 +163,7 @@ public sealed partial class PurchasePriceService
                 ChangePercent: changePct,
                 CurrentPriceMinor: article.UnitPriceMinor,
                 SuggestedPriceMinor: suggested,
-                MarginAtBeforePercent: Margin(article.UnitPriceMinor, rowW),
+                MarginAtBeforePercent: Margin(article.UnitPriceMinor, oldWeight),
                 MarginAtNewPercent: Margin(article.UnitPriceMinor, newW),
                 MarginNetAtSuggestedPercent: suggested is null ? null : Margin(suggested.Value, newW),
                 PromoActive: article.PromoEnabled,

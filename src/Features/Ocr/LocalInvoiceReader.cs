@@ -188,8 +188,8 @@ public sealed partial class LocalInvoiceReader : ILocalInvoiceReader
         // Small images are enlarged and large ones shrunk, always to a long side of exactly 2600
         // px, e.g. 1300×975 becomes 2600×1950.
         var scale = 2600.0 / Math.Max(loaded.Width, loaded.Height);
-        using var larged = TelvoBex.Infrastructure.Imaging.Img.Resize(loaded, (int)Math.Round(loaded.Width * scale), (int)Math.Round(loaded.Height * scale), true);
-        using var grey = ImagePreparation.ToGrey(larged);
+        using var resized = TelvoBex.Infrastructure.Imaging.Img.Resize(loaded, (int)Math.Round(loaded.Width * scale), (int)Math.Round(loaded.Height * scale), true);
+        using var grey = ImagePreparation.ToGrey(resized);
         using var soft = ImagePreparation.EvenLightSoft(grey);
         var angle = ImagePreparation.EstimateSkew(soft);
         // Angles under 0.3° are left alone; Copy keeps straight separately owned so both usings

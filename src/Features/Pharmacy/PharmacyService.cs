@@ -250,18 +250,18 @@ public sealed class PharmacyService
             : null;
 
         // Artikulli i kërkuar në vetvete, pa substancë: substanca shkruhet te prindi.
-        var own_ = values.FirstOrDefault(v => v.ArticleId == articleId);
-        var own__ = own_ is null ? [] : Fields(own_.ValuesJson);
+        var ownRow = values.FirstOrDefault(v => v.ArticleId == articleId);
+        var fields = ownRow is null ? [] : Fields(ownRow.ValuesJson);
         // A linked article may carry no substance of its own. In that case both substance and dose
         // are read from its stock article's fields.
-        if (TextField(own__, SubstanceField) is null && parentId is not null)
+        if (TextField(fields, SubstanceField) is null && parentId is not null)
         {
-            var pid = parentId.Value;
-            var pv = values.FirstOrDefault(v => v.ArticleId == pid);
-            if (pv is not null) own__ = Fields(pv.ValuesJson);
+            var parentArticleId = parentId.Value;
+            var parentRow = values.FirstOrDefault(v => v.ArticleId == parentArticleId);
+            if (parentRow is not null) fields = Fields(parentRow.ValuesJson);
         }
-        var substance = TextField(own__, SubstanceField);
-        var dose = TextField(own__, DoseField);
+        var substance = TextField(fields, SubstanceField);
+        var dose = TextField(fields, DoseField);
         // With no known substance there is nothing to match on. The dose is returned alone with an
         // empty list.
         if (substance is null) return new SubstitutesDto(null, dose, []);

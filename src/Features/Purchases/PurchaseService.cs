@@ -169,9 +169,9 @@ public sealed class PurchaseService(TelradorDbContext db, ITelradorClock clock)
         var itemArticles = items.Values.Where(i => i.ArticleId is not null).Select(i => i.ArticleId!.Value).ToList();
         // With no recipe line found, the result is Guid.Empty, which is the "no match" value
         // tested next.
-        var made = await _db.Set<ArticleRecipeLine>().AsNoTracking().Where(x => itemArticles.Contains(x.ArticleId)).Select(x => x.ArticleId).FirstOrDefaultAsync(ct);
-        if (made != Guid.Empty)
-            throw new ArgumentException($"«{items.Values.First(i => i.ArticleId == made).Name}» bëhet me recetë: në blerje shënoni përbërësit e tij.");
+        var recipeArticleId = await _db.Set<ArticleRecipeLine>().AsNoTracking().Where(x => itemArticles.Contains(x.ArticleId)).Select(x => x.ArticleId).FirstOrDefaultAsync(ct);
+        if (recipeArticleId != Guid.Empty)
+            throw new ArgumentException($"«{items.Values.First(i => i.ArticleId == recipeArticleId).Name}» bëhet me recetë: në blerje shënoni përbërësit e tij.");
 
         var now = _clock.UtcNow;
         var invoice = new PurchaseInvoice
@@ -190,7 +190,7 @@ public sealed class PurchaseService(TelradorDbContext db, ITelradorClock clock)
         var lineNo = 1;
         // Lines are numbered from 1 in request order. BuildLine throws on the first invalid line,
         // so nothing is saved.
-        foreach (var request2 in requestLines) invoice.Lines.Add(BuildLine(request2, lineNo++, items, businessIsVat));
+        foreach (var line in requestLines) invoice.Lines.Add(BuildLine(line, lineNo++, items, businessIsVat));
 
         invoice.NetMinor = invoice.Lines.Sum(l => l.NetMinor);
         invoice.VatMinor = invoice.Lines.Sum(l => l.VatMinor);
@@ -236,13 +236,13 @@ public sealed class PurchaseService(TelradorDbContext db, ITelradorClock clock)
     private async Task<Dictionary<Guid, (StockItem? Target, ArticleStockLink? Link)>> StockTargetsAsync(IEnumerable<StockItem> items, CancellationToken ct)
     {
         var links = await StockLinkService.MapAsync(_db, ct);
-        var called = items.Where(i => i.ArticleId is not null && links.ContainsKey(i.ArticleId.Value)).ToList();
+        var linkedItems = items.Where(i => i.ArticleId is not null && links.ContainsKey(i.ArticleId.Value)).ToList();
         // With no linked items the map is empty, and every line posts to its own item.
-        if (called.Count == 0) return new();
-        var targets = called.Select(i => links[i.ArticleId!.Value].StockArticleId).Distinct().ToList();
+        if (linkedItems.Count == 0) return new();
+        var targets = linkedItems.Select(i => links[i.ArticleId!.Value].StockArticleId).Distinct().ToList();
         var byId = StockService.Keepers(await _db.StockItems.AsNoTracking().Where(i => i.ArticleId != null && targets.Contains(i.ArticleId!.Value)).ToListAsync(ct));
         var into = new Dictionary<Guid, (StockItem?, ArticleStockLink?)>();
-        foreach (var i in called)
+        foreach (var i in linkedItems)
         {
             var link = links[i.ArticleId!.Value];
             // A link whose target is missing or does not track stock is skipped. The line then

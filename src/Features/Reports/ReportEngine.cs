@@ -80,13 +80,10 @@ public sealed partial class ReportEngine
             .Concat(d.Measures.Select(m => new ReportColumn(m, "measure", source.Measures.First(x => x.Key == m).Type)))
             .ToList();
 
-        var sourceValue = source.Key;
         var fromValue = Day(from);
         var toValue = Day(to);
         var previousFromValue = previous is { } prev ? Day(prev.Item1) : null;
         var previousToValue = previous is { } prev2 ? Day(prev2.Item2) : null;
-        var columnsValue = columns;
-        var rowsValue = rows;
         var totalValue = d.Measures.Select(m => Value(total, m, source.Key, today)).ToList();
         var totalBeforeValue = beforeTotal is null ? null : d.Measures.Select(m => Value(beforeTotal, m, source.Key, today)).ToList();
 
@@ -99,11 +96,11 @@ public sealed partial class ReportEngine
 
         // ADR-038: net revenue that carries no cost — only for sales, and only if this
         // user sees costs.
-        decimal? profitValue = source.Key == "sales" && seesCosts ? Round(total.NoCost / 100m, 2) : null;
+        decimal? noCostValue = source.Key == "sales" && seesCosts ? Round(total.NoCost / 100m, 2) : null;
 
         return new ReportResult(
-            sourceValue, fromValue, toValue, previousFromValue, previousToValue,
-            columnsValue, rowsValue, totalValue, totalBeforeValue, matchedValue, truncatedValue, profitValue, clock.UtcNow);
+            source.Key, fromValue, toValue, previousFromValue, previousToValue,
+            columns, rows, totalValue, totalBeforeValue, matchedValue, truncatedValue, noCostValue, clock.UtcNow);
     }
 
     /// <summary>One fact stream, for one period.</summary>
@@ -141,27 +138,27 @@ public sealed partial class ReportEngine
         var balances = await db.StockBalances.AsNoTracking().ToDictionaryAsync(x => x.StockItemId, ct);
 
         // What left over the till in the range, by the coupons issued in it.
-        var revealed = await db.StockMovements.AsNoTracking()
+        var tillMoves = await db.StockMovements.AsNoTracking()
             .Join(db.Coupons.AsNoTracking(), m => m.CouponId, c => c.Id, (m, c) => new { m, c })
             .Where(x => x.c.IssuedAtUnix >= a && x.c.IssuedAtUnix < b)
             .Select(x => new { x.m.StockItemId, x.m.QuantityMilli }).ToListAsync(ct);
         // Movements are summed over coupons issued in [a, b) and then negated, so outgoing
         // (negative) till movements come out as a positive sold quantity.
-        var sold = revealed.GroupBy(x => x.StockItemId).ToDictionary(
+        var sold = tillMoves.GroupBy(x => x.StockItemId).ToDictionary(
             g => g.Key, g => -g.Sum(x => x.QuantityMilli));
 
-        var coupon = await db.StockMovements.AsNoTracking()
+        var lastSaleRows = await db.StockMovements.AsNoTracking()
             .Join(db.Coupons.AsNoTracking(), m => m.CouponId, c => c.Id, (m, c) => new { m, c })
             .Where(x => x.m.Type == "Sale" && x.c.IssuedAtUnix < b)
             .GroupBy(x => x.m.StockItemId, x => x.c.IssuedAtUnix)
             .Select(g => new { Item = g.Key, Last = g.Max() })
             .ToListAsync(ct);
-        var lastSale = coupon.ToDictionary(x => x.Item, x => DateOnly.FromDateTime(Local(DateTimeOffset.FromUnixTimeSeconds(x.Last))));
+        var lastSale = lastSaleRows.ToDictionary(x => x.Item, x => DateOnly.FromDateTime(Local(DateTimeOffset.FromUnixTimeSeconds(x.Last))));
 
-        var voided = await db.StockMovements.AsNoTracking()
+        var invoiceMoves = await db.StockMovements.AsNoTracking()
             .Where(m => m.Type == "Invoice" || m.Type == "InvoiceCancel")
             .Select(m => new { m.StockItemId, m.Type, m.QuantityMilli, m.OccurredAt }).ToListAsync(ct);
-        foreach (var m in voided)
+        foreach (var m in invoiceMoves)
         {
             var occ = DateOnly.FromDateTime(Local(m.OccurredAt));
             // Invoice and cancel movements are subtracted the same way, so a cancel's opposite

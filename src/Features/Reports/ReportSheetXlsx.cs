@@ -103,10 +103,9 @@ public static class ReportSheetXlsx
             // didn't move anything stays grey.
             int ChangeStyle(decimal? change, bool total = false)
             {
-                var saving = points;
                 if (change is null || change == 0)
-                    return saving + (total ? TotalFlat : ChangeFlat);
-                return saving + ((change > 0) == ReportSheet.LowerIsBetter.Contains(key) ? (total ? TotalBad : ChangeBad) : (total ? TotalGood : ChangeGood));
+                    return points + (total ? TotalFlat : ChangeFlat);
+                return points + ((change > 0) == ReportSheet.LowerIsBetter.Contains(key) ? (total ? TotalBad : ChangeBad) : (total ? TotalGood : ChangeGood));
             }
         }
 
@@ -199,8 +198,8 @@ public static class ReportSheetXlsx
 
     // XML takes tab, newline and carriage return, but none of the other C0 controls, nor
     // U+FFFE and U+FFFF.
-    private static string Clean(string text) => new(text.Where(XmlConvertIsValid).ToArray());
-    private static bool XmlConvertIsValid(char c) => c is '\t' or '\n' or '\r' || (c >= ' ' && c is not '\uFFFE' and not '\uFFFF');
+    private static string Clean(string text) => new(text.Where(IsValidXmlChar).ToArray());
+    private static bool IsValidXmlChar(char c) => c is '\t' or '\n' or '\r' || (c >= ' ' && c is not '\uFFFE' and not '\uFFFF');
 
     private sealed record Col(string Header, double Width, Func<int, (object? Value, int Style)> Cell, (object? Value, int Style) Total);
 

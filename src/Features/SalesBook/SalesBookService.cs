@@ -148,15 +148,15 @@ public sealed class SalesBookService
             // yields no row at all.
             foreach (var key in amounts.Where(a => a.Value == 0).Select(a => a.Key).ToList()) amounts.Remove(key);
             if (amounts.Count == 0) continue;
-            var coupons2 = dayCoupons.Select(x => x.C.CouponNumber).OrderBy(n => n).ToList();
+            var couponNumbers = dayCoupons.Select(x => x.C.CouponNumber).OrderBy(n => n).ToList();
             // Example: coupons 12, 13 and 15 give "Kuponët 12–15 (3)"; the range shows first and
             // last, not a continuous sequence.
-            var detail = coupons2.Count == 1 ? $"Kuponi {coupons2[0]}" : $"Kuponët {coupons2[0]}–{coupons2[^1]} ({coupons2.Count})";
+            var detail = couponNumbers.Count == 1 ? $"Kuponi {couponNumbers[0]}" : $"Kuponët {couponNumbers[0]}–{couponNumbers[^1]} ({couponNumbers.Count})";
             string num;
             switch (group)
             {
                 case "sale":
-                    num = $"K-{coupons2[0]}"; break;
+                    num = $"K-{couponNumbers[0]}"; break;
                 case "client":
                     // In client grouping a single row covers the whole period, so its number
                     // carries the period name instead of a date.

@@ -43,8 +43,7 @@ public static class SalesInvoiceEndpoints
                 var row = await invoices.GetAsync(id, ct);
                 if (row is null) return Results.NotFound();
 
-                var documentTemplates = templates;
-                var layout = await documentTemplates.LayoutForAsync("sales-invoice", template ?? row.TemplateId, ct);
+                var layout = await templates.LayoutForAsync("sales-invoice", template ?? row.TemplateId, ct);
                 var codes = await Documents.DocumentCodes.ForAsync(db, row, ct);
 
                 var logo = await logos.ReadAsync(ct);

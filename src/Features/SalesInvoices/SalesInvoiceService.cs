@@ -266,20 +266,20 @@ public sealed class SalesInvoiceService
                         throw new ArgumentException("Faturë lëshohet vetëm për një kupon shitjeje.");
                 }
 
-                var refundeds = await _db.Coupons.AsNoTracking().Include(c => c.Lines)
+                var refunds = await _db.Coupons.AsNoTracking().Include(c => c.Lines)
                         .Where(c => c.ReferenceCouponNumber == coupon.CouponNumber
                                     && (c.Type == FiscalCouponType.Return || c.Type == FiscalCouponType.Cancel))
                         .ToListAsync(ct);
                 // A coupon with a Cancel coupon pointing at it is treated as cancelled as a whole,
                 // whatever returns it also has.
-                if (refundeds.Any(c => c.Type == FiscalCouponType.Cancel)) {
+                if (refunds.Any(c => c.Type == FiscalCouponType.Cancel)) {
                         throw new ArgumentException("Ky kupon është anuluar.");
                 }
                 // Returned quantity and value are summed per original coupon line number, using
                 // absolute values, because refund lines may carry negative signs. Quantities
                 // become thousandths with the same rounding as the sale lines so the subtraction
                 // below stays exact.
-                var returned = refundeds.SelectMany(c => c.Lines).GroupBy(l => l.LineNo)
+                var returned = refunds.SelectMany(c => c.Lines).GroupBy(l => l.LineNo)
                         .ToDictionary(g => g.Key,
                                 g => (Qty: g.Sum(l => (long)Math.Round(Math.Abs(l.Quantity) * 1000, MidpointRounding.AwayFromZero)),
                                       Gross: g.Sum(l => Math.Abs(l.LineTotalMinor))));

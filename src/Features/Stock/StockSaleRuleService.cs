@@ -144,8 +144,7 @@ public sealed class StockSaleRuleService : ISaleCheck
                         line.ArticleId,
                         line.Quantity))))
             {
-                StockSplit prt = split;
-                foreach (StockSplit.Part p in prt.Parts(ArticleId!.Value, (long)Math.Round((decimal)Quantity * 1000, MidpointRounding.AwayFromZero)))
+                foreach (StockSplit.Part p in split.Parts(ArticleId!.Value, (long)Math.Round((decimal)Quantity * 1000, MidpointRounding.AwayFromZero)))
                 {
                     if (needs.ContainsKey(p.Item.Id))
                     {

@@ -30,10 +30,10 @@ public sealed partial class StockService
             // Duplicates are removed before Keepers picks one row per article. Any extra row still
             // left over is simply ignored.
             if (all.GroupBy(i => i.ArticleId).Any(g => g.Count() > 1)) all = await RemoveDuplicateItemsAsync(db, all, ct);
-            var everItems = Keepers(all);
+            var itemsByArticle = Keepers(all);
             var cats = await db.Categories.AsNoTracking().ToDictionaryAsync(c => c.Code, c => c.Name, ct);
             foreach (var a in rows)
-                if (everItems.TryGetValue(a.Id, out var old))
+                if (itemsByArticle.TryGetValue(a.Id, out var old))
                 {
                     // Only the name and unit follow the catalogue. Tracking and minimum, once set,
                     // are left alone.
