@@ -505,7 +505,7 @@ public sealed class PriceChangeService
         // the markup is (1000 / 800 − 1) × 100 = 25.0.
         var revenue = c.Net ? priceMinor / (1 + vatPercent / 100m) : priceMinor;
         // The result is rounded to one decimal place.
-        return Math.Round(((decimal)revenue / c.Cost - 1) * 100, 1);
+        return Math.Round((revenue / c.Cost - 1) * 100, 1);
     }
 
     private sealed record LastCost(long Cost, bool Net, Guid SupplierId, string? SupplierName, string Date);

@@ -105,10 +105,9 @@ public static class ScaleBarcodes
         var sum = 0;
         for (var i = 0; i < 12; i++)
             sum += (twelve[i] - '0') * (i % 2 == 0 ? 1 : 3);
-        // EAN-13 check digit: (10 - sum mod 10) mod 10, reusing MaxFormats only because it happens
-        // to equal 10. Example: a weighted sum of 57 gives (10 - 7) % 10 = 3; a sum of 60 gives
-        // (10 - 0) % 10 = 0, never 10.
-        return (MaxFormats - sum % MaxFormats) % MaxFormats;
+        // EAN-13 check digit: (10 - sum mod 10) mod 10. Example: a weighted sum of 57 gives
+        // (10 - 7) % 10 = 3; a sum of 60 gives (10 - 0) % 10 = 0, never 10.
+        return (10 - sum % 10) % 10;
     }
 
     /// <summary>The shop's weighing label in <paramref name="code"/>, or <c>null</c> when it isn't one - the wrong

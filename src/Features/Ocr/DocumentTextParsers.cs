@@ -42,7 +42,7 @@ public static partial class DocumentTextParsers
 
         // Emri tregtar: mbi etiketën e vet, pa kaluar etiketën e emrit të biznesit; hidhet kur
         // përsërit emrin e biznesit, ka pak shkronja ose nuk nis me shkronjë të madhe.
-        string? tradeName = ValueAfterLabel(TradeNameLabel2(), BusinessNameLabel());
+        string? tradeName = ValueAfterLabel(CertificateTradeNameLabel(), BusinessNameLabel());
         // The order of checks matters: a null bizName never equals a non-null tradeName, and the
         // letter-count check runs before First(char.IsLetter), so First always finds a letter and
         // cannot throw.
@@ -334,7 +334,7 @@ public static partial class DocumentTextParsers
     [GeneratedRegex(@"(emri|enri|ernri)\s+biznesit|name\s+of\s+business|naziv\s+biznisa", IgnoreCase)]
     private static partial Regex BusinessNameLabel();
     [GeneratedRegex(@"emri\s+tregtar|commercial\s+name|trgova", IgnoreCase)]
-    private static partial Regex TradeNameLabel2();
+    private static partial Regex CertificateTradeNameLabel();
     // Data e regjistrimit mbyll bllokun e adresës.
     [GeneratedRegex(@"data\s+e\s+regjistrimit|datum\s+registracije|date\s+of\s+registration", IgnoreCase)]
     private static partial Regex RegisteredLabel();

@@ -252,7 +252,7 @@ public static class ReportSheetXlsx
             Xf(167, 8, 4, 2), Xf(167, 9, 4, 2), Xf(167, 4, 4, 2) // the total row's change cells: good/bad/flat
         };
         // 30–44: 15–29 over again, with the change in percentage points — a percent measure's change
-        foreach (var xf in xfs.Skip(15).Take(15).ToList())
+        foreach (var xf in xfs.Skip(ChangeGood).Take(PointsOffset).ToList())
         {
             var copy = new XElement(xf);
             if ((int?)copy.Attribute("numFmtId") == 167)
