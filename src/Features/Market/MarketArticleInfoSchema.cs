@@ -3,7 +3,7 @@ namespace TelvoBex.Features.Market;
 /// <summary>
 /// Optional price-marking facts on the 06/ article card — the cord-printer reports.
 /// Additive and nullable; the end-of-day export tag SEET (06/90) is NOT here: it is
-/// stamped at export time (market Phase 3), never stored from the article half.
+/// stamped at export time, never stored from the article half.
 /// </summary>
 public static class MarketArticleInfoSchema
 {

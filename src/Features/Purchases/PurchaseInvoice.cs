@@ -34,6 +34,6 @@ public sealed class PurchaseInvoice
     public Guid? CancelledBy { get; set; }
     public string? CancelReason { get; set; }
 
-    // FEAT-04 შერჩევა 1b — §5.4 C11 გაფართოება (schema v15).
+    // §5.4 C11 გაფართოება (schema v15).
     public List<PurchaseInvoiceLine> Lines { get; set; } = [];
 }

@@ -2,7 +2,7 @@ using TelvoBex.Application.Coupons;
 
 namespace TelvoBex.Features.Tables;
 
-// Cobro parcial por líneas (días 8‑9): una línea con la cantidad a cobrar.
+// Cobro parcial por líneas: una línea con la cantidad a cobrar.
 public sealed record PayLineRequest(Guid LineId, decimal Quantity);
 
 // Cobro del pedido completo, o de una selección de líneas/cantidades cuando <paramref name="Lines"/> viene
@@ -22,7 +22,7 @@ public sealed record PayOrderRequest(
 /// </summary>
 public sealed record OrderPaidDto(TableOrderDto Order, CouponDto Coupon, bool Closed, string? AtkWarning = null);
 
-// Cobro del historial del pedido (días 8‑9): UN vale del cobro. Las líneas cobradas se calculan luego de la
+// Cobro del historial del pedido: UN vale del cobro. Las líneas cobradas se calculan luego de la
 // propia línea del vale (GetPaymentLinesAsync), sin cargarlas aquí — mantiene la lista ligera (preview/filtro
 // del menú Devolución). Cobro informal sin vale de cliente (RfBtn sin NIF) → CouponId es Guid.Empty y el alta
 // de devolución va a Tbai y no a Cuenta.

@@ -38,7 +38,7 @@ public sealed class TablesConfiguration : IEntityTypeConfiguration<DiningArea>, 
         e.HasIndex(x => new { x.TableId, x.Status });
         // The order number is unique, matching the shared counter that hands out each number once.
         e.HasIndex(x => x.Number).IsUnique();
-        // 1‑a‑N líneas (días 3‑7): FK en TableOrderLine.OrderId, indexada; cascada al borrar el pedido.
+        // 1‑a‑N líneas: FK en TableOrderLine.OrderId, indexada; cascada al borrar el pedido.
         e.HasMany(x => x.Lines).WithOne().HasForeignKey(l => l.OrderId).OnDelete(DeleteBehavior.Cascade);
     }
     public void Configure(EntityTypeBuilder<TableOrderLine> e)
