@@ -7,7 +7,7 @@ using TelvoBex.Features.Accounting;
 
 namespace TelvoBex.Tests;
 
-/// <summary>The accounting edition (profile Accounting) and its link to a till agent (profile Full) (issue 18).</summary>
+/// <summary>The accounting edition (profile Accounting) and its link to a till agent (profile Full).</summary>
 public sealed class AccountingTests
 {
     /// <summary>

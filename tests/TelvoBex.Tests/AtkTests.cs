@@ -7,7 +7,7 @@ using AtkStub;
 
 namespace TelvoBex.Tests;
 
-/// <summary>Each ATK call through the agent's real client against the ATK stand-in (issue 7).</summary>
+/// <summary>Each ATK call through the agent's real client against the ATK stand-in.</summary>
 public sealed class AtkTests
 {
     private static readonly object Identity = new

@@ -3,7 +3,7 @@ using System.Net.Http.Json;
 
 namespace TelvoBex.Tests;
 
-/// <summary>Operator sign-in, own account, lockout and the licence gate (issue 9).</summary>
+/// <summary>Operator sign-in, own account, lockout and the licence gate.</summary>
 public sealed class AuthTests
 {
     [Fact]

@@ -7,7 +7,7 @@ using static TelvoBex.Tests.Flows;
 
 namespace TelvoBex.Tests;
 
-/// <summary>The jobs of issue 10: ATK onboarding and fiscal coupons, through the real program and the ATK stand-in.</summary>
+/// <summary>ATK onboarding and fiscal coupons, through the real program and the ATK stand-in.</summary>
 public sealed class CouponTests
 {
     /// <summary>Coffee at 8% with a 10% line discount, water at 18%, and 0.16 € off the total.</summary>

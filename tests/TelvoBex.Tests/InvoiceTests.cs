@@ -6,7 +6,7 @@ using UglyToad.PdfPig;
 
 namespace TelvoBex.Tests;
 
-/// <summary>Sales invoices and bank accounts, invoice templates, and the VAT books (issue 15).</summary>
+/// <summary>Sales invoices and bank accounts, invoice templates, and the VAT books.</summary>
 public class InvoiceTests
 {
     static async Task<Guid> CustomerAsync(HttpClient client) =>

@@ -11,7 +11,7 @@ using TelvoBex.Persistence;
 
 namespace TelvoBex.Tests;
 
-/// <summary>Market (scale labels, shelf labels, net quantity and brand), price changes and pharmacy (issue 17).</summary>
+/// <summary>Market (scale labels, shelf labels, net quantity and brand), price changes and pharmacy.</summary>
 public sealed class MarketTests
 {
     /// <summary>POST /api/catalog/articles (price in 10⁻⁴ EUR); returns the new article's id.</summary>

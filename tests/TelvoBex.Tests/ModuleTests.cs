@@ -4,7 +4,7 @@ using System.Text.Json;
 
 namespace TelvoBex.Tests;
 
-/// <summary>Paid modules and the licence against the refusing cloud stand-in (issue 12).</summary>
+/// <summary>Paid modules and the licence against the refusing cloud stand-in.</summary>
 public sealed class ModuleTests
 {
     private static Dictionary<string, bool> Enabled(JsonElement modules) => modules.GetProperty("modules").EnumerateArray()

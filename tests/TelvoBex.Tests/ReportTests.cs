@@ -6,7 +6,7 @@ using System.Xml.Linq;
 
 namespace TelvoBex.Tests;
 
-/// <summary>Fixed sales reports and the report builder, over sales issued through the ATK stand-in (issue 12).</summary>
+/// <summary>Fixed sales reports and the report builder, over sales issued through the ATK stand-in.</summary>
 public sealed class ReportTests
 {
     /// <summary>The text of every cell on the first sheet of an XLSX workbook.</summary>

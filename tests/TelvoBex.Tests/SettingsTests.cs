@@ -5,7 +5,7 @@ using System.Text.Json;
 
 namespace TelvoBex.Tests;
 
-/// <summary>E-mail and cloud settings and the receipt printer (issue 12).</summary>
+/// <summary>E-mail and cloud settings and the receipt printer.</summary>
 public sealed class SettingsTests
 {
     [Fact]

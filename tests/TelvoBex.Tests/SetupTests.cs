@@ -6,7 +6,7 @@ using TelvoBex.Domain;
 
 namespace TelvoBex.Tests;
 
-/// <summary>First-run setup, the business's own data, operators, till settings, local profiles, recovery (issue 9).</summary>
+/// <summary>First-run setup, the business's own data, operators, till settings, local profiles, recovery.</summary>
 public sealed class SetupTests
 {
     private static string Error(JsonElement body) => body.GetProperty("error").GetString()!;

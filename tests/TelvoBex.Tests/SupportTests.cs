@@ -5,7 +5,7 @@ using System.Text.Json;
 
 namespace TelvoBex.Tests;
 
-/// <summary>Support tickets through the cloud stand-in, the development tools and service mode (issue 18).</summary>
+/// <summary>Support tickets through the cloud stand-in, the development tools and service mode.</summary>
 public sealed class SupportTests
 {
     private static object Ticket(string subject, string message, bool urgent = false) =>

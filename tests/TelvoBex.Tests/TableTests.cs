@@ -7,7 +7,7 @@ using System.Text.Json;
 
 namespace TelvoBex.Tests;
 
-/// <summary>Restaurant tables, fast food, till quick buttons and print routing (issue 16).</summary>
+/// <summary>Restaurant tables, fast food, till quick buttons and print routing.</summary>
 public class TableTests
 {
     /// <summary>A network printer: a loopback TCP listener that keeps every job's bytes (ESC/POS in code page 858).</summary>
