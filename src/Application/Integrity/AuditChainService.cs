@@ -95,7 +95,7 @@ public sealed partial class AuditChainService : IAuditChainService
 	/// </summary>
   public async Task<Result> AcknowledgeBreakAsync(string recoveryKey, Guid? operatorId, CancellationToken ct = default)
   {
-    // BUG-4344 — shared, non-exempt lockout across both fiscal-integrity recovery paths
+    // Shared, non-exempt lockout across both fiscal-integrity recovery paths
     // (chain-break and coupon-tamper). Brute-force on the recovery key would otherwise be
     // unbounded for anyone with SubmitFiscal. Valid-key retries stay throttled while locked;
     // the counter resets once the key verifies.

@@ -8,7 +8,7 @@ using TelvoBex.Persistence;
 namespace TelvoBex.Application.Outages;
 
 /// <summary>
-/// Tracks ATK connectivity outages (issue #133).
+/// Tracks ATK connectivity outages.
 ///
 /// Policy:
 ///  - An outage begins at the first ATK-unreachable report and lasts until the next
@@ -23,7 +23,7 @@ public sealed class TechnicalOutageService : ITechnicalOutageService
     public const string KindForced = "Forced";
 
     // Guards the read-modify-write of the single open-outage row. EF Core disallows parallel
-    // reads on one DbContext, and forced-offline flips can race the watchdog (issue #133).
+    // reads on one DbContext, and forced-offline flips can race the watchdog.
     private static readonly SemaphoreSlim Mutex = new(1, 1);
     private readonly TelradorDbContext _db;
     private readonly ITelradorClock _clock;
@@ -43,7 +43,7 @@ public sealed class TechnicalOutageService : ITechnicalOutageService
     }
 
     // How long before an outage starts an offline coupon at the outage's starting number may
-    // have been issued and still be counted as part of that outage (#133).
+    // have been issued and still be counted as part of that outage.
     private const long FirstSendSeconds = 120;
 
     /// <inheritdoc />
@@ -74,7 +74,7 @@ public sealed class TechnicalOutageService : ITechnicalOutageService
         // mode off.
         if (_runtime.ForceOffline)
         {
-            return; // staff-selected offline mode stays in effect — no restoration (#133)
+            return; // staff-selected offline mode stays in effect — no restoration
         }
 
         await Mutex.WaitAsync(ct);
@@ -111,7 +111,7 @@ public sealed class TechnicalOutageService : ITechnicalOutageService
     public async Task<TechnicalOutageListDto> ListAsync(CancellationToken ct = default)
     {
         // Snapshot first: EF Core disallows two parallel queries on one DbContext, and the
-        // per-row coupon counts below must not overlap this read (issue #133).
+        // per-row coupon counts below must not overlap this read.
         var rows = await _db.TechnicalOutages.AsNoTracking().ToListAsync(ct);
         var openRow = rows
             .Where(x => !x.EndedAtUnix.HasValue)
@@ -205,7 +205,7 @@ public sealed class TechnicalOutageService : ITechnicalOutageService
         // The coupon at the outage's starting number may itself have failed to reach the ATK
         // shortly before the outage was noticed. If it is offline, was issued within
         // FirstSendSeconds of the start and no earlier closed outage already covers it,
-        // the window is moved down so that it includes that coupon (#133).
+        // the window is moved down so that it includes that coupon.
         var firstIssuedUnix = await _db.Coupons
             .AsNoTracking()
             .Where(x => x.IsOffline && x.CouponNumber == (ulong)open.CouponNumberAtStart)

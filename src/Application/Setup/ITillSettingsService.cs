@@ -34,7 +34,7 @@ public interface ITillSettingsService
     /// <summary>§2.6 destination: a Windows queue by NAME, a file folder, or an email recipient.</summary>
     Task<string> UpsertPrinterQueueAsync(string queue, CancellationToken ct = default);
 
-    /// <summary>§1.13 roll width: 80 or 57 mm; COERCED to 80 until a 57mm printed sample is accepted (ask 9 hard gate).</summary>
+    /// <summary>§1.13 roll width: 80 or 57 mm; COERCED to 80 until a 57mm printed sample is accepted.</summary>
     Task<int> UpsertPrinterPaperAsync(int paperMm, CancellationToken ct = default);
 
     /// <summary>Documented audit-PDF password (master §2.14): only WHETHER one is on file crosses the wire.</summary>
