@@ -45,21 +45,21 @@ public sealed class CatalogService : ICatalogService
 
     public async Task<CatalogReferenceDto> GetReferenceAsync(bool activeOnly = true, CancellationToken ct = default(CancellationToken))
     {
-        global::System.Collections.Generic.IReadOnlyList<VatRateDto> item = await ListVatRatesAsync(activeOnly, ct);
-        global::System.Collections.Generic.IReadOnlyList<UnitOfMeasureDto> item2 = await ListUnitsAsync(activeOnly, ct);
-        global::System.Collections.Generic.IReadOnlyList<CategoryDto> item3 = await ListCategoriesAsync(activeOnly, ct);
-        return new CatalogReferenceDto(item, item2, item3);
+        global::System.Collections.Generic.IReadOnlyList<VatRateDto> vatRates = await ListVatRatesAsync(activeOnly, ct);
+        global::System.Collections.Generic.IReadOnlyList<UnitOfMeasureDto> units = await ListUnitsAsync(activeOnly, ct);
+        global::System.Collections.Generic.IReadOnlyList<CategoryDto> categories = await ListCategoriesAsync(activeOnly, ct);
+        return new CatalogReferenceDto(vatRates, units, categories);
     }
 
     public async Task<global::System.Collections.Generic.IReadOnlyList<VatRateDto>> ListVatRatesAsync(bool activeOnly = true, CancellationToken ct = default(CancellationToken))
     {
-        IQueryable<VatRate> val = _db.VatRates.AsNoTracking();
+        IQueryable<VatRate> query = _db.VatRates.AsNoTracking();
         if (activeOnly)
         {
-            val = val.Where(x => x.IsActive);
+            query = query.Where(x => x.IsActive);
         }
 
-        List<VatRate> rows = await val.ToListAsync(ct);
+        List<VatRate> rows = await query.ToListAsync(ct);
         bool isVatPayer = await IsCurrentVatPayerAsync(ct);
         // Rates are read first and filtered in memory, because the allowed-letter rule lives in
         // VatLetterRules, not in the query.
@@ -99,9 +99,9 @@ public sealed class CatalogService : ICatalogService
 
     public async Task<UnitOfMeasureDto> CreateUnitAsync(UpsertUnitRequest request, CancellationToken ct = default(CancellationToken))
     {
-        string text = NormalizeCode(request.Code);
-        string text2 = (request.Name ?? "").Trim();
-        int length = text.Length;
+        string code = NormalizeCode(request.Code);
+        string name = (request.Name ?? "").Trim();
+        int length = code.Length;
         // The length is measured after NormalizeCode trims the input, so a whitespace-only code
         // becomes empty and is rejected.
         if (length < 1 || length > 16)
@@ -109,21 +109,21 @@ public sealed class CatalogService : ICatalogService
             throw new ArgumentException("Unit code must be 1–16 characters (e.g. EA, LTR).");
         }
 
-        if (string.IsNullOrWhiteSpace(text2))
+        if (string.IsNullOrWhiteSpace(name))
         {
             throw new ArgumentException("Unit name is required.");
         }
 
         // The duplicate check compares against the upper-cased code, so "ea" and "EA" collide.
-        if (await _db.UnitsOfMeasure.AnyAsync(x => x.Code == text, ct))
+        if (await _db.UnitsOfMeasure.AnyAsync(x => x.Code == code, ct))
         {
-            throw new InvalidOperationException("Njësia '" + text + "' ekziston tashmë.");
+            throw new InvalidOperationException("Njësia '" + code + "' ekziston tashmë.");
         }
 
         UnitOfMeasure unitOfMeasure = new UnitOfMeasure
         {
-            Code = text,
-            Name = text2,
+            Code = code,
+            Name = name,
             Description = TrimOrNull(request.Description)
         };
         _db.UnitsOfMeasure.Add(unitOfMeasure);
@@ -134,28 +134,28 @@ public sealed class CatalogService : ICatalogService
 
     public async Task<CategoryDto> CreateCategoryAsync(UpsertCategoryRequest request, CancellationToken ct = default(CancellationToken))
     {
-        string text = NormalizeCode(request.Code);
-        string text2 = (request.Name ?? "").Trim();
-        int length = text.Length;
+        string code = NormalizeCode(request.Code);
+        string name = (request.Name ?? "").Trim();
+        int length = code.Length;
         if (length < 1 || length > 16)
         {
             throw new ArgumentException("Category code must be 1–16 characters (e.g. TT, AU).");
         }
 
-        if (string.IsNullOrWhiteSpace(text2))
+        if (string.IsNullOrWhiteSpace(name))
         {
             throw new ArgumentException("Category name is required.");
         }
 
-        if (await _db.Categories.AnyAsync(x => x.Code == text, ct))
+        if (await _db.Categories.AnyAsync(x => x.Code == code, ct))
         {
-            throw new InvalidOperationException("Kategoria '" + text + "' ekziston tashmë.");
+            throw new InvalidOperationException("Kategoria '" + code + "' ekziston tashmë.");
         }
 
         Category category = new Category
         {
-            Code = text,
-            Name = text2,
+            Code = code,
+            Name = name,
             Description = TrimOrNull(request.Description)
         };
         _db.Categories.Add(category);
@@ -204,8 +204,8 @@ public sealed class CatalogService : ICatalogService
 
     public async Task<ArticleDto?> GetArticleAsync(Guid id, CancellationToken ct = default)
     {
-        Article? item = await _db.Articles.AsNoTracking().FirstOrDefaultAsync(x => x.Id == id, ct);
-        return (item != null) ? (await WithBarcodesAsync(item, ct)) : null;
+        Article? article = await _db.Articles.AsNoTracking().FirstOrDefaultAsync(x => x.Id == id, ct);
+        return (article != null) ? (await WithBarcodesAsync(article, ct)) : null;
     }
 
     public async Task<ArticleDto> CreateArticleAsync(UpsertArticleRequest request, CancellationToken ct = default(CancellationToken), bool pushToCloud = true, bool recordHistory = true, bool enforceAdminPriceScreen = false)
@@ -257,55 +257,55 @@ public sealed class CatalogService : ICatalogService
         // exist. The id is passed in so the article does not conflict with its own SKU, barcode or
         // code.
         await ValidateArticleAsync(request, ct, id);
-        Article item = await _db.Articles.FirstOrDefaultAsync(x => x.Id == id, ct);
-        if (item == null)
+        Article article = await _db.Articles.FirstOrDefaultAsync(x => x.Id == id, ct);
+        if (article == null)
         {
             return null;
         }
 
         // The price screen looks at the article as stored, before any field is overwritten.
         if (enforceAdminPriceScreen
-            && TelvoBex.Application.Permissions.ArticlePermissions.ForUpdate(ToDto(item), request)
+            && TelvoBex.Application.Permissions.ArticlePermissions.ForUpdate(ToDto(article), request)
                 .Contains(TelvoBex.Application.Permissions.PermissionCatalog.ArticlePrice))
         {
             await EnforcePriceScreenAsync(ct);
         }
 
         // Capture the "before" shape for the audit trail.
-        AuditArticlePayload.Snapshot auditBefore = AuditArticlePayload.Capture(item);
-        item.BusinessId = request.BusinessId;
-        item.Sku = TrimOrNull(request.Sku);
-        item.Barcode = TrimOrNull(request.Barcode);
-        item.Code = ArticleCodes.Normalize(request.Code);
-        item.Name = request.Name.Trim();
-        item.UnitPriceMinor = request.UnitPriceMinor;
-        item.VatLetter = NormalizeLetter(request.VatLetter);
+        AuditArticlePayload.Snapshot auditBefore = AuditArticlePayload.Capture(article);
+        article.BusinessId = request.BusinessId;
+        article.Sku = TrimOrNull(request.Sku);
+        article.Barcode = TrimOrNull(request.Barcode);
+        article.Code = ArticleCodes.Normalize(request.Code);
+        article.Name = request.Name.Trim();
+        article.UnitPriceMinor = request.UnitPriceMinor;
+        article.VatLetter = NormalizeLetter(request.VatLetter);
         // Saving an article through this path clears the pending VAT-letter flag, treating the
         // submitted letter as settled.
-        item.VatLetterPending = false;
-        string? text = WhenPayer(request.VatLetterWhenPayer);
+        article.VatLetterPending = false;
+        string? payerLetter = WhenPayer(request.VatLetterWhenPayer);
         // A valid payer letter (A, D or E) always replaces the stored one. When none is given, the
         // stored value is kept only while the article is on letter C; any other letter drops it.
-        if (text != null)
+        if (payerLetter != null)
         {
-            item.VatLetterWhenPayer = text;
+            article.VatLetterWhenPayer = payerLetter;
         }
-        else if (item.VatLetter != "C")
+        else if (article.VatLetter != "C")
         {
-            item.VatLetterWhenPayer = null;
+            article.VatLetterWhenPayer = null;
         }
 
-        item.UnitCode = request.UnitCode.Trim().ToUpperInvariant();
-        item.CategoryCode = request.CategoryCode.Trim().ToUpperInvariant();
-        item.IsActive = request.IsActive;
-        ApplyPromo(item, request);
+        article.UnitCode = request.UnitCode.Trim().ToUpperInvariant();
+        article.CategoryCode = request.CategoryCode.Trim().ToUpperInvariant();
+        article.IsActive = request.IsActive;
+        ApplyPromo(article, request);
         // Clearing the sync timestamp marks the article as changed, so the next cloud push picks
         // it up.
-        item.CloudSyncedAt = null;
+        article.CloudSyncedAt = null;
         if (recordHistory)
         {
-            _db.AuditLogs.Add(await ArticleAuditAsync("Article.Update", item.Id,
-                AuditArticlePayload.From(auditBefore, AuditArticlePayload.Capture(item)), ct));
+            _db.AuditLogs.Add(await ArticleAuditAsync("Article.Update", article.Id,
+                AuditArticlePayload.From(auditBefore, AuditArticlePayload.Capture(article)), ct));
         }
         await _db.SaveChangesAsync(ct);
         if (pushToCloud)
@@ -313,7 +313,7 @@ public sealed class CatalogService : ICatalogService
             await TryPushCloudAsync(ct);
         }
 
-        return await WithBarcodesAsync(item, ct);
+        return await WithBarcodesAsync(article, ct);
     }
 
     private async Task<ArticleDto> WithBarcodesAsync(Article entity, CancellationToken ct)
@@ -543,13 +543,13 @@ public sealed class CatalogService : ICatalogService
 
     private static string NormalizeCode(string? code)
     {
-        string text = (code ?? "").Trim().ToUpperInvariant();
-        if (text.Any(char.IsWhiteSpace))
+        string normalized = (code ?? "").Trim().ToUpperInvariant();
+        if (normalized.Any(char.IsWhiteSpace))
         {
             throw new ArgumentException("Code cannot contain spaces.");
         }
 
-        return text;
+        return normalized;
     }
 
     private static string? TrimOrNull(string? value)
@@ -592,19 +592,19 @@ public sealed class CatalogService : ICatalogService
             throw new ArgumentException("Offer price must be lower than the regular price.");
         }
 
-        string? text = ArticlePromo.NormalizeDate(request.PromoStartsOn);
-        string? text2 = ArticlePromo.NormalizeDate(request.PromoEndsOn);
+        string? startsOn = ArticlePromo.NormalizeDate(request.PromoStartsOn);
+        string? endsOn = ArticlePromo.NormalizeDate(request.PromoEndsOn);
         // The ordinal comparison relies on the normalized date strings sorting chronologically. If
         // either date is missing, no order check is made.
-        if (text != null && text2 != null && string.CompareOrdinal(text2, text) < 0)
+        if (startsOn != null && endsOn != null && string.CompareOrdinal(endsOn, startsOn) < 0)
         {
             throw new ArgumentException("Promo end date must be on or after the start date.");
         }
 
-        string? text3 = ArticlePromo.NormalizeTime(request.PromoDailyFrom);
-        string? text4 = ArticlePromo.NormalizeTime(request.PromoDailyTo);
+        string? dailyFrom = ArticlePromo.NormalizeTime(request.PromoDailyFrom);
+        string? dailyTo = ArticlePromo.NormalizeTime(request.PromoDailyTo);
         // The daily window needs both ends or neither; a single bound is rejected.
-        if ((text3 == null) != (text4 == null))
+        if ((dailyFrom == null) != (dailyTo == null))
         {
             throw new ArgumentException("Set both daily offer hours, or neither.");
         }
@@ -645,8 +645,8 @@ public sealed class CatalogService : ICatalogService
     /// </summary>
     private static string? WhenPayer(string? letter)
     {
-        string text = VatLetterRules.Normalize(letter);
-        if (text != "A" && text != "D" && text != "E")
+        string normalized = VatLetterRules.Normalize(letter);
+        if (normalized != "A" && normalized != "D" && normalized != "E")
         {
             return null;
         }
