@@ -36,7 +36,7 @@ public static class ArticlePromo
         return true;
     }
 
-    public static (string ActorRole, long Minor)? TryLineDiscount(Article article, float quantity, DateTimeOffset localNow) {
+    public static (string Label, long Minor)? TryLineDiscount(Article article, float quantity, DateTimeOffset localNow) {
         if (!IsActive(article, localNow) || article.PromoPriceMinor is not { } promo) return null;
         var normal = Coupons.FiscalMoney.LineTotalMinor(article.UnitPriceMinor, quantity);
         var promoTotal = Coupons.FiscalMoney.LineTotalMinor(promo, quantity);
@@ -49,7 +49,7 @@ public static class ArticlePromo
     /// <summary>
     /// Same rule as TryLineDiscount but computed on the micro-unit line totals.
     /// </summary>
-    public static (string ActorRole, long Micro)? TryLineDiscountMicro(Article article, float quantity, DateTimeOffset localNow) {
+    public static (string Label, long Micro)? TryLineDiscountMicro(Article article, float quantity, DateTimeOffset localNow) {
         if (!IsActive(article, localNow) || article.PromoPriceMinor is not { } promo) return null;
         var normalMicro = Coupons.FiscalMoney.LineTotalMicro(article.UnitPriceMinor, quantity);
         var promoMicro = Coupons.FiscalMoney.LineTotalMicro(promo, quantity);

@@ -108,9 +108,9 @@ public sealed class CouponService : ICouponService
         var payments = ResolvePayments(request.Payments, total, enabledPay);
         // The part going to debt is the sum of every Other payment; it must be positive when a
         // debt partner is given.
-        var partPart = request.DebtPartnerId == null ? 0L :
+        var debtAmountMinor = request.DebtPartnerId == null ? 0L :
             payments.Where(p => p.Method == PaymentMethod.Other).Sum(p => p.AmountMinor);
-        if (request.DebtPartnerId != null && partPart <= 0)
+        if (request.DebtPartnerId != null && debtAmountMinor <= 0)
         {
             throw new ArgumentException("Shënoni sa shkon në borxh.");
         }
@@ -119,7 +119,7 @@ public sealed class CouponService : ICouponService
         // replaces a null argument with an empty one.
         var checks = (saleChecks ?? []).ToList();
         var options = new SaleCheckOptions(request.AllowWithoutStock,
-            request.AllowWithoutStockReason, op.Id, request.DebtPartnerId, partPart);
+            request.AllowWithoutStockReason, op.Id, request.DebtPartnerId, debtAmountMinor);
         foreach (var ch in checks)
         {
             // Each check receives the resolved lines with the same index as request.Lines, because
@@ -289,9 +289,9 @@ public sealed class CouponService : ICouponService
         }
         else
         {
-            var partPart = new List<(PaymentMethod Method, long AmountMinor)> { (PaymentMethod.Other, onAccount) };
-            partPart.AddRange(ResolvePayments(null, total - onAccount, enabledPay));
-            payments = partPart;
+            var splitPayments = new List<(PaymentMethod Method, long AmountMinor)> { (PaymentMethod.Other, onAccount) };
+            splitPayments.AddRange(ResolvePayments(null, total - onAccount, enabledPay));
+            payments = splitPayments;
         }
 
         try
@@ -415,7 +415,7 @@ public sealed class CouponService : ICouponService
 
         // The coupon number, daily number and NUIKF come from reading existing rows, with no
         // reservation, so two issues running at once could read the same state.
-        var coupon = await NextCouponNumberAsync(business.Id, branch, pos, ct);
+        var couponNumber = await NextCouponNumberAsync(business.Id, branch, pos, ct);
         var dailyNumber = await NextDailyNumberAsync(pos.Id, issuedAt, ct);
         var nuikf = await NewUniqueNuikfAsync(ct);
 
@@ -424,7 +424,7 @@ public sealed class CouponService : ICouponService
         var totalTax = groups.Sum(g => g.TaxMinor);
         var totalNoTax = total - totalTax;
 
-        var atkCoupon = BuildPosCoupon(business.Nui, coupon, branch.AtkBranchId, LocationOf(branch), op.Code,
+        var atkCoupon = BuildPosCoupon(business.Nui, couponNumber, branch.AtkBranchId, LocationOf(branch), op.Code,
             pos.AtkPosId, pos.ApplicationId ?? throw new InvalidOperationException("POS has no ApplicationId — complete onboarding."),
             nuikf, unixTime, resolvedLines, payments, groups, total, totalTax, totalNoTax, type, referenceCouponNumber ?? 0,
             FiscalMoney.AtkTotalDiscountMinor(totalDiscountMinor,
@@ -432,9 +432,9 @@ public sealed class CouponService : ICouponService
 
         // The QR uses the citizen form of the coupon, while the signature and the submitted
         // payload use the POS coupon; both are signed by the same signer.
-        var legacy = FiscalCouponCodec.ToCitizenCoupon(atkCoupon);
+        var citizenCoupon = FiscalCouponCodec.ToCitizenCoupon(atkCoupon);
         var (posCouponBase64, signatureBase64) = FiscalCouponCodec.SignPosCoupon(atkCoupon, signer);
-        var qr = FiscalCouponCodec.BuildCitizenQr(legacy, signer);
+        var qr = FiscalCouponCodec.BuildCitizenQr(citizenCoupon, signer);
 
         var entity = new Coupon
         {
@@ -442,7 +442,7 @@ public sealed class CouponService : ICouponService
             BranchId = branch.Id,
             PosDeviceId = pos.Id,
             OperatorId = op.Id,
-            CouponNumber = coupon,
+            CouponNumber = couponNumber,
             DailyNumber = dailyNumber,
             Nuikf = nuikf,
             Type = type,
@@ -548,7 +548,7 @@ public sealed class CouponService : ICouponService
                 Action = ledgerWrite.PrimaryOk ? "Ledger.SecondaryWriteFailed" : "Ledger.WriteFailed",
                 EntityType = "Coupon",
                 EntityId = entity.Id.ToString(),
-                Details = $"coupon={coupon}|error={Truncate(ledgerWrite.Error, 300)}",
+                Details = $"coupon={couponNumber}|error={Truncate(ledgerWrite.Error, 300)}",
                 At = createdAt,
             });
             await this.db.SaveChangesAsync(ct);
@@ -564,7 +564,7 @@ public sealed class CouponService : ICouponService
                     Action = action,
                     EntityType = "Coupon",
                     EntityId = entity.Id.ToString(),
-                    Details = $"coupon={coupon}|{details}",
+                    Details = $"coupon={couponNumber}|{details}",
                     At = createdAt,
                 });
             }
@@ -1170,7 +1170,7 @@ public sealed class CouponService : ICouponService
             var lineTotalMicro = FiscalMoney.LineTotalMicro(unitPriceMinor, line.Quantity);
             // A catalog promotion applies only to article lines that are not part of a menu, and
             // is looked up at the local time.
-            var bonus = article != null && !line.Included
+            var promo = article != null && !line.Included
                 ? TelvoBex.Application.Catalog.ArticlePromo.TryLineDiscountMicro(article, line.Quantity, clock.LocalNow)
                 : null;
 
@@ -1189,7 +1189,7 @@ public sealed class CouponService : ICouponService
             else
             {
                 (discountLabel, adjustmentMicro) =
-                    LineAdjustment.ResolveMicro(lineTotalMicro, bonus, line);
+                    LineAdjustment.ResolveMicro(lineTotalMicro, promo, line);
             }
 
             long adjustedMicro = lineTotalMicro + adjustmentMicro;
@@ -1221,7 +1221,7 @@ public sealed class CouponService : ICouponService
                 adjustedMicro,
                 rate.RatePercent,
                 adjustmentMicro,
-                bonus?.Item2 ?? 0L));
+                promo?.Item2 ?? 0L));
         }
 
         return result;
@@ -1592,8 +1592,8 @@ public sealed class CouponService : ICouponService
         }
 
         var last = maxUnix.Value;
-        var now = clock.ToUnixSeconds(issuedAt);
-        if (now >= last)
+        var issuedUnix = clock.ToUnixSeconds(issuedAt);
+        if (issuedUnix >= last)
         {
             return;
         }
@@ -1604,7 +1604,7 @@ public sealed class CouponService : ICouponService
         bool verifiedBySiatk = sync.Fresh && Math.Abs(sync.OsSkewSeconds) <= sync.MaxSkewSeconds;
         warnings.Add((
             verifiedBySiatk ? "Clock.PreviousCouponAhead" : "Clock.NotMonotone",
-            $"issuedAtUnix={now}|last={last}|verifiedBySiatk={(verifiedBySiatk ? 1 : 0)}",
+            $"issuedAtUnix={issuedUnix}|last={last}|verifiedBySiatk={(verifiedBySiatk ? 1 : 0)}",
             verifiedBySiatk
                 ? ""
                 : "Ora e kompjuterit është para kuponit të fundit. Kuponi u lëshua; rregulloni orën."));

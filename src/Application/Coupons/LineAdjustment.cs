@@ -70,15 +70,15 @@ public static partial class LineAdjustment
             amountMinor = FromMicro(micro, amountScale);
             kind = "Ulje";
         }
-        else if (line.DiscountAmountMinor is { } costScale)
+        else if (line.DiscountAmountMinor is { } givenMinor)
         {
-            if (costScale < 0)
+            if (givenMinor < 0)
                 throw new ArgumentException("DiscountAmountMinor must be >= 0.");
-            if (costScale == 0)
+            if (givenMinor == 0)
                 return (null, 0);
             // Whole cents are multiplied by 100 when the scale is micro, and unchanged when it is
             // minor.
-            amountMinor = costScale * amountScale;
+            amountMinor = givenMinor * amountScale;
             kind = "Ulje";
         }
         else
@@ -122,13 +122,13 @@ public static partial class LineAdjustment
             amountMinor = FromMicro(micro, amountScale);
             kind = "Rritje";
         }
-        else if (line.SurchargeAmountMinor is { } costScale)
+        else if (line.SurchargeAmountMinor is { } givenMinor)
         {
-            if (costScale < 0)
+            if (givenMinor < 0)
                 throw new ArgumentException("SurchargeAmountMinor must be >= 0.");
-            if (costScale == 0)
+            if (givenMinor == 0)
                 return (null, 0);
-            amountMinor = costScale * amountScale;
+            amountMinor = givenMinor * amountScale;
             kind = "Rritje";
         }
         else
