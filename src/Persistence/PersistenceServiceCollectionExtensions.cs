@@ -97,8 +97,8 @@ public static class PersistenceServiceCollectionExtensions
         using var scope = app.Services.CreateScope();
         var paths = app.Services.GetRequiredService<LocalDataDirectory>();
 
-        var profileFlag = app.Services.GetService<AgentProfile>();
-        if (profileFlag is {IsAccounting: true})
+        var profile = app.Services.GetService<AgentProfile>();
+        if (profile is {IsAccounting: true})
         {
             await InitializeAccountingDatabaseAsync(app, scope, paths, ct);
             return;

@@ -65,7 +65,7 @@ public static class UpgradeSnapshot
     private static Outcome Snapshot(LocalDataDirectory paths, string? from, string to, ILogger? logger)
     {
         // The version the data is being left under, "unknown" when there is no marker to name it by.
-        string stakeholder = from ?? "unknown";
+        string fromVersion = from ?? "unknown";
         string root = SnapshotsDirectory(paths);
         Directory.CreateDirectory(root);
         DataDirectoryPermissions.TryLockDirectory(paths.BackupsDirectory);
@@ -73,13 +73,13 @@ public static class UpgradeSnapshot
 
         // A second startup under the same from -> to transition does not take another copy, as
         // long as the data has not been opened (marker rewritten) since that copy was taken.
-        (string Folder, Meta Meta)? existing = FindSnapshot(paths, stakeholder, to);
+        (string Folder, Meta Meta)? existing = FindSnapshot(paths, fromVersion, to);
         if (existing != null && existing.Value.Meta.CreatedUtc >= File.GetLastWriteTimeUtc(MarkerPath(paths)))
             return Outcome.None;
 
         // The yyyyMMddHHmmss prefix makes ordinal name order match creation order, which
         // FindSnapshot and Prune rely on.
-        string folder = Path.Combine(root, $"{DateTime.UtcNow:yyyyMMddHHmmss}-{stakeholder}-to-{to}");
+        string folder = Path.Combine(root, $"{DateTime.UtcNow:yyyyMMddHHmmss}-{fromVersion}-to-{to}");
         Directory.CreateDirectory(folder);
         DataDirectoryPermissions.TryLockDirectory(folder);
 
@@ -96,11 +96,11 @@ public static class UpgradeSnapshot
 
         // Hashes of the ledger and journal at copy time; Downgrade compares them to tell whether
         // coupons were issued since. A missing file hashes to an empty string.
-        var meta = new Meta(stakeholder, to, DateTime.UtcNow, Sha256(paths.CouponLedgerPath), Sha256(paths.FiscalJournalPath));
+        var meta = new Meta(fromVersion, to, DateTime.UtcNow, Sha256(paths.CouponLedgerPath), Sha256(paths.FiscalJournalPath));
         File.WriteAllText(Path.Combine(folder, MetaFile), JsonSerializer.Serialize(meta));
         DataDirectoryPermissions.TryLockFile(Path.Combine(folder, MetaFile));
 
-        logger?.LogInformation("Database copied before the update {From} -> {To}: {Dir}", stakeholder, to, folder);
+        logger?.LogInformation("Database copied before the update {From} -> {To}: {Dir}", fromVersion, to, folder);
         Prune(root);
         return Outcome.SnapshotTaken;
     }
@@ -119,10 +119,10 @@ public static class UpgradeSnapshot
         (string folder, Meta meta) = snapshot.Value;
         // Any change to either file, not just growth, counts as issued coupons and blocks the
         // restore.
-        bool coupons = meta.LedgerSha256 != Sha256(paths.CouponLedgerPath) ||
+        bool couponsIssued = meta.LedgerSha256 != Sha256(paths.CouponLedgerPath) ||
                        meta.JournalSha256 != Sha256(paths.FiscalJournalPath);
 
-        if (coupons)
+        if (couponsIssued)
         {
             logger?.LogWarning(
                 "Data last opened by agent {Newer} and coupons were issued since the copy in {Dir}: " +

@@ -40,9 +40,9 @@ public static class ArticleFileReader
     {
         // FormD splits accented letters into a base letter and a combining mark, and the loop
         // below drops the mark, so "Émri" becomes "emri".
-        var trimmedLowered = (raw ?? "").Trim().Normalize(NormalizationForm.FormD);
+        var decomposed = (raw ?? "").Trim().Normalize(NormalizationForm.FormD);
         var sb = new StringBuilder();
-        foreach (var c in trimmedLowered)
+        foreach (var c in decomposed)
             if (CharUnicodeInfo.GetUnicodeCategory(c) != UnicodeCategory.NonSpacingMark && char.IsLetterOrDigit(c))
                 sb.Append(char.ToLowerInvariant(c));
         return sb.ToString();

@@ -269,7 +269,7 @@ public sealed class CloudCatalogSyncService : ICloudCatalogSyncService
 
         // Планы строим первыми, по штрихкодам ДО правки: после сохранения предыдущий набор
         // уже не восстановишь, а он нужен для сравнения и журнала.
-        var plans = new List<(Article Row, string? Before, string? Main, List<string> After, List<string> Before2)>();
+        var plans = new List<(Article Row, string? PreviousMain, string? Main, List<string> Wanted, List<string> PreviousExtras)>();
         foreach (var (row, _, remote) in withBarcodes)
         {
             // Недопустимый облачный главный не принимаем — оставляем прежний главный.
@@ -294,7 +294,7 @@ public sealed class CloudCatalogSyncService : ICloudCatalogSyncService
 
             var current = await _db.ArticleBarcodes
                 .Where(b => b.ArticleId == row.Id).ToListAsync(ct);
-            var before = current.OrderBy(b => b.CreatedAt).ThenBy(b => b.Code, StringComparer.Ordinal)
+            var previousExtras = current.OrderBy(b => b.CreatedAt).ThenBy(b => b.Code, StringComparer.Ordinal)
                 .Select(b => b.Code).ToList();
             _db.ArticleBarcodes.RemoveRange(current.Where(b => !wanted.Contains(b.Code)));
 
@@ -304,13 +304,13 @@ public sealed class CloudCatalogSyncService : ICloudCatalogSyncService
             // momentarily free to another article.
             if (main != prevMain)
                 row.Barcode = null;
-            plans.Add((row, prevMain, main, wanted, before));
+            plans.Add((row, prevMain, main, wanted, previousExtras));
         }
         // This save must land before any ownership lookup below: a code just dropped by one
         // article in this batch can then be taken by another article of the same batch.
         await _db.SaveChangesAsync(ct); // уходят и предыдущие главные — их коды могут прийти заново ниже
 
-        foreach (var (row, before, main, wanted, before2) in plans)
+        foreach (var (row, previousMain, main, wanted, previousExtras) in plans)
         {
             if (main is not null)
             {
@@ -319,13 +319,13 @@ public sealed class CloudCatalogSyncService : ICloudCatalogSyncService
                 {
                     _logger.LogWarning(
                         "Cloud barcode {Code} of article {Id} belongs to another local article; kept {Old}.",
-                        main, row.Id, before);
+                        main, row.Id, previousMain);
                     // Only falls back to the previous main code when no article (including this
                     // one, whose main was cleared and saved above) owns it now; otherwise the main
                     // stays null rather than duplicating a code held elsewhere.
-                    row.Barcode = before is not null
-                        && await ArticleBarcodeService.FindOwnerAsync(_db, row.BusinessId, before, ct) is null
-                            ? before : null;
+                    row.Barcode = previousMain is not null
+                        && await ArticleBarcodeService.FindOwnerAsync(_db, row.BusinessId, previousMain, ct) is null
+                            ? previousMain : null;
                 }
                 else
                     row.Barcode = main;
@@ -338,7 +338,7 @@ public sealed class CloudCatalogSyncService : ICloudCatalogSyncService
             {
                 // Codes the article already had are kept without an ownership check; they were
                 // never removed above, so they still belong to this row.
-                if (before2.Contains(code))
+                if (previousExtras.Contains(code))
                 {
                     after.Add(code);
                     continue;
@@ -368,18 +368,18 @@ public sealed class CloudCatalogSyncService : ICloudCatalogSyncService
             // Final order keeps the surviving old codes in their previous order and appends new
             // ones after them; for example before [A,B], after [C,A] gives [A,C], which differs
             // from before, so one audit entry is written.
-            var finalBarcodes = before2.Where(after.Contains)
-                .Concat(after.Where(c => !before2.Contains(c))).ToList();
+            var finalBarcodes = previousExtras.Where(after.Contains)
+                .Concat(after.Where(c => !previousExtras.Contains(c))).ToList();
 
             // В журнал — только реальное изменение набора штрихкодов.
-            if (!before2.SequenceEqual(finalBarcodes))
+            if (!previousExtras.SequenceEqual(finalBarcodes))
             {
                 _db.AuditLogs.Add(new AuditLog
                 {
                     Action = "Article.Barcodes",
                     EntityType = "Article",
                     EntityId = row.Id.ToString(),
-                    Details = ArticleAudit.BarcodesDetails(before2, finalBarcodes),
+                    Details = ArticleAudit.BarcodesDetails(previousExtras, finalBarcodes),
                     At = now
                 });
             }

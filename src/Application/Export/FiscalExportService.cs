@@ -556,17 +556,17 @@ public sealed class FiscalExportService : IFiscalExportService
 
         // The payload shown is rebuilt from the current coupon. Stored details are appended only
         // when `ExtraDetails` or `OfflineReason` keep them.
-        var sample = AuditCouponPayload.From(coupon, _clock);
+        var couponPayload = AuditCouponPayload.From(coupon, _clock);
         if (string.Equals(log.Action, "Coupon.OfflineQueued", StringComparison.Ordinal))
         {
             var reason = OfflineReason(details);
             // An empty or whitespace reason leaves just the rebuilt payload, with no trailing
             // `|offlineArsye=`.
-            return string.IsNullOrWhiteSpace(reason) ? sample : $"{sample}|offlineArsye={reason}";
+            return string.IsNullOrWhiteSpace(reason) ? couponPayload : $"{couponPayload}|offlineArsye={reason}";
         }
 
         var extra = ExtraDetails(details);
-        return extra is null ? sample : $"{sample}|{extra}";
+        return extra is null ? couponPayload : $"{couponPayload}|{extra}";
     }
 
     private static string? ExtraDetails(string details)

@@ -205,8 +205,8 @@ public sealed class FiscalIntegrityGuard : IFiscalIntegrityGuard
         // Repair path only: record that the journal was read back from its mirror copy.
         if (advanceJournal && journalRead.RecoveredFromMirror)
         {
-            var hex = $"nr={journalRead.Snapshot?.CouponNumber}|count={journalRead.Snapshot?.CouponCount}";
-            await TryAuditAsync("Integrity.JournalRecoveredFromMirror", hex, ct).ConfigureAwait(false);
+            var details = $"nr={journalRead.Snapshot?.CouponNumber}|count={journalRead.Snapshot?.CouponCount}";
+            await TryAuditAsync("Integrity.JournalRecoveredFromMirror", details, ct).ConfigureAwait(false);
         }
 
         // Roll the journal forward when the database is ahead of it. Only on the

@@ -78,15 +78,15 @@ public sealed class LedgerReplayService
             var now = clock.UtcNow;
             foreach (var l in missing)
             {
-                contents.Transmits.TryGetValue(l.CouponNumber, out var link);
+                contents.Transmits.TryGetValue(l.CouponNumber, out var transmit);
                 // A ledger entry with a transmit record comes back as already sent. Article
                 // references are kept only when that article id exists locally, so a replayed line
                 // never points at a missing article.
-                var entity = l.ToEntity(link is not null, link, id => id is { } a && articleIds.Contains(a));
+                var entity = l.ToEntity(transmit is not null, transmit, id => id is { } a && articleIds.Contains(a));
                 db.Coupons.Add(entity);
                 // Only coupons with no recorded transmission are queued. Queuing one that already
                 // has a link would send it to ATK a second time.
-                if (link is null)
+                if (transmit is null)
                     db.OutboxItems.Add(new OutboxItem
                     {
                         CouponId = entity.Id,

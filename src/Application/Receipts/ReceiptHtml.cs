@@ -644,7 +644,7 @@ public static class ReceiptHtml
     private static string ItemRows(IEnumerable<ReceiptLineDto> lines) =>
         string.Join("", lines.Select(l =>
         {
-            var right = G(Coupons.FiscalMoney.FormatQtyPrice(l.Quantity, l.UnitPrice, l.QuantityDisplay));
+            var qtyPrice = G(Coupons.FiscalMoney.FormatQtyPrice(l.Quantity, l.UnitPrice, l.QuantityDisplay));
             // A discount line appears only when both the label and the amount are present. If
             // either one is missing, the item row stands alone.
             var discountRow = l.DiscountLabel is not null && l.DiscountAmount is not null
@@ -657,7 +657,7 @@ public static class ReceiptHtml
         <div class="item">
           <div class="cols">
             <span class="name">{H(l.Name.ToUpperInvariant())}</span>
-            <span class="qty">{H(right)}</span>
+            <span class="qty">{H(qtyPrice)}</span>
             <span class="sum">{H(G(Coupons.FiscalMoney.FormatLineSum(l.LineTotal)))} {H(l.Vat)}</span>
           </div>
           {discountRow}

@@ -135,8 +135,8 @@ internal static class ReportXlsx
 
     // --- sheets -------------------------------------------------------------
 
-    private static IEnumerable<Cell> Header(params (string Title, bool Rtl)[] cols) =>
-        cols.Select(c => new Cell(c.Title, c.Rtl ? HeadRight : Head));
+    private static IEnumerable<Cell> Header(params (string Title, bool AlignRight)[] cols) =>
+        cols.Select(c => new Cell(c.Title, c.AlignRight ? HeadRight : Head));
 
     /// <summary>
     /// The three heading lines of a tab: its title, the business with the report title (or the
@@ -228,7 +228,7 @@ internal static class ReportXlsx
         var totalNet = doc.Operators.Sum(o => o.NetMinor);
         var last = head + doc.Operators.Count;
         // A total cell: a SUM formula over the operator rows, stored with its computed value.
-        Cell Tcf(string col, Func<ReportOperatorRow, decimal> v, int style) =>
+        Cell TotalCell(string col, Func<ReportOperatorRow, decimal> v, int style) =>
             new(Sum(col, first, last, doc.Operators.Sum(v)), style);
         for (var i = 0; i < doc.Operators.Count; i++)
         {
@@ -241,11 +241,11 @@ internal static class ReportXlsx
                 new Cell(Eur(o.CancelsMinor), Money + shade), new Cell(Eur(o.NetMinor), Money + shade),
                 new Cell(totalNet == 0 ? 0m : Math.Round((decimal)o.NetMinor / totalNet, 4), Percent + shade)]);
         }
-        sh.Add([new Cell("Gjithsej", TotalText), Tcf("B", o => o.Coupons, TotalWhole),
-            Tcf("C", o => o.Sales, TotalWhole), Tcf("D", o => Eur(o.SalesMinor), TotalMoney),
-            Tcf("E", o => o.Returns, TotalWhole), Tcf("F", o => Eur(o.ReturnsMinor), TotalMoney),
-            Tcf("G", o => o.Cancels, TotalWhole), Tcf("H", o => Eur(o.CancelsMinor), TotalMoney),
-            Tcf("I", o => Eur(o.NetMinor), TotalMoney),
+        sh.Add([new Cell("Gjithsej", TotalText), TotalCell("B", o => o.Coupons, TotalWhole),
+            TotalCell("C", o => o.Sales, TotalWhole), TotalCell("D", o => Eur(o.SalesMinor), TotalMoney),
+            TotalCell("E", o => o.Returns, TotalWhole), TotalCell("F", o => Eur(o.ReturnsMinor), TotalMoney),
+            TotalCell("G", o => o.Cancels, TotalWhole), TotalCell("H", o => Eur(o.CancelsMinor), TotalMoney),
+            TotalCell("I", o => Eur(o.NetMinor), TotalMoney),
             new Cell(doc.Operators.Count == 0 ? null : new Fx($"SUM(J{first}:J{last})",
                 doc.Operators.Sum(o => totalNet == 0 ? 0 : Math.Round((decimal)o.NetMinor / totalNet, 4))),
                 TotalPercent)], 20);

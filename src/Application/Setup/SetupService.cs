@@ -531,11 +531,11 @@ public sealed class SetupService : ISetupService
                 ?? throw new ArgumentException(VatLetterRules.VatNumberRequiredMessage());
             // Articles are flagged for review only on a real non-VAT to VAT transition. Re-saving
             // an already-VAT business only replaces the number.
-            var wasSales = !entity.IsVatPayer;
+            var wasNonVatPayer = !entity.IsVatPayer;
             entity.IsVatPayer = true;
             entity.VatNumber = number;
 
-            if (wasSales)
+            if (wasNonVatPayer)
             {
                 await VatRegistrationService.AuditArticlesAsync(
                     _db,
@@ -549,11 +549,11 @@ public sealed class SetupService : ISetupService
                 // ExecuteUpdateAsync runs straight against the database and bypasses the change
                 // tracker. Articles are flagged at once, even if the later SaveChangesAsync fails.
                 // The returned row count feeds the audit detail.
-                var articles = await _db.Articles
+                var flaggedCount = await _db.Articles
                     .Where(a => a.BusinessId == entity.Id)
                     .ExecuteUpdateAsync(s =>
                         s.SetProperty(a => a.VatLetterPending, true), ct);
-                if (articles > 0)
+                if (flaggedCount > 0)
                 {
                     _db.AuditLogs.Add(new AuditLog
                     {
@@ -561,7 +561,7 @@ public sealed class SetupService : ISetupService
                         EntityType = "Business",
                         EntityId = entity.Id.ToString(),
                         Details =
-                            $"isVatPayer=False|after=isVatPayer=True|vatNumber={number}|articles={articles}|source=local",
+                            $"isVatPayer=False|after=isVatPayer=True|vatNumber={number}|articles={flaggedCount}|source=local",
                         At = _clock.UtcNow,
                     });
                 }
@@ -572,8 +572,8 @@ public sealed class SetupService : ISetupService
 
         // Turning VAT off is refused while any article of this business has a letter other than
         // "C". The flags stay as they are, and only the business fields are cleared.
-        var hasSales = await _db.Articles.AnyAsync(x => x.BusinessId == entity.Id && x.VatLetter != "C", ct);
-        if (hasSales)
+        var usesVatLetters = await _db.Articles.AnyAsync(x => x.BusinessId == entity.Id && x.VatLetter != "C", ct);
+        if (usesVatLetters)
             throw new InvalidOperationException(VatLetterRules.SwitchBlockedMessage());
 
         entity.IsVatPayer = false;

@@ -309,8 +309,8 @@ public sealed class VatRegistrationService : IVatRegistrationService
             .ToListAsync(ct);
 
         var changed = new List<string>();
-        var broad = 0;
-        var broadIds = new Dictionary<string, List<Guid>>(StringComparer.Ordinal);
+        var confirmedCount = 0;
+        var idsByLetter = new Dictionary<string, List<Guid>>(StringComparer.Ordinal);
         foreach (var article in pending)
         {
             string? letter = null;
@@ -336,12 +336,12 @@ public sealed class VatRegistrationService : IVatRegistrationService
             }
             // Articles are grouped by target letter so each letter needs a single bulk update. For
             // example, 30 articles split between D and E take two statements.
-            if (!broadIds.TryGetValue(letter, out var ids))
+            if (!idsByLetter.TryGetValue(letter, out var ids))
             {
-                broadIds[letter] = ids = [];
+                idsByLetter[letter] = ids = [];
             }
             ids.Add(article.Id);
-            broad++;
+            confirmedCount++;
         }
 
         var at = clock.UtcNow;
@@ -349,7 +349,7 @@ public sealed class VatRegistrationService : IVatRegistrationService
         await using var transaction = await db.Database.BeginTransactionAsync(ct);
 
         // Audit each confirmed article before the bulk updates overwrite it.
-        var letterById = broadIds
+        var letterById = idsByLetter
             .SelectMany(kv => kv.Value.Select(id => (id, kv.Key)))
             .ToDictionary(x => x.Item1, x => x.Item2);
         var confirmedIds = letterById.Keys.ToList();
@@ -364,7 +364,7 @@ public sealed class VatRegistrationService : IVatRegistrationService
             }
         }
 
-        foreach (var (letter, ids) in broadIds)
+        foreach (var (letter, ids) in idsByLetter)
         {
             await db.Articles
                 .Where(a => ids.Contains(a.Id))
@@ -380,7 +380,7 @@ public sealed class VatRegistrationService : IVatRegistrationService
             OperatorId = request.OperatorId,
             Action = ReviewedAction,
             EntityType = "Article",
-            Details = $"confirmed={broad}|categories="
+            Details = $"confirmed={confirmedCount}|categories="
                 + string.Join(",", categoryLetters.Select(kv => kv.Key + "=" + kv.Value))
                 + $"|articles={articleLetters.Count}|changed="
                 + string.Join(";", changed.Take(50)),
@@ -394,8 +394,8 @@ public sealed class VatRegistrationService : IVatRegistrationService
         // be lower than the number of flagged rows.
         var remaining = await PendingCountAsync(ct);
         logger.LogInformation(
-            "VAT letters reviewed: {Confirmed} confirmed, {Pending} still pending.", broad, remaining);
-        return new VatReviewResultDto(broad, remaining);
+            "VAT letters reviewed: {Confirmed} confirmed, {Pending} still pending.", confirmedCount, remaining);
+        return new VatReviewResultDto(confirmedCount, remaining);
     }
 
     /// <summary>
