@@ -131,10 +131,10 @@ public static class StatusEndpoints
             }
 
             // Only touch the database when the file exists and the integrity check could read it.
-            var signingMaterialPresent = File.Exists(paths.DatabasePath)
+            var databaseReadable = File.Exists(paths.DatabasePath)
                 && integrity.Code != "DbUnreadable";
 
-            if (signingMaterialPresent)
+            if (databaseReadable)
             {
                 try
                 {
@@ -162,7 +162,7 @@ public static class StatusEndpoints
             var outboxCount = 0;
             object? catalog = null;
             TechnicalOutageDto? openOutage = null;
-            if (signingMaterialPresent)
+            if (databaseReadable)
             {
                 try
                 {
@@ -196,10 +196,6 @@ public static class StatusEndpoints
 
             var pki = keys.ReadMetadata();
 
-            var agentVersion = AppInfo.Version;
-
-            var appName = profile.Name;
-
             var certificateLoaded = signer.IsReady;
             var certificateExists = keys.HasCertificate;
             // Needs both key halves and readable metadata; a loaded signer alone does not count.
@@ -231,15 +227,15 @@ public static class StatusEndpoints
 
             // Without a readable database a placeholder status is used so the VAT query never runs
             // against it.
-            var vatStatus = signingMaterialPresent && integrity.Code != "DbUnreadable"
+            var vatStatus = databaseReadable && integrity.Code != "DbUnreadable"
                 ? await vatRegistration.StatusAsync(ct)
                 : new VatStatusDto(0, false, null);
 
             return Results.Ok(new
             {
                 service = "telvobex",
-                version = agentVersion,
-                app = appName,
+                version = AppInfo.Version,
+                app = profile.Name,
                 certificate,
                 atk = atkStatus,
                 atkOffline,

@@ -58,16 +58,16 @@ public static class OperatorRoles
         if (r == "3") return Admin;
         if (r == "4") return Administrator;
         if (r == "5") return Atk;
-        if (r == "6") return "Accountant";
-        if (r == "7") return "Waiter";
+        if (r == "6") return Accountant;
+        if (r == "7") return Waiter;
 
         if (string.Equals(r, Cashier, StringComparison.OrdinalIgnoreCase)) return Cashier;
         if (string.Equals(r, Manager, StringComparison.OrdinalIgnoreCase)) return Manager;
         if (string.Equals(r, Admin, StringComparison.OrdinalIgnoreCase)) return Admin;
         if (string.Equals(r, Administrator, StringComparison.OrdinalIgnoreCase)) return Administrator;
         if (string.Equals(r, Atk, StringComparison.OrdinalIgnoreCase)) return Atk;
-        if (string.Equals(r, "Accountant", StringComparison.OrdinalIgnoreCase)) return "Accountant";
-        if (string.Equals(r, "Waiter", StringComparison.OrdinalIgnoreCase)) return "Waiter";
+        if (string.Equals(r, Accountant, StringComparison.OrdinalIgnoreCase)) return Accountant;
+        if (string.Equals(r, Waiter, StringComparison.OrdinalIgnoreCase)) return Waiter;
         // Unknown non-blank text is returned trimmed as-is, so callers can meet roles outside this
         // list.
         if (!string.IsNullOrWhiteSpace(r)) return r;

@@ -36,10 +36,10 @@ public static class BackupEndpoints
             {
                 // The stored name is passed to the service, which may throw ArgumentException for
                 // a rejected name; this is reported as 404 along with a missing file.
-                var path = backups.ReadFile(fileName);
+                var bytes = backups.ReadFile(fileName);
                 // Range processing is off, so every download sends the whole file.
                 return Results.File(
-                    path,
+                    bytes,
                     "application/octet-stream",
                     Path.GetFileName(fileName),
                     enableRangeProcessing: false);

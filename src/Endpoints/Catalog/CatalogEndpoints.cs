@@ -251,11 +251,11 @@ public static class CatalogEndpoints
         // Pull the current portal-catalog snapshot into the local
         // catalog on demand.
         EndpointAccess.RequireAdminWhenReady(group
-            .MapPost("/sync", async (ICloudCatalogSyncService catalog, CancellationToken ct) =>
+            .MapPost("/sync", async (ICloudCatalogSyncService cloudCatalog, CancellationToken ct) =>
             {
                 try
                 {
-                    return Results.Ok(await catalog.SyncAsync(ct));
+                    return Results.Ok(await cloudCatalog.SyncAsync(ct));
                 }
                 catch (InvalidOperationException ex)
                 {
