@@ -15,17 +15,17 @@ namespace TelvoBex.Application.Catalog;
 
 public sealed class CatalogService : ICatalogService
 {
-    private TelvoBex.Persistence.TelradorDbContext _db;
+    private TelradorDbContext _db;
 
-    private TelvoBex.Application.Cloud.ICloudCatalogSyncService _cloudCatalog;
+    private ICloudCatalogSyncService _cloudCatalog;
 
-    private TelvoBex.Infrastructure.Time.ITelradorClock _clock;
+    private ITelradorClock _clock;
 
-    private Microsoft.AspNetCore.Http.IHttpContextAccessor _http;
+    private IHttpContextAccessor _http;
 
-    private TelvoBex.Application.Auth.IAuthService _auth;
+    private IAuthService _auth;
 
-    private Microsoft.Extensions.Logging.ILogger<CatalogService> _logger;
+    private ILogger<CatalogService> _logger;
 
     public CatalogService(
         TelradorDbContext db,
@@ -43,15 +43,15 @@ public sealed class CatalogService : ICatalogService
         _logger = logger;
     }
 
-    public async Task<CatalogReferenceDto> GetReferenceAsync(bool activeOnly = true, CancellationToken ct = default(CancellationToken))
+    public async Task<CatalogReferenceDto> GetReferenceAsync(bool activeOnly = true, CancellationToken ct = default)
     {
-        global::System.Collections.Generic.IReadOnlyList<VatRateDto> vatRates = await ListVatRatesAsync(activeOnly, ct);
-        global::System.Collections.Generic.IReadOnlyList<UnitOfMeasureDto> units = await ListUnitsAsync(activeOnly, ct);
-        global::System.Collections.Generic.IReadOnlyList<CategoryDto> categories = await ListCategoriesAsync(activeOnly, ct);
+        IReadOnlyList<VatRateDto> vatRates = await ListVatRatesAsync(activeOnly, ct);
+        IReadOnlyList<UnitOfMeasureDto> units = await ListUnitsAsync(activeOnly, ct);
+        IReadOnlyList<CategoryDto> categories = await ListCategoriesAsync(activeOnly, ct);
         return new CatalogReferenceDto(vatRates, units, categories);
     }
 
-    public async Task<global::System.Collections.Generic.IReadOnlyList<VatRateDto>> ListVatRatesAsync(bool activeOnly = true, CancellationToken ct = default(CancellationToken))
+    public async Task<IReadOnlyList<VatRateDto>> ListVatRatesAsync(bool activeOnly = true, CancellationToken ct = default)
     {
         IQueryable<VatRate> query = _db.VatRates.AsNoTracking();
         if (activeOnly)
@@ -69,7 +69,7 @@ public sealed class CatalogService : ICatalogService
                 select x).Select(ToDto).ToList();
     }
 
-    public async Task<global::System.Collections.Generic.IReadOnlyList<UnitOfMeasureDto>> ListUnitsAsync(bool activeOnly = true, CancellationToken ct = default(CancellationToken))
+    public async Task<IReadOnlyList<UnitOfMeasureDto>> ListUnitsAsync(bool activeOnly = true, CancellationToken ct = default)
     {
         IQueryable<UnitOfMeasure> query = _db.UnitsOfMeasure.AsNoTracking();
         if (activeOnly)
@@ -83,7 +83,7 @@ public sealed class CatalogService : ICatalogService
                 select x).Select(ToDto).ToList();
     }
 
-    public async Task<global::System.Collections.Generic.IReadOnlyList<CategoryDto>> ListCategoriesAsync(bool activeOnly = true, CancellationToken ct = default(CancellationToken))
+    public async Task<IReadOnlyList<CategoryDto>> ListCategoriesAsync(bool activeOnly = true, CancellationToken ct = default)
     {
         IQueryable<Category> query = _db.Categories.AsNoTracking();
         if (activeOnly)
@@ -97,7 +97,7 @@ public sealed class CatalogService : ICatalogService
                 select x).Select(ToDto).ToList();
     }
 
-    public async Task<UnitOfMeasureDto> CreateUnitAsync(UpsertUnitRequest request, CancellationToken ct = default(CancellationToken))
+    public async Task<UnitOfMeasureDto> CreateUnitAsync(UpsertUnitRequest request, CancellationToken ct = default)
     {
         string code = NormalizeCode(request.Code);
         string name = (request.Name ?? "").Trim();
@@ -132,7 +132,7 @@ public sealed class CatalogService : ICatalogService
         return ToDto(unitOfMeasure);
     }
 
-    public async Task<CategoryDto> CreateCategoryAsync(UpsertCategoryRequest request, CancellationToken ct = default(CancellationToken))
+    public async Task<CategoryDto> CreateCategoryAsync(UpsertCategoryRequest request, CancellationToken ct = default)
     {
         string code = NormalizeCode(request.Code);
         string name = (request.Name ?? "").Trim();
@@ -208,7 +208,7 @@ public sealed class CatalogService : ICatalogService
         return (article != null) ? (await WithBarcodesAsync(article, ct)) : null;
     }
 
-    public async Task<ArticleDto> CreateArticleAsync(UpsertArticleRequest request, CancellationToken ct = default(CancellationToken), bool pushToCloud = true, bool recordHistory = true, bool enforceAdminPriceScreen = false)
+    public async Task<ArticleDto> CreateArticleAsync(UpsertArticleRequest request, CancellationToken ct = default, bool pushToCloud = true, bool recordHistory = true, bool enforceAdminPriceScreen = false)
     {
         await ValidateArticleAsync(request, ct);
         // A new article sets a price whenever it has one or a promotion.
@@ -251,7 +251,7 @@ public sealed class CatalogService : ICatalogService
         return ToDto(entity);
     }
 
-    public async Task<ArticleDto?> UpdateArticleAsync(Guid id, UpsertArticleRequest request, CancellationToken ct = default(CancellationToken), bool pushToCloud = true, bool recordHistory = true, bool enforceAdminPriceScreen = false)
+    public async Task<ArticleDto?> UpdateArticleAsync(Guid id, UpsertArticleRequest request, CancellationToken ct = default, bool pushToCloud = true, bool recordHistory = true, bool enforceAdminPriceScreen = false)
     {
         // Validation runs before the lookup, so an invalid request throws even if the id does not
         // exist. The id is passed in so the article does not conflict with its own SKU, barcode or
@@ -399,7 +399,7 @@ public sealed class CatalogService : ICatalogService
     /// Public overload with the exclusion id ahead of the token; it forwards to the private
     /// version.
     /// </summary>
-    public Task ValidateArticleAsync(UpsertArticleRequest request, Guid? excludeArticleId = null, CancellationToken ct = default(CancellationToken))
+    public Task ValidateArticleAsync(UpsertArticleRequest request, Guid? excludeArticleId = null, CancellationToken ct = default)
     {
         return ValidateArticleAsync(request, ct, excludeArticleId);
     }
@@ -665,6 +665,6 @@ public sealed class CatalogService : ICatalogService
     {
         // The promo-active flag is computed against local time at the moment of mapping, not
         // stored.
-        return new ArticleDto(x.Id, x.BusinessId, x.Sku, x.Name, x.UnitPriceMinor, x.VatLetter, x.UnitCode, x.CategoryCode, x.IsActive, x.CreatedAt, x.PromoEnabled, x.PromoPriceMinor, x.PromoStartsOn, x.PromoEndsOn, x.PromoDailyFrom, x.PromoDailyTo, x.PromoWeekdays, ArticlePromo.IsActive(x, _clock.LocalNow), x.VatLetterPending, barcodes ?? global::System.Array.Empty<string>(), x.Code, x.VatLetterWhenPayer, x.Barcode);
+        return new ArticleDto(x.Id, x.BusinessId, x.Sku, x.Name, x.UnitPriceMinor, x.VatLetter, x.UnitCode, x.CategoryCode, x.IsActive, x.CreatedAt, x.PromoEnabled, x.PromoPriceMinor, x.PromoStartsOn, x.PromoEndsOn, x.PromoDailyFrom, x.PromoDailyTo, x.PromoWeekdays, ArticlePromo.IsActive(x, _clock.LocalNow), x.VatLetterPending, barcodes ?? Array.Empty<string>(), x.Code, x.VatLetterWhenPayer, x.Barcode);
     }
 }

@@ -70,7 +70,7 @@ public static class AuditCouponPayload
         return string.Join("|", p);
     }
 
-    static string TypeLabel(FiscalCouponType Type) => Type switch { FiscalCouponType.Sale => "KUPON FISKAL", FiscalCouponType.Cancel => "KUPON FISKAL I ANULUAR", FiscalCouponType.Return => "KUPON FISKAL KTHIMI", _ => "KUPON FISKAL" };
+    static string TypeLabel(FiscalCouponType type) => type switch { FiscalCouponType.Sale => "KUPON FISKAL", FiscalCouponType.Cancel => "KUPON FISKAL I ANULUAR", FiscalCouponType.Return => "KUPON FISKAL KTHIMI", _ => "KUPON FISKAL" };
     /// <summary>
     /// Items are ordered by line number so the record is stable regardless of how lines were
     /// loaded.

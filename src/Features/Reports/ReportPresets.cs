@@ -115,8 +115,8 @@ public static class ReportPresets
 
         // The order of All is kept. Cost-based presets are dropped whole rather than stripped,
         // since without their cost figures they would have nothing left to show.
-        return All.Where(P => !P.NeedsCosts)
-                  .Select(P => P with { Definition = WithoutCosts(P.Definition) })
+        return All.Where(p => !p.NeedsCosts)
+                  .Select(p => p with { Definition = WithoutCosts(p.Definition) })
                   .ToList();
     }
 
@@ -129,33 +129,33 @@ public static class ReportPresets
     /// alone would also leave a sort or a having pointing at a measure that is no
     /// longer there, and the engine would answer with an error rather than a report.
     /// </summary>
-    public static ReportDefinition WithoutCosts(ReportDefinition D)
+    public static ReportDefinition WithoutCosts(ReportDefinition definition)
     {
         // The catalog of the definition's own source decides what counts as a cost. The same
         // measure key could be costly in one source and not in another.
-        var Source = ReportCatalog.Source(D.Source);
+        var source = ReportCatalog.Source(definition.Source);
         // A measure key the source does not list counts as not costly, so it passes through
         // untouched. Only a listed measure flagged with Costs is removed.
-        bool Costly(string M) => Source.Measures.FirstOrDefault(X => X.Key == M)?.Costs == true;
+        bool Costly(string measure) => source.Measures.FirstOrDefault(x => x.Key == measure)?.Costs == true;
 
         // The order of the remaining measures is kept. If profit and margin were the costly ones,
         // ["quantity", "gross", "profit", "margin"] would become ["quantity", "gross"], and a
         // cost-based sort would then fall on "quantity".
-        var Measures = D.Measures.Where(M => !Costly(M)).ToList();
+        var measures = definition.Measures.Where(m => !Costly(m)).ToList();
         // A definition without filters has no having to check. Having stays null, and the null
         // filters are carried over as they are.
-        var Having = D.Filters?.Having;
+        var having = definition.Filters?.Having;
         // The having is dropped rather than rewritten. A threshold set for a cost figure means
         // nothing when applied to another measure.
-        if (Having != null && Costly(Having.Measure)) Having = null;
+        if (having != null && Costly(having.Measure)) having = null;
 
         // The sort falls back to the first measure left, or to null when every measure was costly.
         // A sort on a measure that is not costly is kept as it was.
-        return D with
+        return definition with
         {
-            Measures = Measures,
-            SortBy = D.SortBy != null && Costly(D.SortBy) ? Measures.FirstOrDefault() : D.SortBy,
-            Filters = D.Filters is { } F ? F with { Having = Having } : null
+            Measures = measures,
+            SortBy = definition.SortBy != null && Costly(definition.SortBy) ? measures.FirstOrDefault() : definition.SortBy,
+            Filters = definition.Filters is { } filters ? filters with { Having = having } : null
         };
     }
 }
