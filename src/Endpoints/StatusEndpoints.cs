@@ -132,7 +132,7 @@ public static class StatusEndpoints
 
             // Only touch the database when the file exists and the integrity check could read it.
             var databaseReadable = File.Exists(paths.DatabasePath)
-                && integrity.Code != "DbUnreadable";
+                && integrity.Code != FiscalIntegrityRules.DbUnreadable;
 
             if (databaseReadable)
             {
@@ -187,7 +187,7 @@ public static class StatusEndpoints
                 {
                     // A database that can't be read must not fail the whole status call; report it as
                     // an integrity fault instead.
-                    integrity = FiscalIntegrityResult.Fault("DbUnreadable", "Baza fiskale nuk mund të lexohet. Shitja është e bllokuar.");
+                    integrity = FiscalIntegrityResult.Fault(FiscalIntegrityRules.DbUnreadable, "Baza fiskale nuk mund të lexohet. Shitja është e bllokuar.");
                     outboxCount = 0;
                     catalog = null;
                     openOutage = null;
@@ -227,7 +227,7 @@ public static class StatusEndpoints
 
             // Without a readable database a placeholder status is used so the VAT query never runs
             // against it.
-            var vatStatus = databaseReadable && integrity.Code != "DbUnreadable"
+            var vatStatus = databaseReadable && integrity.Code != FiscalIntegrityRules.DbUnreadable
                 ? await vatRegistration.StatusAsync(ct)
                 : new VatStatusDto(0, false, null);
 
