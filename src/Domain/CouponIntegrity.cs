@@ -59,8 +59,8 @@ public static class CouponIntegrity
         {
             CouponLine l = lines[i];
             CouponItem it = signed.Items[i];
-            // Micro is preferred; when it is not positive, the raw minor value is compared as is.
-            long lineMicro = l.LineTotalMicro > 0 ? l.LineTotalMicro : l.LineTotalMinor;
+            // Micro is preferred; when it is not positive, the minor value is converted (x100).
+            long lineMicro = l.LineTotalMicro > 0 ? l.LineTotalMicro : l.LineTotalMinor * 100;
             if (it.Total != lineMicro)
                 return $"artikulli {l.LineNo} shuma {lineMicro} ≠ {it.Total} në payload";
             if (it.Quantity != l.Quantity)

@@ -4,6 +4,8 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using AtkStub;
+using Microsoft.Extensions.DependencyInjection;
+using TelvoBex.Infrastructure.Time;
 
 namespace TelvoBex.Tests;
 
@@ -71,8 +73,11 @@ public sealed class AtkTests
     public async Task A_bad_signature_is_refused_and_the_coupon_marked_dead()
     {
         await using var atk = await StandIn.AtkAsync();
-        using var host = Flows.FiscalHost(atk);
+        using var host = Flows.FiscalHost(atk, services: s => s.AddSingleton<TelradorClock>()
+            .AddSingleton(sp => new MarketTests.MovableClock(sp.GetRequiredService<TelradorClock>()))
+            .AddSingleton<ITelradorClock>(sp => sp.GetRequiredService<MarketTests.MovableClock>()));
         var client = await Flows.AdminAsync(host);
+        var issued = atk.Get<AtkStore>().Issued[(810000001UL, 1UL)];
         // The stand-in now holds another key for this till, so the agent's signature no longer verifies.
         using var other = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         atk.Get<AtkStore>().Issued[(810000001UL, 1UL)] = new CertificateRequest("CN=other", other, HashAlgorithmName.SHA256)
@@ -84,6 +89,12 @@ public sealed class AtkTests
 
         var coupon = await Flows.JsonAsync(await client.GetAsync($"/api/coupons/{refused.GetProperty("couponId")}"), HttpStatusCode.OK);
         Assert.Equal("Dead", coupon.GetProperty("transmitStatus").GetString());
+        Assert.Empty(atk.Get<AtkStore>().Coupons);
+
+        // Even once ATK would take it, a flush minutes later does not resend the dead coupon on its own.
+        atk.Get<AtkStore>().Issued[(810000001UL, 1UL)] = issued;
+        host.Services.GetRequiredService<MarketTests.MovableClock>().Offset = TimeSpan.FromMinutes(4);
+        await Flows.JsonAsync(await client.PostAsync("/api/outbox/flush", null), HttpStatusCode.OK);
         Assert.Empty(atk.Get<AtkStore>().Coupons);
     }
 

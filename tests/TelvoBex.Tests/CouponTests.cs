@@ -3,6 +3,8 @@ using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
 using AtkStub;
+using Microsoft.Extensions.DependencyInjection;
+using TelvoBex.Application.Integrity;
 using static TelvoBex.Tests.Flows;
 
 namespace TelvoBex.Tests;
@@ -75,6 +77,14 @@ public sealed class CouponTests
         var kept = Assert.Single(atk.Get<AtkStore>().Coupons);
         Assert.Equal(total, kept.Total);
         Assert.Equal(coupon.GetProperty("couponNumber").GetString(), kept.CouponId.ToString());
+
+        // A coffee returned: its refund row takes back the 10 % discount (+0.08 against -0.80).
+        var back = await JsonAsync(await client.PostAsJsonAsync("/api/coupons/return", new
+        {
+            couponId = coupon.GetProperty("id"), lines = new[] { new { lineNo = 1, quantity = 1f } },
+        }), HttpStatusCode.Created);
+        var refund = await JsonAsync(await client.GetAsync($"/api/coupons/{back.GetProperty("id")}/receipt"), HttpStatusCode.OK);
+        Assert.Equal(0.08m, refund.GetProperty("returnedLines")[0].GetProperty("discountAmount").GetDecimal());
     }
 
     [Fact]
@@ -94,13 +104,16 @@ public sealed class CouponTests
         Assert.Equal(first.GetProperty("totalMinor").GetInt64(), cancel.GetProperty("totalMinor").GetInt64());
         await JsonAsync(await client.PostAsJsonAsync("/api/coupons/cancel", new { reason = "Përsëri", couponId = first.GetProperty("id") }), HttpStatusCode.Conflict);
 
-        // Return one of the two loaves (line 1: 2 × 0.50 €), then try to return two more.
+        // Return the milk and one of the two loaves (line 1: 2 × 0.50 €), listed out of line order,
+        // then try to return two more loaves.
         var returned = await JsonAsync(await client.PostAsJsonAsync("/api/coupons/return", new
         {
-            couponId = second.GetProperty("id"), lines = new[] { new { lineNo = 1, quantity = 1f } },
+            couponId = second.GetProperty("id"), lines = new[] { new { lineNo = 2, quantity = 1f }, new { lineNo = 1, quantity = 1f } },
         }), HttpStatusCode.Created);
         Assert.Equal("Return", returned.GetProperty("type").GetString());
-        Assert.Equal(50L, returned.GetProperty("totalMinor").GetInt64());
+        Assert.Equal(170L, returned.GetProperty("totalMinor").GetInt64());
+        using (var scope = host.Services.CreateScope())
+            Assert.True((await scope.ServiceProvider.GetRequiredService<IAuditChainService>().VerifyCouponsAsync()).Ok);
         var tooMany = await JsonAsync(await client.PostAsJsonAsync("/api/coupons/return", new
         {
             couponId = second.GetProperty("id"), lines = new[] { new { lineNo = 1, quantity = 2f } },

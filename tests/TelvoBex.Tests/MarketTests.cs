@@ -145,7 +145,7 @@ public sealed class MarketTests
     }
 
     /// <summary>The business clock with a movable offset: the test's way to let a planned day come.</summary>
-    private sealed class MovableClock(ITelradorClock inner) : ITelradorClock
+    internal sealed class MovableClock(ITelradorClock inner) : ITelradorClock
     {
         public TimeSpan Offset { get; set; }
         public string TimeZoneId => inner.TimeZoneId;

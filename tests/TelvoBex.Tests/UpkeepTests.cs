@@ -118,6 +118,9 @@ public sealed class UpkeepTests
         var (client, recoveryKey) = await VendorAsync(host);
         await Flows.JsonAsync(await client.PostAsJsonAsync("/api/coupons/sale", Flows.Sale(("Kafe", 100))), HttpStatusCode.Created);
         Assert.True((await Flows.JsonAsync(await client.GetAsync("/api/integrity/"))).GetProperty("ok").GetBoolean());
+        // Lines from before the micro-euro column (LineTotalMicro 0) still match their signed copy.
+        Sql(Path.Combine(host.Root, "data"), "UPDATE CouponLines SET LineTotalMicro = 0");
+        Assert.True((await Flows.JsonAsync(await client.PostAsync("/api/integrity/verify", null))).GetProperty("coupons").GetProperty("ok").GetBoolean());
 
         Sql(Path.Combine(host.Root, "data"), "UPDATE AuditLogs SET Details = 'ndryshuar' WHERE Id = (SELECT Id FROM AuditLogs ORDER BY At LIMIT 1 OFFSET 2)");
         var verdict = await Flows.JsonAsync(await client.PostAsync("/api/integrity/verify", null));
@@ -140,7 +143,10 @@ public sealed class UpkeepTests
         using var host = Flows.FiscalHost(atk, new Dictionary<string, string?> { ["Ledger:SecondaryDirectory"] = mirror });
         var (client, recoveryKey) = await VendorAsync(host);
         await Flows.JsonAsync(await client.PostAsJsonAsync("/api/coupons/sale", Flows.Sale(("Kafe", 100))), HttpStatusCode.Created);
+        await Task.Delay(1100); // a record's At carries the second
         await Flows.JsonAsync(await client.PostAsJsonAsync("/api/coupons/sale", Flows.Sale(("Ujë", 50))), HttpStatusCode.Created);
+        // Same business, shop, device and cashier: one context record for both coupons in each copy.
+        Assert.Equal(2, host.Services.GetRequiredService<ICouponLedger>().ReadAll().Contexts.Count);
 
         var status = await Flows.JsonAsync(await client.GetAsync("/api/ledger"));
         Assert.Equal(2, status.GetProperty("couponCount").GetInt32());

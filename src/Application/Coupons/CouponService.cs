@@ -940,7 +940,9 @@ public sealed class CouponService : ICouponService
             });
         }
 
-        var resolved = picks.Select(p => FromOriginalLine(p.Line, p.Qty, vatRates)).ToList();
+        // Ordered by LineNo, as the cancel path does: the signed items are paired with the stored
+        // lines in that order.
+        var resolved = picks.OrderBy(p => p.Line.LineNo).Select(p => FromOriginalLine(p.Line, p.Qty, vatRates)).ToList();
 
         if (resolved.Count == 0)
         {

@@ -56,6 +56,10 @@ public sealed class CouponLedger : ICouponLedger
 
     public bool Enabled => _options.Value.Enabled;
 
+    /// <summary>The hash of the context alone (not its record's At), for the unchanged-context check.</summary>
+    private static string ContextHash(LedgerContext context) =>
+        Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(context, LedgerRecord.Json)));
+
     private string? SecondaryPath
     {
         get
@@ -103,10 +107,9 @@ public sealed class CouponLedger : ICouponLedger
                     {
                         Kind = LedgerRecord.KindContext, At = at, Context = context,
                     }.ToBytes();
-                    var hash = Convert.ToHexString(SHA256.HashData(contextBytes));
+                    var hash = ContextHash(context);
                     // Compared against the last written context's hash, so an unchanged business,
-                    // shop, device and cashier adds no record. The hash covers the serialised
-                    // bytes including At, so this also depends on the clock value used.
+                    // shop, device and cashier adds no record.
                     if (hash != _lastContextHash)
                     {
                         frames.Add(CouponLedgerFile.Frame(key, contextBytes));
@@ -234,7 +237,7 @@ public sealed class CouponLedger : ICouponLedger
                                 // the primary and the next context comparison must match what that
                                 // file last holds.
                                 if (ReferenceEquals(file, primary))
-                                    lastContextHash = Convert.ToHexString(SHA256.HashData(recordBytes));
+                                    lastContextHash = ContextHash(ctx);
                             }
                             break;
                         case LedgerRecord.KindCoupon:

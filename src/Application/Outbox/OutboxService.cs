@@ -102,9 +102,11 @@ public sealed class OutboxService : IOutboxService
         }
 
         // Coupons with a signed payload that were never sent and never queued. Coupons with a null
-        // payload are skipped here, because the flush marks such rows dead anyway.
+        // payload are skipped here, because the flush marks such rows dead anyway. Dead coupons (ATK
+        // rejected them) are left out too: they are resent only through RequeueAsync.
         var orphans = await db.Coupons
             .Where(x => x.TransmitStatus != TransmitStatus.Sent
+                        && x.TransmitStatus != TransmitStatus.Dead
                         && x.PosCouponBase64 != null
                         && x.SignatureBase64 != null
                         && !db.OutboxItems.Any(o => o.CouponId == x.Id))

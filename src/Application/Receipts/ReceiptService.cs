@@ -327,12 +327,13 @@ public sealed class ReceiptService : IReceiptService
     /// <summary>The refunded goods, reproduced negative so they balance the ticket.</summary>
     private static ReceiptLineDto ToReturnedLine(CouponLine line)
     {
-        // Only the amounts are negated; quantity and unit price stay as sold.
+        // Only the amounts are negated; quantity and unit price stay as sold. The discount (stored
+        // negative) turns positive, so the rows add up to the refund total.
         var b = ToLine(line);
         return b with
         {
             LineTotal = -Math.Abs(b.LineTotal),
-            DiscountAmount = b.DiscountAmount is { } d ? -Math.Abs(d) : null,
+            DiscountAmount = b.DiscountAmount is { } d ? -d : null,
         };
     }
 
