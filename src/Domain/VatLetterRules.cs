@@ -19,10 +19,9 @@ public static class VatLetterRules
         (letter ?? "").Trim().ToUpperInvariant();
 
     /// <summary>
-    /// Always returns C whatever isVatPayer is, so new articles default to the non-VAT letter even
-    /// for payers.
+    /// E for a VAT payer (the letter the entities default to), C for a non-payer.
     /// </summary>
-    public static string DefaultLetter(bool isVatPayer) => NonVat;
+    public static string DefaultLetter(bool isVatPayer) => isVatPayer ? "E" : NonVat;
 
     public static bool IsAllowed(bool isVatPayer, string? letter)
     {

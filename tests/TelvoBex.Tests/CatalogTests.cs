@@ -89,7 +89,7 @@ public class CatalogTests
         Task<HttpResponseMessage> Import(string format, byte[] content, bool dryRun = false) =>
             client.PostAsJsonAsync("/api/catalog/articles/import", new { businessId = biz, format, contentBase64 = Convert.ToBase64String(content), dryRun });
 
-        var json = """[{"sku":"J1","emri":"Sheqer","cmimi":"1.20","njesia":"KGN","kategoria":"AU"},{"sku":"J2","name":"Kripë","price":"0,80"},{"sku":"J3","name":"Pa çmim"}]"""u8.ToArray();
+        var json = """[{"sku":"J1","emri":"Sheqer","cmimi":"1.20","njesia":"KGN","kategoria":"AU"},{"sku":"J2","name":"Kripë","price":"0,80","oferta":"jo","cmimiioferte":"0.70"},{"sku":"J3","name":"Pa çmim"}]"""u8.ToArray();
         var dry = await Flows.JsonAsync(await Import("json", json, dryRun: true), HttpStatusCode.OK);
         Assert.Equal((2, 1), (dry.GetProperty("created").GetInt32(), dry.GetProperty("failed").GetInt32()));
         Assert.Equal(0, (await Flows.JsonAsync(await client.GetAsync("/api/catalog/articles"), HttpStatusCode.OK)).GetArrayLength());
@@ -106,6 +106,8 @@ public class CatalogTests
         var articles = await Flows.JsonAsync(await client.GetAsync("/api/catalog/articles"), HttpStatusCode.OK);
         Assert.Equal(["Kripë", "Makarona", "Miell", "Sheqer kallëp", "Vaj"], articles.EnumerateArray().Select(a => a.GetProperty("name").GetString()));
         Assert.Contains(articles.EnumerateArray(), a => a.GetProperty("sku").GetString() == "J1" && a.GetProperty("unitPriceMinor").GetInt64() == 14000);
+        // The offer column says no, so an offer price alone does not switch the offer on.
+        Assert.Contains(articles.EnumerateArray(), a => a.GetProperty("sku").GetString() == "J2" && !a.GetProperty("promoEnabled").GetBoolean());
     }
 
     [Fact]
@@ -141,6 +143,9 @@ public class CatalogTests
         var taken = await Flows.JsonAsync(await client.PutAsJsonAsync($"/api/catalog/articles/{milk}/barcodes", new { barcodes = new[] { "3800000000029" } }), HttpStatusCode.Conflict);
         Assert.Equal(bread, taken.GetProperty("articleId").GetGuid());
         await Flows.JsonAsync(await client.PutAsJsonAsync($"/api/catalog/articles/{milk}/barcodes", new { barcodes = new[] { "ab c" } }), HttpStatusCode.BadRequest);
+        // A scan that can't be an article code (holding "_") is still found among the extra barcodes.
+        await Flows.JsonAsync(await client.PutAsJsonAsync($"/api/catalog/articles/{milk}/barcodes", new { barcodes = new[] { "A_1" } }), HttpStatusCode.OK);
+        Assert.Equal("Qumësht", (await Flows.JsonAsync(await client.GetAsync("/api/catalog/barcodes/A_1"), HttpStatusCode.OK)).GetProperty("name").GetString());
         Assert.Equal("Bukë", (await Flows.JsonAsync(await client.GetAsync("/api/catalog/barcodes/22-B"), HttpStatusCode.OK)).GetProperty("name").GetString());
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/api/catalog/barcodes/999")).StatusCode);
 

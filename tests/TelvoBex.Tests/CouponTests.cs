@@ -63,6 +63,9 @@ public sealed class CouponTests
         var total = quote.GetProperty("totalMinor").GetInt64();
         Assert.Equal(300L, total); // 2.40 − 0.24 + 1.00 − 0.16
         Assert.Equal(2, quote.GetProperty("taxGroups").GetArrayLength());
+        // A free-text line with no letter takes E for a VAT payer.
+        var noLetter = await JsonAsync(await client.PostAsJsonAsync("/api/coupons/quote", new { lines = new[] { new { name = "Laps", unitPriceMinor = 5000L, quantity = 1f } } }), HttpStatusCode.OK);
+        Assert.Equal("E", noLetter.GetProperty("taxGroups")[0].GetProperty("vatLetter").GetString());
 
         var shortPaid = await JsonAsync(await client.PostAsJsonAsync("/api/coupons/sale",
             Basket(new { method = "Cash", amountMinor = 100L })), HttpStatusCode.BadRequest);

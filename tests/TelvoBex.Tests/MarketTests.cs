@@ -3,9 +3,11 @@ using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using TelvoBex.Features.Catalog.Fields;
 using TelvoBex.Features.Market;
+using TelvoBex.Features.Pharmacy;
 using TelvoBex.Infrastructure.Time;
 using TelvoBex.Persistence;
 
@@ -252,5 +254,14 @@ public sealed class MarketTests
         Assert.Equal(2, (await Flows.JsonAsync(await c.GetAsync("/api/pharmacy/register"))).GetArrayLength());
         var register = await Flows.JsonAsync(await c.GetAsync("/api/pharmacy/register?controlledOnly=true"));
         Assert.Equal(("Morfinë", "R-1"), (register[0].GetProperty("article").GetString(), register[0].GetProperty("number").GetString()));
+
+        // Days are the business's (Europe/Belgrade): sold at 00:30 local on 14 Dec, it is listed under the 14th.
+        using (var scope = host.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<TelradorDbContext>();
+            (await db.Set<Prescription>().SingleAsync()).IssuedAt = new DateTimeOffset(2026, 12, 13, 23, 30, 0, TimeSpan.Zero);
+            await db.SaveChangesAsync();
+        }
+        Assert.Equal(2, (await Flows.JsonAsync(await c.GetAsync("/api/pharmacy/register?from=2026-12-14&to=2026-12-14"))).GetArrayLength());
     }
 }

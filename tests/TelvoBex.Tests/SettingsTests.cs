@@ -126,6 +126,8 @@ public sealed class SettingsTests
 
         var paper = await Flows.JsonAsync(await client.PutAsJsonAsync("/api/printer/paper", new { paperWidthMm = asked }), HttpStatusCode.OK);
         Assert.Equal(kept, paper.GetProperty("paperWidthMm").GetInt32());
+        var settings = await Flows.JsonAsync(await client.PutAsJsonAsync("/api/printer/settings", new { paperWidthMm = asked }), HttpStatusCode.OK);
+        Assert.Equal(kept, settings.GetProperty("paperWidthMm").GetInt32());
     }
 
     [Fact]

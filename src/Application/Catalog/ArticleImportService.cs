@@ -329,8 +329,9 @@ public sealed class ArticleImportService : IArticleImportService
         };
 
         var promoPriceRaw = Get("promoprice");
-        // Any offer price switches the offer on, even when the offer flag column says no.
-        var promoActive = promoPriceRaw is not null || ParseBool(Get("promoenabled"), false);
+        // The offer flag column decides when it is given; without it, an offer price switches the
+        // offer on.
+        var promoActive = ParseBool(Get("promoenabled"), promoPriceRaw is not null);
         var promoPrice = promoPriceRaw is null ? (long?)null : ParsePrice(promoPriceRaw, "Offer price");
 
         var sku = Get("sku");

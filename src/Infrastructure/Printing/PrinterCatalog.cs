@@ -42,8 +42,7 @@ public sealed class PrinterCatalog(
         {
             if (paperWidthMm is not (58 or 80))
                 throw new ArgumentException("Gjerësia e letrës duhet të jetë 58 ose 80 mm.");
-            await till.UpsertPrinterPaperAsync(paperWidthMm.Value, ct);
-            selection.PaperMm = paperWidthMm.Value;
+            selection.PaperMm = await till.UpsertPrinterPaperAsync(paperWidthMm.Value, ct);
             // When only a paper width is given, the call returns before the queue is touched, so
             // null keeps the queue while "" resets it to automatic.
             if (selectedId is null) return GetSettings();

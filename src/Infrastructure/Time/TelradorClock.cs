@@ -42,9 +42,11 @@ public sealed class TelradorClock : ITelradorClock
     public DateTimeOffset ToLocal(DateTimeOffset utcOrAny) => TimeZoneInfo.ConvertTime(utcOrAny, _timeZone);
 
     /// <summary>
-    /// Uses the offset the value carries; the configured time zone plays no part.
+    /// Reads the value's clock time as time in the configured zone; the offset it carries plays no
+    /// part.
     /// </summary>
-    public DateTimeOffset ToUtc(DateTimeOffset localOrAny) => localOrAny.ToUniversalTime();
+    public DateTimeOffset ToUtc(DateTimeOffset localOrAny) =>
+        new DateTimeOffset(localOrAny.DateTime, _timeZone.GetUtcOffset(localOrAny.DateTime)).ToUniversalTime();
 
     public long ToUnixSeconds(DateTimeOffset instant) => instant.ToUnixTimeSeconds();
 

@@ -121,7 +121,11 @@ public sealed class ArticleBarcodeService
         var c = (code ?? "").Trim();
         if (c.Length == 0) return null;
         // The normalized form is tried against the article code first, before any barcode match.
-        var normalized = ArticleCodes.Normalize(c);
+        // A scan that cannot be an article code (too long, or holding "_", "/" or "+") skips this
+        // step and goes on to the barcode routes.
+        string? normalized;
+        try { normalized = ArticleCodes.Normalize(c); }
+        catch (ArgumentException) { normalized = null; }
         if (normalized is not null)
         {
             var byCode = await db.Articles.AsNoTracking()
