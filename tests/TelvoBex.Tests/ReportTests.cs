@@ -77,6 +77,18 @@ public sealed class ReportTests
         Assert.Equal(4m, rows["Bukë"][0].GetDecimal());
         Assert.Equal(2.40m, rows["Qumësht"][1].GetDecimal());
 
+        // A period after today, compared with the days just before it (today among them; a period
+        // opening a month would be compared with the month before): under Having quantity >= 3
+        // only Bukë counts in the previous total too.
+        var today = DateOnly.Parse(run.GetProperty("to").GetString()!);
+        var days = today.AddDays(1).Day == 1 ? 2 : 1;
+        var compared = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/report-builder/run", new
+        {
+            source = "sales", groupBy = new[] { "article" }, measures = new[] { "quantity", "gross" }, compare = true,
+            filters = new { from = today.AddDays(days).ToString("yyyy-MM-dd"), to = today.AddDays(2 * days - 1).ToString("yyyy-MM-dd"), having = new { measure = "quantity", op = "ge", value = 3m } },
+        }), HttpStatusCode.OK);
+        Assert.Equal([4m, 2.00m], compared.GetProperty("previousTotals").EnumerateArray().Select(v => v.GetDecimal()));
+
         var xlsx = await client.PostAsJsonAsync("/api/report-builder/export", new { definition = ByArticle, format = "xlsx", title = "Më të shiturat" });
         Assert.Contains("Qumësht", Cells(await xlsx.Content.ReadAsByteArrayAsync()));
         var pdf = await client.PostAsJsonAsync("/api/report-builder/export", new { definition = ByArticle, format = "pdf" });

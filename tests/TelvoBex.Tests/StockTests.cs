@@ -50,7 +50,7 @@ public class StockTests
         var again = await Flows.JsonAsync(await client.PostAsJsonAsync($"/api/stock/items/{items[kafe]}/count", new { quantity = 10, reason = "x" }), HttpStatusCode.BadRequest);
         Assert.Contains("ka lëvizje", again.GetProperty("error").GetString());
 
-        var lot = await Flows.JsonAsync(await client.PostAsJsonAsync($"/api/stock/items/{items[kafe]}/lots", new { lotNo = "L-7", expiryDate = "2099-01-31", quantity = 12 }), HttpStatusCode.OK);
+        var lot = await Flows.JsonAsync(await client.PostAsJsonAsync($"/api/stock/items/{items[kafe]}/lots", new { lotNo = "L-7", expiryDate = "2099-01-31", quantity = 11 }), HttpStatusCode.OK);
         Assert.Equal("L-7", lot.GetProperty("lotNo").GetString());
         await Flows.JsonAsync(await client.PostAsJsonAsync($"/api/stock/items/{items[kafe]}/lots", new { lotNo = "L-8", expiryDate = "31.01.2099", quantity = 1 }), HttpStatusCode.BadRequest);
         Assert.Single((await Flows.JsonAsync(await client.GetAsync("/api/stock/lots"), HttpStatusCode.OK)).EnumerateArray());
@@ -59,9 +59,12 @@ public class StockTests
         Assert.Equal(20m, (await Flows.JsonAsync(await client.PutAsJsonAsync($"/api/stock/items/{items[kafe]}/minimum", new { minimum = 20 }), HttpStatusCode.OK)).GetProperty("minQuantity").GetDecimal());
         Assert.False((await Flows.JsonAsync(await client.PutAsJsonAsync($"/api/stock/items/{items[qum]}/tracking", new { tracksStock = false }), HttpStatusCode.OK)).GetProperty("tracksStock").GetBoolean());
 
+        // A lot long expired: counted as expired, and among the lots expiring within 30 days too.
+        await Flows.JsonAsync(await client.PostAsJsonAsync($"/api/stock/items/{items[kafe]}/lots", new { lotNo = "L-1", expiryDate = "2020-01-31", quantity = 1 }), HttpStatusCode.OK);
         var summary = await Flows.JsonAsync(await client.GetAsync("/api/stock/summary"), HttpStatusCode.OK);
         Assert.Equal(1, summary.GetProperty("tracked").GetInt32());
         Assert.Equal(1, summary.GetProperty("belowMinimum").GetInt32());
+        Assert.Equal((1, 1), (summary.GetProperty("expired").GetInt32(), summary.GetProperty("expiringSoon").GetInt32()));
         var moves = await Flows.JsonAsync(await client.GetAsync($"/api/stock/items/{items[kafe]}/movements"), HttpStatusCode.OK);
         Assert.Equal("Opening", Assert.Single(moves.EnumerateArray()).GetProperty("type").GetString());
         Assert.True((await Flows.JsonAsync(await client.GetAsync("/api/stock/integrity"), HttpStatusCode.OK)).GetProperty("ok").GetBoolean());
@@ -248,7 +251,9 @@ public class StockTests
         Assert.Equal((6m, 0m), (proposed[items[kafe]], proposed[items[qum]]));
         await Flows.JsonAsync(await client.PostAsJsonAsync("/api/purchases/orders", new { partnerId = sup, lines = Array.Empty<object>() }), HttpStatusCode.BadRequest);
         var order = await Flows.JsonAsync(await client.PostAsJsonAsync("/api/purchases/orders", new { partnerId = sup, notes = "Sa më shpejt", lines = new object[] {
-            new { stockItemId = items[kafe], quantity = 6m, expectedPriceMinor = 5000L }, new { stockItemId = items[qum], quantity = 3m } } }), HttpStatusCode.OK);
+            new { stockItemId = items[kafe], quantity = 2m, expectedPriceMinor = 5000L }, new { stockItemId = items[qum], quantity = 3m }, new { stockItemId = items[kafe], quantity = 4m } } }), HttpStatusCode.OK);
+        // The two Kafe lines are one order line of 6.
+        Assert.Equal([6m, 3m], order.GetProperty("lines").EnumerateArray().Select(l => l.GetProperty("quantity").GetDecimal()));
         var id = order.GetProperty("id").GetGuid();
         var pdf = await client.GetAsync($"/api/purchases/orders/{id}/pdf");
         Assert.Equal("%PDF"u8.ToArray(), (await pdf.Content.ReadAsByteArrayAsync())[..4]);

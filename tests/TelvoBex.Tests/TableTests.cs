@@ -141,6 +141,7 @@ public class TableTests
 
         var sent = await Flows.JsonAsync(await client.PostAsync($"{url}/send", null));
         Assert.Equal(new[] { "Printed", "Printed" }, sent.GetProperty("prints").EnumerateArray().Select(p => p.GetProperty("status").GetString()));
+        await Flows.JsonAsync(await client.PostAsync($"{url}/send", null), HttpStatusCode.Conflict); // nothing left unsent
         var tickets = await printer.JobsAsync(2);
         Assert.Contains(tickets, t => t.Contains("BARI") && t.Contains("2 x " + drink.GetProperty("name").GetString()));
         Assert.Contains(tickets, t => t.Contains("KUZHINA") && t.Contains("pa kripë") && t.Contains("JO KUPON FISKAL"));

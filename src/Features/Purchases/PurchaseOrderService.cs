@@ -48,12 +48,21 @@ public sealed class PurchaseOrderService
 
         // Zero quantities are silently accepted: the panel pre-fills the suggestion but leaves the
         // operator in control of which lines survive into the order, so a 0 is a deliberate removal.
-        var wanted = (request.Lines ?? []).Where(l => l.Quantity > 0).ToList();
+        // Repeated lines for one stock item are merged into one line with the summed quantity (and
+        // the first expected price given): a receipt gives the item's whole invoiced quantity to
+        // its order line.
+        var wanted = (request.Lines ?? []).Where(l => l.Quantity > 0)
+            .GroupBy(l => l.StockItemId)
+            .Select(g => g.First() with
+            {
+                Quantity = g.Sum(l => l.Quantity),
+                ExpectedPriceMinor = g.FirstOrDefault(l => l.ExpectedPriceMinor > 0)?.ExpectedPriceMinor,
+            })
+            .ToList();
         if (wanted.Count == 0) throw new ArgumentException("Shtoni të paktën një artikull me sasi.");
         if (wanted.Count > MaxLines) throw new ArgumentException($"Deri në {MaxLines} rreshta.");
 
-        // Repeated lines for the same item are kept as separate order lines. Distinct only matters
-        // for the lookup and the count check below.
+        // One id per merged line, for the lookup and the count check below.
         var ids = wanted.Select(l => l.StockItemId).Distinct().ToList();
         var items = await db.StockItems.AsNoTracking().Where(i => ids.Contains(i.Id)).ToDictionaryAsync(i => i.Id, ct);
         // If any requested item does not exist, the whole order is rejected rather than saved

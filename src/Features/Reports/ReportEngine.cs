@@ -55,10 +55,12 @@ public sealed partial class ReportEngine
         if (previous is { } p)
         {
             // The previous period goes through the same filters and unit conversion, so its rows
-            // can be matched to current rows by group key.
+            // can be matched to current rows by group key; its total, like the current one, folds
+            // the groups that pass Having.
             var pf = InStockUnits(Filter(await FactsAsync(source.Key, p.Item1, p.Item2, today, names, ct), filters, source), groups);
-            before = Group(pf, groups, names).ToDictionary(g => g.Key, g => g.Acc);
-            beforeTotal = Acc.Of(pf);
+            var beforeGroups = Group(pf, groups, names);
+            before = beforeGroups.ToDictionary(g => g.Key, g => g.Acc);
+            beforeTotal = Acc.Merge(beforeGroups.Where(g => Passes(g.Acc, filters.Having, source.Key, today)).Select(g => g.Acc));
         }
 
         var sorted = Sort(having, d, groups, source.Key, today);

@@ -32,8 +32,8 @@ public sealed partial class StockService
         // Expired means strictly before today. A lot expiring today counts as expiring, not
         // expired.
         var expired = lots.Count(d => string.CompareOrdinal(d, today) < 0);
-        // The warning window runs from today through 30 days ahead, both ends included.
-        var expiring = lots.Count(d => string.CompareOrdinal(d, today) >= 0 && string.CompareOrdinal(d, soon) <= 0);
+        // Every lot up to 30 days ahead, limit included; the expired lots count here too.
+        var expiring = lots.Count(d => string.CompareOrdinal(d, soon) <= 0);
         return new StockSummaryDto(tracked.Count, negative, belowMinimum, expired, expiring);
     }
 }

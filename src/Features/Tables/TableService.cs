@@ -396,12 +396,13 @@ public sealed class TableService
         if (order is null) return null;
 
         var now = _clock.UtcNow;
-        // Only unsent, unvoided lines are stamped, all with the same time. If none qualify, the
-        // returned list is empty and nothing changes.
+        // Only unsent, unvoided lines are stamped, all with the same time.
         var lines = order.Lines
             .Where(l => l.SentAt is null && l.VoidedAt is null)
             .OrderBy(l => l.LineNo)
             .ToList();
+        if (lines.Count == 0)
+            throw new InvalidOperationException("Nuk ka artikuj të padërguar në kuzhinë.");
         foreach (var line in lines)
             line.SentAt = now;
 
