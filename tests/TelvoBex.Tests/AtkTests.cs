@@ -57,7 +57,15 @@ public sealed class AtkTests
     {
         await using var atk = await StandIn.AtkAsync();
         using var host = Flows.FiscalHost(atk);
-        var client = await Flows.AdminAsync(host);
+        var client = await Flows.AdminAsync(host, extra: new Dictionary<string, object?> { ["supportPin"] = "918273" });
+        // A forced new key that ATK refuses (wrong code) leaves the key the stored certificate was issued for.
+        var support = host.CreateClient();
+        await Flows.SignInAsync(support, "00", "918273");
+        await Flows.JsonAsync(await support.PostAsJsonAsync("/api/onboarding/complete", new
+        {
+            nui = 810000001UL, fiscalizationNo = "FN-810000001", branchId = 1UL, posId = 1UL, applicationId = 7UL,
+            businessName = "Dyqani Test Sh.p.k.", verificationCode = "000000", forceNewKey = true,
+        }), HttpStatusCode.BadGateway);
 
         var coupon = await Flows.SellAsync(client);
 

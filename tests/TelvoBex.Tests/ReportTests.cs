@@ -59,6 +59,10 @@ public sealed class ReportTests
         var cells = Cells(await xlsx.Content.ReadAsByteArrayAsync());
         Assert.Contains("Raport shitjesh", cells);
         Assert.Contains(cells, c => c is "4.4" or "4.40");
+        // A period with no sales: each total row holds its value, with no SUM that reaches over itself.
+        using (var empty = new ZipArchive(new MemoryStream(await client.GetByteArrayAsync("/api/reports/export?kind=sales&period=range&from=2020-01-01&to=2020-01-02&format=xlsx"))))
+            Assert.DoesNotContain(empty.Entries.Where(e => e.FullName.StartsWith("xl/worksheets/")),
+                e => { using var x = e.Open(); return XDocument.Load(x).Descendants().Any(d => d.Name.LocalName == "f"); });
 
         var range = await Flows.JsonAsync(await client.GetAsync("/api/reports/preview?period=range&from=2026-01-01"), HttpStatusCode.BadRequest);
         Assert.Equal("Intervali kërkon datën Prej dhe Deri.", range.GetProperty("error").GetString());

@@ -274,16 +274,18 @@ public sealed class OnboardingService : IOnboardingService
             : request.Country.Trim().ToUpperInvariant();
 
         var keyGenerated = false;
-        // The existing key is reused unless one is forced or none exists. A forced new key
-        // replaces the old one before ATK has signed anything, so a failed signcsr leaves the new
-        // key paired with the old certificate.
+        // The existing key is reused unless one is forced or none exists. A new key is saved only
+        // once ATK has signed its certificate, so a failed signcsr keeps the old key with its
+        // certificate.
+        string? newKeyPem = null;
         if (request.ForceNewKey || !_keys.HasPrivateKey)
         {
-            _keys.GenerateAndSavePrivateKey();
+            using var newKey = FiscalPki.CreatePrivateKey();
+            newKeyPem = newKey.ExportPkcs8PrivateKeyPem();
             keyGenerated = true;
         }
 
-        var privateKeyPem = _keys.ReadPrivateKeyPem();
+        var privateKeyPem = newKeyPem ?? _keys.ReadPrivateKeyPem();
         var csrPem = FiscalPki.CreateCsrPemFromPemKey(
             privateKeyPem,
             country,
@@ -312,8 +314,10 @@ public sealed class OnboardingService : IOnboardingService
         if (string.IsNullOrWhiteSpace(certificatePem))
             throw new InvalidOperationException("ATK signcsr did not return signed_certificate.");
 
-        // The certificate is saved before metadata. A failure after this point leaves the new
-        // certificate with the previous metadata.
+        // The key and certificate are saved before metadata. A failure after this point leaves the
+        // new certificate with the previous metadata.
+        if (newKeyPem is not null)
+            _keys.SavePrivateKeyPem(newKeyPem);
         _keys.SaveCertificatePem(certificatePem);
 
         var onboardedAt = _clock.UtcNow;

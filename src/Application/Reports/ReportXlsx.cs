@@ -333,8 +333,10 @@ internal static class ReportXlsx
 
     private sealed record Cell(object? Value, int Style);
 
-    private static Fx Sum(string col, int first, int last, decimal value) =>
-        new($"SUM({col}{first}:{col}{last})", value);
+    // With no rows to add up there is no formula, only the value: the range would otherwise
+    // reach back over the header and the total cell itself.
+    private static object Sum(string col, int first, int last, decimal value) =>
+        last < first ? value : new Fx($"SUM({col}{first}:{col}{last})", value);
 
     private static XElement Worksheet(Sheet sh, bool selected)
     {
